@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.UI;
 namespace ModConfigEnhance
 {
-    internal enum UiActionRole { Normal, Edit, Commit, Danger, Overview, Guide }
+    internal enum UiActionRole { Neutral, Active, Edit, Commit, Danger, Overview, Guide }
     internal sealed class UiActionStyle : MonoBehaviour
     {
         internal UiActionRole Role;
@@ -17,7 +17,7 @@ namespace ModConfigEnhance
         /// Commit and Danger keep the same color in both themes. Dark Overview and Guide are also
         /// scaled by 0.82, e.g. (31,85,96) becomes about (25,70,79).
         /// </summary>
-        internal static Color ColorFor(UiActionRole role, bool dark = false) { Color color = dark ? role switch { UiActionRole.Edit => new Color32(51, 53, 122, 255), UiActionRole.Commit => new Color32(38, 77, 51, 255), UiActionRole.Danger => new Color32(102, 26, 33, 255), UiActionRole.Overview => new Color32(31, 85, 96, 255), UiActionRole.Guide => new Color32(106, 42, 85, 255), _ => new Color32(62, 51, 80, 255) } : role switch { UiActionRole.Edit => new Color32(38, 75, 110, 255), UiActionRole.Commit => new Color32(38, 77, 51, 255), UiActionRole.Danger => new Color32(102, 26, 33, 255), UiActionRole.Overview => new Color32(47, 95, 90, 255), UiActionRole.Guide => new Color32(106, 74, 28, 255), _ => new Color32(58, 71, 86, 255) }; if (dark && role is UiActionRole.Overview or UiActionRole.Guide) { color.r *= .82f; color.g *= .82f; color.b *= .82f; } return color; }
+        internal static Color ColorFor(UiActionRole role, bool dark = false) { Color color = dark ? role switch { UiActionRole.Edit or UiActionRole.Active => new Color32(51, 53, 122, 255), UiActionRole.Commit => new Color32(38, 77, 51, 255), UiActionRole.Danger => new Color32(102, 26, 33, 255), UiActionRole.Overview => new Color32(31, 85, 96, 255), UiActionRole.Guide => new Color32(106, 42, 85, 255), _ => new Color32(62, 51, 80, 255) } : role switch { UiActionRole.Edit or UiActionRole.Active => new Color32(38, 75, 110, 255), UiActionRole.Commit => new Color32(38, 77, 51, 255), UiActionRole.Danger => new Color32(102, 26, 33, 255), UiActionRole.Overview => new Color32(47, 95, 90, 255), UiActionRole.Guide => new Color32(106, 74, 28, 255), _ => new Color32(58, 71, 86, 255) }; if (dark && role is UiActionRole.Overview or UiActionRole.Guide) { color.r *= .82f; color.g *= .82f; color.b *= .82f; } return color; }
         /// <summary>
         /// Role and muted state are applied with _dark cleared so the repaint cannot be skipped by
         /// the cache.

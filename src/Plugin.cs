@@ -176,6 +176,8 @@ public class Plugin : BaseUnityPlugin
         Log.LogInfo("[小数显示] " + ModFloatDisplayPatch.State);
         SettingsTabActivationPatch.Install(harmony);
         GamepadCombos.Install(harmony);
+        AnimatorRestGate.Install(harmony, Config);
+        Application.quitting += AnimatorRestGate.Shutdown;
 
         // Mod overview: a failure here must not take down the other patches
         try { OverviewController.Register(harmony); }

@@ -151,11 +151,11 @@ internal static class LogHistory
         private readonly string _source;
         private readonly string _target;
         /// <summary>
-        /// _position is the source offset already copied. A default _created marks the first pump,
+        /// _position is the source offset already copied. A null _head marks the first pump,
         /// which copies the whole existing source from offset 0.
         /// </summary>
         private long _position;
-        private DateTime _created;
+        private byte[]? _head;
         private readonly byte[] _buffer = new byte[64 * 1024];
 
         internal Tail(string source, string target)
@@ -171,9 +171,12 @@ internal static class LogHistory
                 if (!System.IO.File.Exists(_source)) return;
                 var source = new FileInfo(_source);
                 // 源文件变短或被重新创建时从头读取，避免漏掉新文件的开头。
-                if (source.Length < _position || _created != default(DateTime) && source.CreationTimeUtc != _created)
+                byte[] head;
+                using (var peek = new FileStream(_source, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                    head = LogFileReader.Head(peek);
+                if (source.Length < _position || _head != null && !LogFileReader.SameStart(head, _head))
                     _position = 0;
-                _created = source.CreationTimeUtc;
+                _head = head;
                 // Nothing new to copy.
                 if (source.Length == _position) return;
                 long outputLength;

@@ -46,11 +46,11 @@ internal static class ComponentDetailsView
          // a minimum.
          var preferredWidth=Mathf.Max(20,w);var preferred=Mathf.Ceil(l.GetPreferredValues(text,preferredWidth,0).y)+4f;OverviewUi.Place(l.rectTransform,x,y,preferredWidth,Mathf.Max(height,preferred));return l;}
         Button Action(string title,Action clicked,float x,float y,float w,bool enabled=true,UiActionRole role=UiActionRole.Neutral)
-        {var button=OverviewUi.Button(body!,title,clicked,w,32,role);button.gameObject.name="ComponentAction_"+title;OverviewUi.Place(button.transform,x,y,w,32);button.interactable=enabled;
+        {var button=OverviewUi.Button(body!,title,clicked,w,32,role);button.gameObject.name="ComponentAction_"+title;OverviewUi.Place((RectTransform)button.transform,x,y,w,32);button.interactable=enabled;
          var text=button.GetComponentInChildren<TextMeshProUGUI>(true);if(text!=null){text.alignment=TextAlignmentOptions.Center;text.overflowMode=TextOverflowModes.Ellipsis;}return button;}
         void Folder()
         {if(owner==null||folderButton==null)return;
-         FolderShortcuts.Open(owner,folderButton.transform,_=>{});}
+         FolderShortcuts.Open(owner,(RectTransform)folderButton.transform,_=>{});}
 
         void Build(bool resetScroll=false)
         {var current=UnityEngine.EventSystems.EventSystem.current?.currentSelectedGameObject;var focus=current!=null && current.transform.IsChildOf(body!) ? current.name : null;
@@ -119,7 +119,7 @@ internal static class ComponentDetailsView
            if(row.HasChildren && !row.Truncated)
            {var toggle=OverviewUi.IconButton(body!,isCollapsed?"triangle-right":"triangle-down",() => { if(!collapsed.Add(row.Path))collapsed.Remove(row.Path);Build(false); },18,20);
             if(ColorUtility.TryParseHtmlString(DependencyDepthStyle.Ink(row.Depth-1),out var ink))foreach(var icon in toggle.GetComponentsInChildren<OverviewIconGraphic>(true))icon.color=ink;
-            toggle.gameObject.name="Relationship_"+row.Path;OverviewUi.Place(toggle.transform,10+indent,y+(rowHeight-20)/2,18,20);GamepadSupport.MarkSelectable(toggle.gameObject,scroll,toggle.transform,true);}
+            toggle.gameObject.name="Relationship_"+row.Path;OverviewUi.Place((RectTransform)toggle.transform,10+indent,y+(rowHeight-20)/2,18,20);GamepadSupport.MarkSelectable(toggle.gameObject,scroll,toggle.transform,true);}
            y+=rowHeight+1;
           }
           if(allRows.Any(r=>r.Truncated)){var truncatedLabel=Label(Loc.T("Relationship limit reached.","其余关系已省略。","其餘關係已省略。"),10,y,width-20,28,15,false);y+=truncatedLabel.rectTransform.rect.height+4;}
@@ -134,7 +134,7 @@ internal static class ComponentDetailsView
         }
 
         Build(true);
-        OverviewUi.Bottom(OverviewUi.Button(panel,Loc.T("Close","关闭","關閉"),OverviewUi.CloseModal,115,34,UiActionRole.Neutral).transform,panel.rect.width-137,16);
+        OverviewUi.Bottom((RectTransform)OverviewUi.Button(panel,Loc.T("Close","关闭","關閉"),OverviewUi.CloseModal,115,34,UiActionRole.Neutral).transform,panel.rect.width-137,16);
         var language=Loc.TranslationRevision;var context=OverviewDependencyGraphCache.Context;
         panel.gameObject.AddComponent<ComponentDetailsRefresh>().Tick=() =>
         {

@@ -18,6 +18,13 @@ internal static class GroupSteps
 
     internal enum DropZone { Before, Inside, After }
 
+    /// <summary>
+    /// A header label that starts with a fold arrow shows it pointing right while folded:
+    /// "▾  Mods" folded reads "▸  Mods". Other labels are left as they are.
+    /// </summary>
+    internal static string HeaderLabel(string label, bool collapsed) =>
+        collapsed && label.StartsWith("▾", StringComparison.Ordinal) ? "▸" + label.Substring(1) : label;
+
     internal static DropZone Zone(float fromTop)
     {
         // NaN, from a zero-height row, drops inside.

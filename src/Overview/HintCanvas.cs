@@ -7,7 +7,7 @@ namespace ModConfigEnhance.Overview
     // pixel-perfect setting of the canvas above it.
     internal static class HintCanvas
     {
-        internal static void Attach(RectTransform rect, bool interactive)
+        internal static void Attach(RectTransform rect, bool interactive = false)
         {
             // The parent canvas is looked up before adding this one, since GetComponentInParent
             // also checks the object itself.

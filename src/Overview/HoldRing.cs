@@ -139,7 +139,7 @@ namespace ModConfigEnhance.Overview
             glyph.alignment = TextAlignmentOptions.Center;
             glyph.raycastTarget = false;
 
-            TextMeshProUGUI label = OverviewUi.Text(root, Loc.T("Hold to exit recording", "长按退出录制", "長按退出錄製"), 16f);
+            TextMeshProUGUI label = OverviewUi.Text(rect, Loc.T("Hold to exit recording", "长按退出录制", "長按退出錄製"), 16f);
             label.raycastTarget = false;
             RectTransform labelRect = label.rectTransform;
             labelRect.anchorMin = new Vector2(0f, 0f);

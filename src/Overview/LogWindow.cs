@@ -132,7 +132,7 @@ internal sealed class LogWindow : MonoBehaviour
         Current = view;
         OverviewUi.SetModalCloseHandler(() =>
         {
-            if (view == null || !view.CloseTopLayer()) return;
+            if (view != null && view.CloseTopLayer()) return;
             if (BackGuard.Allow()) OverviewUi.CloseModal();
         });
         GamepadSupport.MarkSelectable(view._search.gameObject);
@@ -1476,7 +1476,7 @@ internal sealed class LogWindow : MonoBehaviour
         var export = OverviewUi.SaveDialogAction(dialog, GamepadSupport.IsGamepad
                 ? T("Export to the export folder", "导出到导出文件夹", "匯出到匯出資料夾") : T("Choose location and export", "选择位置并导出", "選擇位置並匯出"),
             BeginExport, 20, 220, UiActionRole.Commit);
-        OverviewUi.SaveDialogAction(dialog, T("Cancel", "取消", "取消"), CloseExportPanel, 252, 110);
+        OverviewUi.SaveDialogAction(dialog, T("Cancel", "取消", "取消"), CloseExportPanel, 252, 110, UiActionRole.Neutral);
         var y = 122f;
         Caption(dialog, T("What to export", "导出范围", "匯出範圍"), y);
         y += 26;
@@ -1592,7 +1592,7 @@ internal sealed class LogWindow : MonoBehaviour
     {
         OverviewUi.SaveDialogHeader(dialog, Loc.T("Exporting…", "正在导出……", "正在匯出……"), Loc.T("Large logs take a few seconds. You can close this panel; the status line reports the result.", "日志较大时需要几秒钟。可以先关掉这个面板，完成后状态栏会提示。", "日誌較大時需要幾秒鐘。可以先關掉這個面板，完成後狀態列會提示。"), false, 109);
         var background = OverviewUi.SaveDialogAction(dialog, Loc.T("Continue in background", "在后台继续", "在背景繼續"),
-            CloseExportPanel, 20, 200);
+            CloseExportPanel, 20, 200, UiActionRole.Neutral);
         ExportBody(dialog, string.Format(Loc.T("Sources: {0}\nTo: {1}", "来源：{0}\n目标：{1}", "來源：{0}\n目標：{1}"), _exportSourcesText, _exportDestination));
         _exportElapsed = OverviewUi.Text(dialog, "", 15);
         _exportElapsed.color = OverviewUi.Muted;
@@ -1607,7 +1607,7 @@ internal sealed class LogWindow : MonoBehaviour
         var path = _exportDestination;
         var open = OverviewUi.SaveDialogAction(dialog, T("Open folder", "打开所在文件夹", "開啟所在資料夾"), () => OpenFolder(path), 20, 190, UiActionRole.Commit);
         OverviewUi.SaveDialogAction(dialog, T("Copy path", "复制路径", "複製路徑"), () => GUIUtility.systemCopyBuffer = path, 222, 130, UiActionRole.Edit);
-        OverviewUi.SaveDialogAction(dialog, Loc.T("Done", "完成", "完成"), CloseExportPanel, 364, 100);
+        OverviewUi.SaveDialogAction(dialog, Loc.T("Done", "完成", "完成"), CloseExportPanel, 364, 100, UiActionRole.Neutral);
         var size = "";
         // The size line is best effort; if the file cannot be read the path is shown alone.
         try { size = FormatSize(new FileInfo(path).Length); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException) { }
@@ -1622,7 +1622,7 @@ internal sealed class LogWindow : MonoBehaviour
     {
         OverviewUi.SaveDialogHeader(dialog, T("Export failed", "导出失败", "匯出失敗"), T("No ZIP was written. The reason is below; you can try again.", "没有写出 ZIP。原因如下，可以重试。", "沒有寫出 ZIP。原因如下，可以重試。"), false, 109);
         var retry = OverviewUi.SaveDialogAction(dialog, Loc.T("Try again", "重试", "重試"), () => ShowExportStage(ExportStage.Form), 20, 150, UiActionRole.Commit);
-        OverviewUi.SaveDialogAction(dialog, Loc.T("Close", "关闭", "關閉"), CloseExportPanel, 182, 110);
+        OverviewUi.SaveDialogAction(dialog, Loc.T("Close", "关闭", "關閉"), CloseExportPanel, 182, 110, UiActionRole.Neutral);
         ExportBody(dialog, DiagnosticUiLanguage.Text(_exportFailure), true);
         return retry;
     }

@@ -194,6 +194,9 @@ internal static class OverviewLanguageBridge
         }
         return Loc.TranslateExternal(settingName);
     }
+    /// <summary>The author as a plain label: brackets cannot open rich-text tags; none reads "—".</summary>
+    internal static string GetAuthor(OverviewMod mod) => string.IsNullOrWhiteSpace(mod.Author) ? "—"
+        : mod.Author.Trim().Replace("<", "＜").Replace(">", "＞");
     internal static string GetDescription(OverviewMod mod) => GetDescription(mod.Guid,
         string.IsNullOrEmpty(mod.RawDescription) ? mod.Description : mod.RawDescription);
     private static string DescriptionKey(string guid) => "ModConfigEnhance.Description." + guid;

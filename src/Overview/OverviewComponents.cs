@@ -114,6 +114,18 @@ internal sealed class InfrastructureOverviewModel
     /// </summary>
     internal bool Enabled => RuntimeFiles.Count == 0 || RuntimeFiles.Any(f => f.EndsWith(".dll", StringComparison.OrdinalIgnoreCase));
     internal string Identity => Key;
+    // Search fields of the components section, named like a mod row's.
+    internal string DisplayName => Name;
+    internal string RuleKey => OverviewListView.ComponentRuleId(this);
+    internal string DisplayVersion => Version;
+    internal string DisplayDescription => Description;
+    internal string Id => Key;
+    /// <summary>The key, when the identity is confirmed; "" otherwise.</summary>
+    internal string KnownId => IdentityConfirmed ? Key : "";
+    internal string PackageVersion => Version;
+    internal string Origin => TypeTitle;
+    internal string OriginUrl => IdentityConfirmed && Key.Split('-') is [var owner, var name] ? OverviewCatalogue.StorePageUrl(owner, name) : "";
+    internal string ToolTip => string.Join("\n", Locations.Select(l => l.Area + " · " + l.Path));
 
     private InfrastructureOverviewModel(IEnumerable<InfrastructurePackages.Package> packages)
     {
@@ -160,4 +172,12 @@ internal sealed class InfrastructureOverviewModel
         Version, string.Join(" ", Locations.Select(p => p.Path)), Author, Description,
         (Areas.Contains("core") ? "Core components 核心组件 核心組件 " : "") + (Areas.Contains("patchers") ? "Startup patchers 启动补丁 啟動補丁" : ""), string.Join(" ", Dependencies));
     internal static bool MatchesText(string query, params string[] values) => OverviewSearchText.Matches(query, values);
+}
+
+/// <summary>Names of confirmed Core/Patcher packages as their store listing shows them.</summary>
+internal static class ComponentRegistry
+{
+    /// <summary>"Owner-Some_Name" reads "Some Name"; null when the id is not a confirmed key.</summary>
+    internal static string? SteamName(string id) =>
+        !string.IsNullOrEmpty(id) && ShopInstalled.Key(id) ? id.Substring(id.IndexOf('-') + 1).Replace('_', ' ') : null;
 }

@@ -26,6 +26,7 @@ internal static class OverviewController
         TypingGuard.TryApply(harmony);
         GamepadSupport.EnsureInputTracking(harmony);
         OverviewSettingsNavigator.Register(harmony);
+        Application.quitting += OverviewSettingsNavigator.Dispose;
     }
 
     private static readonly List<OverviewEntry> Entries = new();
@@ -89,6 +90,8 @@ internal sealed class OverviewEntry : MonoBehaviour
     private float _settingsReferenceRetryAt;
     private SettingsEntryLayout? _settingsLayout;
     private bool _openHotkeys;
+    private bool _jumpAdded;
+    private float _jumpRetryAt;
     private bool _driven;
     private UIPage _returnFrom;
     private int _builtEpoch = -1;
@@ -337,6 +340,9 @@ internal sealed class OverviewEntry : MonoBehaviour
             // entry is idle.
             if (!_metadataWarmed) { _metadataWarmed = true; OverviewCatalogue.Prefetch(); }
             PositionSettingsEntry();
+            // The ModConfig page may be built after this entry; its jump button is added once it exists.
+            if (!_jumpAdded && Time.unscaledTime >= _jumpRetryAt)
+            { _jumpRetryAt = Time.unscaledTime + 0.5f; _jumpAdded = OverviewSettingsNavigator.AddJumpHotkeys(_parent); }
         }
     }
 

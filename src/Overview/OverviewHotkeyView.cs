@@ -108,7 +108,7 @@ internal sealed partial class OverviewHotkeyView : IDisposable
         OverviewUi.Fill(_root);
         _tools = OverviewUi.Rect("Tools", _root);
         _header = OverviewUi.Panel("Header", _root, ModConfigLook.Surface(new Color(0.12f, 0.13f, 0.15f, 0.92f)));
-        _search = OverviewUi.Input(_tools);
+        _search = OverviewUi.Input(_tools, "");
         _search.characterLimit = 256;
         _search.textComponent.fontSize = 16;
         _placeholder = OverviewUi.Text(_search.transform, "", 15);
@@ -1237,6 +1237,57 @@ internal sealed partial class OverviewHotkeyView : IDisposable
         var es = EventSystem.current;
         // The navigation setting from before recording is restored.
         if (es != null) es.sendNavigationEvents = _navigationBefore;
+    }
+
+    /// <summary>
+    /// One frame of controller recording. Each press is stored at once as the trigger, with the
+    /// buttons still held (up to three, in the order they went down) as the combo; recording goes
+    /// on, so a later press replaces it. B is decided when it is let go: tapped it is recorded,
+    /// held for one second (the ring shows how far) it ends recording, and pressed with other
+    /// buttons it is one of the held buttons.
+    /// </summary>
+    private void TickComboRecording()
+    {
+        if (_comboEntry == null || Gamepad.current == null)
+        {
+            EndComboRecording();
+            _status(Loc.T("Recording stopped: no controller.", "录制已停止：没有手柄。", "錄製已停止：沒有手把。"));
+            return;
+        }
+        _pressBuffer.Clear();
+        GamepadLock.DrainPresses(_pressBuffer);
+        foreach (var name in _pressBuffer)
+        {
+            if (name == "buttonEast") _bDownAt = Time.unscaledTime;
+            else { _bDownAt = -1; StoreCombo(name); }
+            if (!_take.Contains(name)) _take.Add(name);
+        }
+        if (_bDownAt >= 0)
+        {
+            var held = Time.unscaledTime - _bDownAt;
+            if (!GamepadLock.Pressed("buttonEast")) { _bDownAt = -1; StoreCombo("buttonEast"); }
+            else if (held >= 1f)
+            {
+                EndComboRecording();
+                _status(Loc.T("Recording finished.", "录制结束。", "錄製結束。"));
+                return;
+            }
+            HoldRing.Show(_root, _bDownAt >= 0 ? held : 0f);
+        }
+        else HoldRing.Show(_root, 0f);
+        _take.RemoveAll(name => !GamepadLock.Pressed(name));
+    }
+
+    private void StoreCombo(string button)
+    {
+        var entry = _comboEntry;
+        var held = _take.Where(name => name != button && GamepadLock.Pressed(name)).Take(GamepadComboRules.MaxButtons - 1).ToList();
+        var replaced = GamepadCombos.Set(entry.Id, entry.Guid, entry.Section, entry.Key, held, button);
+        Service.RefreshConflicts();
+        var label = string.Join(" + ", held.Append(button).Select(GamepadCombos.ButtonName));
+        var note = replaced != null ? " " + Loc.T("The same combo was taken off another keybinding.", "已从另一个快捷键上移走同一组合。", "已從另一個快捷鍵上移走同一組合。") : "";
+        _status(Loc.F("Controller hotkey set: {0}.", "已设置手柄快捷键：{0}。", "已設定手把快捷鍵：{0}。", new object[] { label }) + note + StillRecording + ComboSaveNote());
+        _dirty = true;
     }
 
     /// <summary>

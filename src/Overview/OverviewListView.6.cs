@@ -41,7 +41,7 @@ internal sealed partial class OverviewListView : IDisposable
 	private static readonly Vector3[] FocusCorners = new Vector3[4];
 	private void ReleaseRow(VirtualRow row)
 	{
-		if (_layerFocus?.Row == row) _layerFocus = null;
+		if (_layerFocus?.Owner == row) _layerFocus = null;
 		(row.Layers as IDisposable)?.Dispose();
 		row.Layers = null;
 		var view = row.View;

@@ -37,7 +37,7 @@ namespace ModConfigEnhance.Overview
                 // Outside author mode, a drag on a row scrolls the list. Only author mode passes
                 // drags on to reordering.
                 interaction.NativeScroll = view._scroll; interaction.ForwardScroll = () => !view._authorMode;
-                interaction.Clicked = d => view.ToggleModHelp(mod);
+                interaction.Clicked = d => view.ClickModRow(mod, capturedIndex, d);
                 interaction.DragStarted = () => view.BeginModDrag(mod);
                 interaction.DragMoved = view.MoveDragFeedback;
                 interaction.Dropped = DropOnRow;

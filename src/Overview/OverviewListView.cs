@@ -109,7 +109,7 @@ internal sealed partial class OverviewListView : IDisposable
     private int? _preferredColumn;
     private bool _selectingColumn;
     private float? _verticalScrollBeforeMove;
-    private (string Id, int Column)? _lastGamepadFocus;
+    private (string key, int column)? _lastGamepadFocus;
     private GameObject? _lastRecoverSelection;
     private Button? _foldAllButton;
     private bool _foldingAll;
@@ -372,7 +372,7 @@ internal sealed partial class OverviewListView : IDisposable
         BuildOverviewSearch(width);
         var note = EnablementHint;
         _foldAllButton = OverviewUi.IconButton(_tools, "triangle-down",
-            () => SetAllFolded(), 30, 30);
+            () => SetAllFolded(null), 30, 30);
         OverviewUi.Place((RectTransform)_foldAllButton.transform, SearchWidth + GroupIndent, 1, 30, 30);
         AddHint(_foldAllButton.gameObject,
             Loc.T("Expand or collapse all groups. Controller: hold RT and press L3.",
@@ -484,7 +484,7 @@ internal sealed partial class OverviewListView : IDisposable
             _mods.Clear();
             _mods.AddRange(_source());
             _dependencyHints.Reload();
-            RefreshInfrastructure(discover: true);
+            RefreshInfrastructure(force: true);
             // Selection keeps only ids still present after the reload. The range anchor is reset
             // because row positions may have shifted.
             _selected.RemoveWhere(id => !_mods.Any(m => m.Id == id));

@@ -145,6 +145,19 @@ internal sealed class OverviewHotkeyAdapter
 	/// </summary>
 	internal object EmptyValue => IsShortcut ? new KeyboardShortcut(KeyCode.None) : Config.SettingType == typeof(KeyCode) ? KeyCode.None : Config.SettingType == typeof(Key) ? Key.None : Config.SettingType == typeof(GamepadButton) ? "None" : IsPath ? "" : _choices?.FirstOrDefault(IsNone) ?? "None";
 	internal static bool IsNone(string value) => string.IsNullOrWhiteSpace(value) || value.Equals("None", StringComparison.OrdinalIgnoreCase);
+	/// <summary>
+	/// Two signatures clash when device and main key match and one's modifiers are all among the
+	/// other's: F fires along with Ctrl+F, while Ctrl+F and Shift+F stay apart. Empty never clashes.
+	/// </summary>
+	internal static bool Overlaps(string a, string b)
+	{
+		if (string.IsNullOrEmpty(a) || string.IsNullOrEmpty(b)) return false;
+		string[] x = a.Split(':'), y = b.Split(':');
+		if (x.Length != 3 || y.Length != 3) return a == b;
+		if (x[0] != y[0] || x[1] != y[1]) return false;
+		string[] mx = x[2].Split(new[] { '+' }, StringSplitOptions.RemoveEmptyEntries), my = y[2].Split(new[] { '+' }, StringSplitOptions.RemoveEmptyEntries);
+		return !mx.Except(my).Any() || !my.Except(mx).Any();
+	}
 	internal bool TryConvert(object value, out object converted, out string error)
 	{
 		converted = value;

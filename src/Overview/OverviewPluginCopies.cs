@@ -61,3 +61,21 @@ internal static class OverviewPluginCopies
         return !string.IsNullOrWhiteSpace(mod.RawName) ? mod.RawName : mod.Name;
     }
 }
+
+internal static class PluginCopyMatch
+{
+    /// <summary>
+    /// Whether a row's file is the copy the loader runs: the plug-in has an instance and its
+    /// runtime location is the row's file (full paths, case ignored).
+    /// </summary>
+    internal static bool IsLoadedCopy(bool hasInstance, string runtimeLocation, string rowLocation)
+    {
+        if (!hasInstance || string.IsNullOrEmpty(runtimeLocation) || string.IsNullOrEmpty(rowLocation)) return false;
+        try
+        {
+            return string.Equals(System.IO.Path.GetFullPath(runtimeLocation), System.IO.Path.GetFullPath(rowLocation),
+                StringComparison.OrdinalIgnoreCase);
+        }
+        catch (Exception e) when (e is ArgumentException or NotSupportedException or System.IO.PathTooLongException) { return false; }
+    }
+}

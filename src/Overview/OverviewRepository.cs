@@ -181,6 +181,23 @@ internal sealed class OverviewRepository
     public string GroupOf(string id) => State.mods.FirstOrDefault(r => r.id == id)?.groupId is { Length: > 0 } g
         && State.groups.Any(x => x.id == g) ? g : "";
 
+    /// <summary>
+    /// After State.mods was replaced in place (an undone group edit), a rule handed out for an id
+    /// that now has a stored record is dropped, so GetRule finds the stored one again.
+    /// </summary>
+    public void RefindMods()
+    {
+        foreach (var id in _temporaryRules.Keys.Where(id => State.mods.Any(r => r.id == id)).ToList())
+            _temporaryRules.Remove(id);
+    }
+
+    /// <summary>Saves UI state that is not worth an error message; a failure is only logged.</summary>
+    public void SaveSilently()
+    {
+        try { Save(); }
+        catch (Exception ex) { Plugin.Log.LogWarning("[概览] 保存界面状态失败：" + ex.Message); }
+    }
+
     public bool PlannedEnabled(OverviewMod mod) => mod.TargetEnabled;
 
     // 按外层的目标状态算：外层下次启动不启用时，内层就被挡住。

@@ -12,6 +12,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
+using Zorro.Settings;
 using Zorro.UI;
 
 namespace ModConfigEnhance.Overview;
@@ -414,6 +415,29 @@ internal static class OverviewSettingsNavigator
         EventSystem.current.SetSelectedGameObject(jump!.gameObject);
         // On gamepad the selection is held for a few frames.
         if (GamepadSupport.IsGamepad && jump!.GetComponent<SelectForFrames>() == null) jump!.gameObject.AddComponent<SelectForFrames>();
+        return true;
+    }
+
+    /// <summary>
+    /// Adds the "JumpHotkeysHit" button to the ModConfig page under the same page handler as the
+    /// settings page: it opens the overview on its Keybindings tab, whose Mod Settings tab comes
+    /// back here. True once the page has the button.
+    /// </summary>
+    internal static bool AddJumpHotkeys(UIPage settingsPage)
+    {
+        var handler = settingsPage != null ? HandlerFor(settingsPage) : null;
+        var menu = handler == null ? null : handler.GetComponentsInChildren<ModSettingsMenu>(true)
+            .FirstOrDefault(m => m != null && m.MainPage != null && HandlerFor(m.MainPage) == handler);
+        if (menu == null) return false;
+        var page = menu.MainPage;
+        if (page.GetComponentsInChildren<Button>(true).Any(b => b != null && b.name == "JumpHotkeysHit")) return true;
+        var jump = OverviewUi.Button(page.transform, Loc.T("Keybindings", "快捷键", "快捷鍵"),
+            () => OverviewController.OpenHotkeys(page), 150, 36, UiActionRole.Overview);
+        jump.gameObject.name = "JumpHotkeysHit";
+        // Top-right corner of the page, clear of ModConfig's own title and back button.
+        var rect = (RectTransform)jump.transform;
+        rect.anchorMin = rect.anchorMax = rect.pivot = Vector2.one;
+        rect.anchoredPosition = new Vector2(-40, -40);
         return true;
     }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using BepInEx.Logging;
+using PEAKLib.UI;
 using System.Linq;
 using TMPro;
 using UnityEngine;
@@ -329,6 +330,13 @@ namespace ModConfigEnhance.Overview
 			GamepadSupport.MarkSelectable(go);
 			Place((RectTransform)go.transform, 0, 0, 28, 28);
 			return toggle;
+		}
+
+		/// <summary>Sets the text of the label on the rect, or of the first one beneath it.</summary>
+		internal static void SetText(RectTransform rect, string value)
+		{
+			var text = rect != null ? rect.GetComponentInChildren<TMP_Text>(true) : null;
+			if (text != null) text.text = value;
 		}
 
 		internal static void SyncCheck(Toggle toggle, bool value)

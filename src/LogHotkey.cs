@@ -1,0 +1,60 @@
+using System;
+using System.Collections.Generic;
+using HarmonyLib;
+using ModConfigEnhance.Overview;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace ModConfigEnhance;
+
+/// <summary>A double tap of the log key opens the log window in any scene; the same gesture closes it.</summary>
+internal static class LogHotkey
+{
+    private static readonly LogHotkeyTap Tap = new();
+
+    internal static void Install(Harmony harmony)
+    {
+        // One object lives across scenes: it checks the key every frame and is the window's canvas
+        // whenever the overview (the usual modal host) is not open.
+        var host = new GameObject("MCE_LogHotkey", typeof(RectTransform));
+        UnityEngine.Object.DontDestroyOnLoad(host);
+        var canvas = host.AddComponent<Canvas>();
+        canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+        canvas.sortingOrder = 31000;
+        var scaler = host.AddComponent<CanvasScaler>();
+        scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
+        scaler.referenceResolution = new Vector2(1920f, 1080f);
+        scaler.matchWidthOrHeight = 1f;
+        host.AddComponent<GraphicRaycaster>();
+        host.AddComponent<Driver>();
+    }
+
+    private sealed class Driver : MonoBehaviour
+    {
+        private void Update()
+        {
+            // The host is given back once the window it held has closed.
+            if (OverviewUi.ModalParent == transform && LogWindow.Current == null) OverviewUi.ModalParent = null;
+            if (!Plugin.LogHotkeyEnabled.Value || !Input.GetKeyDown(Plugin.LogHotkeyKey.Value)
+                || TypingGuard.Active || TypingGuard.FieldFocusedNow()
+                || !Tap.Press(Time.unscaledTime, Plugin.LogHotkeyInterval.Value)) return;
+            if (LogWindow.Current != null) { OverviewUi.CloseModal(); return; }
+            // Inside the overview the window uses its repository and mod list.
+            var page = OverviewUi.ModalParent != null ? OverviewUi.ModalParent.GetComponent<OverviewPage>() : null;
+            if (page != null && page.Repository != null) { LogWindow.Open(page.Repository, page.Mods); return; }
+            if (OverviewUi.ModalParent == null) OverviewUi.ModalParent = transform;
+            var repo = new OverviewRepository(null);
+            LogWindow.Open(repo, Mods(repo));
+        }
+
+        private static IReadOnlyList<OverviewMod> Mods(OverviewRepository repo)
+        {
+            try { return new OverviewCatalogue().Scan(repo); }
+            catch (Exception ex)
+            {
+                Plugin.Log.LogWarning("[日志快捷键] 读取模组清单失败：" + ex.Message);
+                return Array.Empty<OverviewMod>();
+            }
+        }
+    }
+}

@@ -1,0 +1,324 @@
+// Stand-in for UnityEngine.Object, Component, Behaviour and GameObject: null semantics, components, active state.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine.SceneManagement;
+
+namespace UnityEngine;
+
+[Flags]
+public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
+public enum FindObjectsSortMode { None, InstanceID }
+public enum FindObjectsInactive { Exclude, Include }
+
+public class Object
+{
+    static int s_nextId;
+    // Every live object (scene objects and assets), for Find*/Resources.FindObjectsOfTypeAll.
+    internal static readonly HashSet<Object> Live = new();
+    internal bool m_Destroyed;
+    readonly int m_InstanceID = --s_nextId;
+    string m_Name = "";
+    public virtual string name { get => m_Name; set => m_Name = value; }
+    public HideFlags hideFlags { get; set; }
+
+    public Object() { Live.Add(this); }
+
+    public int GetInstanceID() => m_InstanceID;
+    public override string ToString() => $"{name} ({GetType().Name})";
+
+    public static bool operator ==(Object? a, Object? b)
+    {
+        bool an = a is null || a.m_Destroyed, bn = b is null || b.m_Destroyed;
+        if (an || bn) return an && bn;
+        return ReferenceEquals(a, b);
+    }
+    public static bool operator !=(Object? a, Object? b) => !(a == b);
+    public static implicit operator bool(Object? o) => o is not null && !o.m_Destroyed;
+    public override bool Equals(object? o) => o is Object u ? this == u : o is null && m_Destroyed;
+    public override int GetHashCode() => m_InstanceID;
+
+    public static void Destroy(Object? obj) => Destroy(obj, 0f);
+    public static void Destroy(Object? obj, float t)
+    {
+        if (obj is null || obj.m_Destroyed) return;
+        EngineLoop.QueueDestroy(obj, t);
+    }
+    public static void DestroyImmediate(Object? obj) => DestroyImmediate(obj, false);
+    public static void DestroyImmediate(Object? obj, bool allowDestroyingAssets)
+    {
+        if (obj is null || obj.m_Destroyed) return;
+        obj.DestroyNow();
+    }
+    internal virtual void DestroyNow() { m_Destroyed = true; Live.Remove(this); }
+
+    public static void DontDestroyOnLoad(Object target)
+    {
+        var go = target as GameObject ?? (target as Component)?.gameObject;
+        if (go is null) return;
+        if (go.transform.parent != null) { Debug.LogWarning("DontDestroyOnLoad only works for root GameObjects or components on root GameObjects."); return; }
+        go.m_Scene = SceneManager.DontDestroyScene;
+    }
+
+    public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false);
+    public static T Instantiate<T>(T original, Transform? parent) where T : Object => (T)Cloner.Clone(original, parent, false);
+    public static T Instantiate<T>(T original, Transform? parent, bool instantiateInWorldSpace) where T : Object => (T)Cloner.Clone(original, parent, instantiateInWorldSpace);
+    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Instantiate(original, position, rotation, null);
+    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform? parent) where T : Object
+    {
+        var c = (T)Cloner.Clone(original, parent, false);
+        var t = (c as GameObject)?.transform ?? (c as Component)?.transform;
+        if (t != null) { t.position = position; t.rotation = rotation; }
+        return c;
+    }
+    public static Object Instantiate(Object original) => Cloner.Clone(original, null, false);
+    public static Object Instantiate(Object original, Transform? parent) => Cloner.Clone(original, parent, false);
+
+    // Scene objects: components (and GameObjects) in loaded scenes.
+    static IEnumerable<Object> SceneObjects(Type type, bool includeInactive)
+    {
+        foreach (var o in Live.OrderBy(o => -o.m_InstanceID).ToArray())
+        {
+            if (!type.IsInstanceOfType(o)) continue;
+            var go = o as GameObject ?? (o as Component)?.gameObject;
+            if (go is null) continue;
+            if (!includeInactive && !(go.activeInHierarchy && (o is not Behaviour b || b.enabled))) continue;
+            yield return o;
+        }
+    }
+    public static T? FindObjectOfType<T>() where T : Object => FindObjectOfType<T>(false);
+    public static T? FindObjectOfType<T>(bool includeInactive) where T : Object => SceneObjects(typeof(T), includeInactive).FirstOrDefault() as T;
+    public static Object? FindObjectOfType(Type type) => SceneObjects(type, false).FirstOrDefault();
+    public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
+    public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => SceneObjects(typeof(T), includeInactive).Cast<T>().ToArray();
+    public static Object[] FindObjectsOfType(Type type) => SceneObjects(type, false).ToArray();
+    public static Object[] FindObjectsOfType(Type type, bool includeInactive) => SceneObjects(type, includeInactive).ToArray();
+    public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>(false);
+    public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>(inactive == FindObjectsInactive.Include);
+    public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) => FindObjectsOfType(type, false);
+    public static Object[] FindObjectsByType(Type type, FindObjectsInactive inactive, FindObjectsSortMode sortMode) => FindObjectsOfType(type, inactive == FindObjectsInactive.Include);
+    public static T? FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>(false);
+    public static T? FindAnyObjectByType<T>(FindObjectsInactive inactive) where T : Object => FindObjectOfType<T>(inactive == FindObjectsInactive.Include);
+    public static T? FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>(false);
+    public static T? FindFirstObjectByType<T>(FindObjectsInactive inactive) where T : Object => FindObjectOfType<T>(inactive == FindObjectsInactive.Include);
+}
+
+public class Component : Object
+{
+    internal GameObject m_GameObject = null!;
+    internal bool m_Awoken;
+    public GameObject gameObject => m_GameObject;
+    public Transform transform => m_GameObject.transform;
+    public string tag { get => gameObject.tag; set => gameObject.tag = value; }
+    public override string name { get => m_GameObject?.name ?? ""; set { if (m_GameObject != null) m_GameObject.name = value; } }
+
+    public T? GetComponent<T>() => gameObject.GetComponent<T>();
+    public Component? GetComponent(Type type) => gameObject.GetComponent(type);
+    public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
+    public T[] GetComponents<T>() => gameObject.GetComponents<T>();
+    public void GetComponents<T>(List<T> results) => gameObject.GetComponents(results);
+    public Component[] GetComponents(Type type) => gameObject.GetComponents(type);
+    public T? GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>(false);
+    public T? GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
+    public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>(false);
+    public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
+    public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => gameObject.GetComponentsInChildren(includeInactive, results);
+    public void GetComponentsInChildren<T>(List<T> results) => gameObject.GetComponentsInChildren(false, results);
+    public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => gameObject.GetComponentsInChildren(type, includeInactive);
+    public T? GetComponentInParent<T>() => gameObject.GetComponentInParent<T>(false);
+    public T? GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
+    public T[] GetComponentsInParent<T>() => gameObject.GetComponentsInParent<T>(false);
+    public T[] GetComponentsInParent<T>(bool includeInactive) => gameObject.GetComponentsInParent<T>(includeInactive);
+    public void GetComponentsInParent<T>(bool includeInactive, List<T> results) => gameObject.GetComponentsInParent(includeInactive, results);
+    public Component[] GetComponentsInParent(Type type, bool includeInactive = false) => gameObject.GetComponentsInParent(type, includeInactive);
+    public bool CompareTag(string tag) => gameObject.CompareTag(tag);
+    public void SendMessage(string methodName, object? value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => gameObject.SendMessage(methodName, value, options);
+
+    internal override void DestroyNow()
+    {
+        if (m_Destroyed) return;
+        if (this is Transform) { DestroyImmediate(gameObject); return; }
+        var go = m_GameObject;
+        if (this is Behaviour b && b.enabled && go.activeInHierarchy && m_Awoken) Messages.Call(this, "OnDisable");
+        if (this is MonoBehaviour mb) mb.StopAllCoroutines();
+        if (m_Awoken) Messages.Call(this, "OnDestroy");
+        go.m_Components.Remove(this);
+        base.DestroyNow();
+    }
+}
+
+public class Behaviour : Component
+{
+    bool m_Enabled = true;
+    public bool enabled
+    {
+        get => m_Enabled;
+        set
+        {
+            if (m_Enabled == value) return;
+            m_Enabled = value;
+            if (m_Destroyed || !m_Awoken || !gameObject.activeInHierarchy) return;
+            Messages.Call(this, value ? "OnEnable" : "OnDisable");
+        }
+    }
+    internal void SetEnabledSilently(bool value) => m_Enabled = value;
+    public bool isActiveAndEnabled => !m_Destroyed && m_Enabled && m_GameObject.activeInHierarchy;
+}
+
+public sealed class GameObject : Object
+{
+    internal readonly List<Component> m_Components = new();
+    internal Scene m_Scene;
+    bool m_ActiveSelf = true;
+
+    public GameObject() : this("New Game Object") { }
+    public GameObject(string name) : this(name, Array.Empty<Type>()) { }
+    public GameObject(string name, params Type[] components)
+    {
+        this.name = name;
+        m_Scene = SceneManager.GetActiveScene();
+        var rect = components.Any(t => typeof(RectTransform).IsAssignableFrom(t));
+        Transform t = rect ? new RectTransform() : new Transform();
+        t.m_GameObject = this; t.m_Awoken = true;
+        m_Components.Add(t);
+        SceneManager.Roots.Add(t);
+        foreach (var type in components) if (!typeof(Transform).IsAssignableFrom(type)) AddComponent(type);
+    }
+
+    public Transform transform => (Transform)m_Components[0];
+    public GameObject gameObject => this;
+    public int layer { get; set; }
+    public string tag { get; set; } = "Untagged";
+    public bool isStatic { get; set; }
+    public Scene scene { get { var t = transform; while (t.parent != null) t = t.parent; return t.gameObject.m_Scene; } }
+    public bool activeSelf => m_ActiveSelf;
+    internal bool m_Dying;
+    public bool activeInHierarchy => m_ActiveSelf && !m_Dying && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+    public bool CompareTag(string t) => tag == t;
+
+    public void SetActive(bool value)
+    {
+        if (m_ActiveSelf == value || m_Destroyed) return;
+        var was = activeInHierarchy;
+        if (!value && was) Activation.Deactivate(this);
+        m_ActiveSelf = value;
+        if (value && activeInHierarchy) Activation.Activate(this);
+    }
+
+    public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+    public Component AddComponent(Type type)
+    {
+        if (typeof(Transform).IsAssignableFrom(type))
+        {
+            if (type.IsInstanceOfType(transform)) return transform;
+            if (type != typeof(RectTransform)) throw new ArgumentException($"Cannot add {type.Name}");
+            var rt = new RectTransform(); transform.MoveTo(rt);
+            rt.m_GameObject = this; rt.m_Awoken = true;
+            m_Components[0] = rt;
+            return rt;
+        }
+        foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
+            foreach (var r in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
+                if (r != null && GetComponent(r) == null) AddComponent(r);
+        var c = (Component)Activator.CreateInstance(type, true)!;
+        c.m_GameObject = this;
+        m_Components.Add(c);
+        if (activeInHierarchy) Activation.Wake(c);
+        return c;
+    }
+
+    public T? GetComponent<T>() { foreach (var c in m_Components) if (c is T t && !c.m_Destroyed) return t; return default; }
+    public Component? GetComponent(Type type) { foreach (var c in m_Components) if (type.IsInstanceOfType(c) && !c.m_Destroyed) return c; return null; }
+    public Component? GetComponent(string type) => m_Components.FirstOrDefault(c => c.GetType().Name == type);
+    public bool TryGetComponent<T>(out T component) { component = GetComponent<T>()!; return component != null; }
+    public T[] GetComponents<T>() => m_Components.OfType<T>().ToArray();
+    public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(m_Components.OfType<T>()); }
+    public Component[] GetComponents(Type type) => m_Components.Where(type.IsInstanceOfType).ToArray();
+
+    // Depth first, this object first; inactive objects only when asked.
+    internal IEnumerable<GameObject> Descendants(bool includeInactive)
+    {
+        if (!includeInactive && !activeInHierarchy) yield break;
+        yield return this;
+        foreach (var child in transform.m_Children.ToArray())
+            foreach (var g in child.gameObject.Descendants(includeInactive)) yield return g;
+    }
+    internal IEnumerable<GameObject> Ancestors(bool includeInactive)
+    {
+        for (var t = transform; t != null; t = t.parent)
+            if (includeInactive || t.gameObject.activeInHierarchy) yield return t.gameObject;
+    }
+    public T? GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
+    public T? GetComponentInChildren<T>(bool includeInactive) => Descendants(includeInactive).SelectMany(g => g.m_Components).OfType<T>().FirstOrDefault();
+    public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
+    public T[] GetComponentsInChildren<T>(bool includeInactive) => Descendants(includeInactive).SelectMany(g => g.m_Components).OfType<T>().ToArray();
+    public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
+    public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => Descendants(includeInactive).SelectMany(g => g.m_Components).Where(type.IsInstanceOfType).ToArray();
+    public T? GetComponentInParent<T>() => GetComponentInParent<T>(false);
+    public T? GetComponentInParent<T>(bool includeInactive) => Ancestors(includeInactive).SelectMany(g => g.m_Components).OfType<T>().FirstOrDefault();
+    public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
+    public T[] GetComponentsInParent<T>(bool includeInactive) => Ancestors(includeInactive).SelectMany(g => g.m_Components).OfType<T>().ToArray();
+    public void GetComponentsInParent<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInParent<T>(includeInactive)); }
+    public Component[] GetComponentsInParent(Type type, bool includeInactive = false) => Ancestors(includeInactive).SelectMany(g => g.m_Components).Where(type.IsInstanceOfType).ToArray();
+
+    public void SendMessage(string methodName, object? value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
+    {
+        var any = false;
+        foreach (var c in m_Components.ToArray()) any |= Messages.Send(c, methodName, value);
+        if (!any && options == SendMessageOptions.RequireReceiver) Debug.LogError($"SendMessage {methodName} has no receiver!");
+    }
+
+    public static GameObject? Find(string name)
+    {
+        foreach (var root in SceneManager.Roots.ToArray())
+        {
+            var go = root.gameObject.Descendants(false).FirstOrDefault(g => g.name == name);
+            if (go != null) return go;
+        }
+        return null;
+    }
+
+    internal override void DestroyNow()
+    {
+        if (m_Destroyed) return;
+        if (activeInHierarchy) Activation.Deactivate(this);
+        foreach (var g in Descendants(true)) g.m_Dying = true;
+        foreach (var child in transform.m_Children.ToArray()) child.gameObject.DestroyNow();
+        foreach (var c in Enumerable.Reverse(m_Components.ToArray())) if (c is not Transform) c.DestroyNow();
+        transform.SetParent(null, false);
+        SceneManager.Roots.Remove(transform);
+        transform.m_Destroyed = true; Live.Remove(transform);
+        base.DestroyNow();
+    }
+}
+
+// Awake/OnEnable/OnDisable as objects become active or inactive in the hierarchy.
+static class Activation
+{
+    internal static void Wake(Component c)
+    {
+        if (!c.m_Awoken)
+        {
+            c.m_Awoken = true;
+            Messages.Call(c, "Awake");
+            if (c.m_Destroyed || !c.gameObject.activeInHierarchy) return;
+        }
+        if (c is Behaviour b && b.enabled) Messages.Call(c, "OnEnable");
+    }
+    internal static void Activate(GameObject go)
+    {
+        foreach (var g in go.Descendants(false).ToArray())
+            foreach (var c in g.m_Components.ToArray())
+                if (!c.m_Destroyed && g.activeInHierarchy) Wake(c);
+    }
+    internal static void Deactivate(GameObject go)
+    {
+        foreach (var g in go.Descendants(false).ToArray())
+            foreach (var c in g.m_Components.ToArray())
+            {
+                if (c is MonoBehaviour mb) mb.StopAllCoroutines();
+                if (c is Behaviour b && b.enabled && c.m_Awoken && !c.m_Destroyed) Messages.Call(c, "OnDisable");
+            }
+    }
+}
