@@ -1794,7 +1794,7 @@ internal sealed class OverviewPage : UIPage, IHaveParentPage
             OverviewUi.PlaceClipped(text, plan.Separators[i], 0, 8f, 34f);
         }
         for (var i = plan.Separators.Count; i < _toolSeparators.Count; i++) _toolSeparators[i].gameObject.SetActive(false);
-        _edit.GetComponentInChildren<OverviewIconGraphic>().color = OverviewUi.Ivory;
+        _edit.GetComponentInChildren<OverviewIconGraphic>(true).color = OverviewUi.Ivory;
         UiActionStyle.Select(_hide, _repo.State.hideDisabled); // persisted preference, not a hover candidate
         // Neighbours are arranged by position, not by each button's allocated width.
         var tools = _controls.GetComponentsInChildren<Selectable>(false).Where(s => s.IsActive() && s.IsInteractable()).OrderBy(s => s.transform.position.x).ToList();

@@ -1,5 +1,4 @@
 // Stand-in helper for the game's UI prefabs: builds the plain objects (texts, buttons, inputs) its screens are made of.
-using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
@@ -87,13 +86,5 @@ public static class GameUi
         TMP_Dropdown dropdown = rect.gameObject.AddComponent<TMP_Dropdown>();
         dropdown.captionText = Text(rect, "", 24f, "Label");
         return dropdown;
-    }
-
-    // Options for a dropdown from plain texts.
-    public static List<TMP_Dropdown.OptionData> Options(IEnumerable<string> texts)
-    {
-        List<TMP_Dropdown.OptionData> options = new();
-        foreach (string text in texts) options.Add(new TMP_Dropdown.OptionData(text));
-        return options;
     }
 }

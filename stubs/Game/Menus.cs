@@ -136,6 +136,6 @@ public class KeybindSettingUI : SettingInputUICell
     {
         base.Setup(setting);
         InputAction action = ((KeybindSetting)setting).action;
-        keyText.text = string.Join(" / ", action.bindings.Select(b => b.effectivePath));
+        keyText.text = string.Join(" / ", action.bindings.Select(b => b.effectivePath.Substring(b.effectivePath.IndexOf('/') + 1)));
     }
 }

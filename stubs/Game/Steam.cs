@@ -4,13 +4,12 @@ using System.Collections.Generic;
 
 namespace Steamworks
 {
-    public enum EGamepadTextInputMode { k_EGamepadTextInputModeNormal, k_EGamepadTextInputModePassword }
+    public enum EGamepadTextInputMode { k_EGamepadTextInputModeNormal }
     public enum EGamepadTextInputLineMode { k_EGamepadTextInputLineModeSingleLine, k_EGamepadTextInputLineModeMultipleLines }
 
     public struct GamepadTextInputDismissed_t
     {
         public bool m_bSubmitted;
-        public uint m_unSubmittedText;
     }
 
     public sealed class Callback<T>
@@ -25,8 +24,6 @@ namespace Steamworks
             Registered.Add(callback);
             return callback;
         }
-
-        public void Unregister() => Registered.Remove(this);
 
         internal static void Raise(T value)
         {
@@ -60,7 +57,7 @@ namespace Steamworks
         {
             KeyboardOpen = false;
             _entered = submitted ? text ?? "" : "";
-            Callback<GamepadTextInputDismissed_t>.Raise(new GamepadTextInputDismissed_t { m_bSubmitted = submitted, m_unSubmittedText = (uint)_entered.Length });
+            Callback<GamepadTextInputDismissed_t>.Raise(new GamepadTextInputDismissed_t { m_bSubmitted = submitted });
         }
 
         public static uint GetEnteredGamepadTextLength() => (uint)_entered.Length;

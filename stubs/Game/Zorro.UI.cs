@@ -14,11 +14,8 @@ namespace Zorro.Core
 
 namespace Zorro.ControllerSupport
 {
-    // The game's controller scheme: keyboard and mouse until a pad is used.
-    public static class InputSchemeState
-    {
-        public static bool UsingGamepad { get; set; }
-    }
+    // The game's controller support; the plug-in only imports the namespace.
+    public static class InputSchemeState { }
 }
 
 namespace Zorro.UI

@@ -101,6 +101,7 @@ public static class Host
     private static ButtonControl KeyboardControl(string name)
     {
         var keyboard = Devices.keyboard;
+        if (string.IsNullOrEmpty(name)) return null;
         if (keyboard.Find(name) is ButtonControl control) return control;
         return !char.IsDigit(name[0]) && Enum.TryParse(name, true, out InputSystem.Key key) && key != InputSystem.Key.None ? keyboard[key] : null;
     }
@@ -109,6 +110,7 @@ public static class Host
     private static ButtonControl PadControl(string name)
     {
         var pad = Devices.gamepad;
+        if (string.IsNullOrEmpty(name)) return null;
         if (pad.Find(name) is ButtonControl control) return control;
         if (name.StartsWith("dpad", StringComparison.OrdinalIgnoreCase) && pad.dpad.Find(name.Substring(4).TrimStart('/')) is ButtonControl dir) return dir;
         if (!char.IsDigit(name[0]) && Enum.TryParse(name, true, out GamepadButton button)) return pad[button];
@@ -116,7 +118,7 @@ public static class Host
     }
 
     private static ButtonControl AnyControl(string name)
-        => string.IsNullOrEmpty(name) ? null : KeyboardControl(name) ?? PadControl(name) ?? Devices.mouse.Find(name) as ButtonControl;
+        => KeyboardControl(name) ?? PadControl(name) ?? (string.IsNullOrEmpty(name) ? null : Devices.mouse.Find(name) as ButtonControl);
 
     private static bool Tap(ButtonControl control, Action afterPress = null)
     {
@@ -149,6 +151,12 @@ public static class Host
     {
         if (target == null) return false;
         var data = Pointer(target, button);
+        // The mouse button is seen down for one frame, then the UI gets the press, release and click.
+        var mouse = Devices.mouse;
+        var mouseButton = button switch { PointerEventData.InputButton.Right => mouse.rightButton, PointerEventData.InputButton.Middle => mouse.middleButton, _ => mouse.leftButton };
+        Set(mouseButton, 1);
+        Frames(1);
+        Set(mouseButton, 0);
         data.clickCount = clicks;
         data.eligibleForClick = true;
         data.pressPosition = data.position;

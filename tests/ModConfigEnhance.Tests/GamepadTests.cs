@@ -63,3 +63,25 @@ public class HotkeySignatureOverlapTests
         Assert.False(OverviewHotkeyAdapter.Overlaps("", ""));
     }
 }
+
+[Collection("Example host")]
+public class GamepadJobs(ExampleHostFixture host)
+{
+    [Fact]
+    public void TextFieldChosenWithPadOnBigPictureUsesSteamKeyboard()
+    {
+        host.OpenModSettings();
+        var field = UnityEngine.Object.FindObjectsOfType<TMPro.TMP_InputField>().First(f => f.gameObject.activeInHierarchy);
+        Steamworks.SteamUtils.InBigPicture = true;
+        try
+        {
+            UnityEngine.EventSystems.EventSystem.current.SetSelectedGameObject(field.gameObject);
+            host.Run("pad buttonSouth");
+            Assert.True(Steamworks.SteamUtils.KeyboardOpen);
+            Assert.False(field.isFocused);
+            Steamworks.SteamUtils.DismissGamepadTextInput("lamp", true);
+            Assert.Equal("lamp", field.text);
+        }
+        finally { Steamworks.SteamUtils.InBigPicture = false; }
+    }
+}

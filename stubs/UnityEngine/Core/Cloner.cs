@@ -12,7 +12,7 @@ static class Cloner
     // The stand-in assemblies keep their state in plain fields; the plug-in's own fields follow Unity's rule (public or [SerializeField]).
     static readonly HashSet<string> StandIns = new() { "UnityEngine", "Game", "PEAKLib", "BepInEx" };
 
-    internal static Object Clone(Object original, Transform? parent, bool worldStays)
+    internal static Object Clone(Object original, Transform? parent)
     {
         if (original is null) throw new ArgumentException("The Object you want to instantiate is null.");
         var sourceGo = original as GameObject ?? (original as Component)?.gameObject;
@@ -31,7 +31,7 @@ static class Cloner
             else if (pair.Key is RectTransform rt) CopyRect(rt, (RectTransform)pair.Value);
             else if (pair.Key is Transform t) { var d = (Transform)pair.Value; d.m_LocalPosition = t.m_LocalPosition; d.localRotation = t.localRotation; d.localScale = t.localScale; }
         var rootT = rootCopy.transform;
-        if (parent != null) rootT.SetParent(parent, worldStays);
+        if (parent != null) rootT.SetParent(parent, false);
         if (sourceGo.activeSelf) rootCopy.SetActive(true);
         return original is GameObject ? rootCopy : (Object)map[original];
     }

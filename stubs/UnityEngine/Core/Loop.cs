@@ -13,9 +13,9 @@ public static class EngineLoop
     public static int FrameCount { get; private set; }
     internal static readonly List<MonoBehaviour> Behaviours = new();
     internal static readonly List<Coroutine> Coroutines = new();
-    static readonly List<(Object obj, float at)> PendingDestroy = new();
+    static readonly List<Object> PendingDestroy = new();
 
-    internal static void QueueDestroy(Object obj, float delay) => PendingDestroy.Add((obj, Time.time + delay));
+    internal static void QueueDestroy(Object obj) => PendingDestroy.Add(obj);
 
     // Runs one frame of 1/60 s.
     public static void Frame()
@@ -32,15 +32,10 @@ public static class EngineLoop
         foreach (var b in list) if (b.m_Started && b.isActiveAndEnabled) Messages.Call(b, "LateUpdate");
         Canvas.ForceUpdateCanvases();
         RunCoroutines(true);
-        DestroyPending();
+        var due = PendingDestroy.ToArray();
+        PendingDestroy.Clear();
+        foreach (var obj in due) Object.DestroyImmediate(obj);
         AfterFrame?.Invoke();
-    }
-
-    internal static void DestroyPending()
-    {
-        var due = PendingDestroy.Where(p => p.at <= Time.time + 1e-4f).ToArray();
-        PendingDestroy.RemoveAll(p => p.at <= Time.time + 1e-4f);
-        foreach (var (obj, _) in due) Object.DestroyImmediate(obj);
     }
 
     static void RunCoroutines(bool endOfFrame)
@@ -58,14 +53,8 @@ public static class Time
     public static float deltaTime { get; private set; }
     public static float unscaledDeltaTime { get; private set; }
     public static float realtimeSinceStartup { get; private set; }
-    public static double timeAsDouble => time;
-    public static double unscaledTimeAsDouble => unscaledTime;
-    public static double realtimeSinceStartupAsDouble => realtimeSinceStartup;
-    public static float timeSinceLevelLoad => time;
     public static int frameCount => EngineLoop.FrameCount;
     public static float timeScale { get; set; } = 1f;
-    public static float fixedDeltaTime { get; set; } = 0.02f;
-    public static float smoothDeltaTime => deltaTime;
     internal static void Advance(float dt)
     {
         unscaledDeltaTime = dt; deltaTime = dt * timeScale;
@@ -77,7 +66,6 @@ public class MonoBehaviour : Behaviour
 {
     internal bool m_Started;
     public MonoBehaviour() { EngineLoop.Behaviours.Add(this); }
-    public bool useGUILayout { get; set; } = true;
 
     public Coroutine? StartCoroutine(IEnumerator routine)
     {
@@ -92,41 +80,9 @@ public class MonoBehaviour : Behaviour
         co.Step();
         return co;
     }
-    public Coroutine? StartCoroutine(string methodName)
-    {
-        var m = Messages.Find(GetType(), methodName);
-        return m?.Invoke(this, null) is IEnumerator e ? StartCoroutine(e) : null;
-    }
     public void StopCoroutine(Coroutine? routine) { if (routine != null && routine.m_Owner == this) routine.m_Done = true; }
     public void StopCoroutine(IEnumerator routine) { foreach (var c in EngineLoop.Coroutines) if (c.m_Owner == this && c.Contains(routine)) c.m_Done = true; }
     public void StopAllCoroutines() { foreach (var c in EngineLoop.Coroutines) if (c.m_Owner == this) c.m_Done = true; }
-
-    public void Invoke(string methodName, float time) => InvokeRepeating(methodName, time, -1f);
-    public void InvokeRepeating(string methodName, float time, float repeatRate)
-    {
-        var m = Messages.Find(GetType(), methodName);
-        if (m != null) StartCoroutine(Invoker(m, time, repeatRate, methodName));
-    }
-    readonly List<string> m_Invokes = new();
-    IEnumerator Invoker(MethodInfo m, float delay, float repeat, string name)
-    {
-        m_Invokes.Add(name);
-        try
-        {
-            yield return delay > 0 ? new WaitForSeconds(delay) : null;
-            do
-            {
-                if (!m_Invokes.Contains(name)) yield break;
-                if (enabled) m.Invoke(this, null);
-                if (repeat >= 0) yield return repeat > 0 ? new WaitForSeconds(repeat) : null;
-            } while (repeat >= 0);
-        }
-        finally { m_Invokes.Remove(name); }
-    }
-    public void CancelInvoke() => m_Invokes.Clear();
-    public void CancelInvoke(string methodName) => m_Invokes.RemoveAll(n => n == methodName);
-    public bool IsInvoking(string methodName) => m_Invokes.Contains(methodName);
-    public static void print(object message) => Debug.Log(message);
 }
 
 public class YieldInstruction { }
@@ -136,7 +92,6 @@ public sealed class WaitForSeconds : YieldInstruction
     public WaitForSeconds(float seconds) { m_Seconds = seconds; }
 }
 public sealed class WaitForEndOfFrame : YieldInstruction { }
-public sealed class WaitForFixedUpdate : YieldInstruction { }
 public abstract class CustomYieldInstruction : IEnumerator
 {
     public abstract bool keepWaiting { get; }
@@ -159,18 +114,6 @@ public class WaitForSecondsRealtime : CustomYieldInstruction
         }
     }
     public override void Reset() => m_Until = -1f;
-}
-public sealed class WaitUntil : CustomYieldInstruction
-{
-    readonly Func<bool> m_Predicate;
-    public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-    public override bool keepWaiting => !m_Predicate();
-}
-public sealed class WaitWhile : CustomYieldInstruction
-{
-    readonly Func<bool> m_Predicate;
-    public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-    public override bool keepWaiting => m_Predicate();
 }
 
 // A running coroutine: a stack of iterators (nested IEnumerators run inside it) and what it waits for.
@@ -243,19 +186,5 @@ static class Messages
             if (r is IEnumerator e && c is MonoBehaviour mb && name == "Start") mb.StartCoroutine(e);
         }
         catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
-    }
-    internal static bool Send(Component c, string name, object? value)
-    {
-        for (var t = c.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
-            foreach (var m in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-            {
-                if (m.Name != name) continue;
-                var ps = m.GetParameters();
-                if (ps.Length > 1 || (ps.Length == 1 && value != null && !ps[0].ParameterType.IsInstanceOfType(value))) continue;
-                try { m.Invoke(c, ps.Length == 0 ? null : new[] { value }); }
-                catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
-                return true;
-            }
-        return false;
     }
 }

@@ -21,14 +21,7 @@ public struct Vector2 : IEquatable<Vector2>
     public void Normalize() => this = normalized;
     public void Set(float nx, float ny) { x = nx; y = ny; }
     public static float SqrMagnitude(Vector2 v) => v.sqrMagnitude;
-    public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
-    public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
-    public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
-    public static Vector2 LerpUnclamped(Vector2 a, Vector2 b, float t) => a + (b - a) * t;
-    public static Vector2 MoveTowards(Vector2 a, Vector2 b, float d) { var v = b - a; var m = v.magnitude; return m <= d || m == 0 ? b : a + v / m * d; }
     public static Vector2 Scale(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
-    public static Vector2 Min(Vector2 a, Vector2 b) => new(Math.Min(a.x, b.x), Math.Min(a.y, b.y));
-    public static Vector2 Max(Vector2 a, Vector2 b) => new(Math.Max(a.x, b.x), Math.Max(a.y, b.y));
     public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
     public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
@@ -36,7 +29,6 @@ public struct Vector2 : IEquatable<Vector2>
     public static Vector2 operator *(float d, Vector2 a) => new(a.x * d, a.y * d);
     public static Vector2 operator *(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
     public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
-    public static Vector2 operator /(Vector2 a, Vector2 b) => new(a.x / b.x, a.y / b.y);
     public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
     public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
     public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0);
@@ -45,23 +37,6 @@ public struct Vector2 : IEquatable<Vector2>
     public override bool Equals(object? o) => o is Vector2 v && Equals(v);
     public override int GetHashCode() => HashCode.Combine(x, y);
     public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
-}
-
-public struct Vector2Int : IEquatable<Vector2Int>
-{
-    public int x, y;
-    public Vector2Int(int x, int y) { this.x = x; this.y = y; }
-    public static Vector2Int zero => new(0, 0);
-    public static Vector2Int one => new(1, 1);
-    public static Vector2Int operator +(Vector2Int a, Vector2Int b) => new(a.x + b.x, a.y + b.y);
-    public static Vector2Int operator -(Vector2Int a, Vector2Int b) => new(a.x - b.x, a.y - b.y);
-    public static bool operator ==(Vector2Int a, Vector2Int b) => a.x == b.x && a.y == b.y;
-    public static bool operator !=(Vector2Int a, Vector2Int b) => !(a == b);
-    public static implicit operator Vector2(Vector2Int v) => new(v.x, v.y);
-    public bool Equals(Vector2Int o) => this == o;
-    public override bool Equals(object? o) => o is Vector2Int v && v == this;
-    public override int GetHashCode() => HashCode.Combine(x, y);
-    public override string ToString() => $"({x}, {y})";
 }
 
 public struct Vector3 : IEquatable<Vector3>
@@ -73,22 +48,14 @@ public struct Vector3 : IEquatable<Vector3>
     public static Vector3 zero => new(0, 0, 0);
     public static Vector3 one => new(1, 1, 1);
     public static Vector3 up => new(0, 1, 0);
-    public static Vector3 forward => new(0, 0, 1);
-    public static Vector3 right => new(1, 0, 0);
-    public static Vector3 left => new(-1, 0, 0);
     public static Vector3 down => new(0, -1, 0);
-    public static Vector3 back => new(0, 0, -1);
+    public static Vector3 left => new(-1, 0, 0);
+    public static Vector3 right => new(1, 0, 0);
     public float sqrMagnitude => x * x + y * y + z * z;
     public float magnitude => Mathf.Sqrt(sqrMagnitude);
     public Vector3 normalized { get { var m = magnitude; return m > 1e-5f ? this / m : zero; } }
-    public void Normalize() => this = normalized;
-    public void Set(float nx, float ny, float nz) { x = nx; y = ny; z = nz; }
-    public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
     public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
     public static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
-    public static Vector3 Lerp(Vector3 a, Vector3 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
-    public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => a + (b - a) * t;
-    public static Vector3 MoveTowards(Vector3 a, Vector3 b, float d) { var v = b - a; var m = v.magnitude; return m <= d || m == 0 ? b : a + v / m * d; }
     public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
@@ -109,15 +76,9 @@ public struct Vector4 : IEquatable<Vector4>
     public float x, y, z, w;
     public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
     public static Vector4 zero => new(0, 0, 0, 0);
-    public static Vector4 one => new(1, 1, 1, 1);
     public float sqrMagnitude => x * x + y * y + z * z + w * w;
-    public float magnitude => Mathf.Sqrt(sqrMagnitude);
-    public static Vector4 operator +(Vector4 a, Vector4 b) => new(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
-    public static Vector4 operator *(Vector4 a, float d) => new(a.x * d, a.y * d, a.z * d, a.w * d);
     public static bool operator ==(Vector4 a, Vector4 b) => a.Equals(b);
     public static bool operator !=(Vector4 a, Vector4 b) => !a.Equals(b);
-    public static implicit operator Vector4(Vector3 v) => new(v.x, v.y, v.z, 0);
-    public static implicit operator Vector4(Vector2 v) => new(v.x, v.y, 0, 0);
     public bool Equals(Vector4 o) => x.Equals(o.x) && y.Equals(o.y) && z.Equals(o.z) && w.Equals(o.w);
     public override bool Equals(object? o) => o is Vector4 v && Equals(v);
     public override int GetHashCode() => HashCode.Combine(x, y, z, w);
@@ -129,38 +90,14 @@ public struct Quaternion : IEquatable<Quaternion>
     public float x, y, z, w;
     public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
     public static Quaternion identity => new(0, 0, 0, 1);
-    public static Quaternion Euler(float ex, float ey, float ez)
-    {
-        // Z, then X, then Y (degrees).
-        var qx = Axis(ex, 1, 0, 0); var qy = Axis(ey, 0, 1, 0); var qz = Axis(ez, 0, 0, 1);
-        return qy * qx * qz;
-    }
-    public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
-    public static Quaternion AngleAxis(float deg, Vector3 axis) { var n = axis.normalized; return Axis(deg, n.x, n.y, n.z); }
+    // Z, then X, then Y (degrees).
+    public static Quaternion Euler(float ex, float ey, float ez) => Axis(ey, 0, 1, 0) * Axis(ex, 1, 0, 0) * Axis(ez, 0, 0, 1);
     static Quaternion Axis(float deg, float ax, float ay, float az)
     {
         var h = deg * Mathf.Deg2Rad * 0.5f; var s = (float)Math.Sin(h);
         return new(ax * s, ay * s, az * s, (float)Math.Cos(h));
     }
-    public Vector3 eulerAngles
-    {
-        get
-        {
-            // Enough for rotations about Z (the UI's only axis).
-            var zDeg = Mathf.Atan2(2 * (w * z + x * y), 1 - 2 * (y * y + z * z)) * Mathf.Rad2Deg;
-            return new Vector3(0, 0, zDeg < 0 ? zDeg + 360 : zDeg);
-        }
-        set => this = Euler(value);
-    }
     public static Quaternion Inverse(Quaternion q) => new(-q.x, -q.y, -q.z, q.w);
-    public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
-    {
-        t = Mathf.Clamp01(t);
-        var q = new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t);
-        var m = (float)Math.Sqrt(q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w);
-        return m > 0 ? new(q.x / m, q.y / m, q.z / m, q.w / m) : identity;
-    }
-    public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => Lerp(a, b, t);
     public static Quaternion operator *(Quaternion a, Quaternion b) => new(
         a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
         a.w * b.y + a.y * b.w + a.z * b.x - a.x * b.z,
@@ -187,24 +124,13 @@ public struct Color : IEquatable<Color>
     public static Color clear => new(0, 0, 0, 0);
     public static Color white => new(1, 1, 1, 1);
     public static Color black => new(0, 0, 0, 1);
-    public static Color red => new(1, 0, 0, 1);
-    public static Color green => new(0, 1, 0, 1);
-    public static Color blue => new(0, 0, 1, 1);
-    public static Color yellow => new(1, 0.92f, 0.016f, 1);
-    public static Color gray => new(0.5f, 0.5f, 0.5f, 1);
-    public static Color grey => gray;
     public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
-    public float maxColorComponent => Math.Max(r, Math.Max(g, b));
     public static Color Lerp(Color a, Color b, float t) { t = Mathf.Clamp01(t); return new(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t); }
     public static Color operator *(Color c, float f) => new(c.r * f, c.g * f, c.b * f, c.a * f);
     public static Color operator *(Color c, Color d) => new(c.r * d.r, c.g * d.g, c.b * d.b, c.a * d.a);
-    public static Color operator +(Color c, Color d) => new(c.r + d.r, c.g + d.g, c.b + d.b, c.a + d.a);
     public static bool operator ==(Color c, Color d) => c.Equals(d);
     public static bool operator !=(Color c, Color d) => !c.Equals(d);
-    public static implicit operator Vector4(Color c) => new(c.r, c.g, c.b, c.a);
-    public static implicit operator Color(Vector4 v) => new(v.x, v.y, v.z, v.w);
-    public static Color HSVToRGB(float h, float s, float v) => HSVToRGB(h, s, v, true);
-    public static Color HSVToRGB(float h, float s, float v, bool hdr)
+    public static Color HSVToRGB(float h, float s, float v)
     {
         h = (h - Mathf.Floor(h)) * 6f; var i = (int)h; var f = h - i;
         float p = v * (1 - s), q = v * (1 - s * f), t = v * (1 - s * (1 - f));
@@ -233,7 +159,6 @@ public struct Color32 : IEquatable<Color32>
     public static implicit operator Color(Color32 c) => new(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
     public static implicit operator Color32(Color c) => new(B(c.r), B(c.g), B(c.b), B(c.a));
     static byte B(float f) => (byte)Math.Round(Mathf.Clamp01(f) * 255f);
-    public static Color32 Lerp(Color32 a, Color32 b, float t) => Color.Lerp(a, b, t);
     public bool Equals(Color32 o) => r == o.r && g == o.g && b == o.b && a == o.a;
     public override bool Equals(object? o) => o is Color32 c && Equals(c);
     public override int GetHashCode() => HashCode.Combine(r, g, b, a);
@@ -244,14 +169,12 @@ public struct Rect : IEquatable<Rect>
 {
     public float x, y, width, height;
     public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-    public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
-    public static Rect zero => new(0, 0, 0, 0);
     public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new(xmin, ymin, xmax - xmin, ymax - ymin);
     public Vector2 position { get => new(x, y); set { x = value.x; y = value.y; } }
     public Vector2 size { get => new(width, height); set { width = value.x; height = value.y; } }
-    public Vector2 center { get => new(x + width / 2, y + height / 2); set { x = value.x - width / 2; y = value.y - height / 2; } }
-    public Vector2 min { get => new(xMin, yMin); set { xMin = value.x; yMin = value.y; } }
-    public Vector2 max { get => new(xMax, yMax); set { xMax = value.x; yMax = value.y; } }
+    public Vector2 center => new(x + width / 2, y + height / 2);
+    public Vector2 min => new(xMin, yMin);
+    public Vector2 max => new(xMax, yMax);
     public float xMin { get => Math.Min(x, x + width); set { var xm = xMax; x = value; width = xm - x; } }
     public float yMin { get => Math.Min(y, y + height); set { var ym = yMax; y = value; height = ym - y; } }
     public float xMax { get => Math.Max(x, x + width); set => width = value - x; }
@@ -277,31 +200,17 @@ public class RectOffset
     public int vertical => top + bottom;
 }
 
-public struct Bounds
-{
-    public Vector3 center, extents;
-    public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
-    public Vector3 size { get => extents * 2f; set => extents = value * 0.5f; }
-    public Vector3 min => center - extents;
-    public Vector3 max => center + extents;
-}
-
 public static class Mathf
 {
     public const float PI = (float)Math.PI;
     public const float Deg2Rad = PI / 180f;
     public const float Rad2Deg = 180f / PI;
-    public const float Epsilon = float.Epsilon;
-    public const float Infinity = float.PositiveInfinity;
     public static float Sin(float f) => (float)Math.Sin(f);
     public static float Cos(float f) => (float)Math.Cos(f);
     public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
     public static float Sqrt(float f) => (float)Math.Sqrt(f);
     public static float Abs(float f) => Math.Abs(f);
     public static int Abs(int f) => Math.Abs(f);
-    public static float Pow(float f, float p) => (float)Math.Pow(f, p);
-    public static float Exp(float f) => (float)Math.Exp(f);
-    public static float Log10(float f) => (float)Math.Log10(f);
     public static float Sign(float f) => f >= 0f ? 1f : -1f;
     public static float Min(float a, float b) => a < b ? a : b;
     public static float Min(params float[] v) { var m = v.Length > 0 ? v[0] : 0; foreach (var f in v) m = Math.Min(m, f); return m; }
@@ -321,11 +230,9 @@ public static class Mathf
     public static int CeilToInt(float f) => (int)Math.Ceiling(f);
     public static int RoundToInt(float f) => (int)Math.Round(f);
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-    public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
     public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;
     public static float MoveTowards(float cur, float target, float d) => Math.Abs(target - cur) <= d ? target : cur + Sign(target - cur) * d;
     public static float Repeat(float t, float len) => Clamp(t - Floor(t / len) * len, 0f, len);
     public static float PingPong(float t, float len) { t = Repeat(t, len * 2f); return len - Math.Abs(t - len); }
-    public static float SmoothStep(float from, float to, float t) { t = Clamp01(t); t = -2f * t * t * t + 3f * t * t; return to * t + from * (1f - t); }
-    public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8);
+    public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), float.Epsilon * 8);
 }

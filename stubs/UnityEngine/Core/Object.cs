@@ -8,9 +8,6 @@ namespace UnityEngine;
 
 [Flags]
 public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
-public enum FindObjectsSortMode { None, InstanceID }
-public enum FindObjectsInactive { Exclude, Include }
 
 public class Object
 {
@@ -39,14 +36,13 @@ public class Object
     public override bool Equals(object? o) => o is Object u ? this == u : o is null && m_Destroyed;
     public override int GetHashCode() => m_InstanceID;
 
-    public static void Destroy(Object? obj) => Destroy(obj, 0f);
-    public static void Destroy(Object? obj, float t)
+    // At the end of the frame.
+    public static void Destroy(Object? obj)
     {
         if (obj is null || obj.m_Destroyed) return;
-        EngineLoop.QueueDestroy(obj, t);
+        EngineLoop.QueueDestroy(obj);
     }
-    public static void DestroyImmediate(Object? obj) => DestroyImmediate(obj, false);
-    public static void DestroyImmediate(Object? obj, bool allowDestroyingAssets)
+    public static void DestroyImmediate(Object? obj)
     {
         if (obj is null || obj.m_Destroyed) return;
         obj.DestroyNow();
@@ -61,19 +57,8 @@ public class Object
         go.m_Scene = SceneManager.DontDestroyScene;
     }
 
-    public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false);
-    public static T Instantiate<T>(T original, Transform? parent) where T : Object => (T)Cloner.Clone(original, parent, false);
-    public static T Instantiate<T>(T original, Transform? parent, bool instantiateInWorldSpace) where T : Object => (T)Cloner.Clone(original, parent, instantiateInWorldSpace);
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Instantiate(original, position, rotation, null);
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform? parent) where T : Object
-    {
-        var c = (T)Cloner.Clone(original, parent, false);
-        var t = (c as GameObject)?.transform ?? (c as Component)?.transform;
-        if (t != null) { t.position = position; t.rotation = rotation; }
-        return c;
-    }
-    public static Object Instantiate(Object original) => Cloner.Clone(original, null, false);
-    public static Object Instantiate(Object original, Transform? parent) => Cloner.Clone(original, parent, false);
+    public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null);
+    public static T Instantiate<T>(T original, Transform? parent) where T : Object => (T)Cloner.Clone(original, parent);
 
     // Scene objects: components (and GameObjects) in loaded scenes.
     static IEnumerable<Object> SceneObjects(Type type, bool includeInactive)
@@ -87,21 +72,8 @@ public class Object
             yield return o;
         }
     }
-    public static T? FindObjectOfType<T>() where T : Object => FindObjectOfType<T>(false);
-    public static T? FindObjectOfType<T>(bool includeInactive) where T : Object => SceneObjects(typeof(T), includeInactive).FirstOrDefault() as T;
-    public static Object? FindObjectOfType(Type type) => SceneObjects(type, false).FirstOrDefault();
-    public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
-    public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => SceneObjects(typeof(T), includeInactive).Cast<T>().ToArray();
-    public static Object[] FindObjectsOfType(Type type) => SceneObjects(type, false).ToArray();
-    public static Object[] FindObjectsOfType(Type type, bool includeInactive) => SceneObjects(type, includeInactive).ToArray();
-    public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>(false);
-    public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>(inactive == FindObjectsInactive.Include);
-    public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) => FindObjectsOfType(type, false);
-    public static Object[] FindObjectsByType(Type type, FindObjectsInactive inactive, FindObjectsSortMode sortMode) => FindObjectsOfType(type, inactive == FindObjectsInactive.Include);
-    public static T? FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>(false);
-    public static T? FindAnyObjectByType<T>(FindObjectsInactive inactive) where T : Object => FindObjectOfType<T>(inactive == FindObjectsInactive.Include);
-    public static T? FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>(false);
-    public static T? FindFirstObjectByType<T>(FindObjectsInactive inactive) where T : Object => FindObjectOfType<T>(inactive == FindObjectsInactive.Include);
+    public static T[] FindObjectsOfType<T>() where T : Object => SceneObjects(typeof(T), false).Cast<T>().ToArray();
+    public static T? FindAnyObjectByType<T>() where T : Object => SceneObjects(typeof(T), false).FirstOrDefault() as T;
 }
 
 public class Component : Object
@@ -133,7 +105,6 @@ public class Component : Object
     public void GetComponentsInParent<T>(bool includeInactive, List<T> results) => gameObject.GetComponentsInParent(includeInactive, results);
     public Component[] GetComponentsInParent(Type type, bool includeInactive = false) => gameObject.GetComponentsInParent(type, includeInactive);
     public bool CompareTag(string tag) => gameObject.CompareTag(tag);
-    public void SendMessage(string methodName, object? value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => gameObject.SendMessage(methodName, value, options);
 
     internal override void DestroyNow()
     {
@@ -190,7 +161,6 @@ public sealed class GameObject : Object
     public GameObject gameObject => this;
     public int layer { get; set; }
     public string tag { get; set; } = "Untagged";
-    public bool isStatic { get; set; }
     public Scene scene { get { var t = transform; while (t.parent != null) t = t.parent; return t.gameObject.m_Scene; } }
     public bool activeSelf => m_ActiveSelf;
     internal bool m_Dying;
@@ -230,7 +200,6 @@ public sealed class GameObject : Object
 
     public T? GetComponent<T>() { foreach (var c in m_Components) if (c is T t && !c.m_Destroyed) return t; return default; }
     public Component? GetComponent(Type type) { foreach (var c in m_Components) if (type.IsInstanceOfType(c) && !c.m_Destroyed) return c; return null; }
-    public Component? GetComponent(string type) => m_Components.FirstOrDefault(c => c.GetType().Name == type);
     public bool TryGetComponent<T>(out T component) { component = GetComponent<T>()!; return component != null; }
     public T[] GetComponents<T>() => m_Components.OfType<T>().ToArray();
     public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(m_Components.OfType<T>()); }
@@ -261,23 +230,6 @@ public sealed class GameObject : Object
     public T[] GetComponentsInParent<T>(bool includeInactive) => Ancestors(includeInactive).SelectMany(g => g.m_Components).OfType<T>().ToArray();
     public void GetComponentsInParent<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInParent<T>(includeInactive)); }
     public Component[] GetComponentsInParent(Type type, bool includeInactive = false) => Ancestors(includeInactive).SelectMany(g => g.m_Components).Where(type.IsInstanceOfType).ToArray();
-
-    public void SendMessage(string methodName, object? value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-    {
-        var any = false;
-        foreach (var c in m_Components.ToArray()) any |= Messages.Send(c, methodName, value);
-        if (!any && options == SendMessageOptions.RequireReceiver) Debug.LogError($"SendMessage {methodName} has no receiver!");
-    }
-
-    public static GameObject? Find(string name)
-    {
-        foreach (var root in SceneManager.Roots.ToArray())
-        {
-            var go = root.gameObject.Descendants(false).FirstOrDefault(g => g.name == name);
-            if (go != null) return go;
-        }
-        return null;
-    }
 
     internal override void DestroyNow()
     {

@@ -13,12 +13,6 @@ public struct Scene : IEquatable<Scene>
     internal int m_Handle;
     internal string m_Name;
     public string name => m_Name ?? "";
-    public int handle => m_Handle;
-    public int buildIndex => m_Handle;
-    public bool isLoaded => m_Handle != 0 && (m_Handle == SceneManager.DontDestroyScene.m_Handle || m_Handle == SceneManager.GetActiveScene().m_Handle);
-    public string path => "Assets/Scenes/" + name + ".unity";
-    public int rootCount => GetRootGameObjects().Length;
-    public bool IsValid() => m_Handle != 0;
     public GameObject[] GetRootGameObjects()
     {
         var self = this;
@@ -40,12 +34,8 @@ public static class SceneManager
     static int s_NextHandle = 2;
 
     public static event Action<Scene, LoadSceneMode>? sceneLoaded;
-    public static event Action<Scene>? sceneUnloaded;
     public static event Action<Scene, Scene>? activeSceneChanged;
-    public static int sceneCount => 1;
     public static Scene GetActiveScene() => s_Active;
-    public static Scene GetSceneAt(int index) => s_Active;
-    public static Scene GetSceneByName(string name) => s_Active.name == name ? s_Active : default;
 
     // The host's scene switch: destroys the old scene's roots (not DontDestroyOnLoad ones), then raises the events.
     public static Scene SwitchScene(string name)
@@ -53,11 +43,8 @@ public static class SceneManager
         var old = s_Active;
         foreach (var root in old.GetRootGameObjects()) Object.DestroyImmediate(root);
         s_Active = new Scene { m_Handle = s_NextHandle++, m_Name = name };
-        sceneUnloaded?.Invoke(old);
         activeSceneChanged?.Invoke(old, s_Active);
         sceneLoaded?.Invoke(s_Active, LoadSceneMode.Single);
         return s_Active;
     }
-    public static void LoadScene(string sceneName) => SwitchScene(sceneName);
-    public static void LoadScene(string sceneName, LoadSceneMode mode) => SwitchScene(sceneName);
 }

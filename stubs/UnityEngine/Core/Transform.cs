@@ -21,7 +21,6 @@ public class Transform : Component, IEnumerable
     public int childCount => m_Children.Count;
     public Transform GetChild(int index) => m_Children[index];
     public IEnumerator GetEnumerator() => m_Children.ToArray().GetEnumerator();
-    public bool hasChanged { get; set; }
 
     public void SetParent(Transform? p) => SetParent(p, true);
     public void SetParent(Transform? p, bool worldPositionStays)
@@ -59,7 +58,6 @@ public class Transform : Component, IEnumerable
     }
     public void SetAsFirstSibling() => SetSiblingIndex(0);
     public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-    public void DetachChildren() { foreach (var c in m_Children.ToArray()) c.SetParent(null); }
     public Transform? Find(string path)
     {
         var t = this;
@@ -78,7 +76,6 @@ public class Transform : Component, IEnumerable
     public Vector3 localPosition { get => GetLocalPosition(); set => SetLocalPosition(value); }
     public Quaternion localRotation { get => m_LocalRotation; set => m_LocalRotation = value; }
     public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
-    public Vector3 localEulerAngles { get => m_LocalRotation.eulerAngles; set => m_LocalRotation = Quaternion.Euler(value); }
     public Vector3 position
     {
         get => m_Parent == null ? localPosition : m_Parent.TransformPoint(localPosition);
@@ -89,8 +86,6 @@ public class Transform : Component, IEnumerable
         get => m_Parent == null ? m_LocalRotation : m_Parent.rotation * m_LocalRotation;
         set => m_LocalRotation = m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value;
     }
-    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-    public Vector3 lossyScale => m_Parent == null ? m_LocalScale : Vector3.Scale(m_Parent.lossyScale, m_LocalScale);
     public Vector3 TransformPoint(Vector3 p)
     {
         var q = localPosition + m_LocalRotation * Vector3.Scale(m_LocalScale, p);
@@ -103,20 +98,11 @@ public class Transform : Component, IEnumerable
         return new Vector3(Div(q.x, m_LocalScale.x), Div(q.y, m_LocalScale.y), Div(q.z, m_LocalScale.z));
     }
     static float Div(float a, float b) => b == 0 ? 0 : a / b;
-    public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
-    public Vector3 InverseTransformVector(Vector3 v) => InverseTransformPoint(v) - InverseTransformPoint(Vector3.zero);
-    public Vector3 TransformDirection(Vector3 v) => rotation * v;
-    public void Translate(Vector3 d) => position += rotation * d;
-    public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z));
-    public void Rotate(Vector3 euler) => m_LocalRotation = m_LocalRotation * Quaternion.Euler(euler);
-    public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
-    public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
 }
 
 public sealed class RectTransform : Transform
 {
     public enum Axis { Horizontal, Vertical }
-    public enum Edge { Left, Right, Top, Bottom }
     Vector2 m_AnchorMin = new(0.5f, 0.5f), m_AnchorMax = new(0.5f, 0.5f), m_Pivot = new(0.5f, 0.5f);
     Vector2 m_SizeDelta = new(100, 100), m_AnchoredPosition;
 
@@ -125,7 +111,6 @@ public sealed class RectTransform : Transform
     public Vector2 pivot { get => m_Pivot; set => m_Pivot = value; }
     public Vector2 sizeDelta { get => m_SizeDelta; set => m_SizeDelta = value; }
     public Vector2 anchoredPosition { get => m_AnchoredPosition; set => m_AnchoredPosition = value; }
-    public Vector3 anchoredPosition3D { get => new(m_AnchoredPosition.x, m_AnchoredPosition.y, m_LocalPosition.z); set { m_AnchoredPosition = value; m_LocalPosition.z = value.z; } }
     public Vector2 offsetMin
     {
         get => m_AnchoredPosition - Vector2.Scale(m_SizeDelta, m_Pivot);
@@ -189,16 +174,6 @@ public sealed class RectTransform : Transform
         s[i] = size - ParentRect.size[i] * (m_AnchorMax[i] - m_AnchorMin[i]);
         m_SizeDelta = s;
     }
-    public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-    {
-        var i = edge is Edge.Top or Edge.Bottom ? 1 : 0;
-        var end = edge is Edge.Top or Edge.Right;
-        var a = end ? 1f : 0f;
-        var amin = m_AnchorMin; var amax = m_AnchorMax; amin[i] = a; amax[i] = a; m_AnchorMin = amin; m_AnchorMax = amax;
-        var s = m_SizeDelta; s[i] = size; m_SizeDelta = s;
-        var p = m_AnchoredPosition; p[i] = end ? -inset - size * (1 - m_Pivot[i]) : inset + size * m_Pivot[i]; m_AnchoredPosition = p;
-    }
-    public void ForceUpdateRectTransforms() { }
 }
 
 public static class RectTransformUtility
@@ -212,11 +187,5 @@ public static class RectTransformUtility
         localPoint = rect.InverseTransformPoint(screenPoint);
         return true;
     }
-    public static bool ScreenPointToWorldPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera? cam, out Vector3 worldPoint)
-    {
-        worldPoint = screenPoint;
-        return true;
-    }
     public static Vector2 WorldToScreenPoint(Camera? cam, Vector3 worldPoint) => cam != null ? (Vector2)cam.WorldToScreenPoint(worldPoint) : (Vector2)worldPoint;
-    public static Rect PixelAdjustRect(RectTransform rect, Canvas canvas) => rect.rect;
 }

@@ -14,41 +14,26 @@ public class TMP_Dropdown : Selectable, IPointerClickHandler, ISubmitHandler, IC
     {
         public OptionData() { }
         public OptionData(string text) { this.text = text; }
-        public OptionData(Sprite image) { this.image = image; }
         public OptionData(string text, Sprite image) { this.text = text; this.image = image; }
-        public OptionData(string text, Sprite image, Color color) { this.text = text; this.image = image; this.color = color; }
         public string text { get; set; }
         public Sprite image { get; set; }
-        public Color color { get; set; } = Color.white;
-    }
-
-    public class OptionDataList
-    {
-        public List<OptionData> options { get; set; } = new();
     }
 
     public class DropdownEvent : UnityEvent<int> { }
 
     [SerializeField] public RectTransform m_Template;
     [SerializeField] public TMP_Text m_CaptionText;
-    [SerializeField] public Image m_CaptionImage;
-    [SerializeField] public Graphic m_Placeholder;
     [SerializeField] public TMP_Text m_ItemText;
-    [SerializeField] public Image m_ItemImage;
     [SerializeField] public int m_Value;
-    [SerializeField] public OptionDataList m_Options = new();
+    [SerializeField] public List<OptionData> m_Options = new();
     [SerializeField] public DropdownEvent m_OnValueChanged = new();
     private GameObject m_Dropdown;
 
     public RectTransform template { get => m_Template; set { m_Template = value; RefreshShownValue(); } }
     public TMP_Text captionText { get => m_CaptionText; set { m_CaptionText = value; RefreshShownValue(); } }
-    public Image captionImage { get => m_CaptionImage; set { m_CaptionImage = value; RefreshShownValue(); } }
-    public Graphic placeholder { get => m_Placeholder; set { m_Placeholder = value; RefreshShownValue(); } }
     public TMP_Text itemText { get => m_ItemText; set { m_ItemText = value; RefreshShownValue(); } }
-    public Image itemImage { get => m_ItemImage; set { m_ItemImage = value; RefreshShownValue(); } }
-    public List<OptionData> options { get => m_Options.options; set { m_Options.options = value; RefreshShownValue(); } }
+    public List<OptionData> options { get => m_Options; set { m_Options = value; RefreshShownValue(); } }
     public DropdownEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-    public float alphaFadeSpeed { get; set; } = 0.15f;
     public bool MultiSelect { get; set; }
     public int value { get => m_Value; set => SetValue(value); }
     public bool IsExpanded => m_Dropdown != null && m_Dropdown.activeSelf;
@@ -58,7 +43,7 @@ public class TMP_Dropdown : Selectable, IPointerClickHandler, ISubmitHandler, IC
     private void SetValue(int input, bool sendCallback = true)
     {
         input = options.Count == 0 ? 0 : Mathf.Clamp(input, MultiSelect ? -1 : 0, options.Count - 1);
-        if (m_Value == input && options.Count > 0) return;
+        if (m_Value == input) return;
         m_Value = input;
         RefreshShownValue();
         if (sendCallback) m_OnValueChanged.Invoke(m_Value);
@@ -69,13 +54,10 @@ public class TMP_Dropdown : Selectable, IPointerClickHandler, ISubmitHandler, IC
     {
         var data = m_Value >= 0 && m_Value < options.Count ? options[m_Value] : null;
         if (m_CaptionText != null) m_CaptionText.text = data?.text ?? "";
-        if (m_CaptionImage != null) { m_CaptionImage.sprite = data?.image; m_CaptionImage.enabled = data?.image != null; }
-        if (m_Placeholder != null) m_Placeholder.enabled = options.Count == 0 || m_Value == -1;
     }
 
     public void AddOptions(List<OptionData> options) { this.options.AddRange(options); RefreshShownValue(); }
     public void AddOptions(List<string> options) { this.options.AddRange(options.Select(o => new OptionData(o))); RefreshShownValue(); }
-    public void AddOptions(List<Sprite> options) { this.options.AddRange(options.Select(o => new OptionData(o))); RefreshShownValue(); }
     public void ClearOptions() { options.Clear(); m_Value = 0; RefreshShownValue(); }
 
     public override void Start() { base.Start(); RefreshShownValue(); }

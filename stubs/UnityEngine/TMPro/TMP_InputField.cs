@@ -7,17 +7,13 @@ using UnityEngine.UI;
 
 namespace TMPro;
 
-public class TMP_InputField : Selectable, IPointerClickHandler, ISubmitHandler, ICancelHandler, IUpdateSelectedHandler, IScrollHandler
+public class TMP_InputField : Selectable, ISubmitHandler, ICancelHandler
 {
     public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
-    public enum InputType { Standard, AutoCorrect, Password }
-    public enum CharacterValidation { None, Digit, Integer, Decimal, Alphanumeric, Name, Regex, EmailAddress, CustomValidator }
     public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
-    public delegate char OnValidateInput(string text, int charIndex, char addedChar);
     public class SubmitEvent : UnityEvent<string> { }
     public class OnChangeEvent : UnityEvent<string> { }
     public class SelectionEvent : UnityEvent<string> { }
-    public class TextSelectionEvent : UnityEvent<string, int, int> { }
 
     [SerializeField] public string m_Text = "";
     [SerializeField] public TMP_Text m_TextComponent;
@@ -35,49 +31,29 @@ public class TMP_InputField : Selectable, IPointerClickHandler, ISubmitHandler, 
     public OnChangeEvent onValueChanged { get; set; } = new();
     public SelectionEvent onSelect { get; set; } = new();
     public SelectionEvent onDeselect { get; set; } = new();
-    public TextSelectionEvent onTextSelection { get; set; } = new();
-    public TextSelectionEvent onEndTextSelection { get; set; } = new();
-    public OnValidateInput onValidateInput { get; set; }
 
     public TMP_Text textComponent { get => m_TextComponent; set { m_TextComponent = value; UpdateLabel(); } }
     public Graphic placeholder { get => m_Placeholder; set { m_Placeholder = value; UpdateLabel(); } }
     public RectTransform textViewport { get => m_TextViewport; set => m_TextViewport = value; }
-    public Scrollbar verticalScrollbar { get; set; }
-    public float scrollSensitivity { get; set; } = 1f;
     public ContentType contentType { get => m_ContentType; set => m_ContentType = value; }
     public LineType lineType { get => m_LineType; set => m_LineType = value; }
-    public InputType inputType { get; set; }
-    public CharacterValidation characterValidation { get; set; }
-    public TMP_InputValidator inputValidator { get; set; }
-    public bool multiLine => m_LineType != LineType.SingleLine;
     public int characterLimit { get => m_CharacterLimit; set { m_CharacterLimit = Math.Max(0, value); if (m_CharacterLimit > 0 && m_Text.Length > m_CharacterLimit) text = m_Text.Substring(0, m_CharacterLimit); } }
-    public char asteriskChar { get; set; } = '*';
     public bool readOnly { get; set; }
     public bool richText { get; set; } = true;
-    public bool isRichTextEditingAllowed { get; set; }
     public bool onFocusSelectAll { get; set; } = true;
-    public bool resetOnDeActivation { get; set; } = true;
     public bool restoreOriginalTextOnEscape { get; set; } = true;
     public bool shouldActivateOnSelect { get; set; } = true;
-    public bool shouldHideMobileInput { get; set; }
-    public bool shouldHideSoftKeyboard { get; set; }
-    public bool keepTextSelectionVisible { get; set; }
     public float caretBlinkRate { get; set; } = 0.85f;
     public int caretWidth { get; set; } = 1;
     public Color caretColor { get; set; } = new Color(50f / 255f, 50f / 255f, 50f / 255f, 1f);
     public bool customCaretColor { get; set; }
     public Color selectionColor { get; set; } = new Color(168f / 255f, 206f / 255f, 1f, 192f / 255f);
-    public TMP_FontAsset fontAsset { get => m_TextComponent != null ? m_TextComponent.font : null; set { if (m_TextComponent != null) m_TextComponent.font = value; } }
-    public float pointSize { get => m_TextComponent != null ? m_TextComponent.fontSize : 0f; set { if (m_TextComponent != null) m_TextComponent.fontSize = value; } }
     public bool isFocused => m_Focused;
-    public bool wasCanceled { get; private set; }
+    private bool wasCanceled;
 
     public int caretPosition { get => m_FocusPosition; set { selectionAnchorPosition = value; selectionFocusPosition = value; } }
-    public int stringPosition { get => caretPosition; set => caretPosition = value; }
     public int selectionAnchorPosition { get => m_AnchorPosition; set => m_AnchorPosition = Mathf.Clamp(value, 0, m_Text.Length); }
     public int selectionFocusPosition { get => m_FocusPosition; set => m_FocusPosition = Mathf.Clamp(value, 0, m_Text.Length); }
-    public int selectionStringAnchorPosition { get => selectionAnchorPosition; set => selectionAnchorPosition = value; }
-    public int selectionStringFocusPosition { get => selectionFocusPosition; set => selectionFocusPosition = value; }
 
     public string text { get => m_Text; set => SetText(value, true); }
     public void SetTextWithoutNotify(string input) => SetText(input, false);
@@ -95,11 +71,10 @@ public class TMP_InputField : Selectable, IPointerClickHandler, ISubmitHandler, 
     }
 
     // The label shows the text (masked for passwords); the placeholder shows while it is empty.
-    public void ForceLabelUpdate() => UpdateLabel();
     private void UpdateLabel()
     {
         if (m_TextComponent != null)
-            m_TextComponent.text = m_ContentType is ContentType.Password or ContentType.Pin ? new string(asteriskChar, m_Text.Length) : m_Text;
+            m_TextComponent.text = m_ContentType is ContentType.Password or ContentType.Pin ? new string('*', m_Text.Length) : m_Text;
         if (m_Placeholder != null) m_Placeholder.enabled = string.IsNullOrEmpty(m_Text);
     }
 
@@ -149,10 +124,8 @@ public class TMP_InputField : Selectable, IPointerClickHandler, ISubmitHandler, 
         if (eventData.button == PointerEventData.InputButton.Left) ActivateInputField();
     }
 
-    public virtual void OnPointerClick(PointerEventData eventData) { }
     public virtual void OnSubmit(BaseEventData eventData) { if (!m_Focused) ActivateInputField(); }
     public virtual void OnCancel(BaseEventData eventData) { if (m_Focused) { wasCanceled = true; DeactivateInputField(); } }
-    public virtual void OnUpdateSelected(BaseEventData eventData) { }
 
     // Editing keys of the keyboard the host holds: Enter, Escape and Backspace reach a focused field.
     public virtual void LateUpdate()
@@ -163,9 +136,6 @@ public class TMP_InputField : Selectable, IPointerClickHandler, ISubmitHandler, 
         else if (keyboard[UnityEngine.InputSystem.Key.Escape].wasPressedThisFrame) HostType("\u001b");
         else if (keyboard[UnityEngine.InputSystem.Key.Backspace].wasPressedThisFrame) HostType("\b");
     }
-    public virtual void OnScroll(PointerEventData eventData) { }
-    public void MoveTextStart(bool shift) { m_FocusPosition = 0; if (!shift) m_AnchorPosition = 0; }
-    public void MoveTextEnd(bool shift) { m_FocusPosition = m_Text.Length; if (!shift) m_AnchorPosition = m_FocusPosition; }
 
     private bool Accepts(char c, int at)
     {
@@ -204,8 +174,7 @@ public class TMP_InputField : Selectable, IPointerClickHandler, ISubmitHandler, 
                 else if (start > 0) Replace(start - 1, start, "");
                 continue;
             }
-            if (onValidateInput != null) c = onValidateInput(m_Text, start, c);
-            if (c == '\0' || !Accepts(c, start)) continue;
+            if (!Accepts(c, start)) continue;
             if (m_CharacterLimit > 0 && m_Text.Length - (end - start) >= m_CharacterLimit) continue;
             Replace(start, end, c.ToString());
         }
@@ -220,9 +189,4 @@ public class TMP_InputField : Selectable, IPointerClickHandler, ISubmitHandler, 
         UpdateLabel();
         onValueChanged.Invoke(m_Text);
     }
-}
-
-public abstract class TMP_InputValidator : ScriptableObject
-{
-    public abstract char Validate(ref string text, ref int pos, char ch);
 }

@@ -1,7 +1,6 @@
 // Stand-in for TextMeshPro's text components: TMP_Text, TextMeshProUGUI, text info and enums; text is measured by a simple function.
 using System;
 using System.Collections.Generic;
-using System.Text;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.UI;
@@ -13,10 +12,9 @@ public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerC
 public enum FontWeight { Thin = 100, ExtraLight = 200, Light = 300, Regular = 400, Medium = 500, SemiBold = 600, Bold = 700, Heavy = 800, Black = 900 }
 public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
 public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
-public enum HorizontalAlignmentOptions { Left = 1, Center = 2, Right = 4, Justified = 8, Flush = 16, Geometry = 32 }
-public enum VerticalAlignmentOptions { Top = 256, Middle = 512, Bottom = 1024, Baseline = 2048, Geometry = 4096, Capline = 8192 }
 
-// Each value is a horizontal flag combined with a vertical one.
+// Each value is a horizontal flag (1 left, 2 centre, 4 right, 8 justified, 16 flush, 32 geometry)
+// combined with a vertical one (256 top, 512 middle, 1024 bottom, 2048 baseline, 4096 midline, 8192 capline).
 public enum TextAlignmentOptions
 {
     TopLeft = 257, Top = 258, TopRight = 260, TopJustified = 264, TopFlush = 272, TopGeoAligned = 288,
@@ -31,52 +29,33 @@ public enum TextAlignmentOptions
 public struct TMP_CharacterInfo
 {
     public char character;
-    public int index;
     public int lineNumber;
     public float pointSize;
     public float origin;
     public float xAdvance;
-    public float ascender;
-    public float descender;
-    public float baseLine;
     public Vector3 bottomLeft;
-    public Vector3 topLeft;
     public Vector3 topRight;
-    public Vector3 bottomRight;
     public bool isVisible;
 }
 
 public struct TMP_LineInfo
 {
-    public int characterCount;
-    public int visibleCharacterCount;
-    public int firstCharacterIndex;
-    public int lastCharacterIndex;
-    public float width;
-    public float lineHeight;
     public float ascender;
-    public float baseline;
     public float descender;
 }
 
 public class TMP_TextInfo
 {
-    public TMP_Text textComponent;
     public int characterCount;
-    public int spriteCount;
-    public int spaceCount;
-    public int wordCount;
     public int lineCount;
     public TMP_CharacterInfo[] characterInfo = new TMP_CharacterInfo[8];
     public TMP_LineInfo[] lineInfo = new TMP_LineInfo[2];
-    public TMP_TextInfo() { }
-    public TMP_TextInfo(TMP_Text textComponent) { this.textComponent = textComponent; }
 }
 
 public abstract class TMP_Text : MaskableGraphic, ILayoutElement
 {
     // The measure: every character is half the font size wide; a line is 1.2 font sizes high.
-    public const float CharWidth = 0.5f, LineHeight = 1.2f;
+    private const float CharWidth = 0.5f, LineHeight = 1.2f;
     private const char SpriteChar = '\uFFFC';
 
     [SerializeField] public string m_text = "";
@@ -92,21 +71,16 @@ public abstract class TMP_Text : MaskableGraphic, ILayoutElement
             value ??= "";
             if (m_text == value) return;
             m_text = value;
-            havePropertiesChanged = true;
             SetVerticesDirty();
             SetLayoutDirty();
         }
     }
 
     public void SetText(string sourceText) => text = sourceText;
-    public void SetText(string sourceText, bool syncTextInputBox) => text = sourceText;
-    public void SetText(string sourceText, float arg0) => text = string.Format(sourceText.Replace("{0}", "{0:0.##}"), arg0);
-    public void SetText(StringBuilder sourceText) => text = sourceText.ToString();
-    public string GetParsedText() => Visible(m_text);
 
     public TMP_FontAsset font { get => m_fontAsset; set { m_fontAsset = value; SetLayoutDirty(); } }
-    public virtual Material fontSharedMaterial { get; set; }
-    public virtual Material fontMaterial { get => fontSharedMaterial; set => fontSharedMaterial = value; }
+    private Material m_sharedMaterial;
+    public virtual Material fontSharedMaterial { get => m_sharedMaterial != null ? m_sharedMaterial : m_fontAsset != null ? m_fontAsset.material : null; set => m_sharedMaterial = value; }
     public TMP_SpriteAsset spriteAsset { get; set; }
     public float fontSize { get => m_fontSize; set { if (m_fontSize != value) { m_fontSize = value; SetLayoutDirty(); SetVerticesDirty(); } } }
     public float fontSizeMin { get; set; } = 18f;
@@ -115,43 +89,16 @@ public abstract class TMP_Text : MaskableGraphic, ILayoutElement
     public FontStyles fontStyle { get; set; }
     public FontWeight fontWeight { get; set; } = FontWeight.Regular;
     public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
-    public HorizontalAlignmentOptions horizontalAlignment
-    {
-        get => (HorizontalAlignmentOptions)((int)alignment & 0xFF);
-        set => alignment = (TextAlignmentOptions)(((int)alignment & 0xFF00) | (int)value);
-    }
-    public VerticalAlignmentOptions verticalAlignment
-    {
-        get => (VerticalAlignmentOptions)((int)alignment & 0xFF00);
-        set => alignment = (TextAlignmentOptions)(((int)alignment & 0xFF) | (int)value);
-    }
     public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
-    public bool enableWordWrapping { get => textWrappingMode is TextWrappingModes.Normal or TextWrappingModes.PreserveWhitespace; set => textWrappingMode = value ? TextWrappingModes.Normal : TextWrappingModes.NoWrap; }
     public TextOverflowModes overflowMode { get; set; }
     public bool richText { get; set; } = true;
     public bool parseCtrlCharacters { get; set; } = true;
-    public bool isRightToLeftText { get; set; }
-    public bool enableKerning { get; set; } = true;
-    public bool extraPadding { get; set; }
-    public bool isOverlay { get; set; }
     public Vector4 margin { get; set; }
     public float characterSpacing { get; set; }
-    public float wordSpacing { get; set; }
     public float lineSpacing { get; set; }
-    public float paragraphSpacing { get; set; }
-    public int maxVisibleCharacters { get; set; } = 99999;
     public int maxVisibleLines { get; set; } = 99999;
-    public int maxVisibleWords { get; set; } = 99999;
-    public int firstVisibleCharacter { get; set; }
-    public int pageToDisplay { get; set; } = 1;
     public float outlineWidth { get; set; }
-    public Color32 outlineColor { get; set; } = new Color32(0, 0, 0, 255);
-    public Color32 faceColor { get; set; } = new Color32(255, 255, 255, 255);
     public float alpha { get => color.a; set { var c = color; c.a = value; color = c; } }
-    public bool autoSizeTextContainer { get; set; }
-    public bool havePropertiesChanged { get; set; }
-    public bool isTextOverflowing => preferredHeight > rectTransform.rect.height + 0.01f;
-    public bool isTextTruncated => isTextOverflowing && overflowMode == TextOverflowModes.Truncate;
 
     public event Action<TMP_TextInfo> OnPreRenderText;
 
@@ -221,10 +168,6 @@ public abstract class TMP_Text : MaskableGraphic, ILayoutElement
 
     public virtual float preferredWidth => Measure(m_text, float.PositiveInfinity).x + margin.x + margin.z;
     public virtual float preferredHeight => Measure(m_text, InnerWidth).y + margin.y + margin.w;
-    public float renderedWidth => Mathf.Min(preferredWidth, rectTransform.rect.width);
-    public float renderedHeight => Mathf.Min(preferredHeight, rectTransform.rect.height);
-    public Bounds bounds => new(Vector3.zero, new Vector3(renderedWidth, renderedHeight, 0f));
-    public Bounds textBounds => bounds;
     public virtual float minWidth => 0f;
     public virtual float flexibleWidth => -1f;
     public virtual float minHeight => 0f;
@@ -233,8 +176,6 @@ public abstract class TMP_Text : MaskableGraphic, ILayoutElement
     public virtual void CalculateLayoutInputHorizontal() { }
     public virtual void CalculateLayoutInputVertical() { }
 
-    public Vector2 GetPreferredValues() => GetPreferredValues(m_text);
-    public Vector2 GetPreferredValues(float width, float height) => GetPreferredValues(m_text, width, height);
     public Vector2 GetPreferredValues(string text) => GetPreferredValues(text, float.PositiveInfinity, float.PositiveInfinity);
     public Vector2 GetPreferredValues(string text, float width, float height)
     {
@@ -242,7 +183,7 @@ public abstract class TMP_Text : MaskableGraphic, ILayoutElement
         return new Vector2(size.x + margin.x + margin.z, size.y + margin.y + margin.w);
     }
 
-    public TMP_TextInfo textInfo => m_TextInfo ??= new TMP_TextInfo(this);
+    public TMP_TextInfo textInfo => m_TextInfo ??= new TMP_TextInfo();
 
     // Lays the characters out in the rect (alignment and margins), fills textInfo and raises OnPreRenderText.
     public virtual void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false)
@@ -253,51 +194,38 @@ public abstract class TMP_Text : MaskableGraphic, ILayoutElement
         var lines = Lines(visible, InnerWidth);
         float charWidth = fontSize * CharWidth + characterSpacing * 0.01f * fontSize;
         float lineHeight = LineHeightUnits;
-        float h = ((int)alignment & (int)HorizontalAlignmentOptions.Center) != 0 ? 0.5f : ((int)alignment & (int)HorizontalAlignmentOptions.Right) != 0 ? 1f : 0f;
-        int vertical = (int)alignment & 0xFF00;
-        float v = vertical == (int)VerticalAlignmentOptions.Bottom ? 1f : vertical is (int)VerticalAlignmentOptions.Top or (int)VerticalAlignmentOptions.Capline ? 0f : 0.5f;
+        // Horizontal: centre (2) or right (4) flags; vertical: bottom (1024) low, top (256) or capline (8192) high, others middle.
+        int align = (int)alignment;
+        float h = (align & 2) != 0 ? 0.5f : (align & 4) != 0 ? 1f : 0f;
+        int vertical = align & 0xFF00;
+        float v = vertical == 1024 ? 1f : vertical is 256 or 8192 ? 0f : 0.5f;
         float innerHeight = r.height - margin.y - margin.w;
         float top = r.yMax - margin.y - (innerHeight - lines.Count * lineHeight) * v;
         info.characterCount = visible.Length;
         info.lineCount = lines.Count;
-        info.spaceCount = 0;
-        info.spriteCount = 0;
-        info.wordCount = visible.Split(new[] { ' ', '\n', '\t' }, StringSplitOptions.RemoveEmptyEntries).Length;
         if (info.characterInfo.Length < visible.Length) info.characterInfo = new TMP_CharacterInfo[visible.Length + 8];
         if (info.lineInfo.Length < lines.Count) info.lineInfo = new TMP_LineInfo[lines.Count + 2];
         for (int l = 0; l < lines.Count; l++)
         {
-            var (start, length) = lines[l];
-            float width = LineWidthChars(visible, lines[l]) * charWidth;
-            float x = r.xMin + margin.x + (InnerWidth - width) * h;
+            var (start, _) = lines[l];
+            float x = r.xMin + margin.x + (InnerWidth - LineWidthChars(visible, lines[l]) * charWidth) * h;
             float ascender = top - l * lineHeight, descender = ascender - fontSize * LineHeight;
-            float baseline = descender + fontSize * 0.25f;
-            info.lineInfo[l] = new TMP_LineInfo
-            {
-                characterCount = length, visibleCharacterCount = length, firstCharacterIndex = start,
-                lastCharacterIndex = start + Math.Max(0, length - 1), width = width, lineHeight = lineHeight,
-                ascender = ascender, baseline = baseline, descender = descender,
-            };
+            info.lineInfo[l] = new TMP_LineInfo { ascender = ascender, descender = descender };
             // A line break belongs to the line it ends.
             int end = l + 1 < lines.Count ? lines[l + 1].start : visible.Length;
             for (int i = start; i < end; i++)
             {
                 char c = visible[i];
                 float origin = x + (i - start) * charWidth;
-                if (c == ' ') info.spaceCount++;
-                if (c == SpriteChar) info.spriteCount++;
                 info.characterInfo[i] = new TMP_CharacterInfo
                 {
-                    character = c, index = i, lineNumber = l, pointSize = fontSize,
+                    character = c, lineNumber = l, pointSize = fontSize,
                     origin = origin, xAdvance = c == '\n' ? origin : origin + charWidth,
-                    ascender = ascender, descender = descender, baseLine = baseline,
-                    bottomLeft = new Vector3(origin, descender), topLeft = new Vector3(origin, ascender),
-                    topRight = new Vector3(origin + charWidth, ascender), bottomRight = new Vector3(origin + charWidth, descender),
+                    bottomLeft = new Vector3(origin, descender), topRight = new Vector3(origin + charWidth, ascender),
                     isVisible = !char.IsWhiteSpace(c),
                 };
             }
         }
-        havePropertiesChanged = false;
         OnPreRenderText?.Invoke(info);
     }
 
@@ -307,17 +235,9 @@ public abstract class TMP_Text : MaskableGraphic, ILayoutElement
     }
 
     public override void OnPopulateMesh(VertexHelper vh) => vh.Clear();
-
-    public void UpdateMeshPadding() { }
-    public virtual void ComputeMarginSize() { }
 }
 
-public class TextMeshProUGUI : TMP_Text
-{
-    public override Material materialForRendering => fontSharedMaterial;
-}
-
-public class TextMeshPro : TMP_Text { }
+public class TextMeshProUGUI : TMP_Text { }
 
 public static class TMP_TextUtilities
 {
@@ -326,13 +246,6 @@ public static class TMP_TextUtilities
     {
         int hash = 0;
         foreach (var c in s) hash = ((hash << 5) + hash) ^ char.ToUpperInvariant(c);
-        return hash;
-    }
-
-    public static int GetSimpleHashCode(string s)
-    {
-        int hash = 0;
-        foreach (var c in s) hash = ((hash << 5) + hash) ^ c;
         return hash;
     }
 
@@ -353,14 +266,5 @@ public static class TMP_TextUtilities
             if (d < bestDistance) { bestDistance = d; best = i; }
         }
         return best;
-    }
-
-    public static int FindIntersectingCharacter(TMP_Text text, Vector3 position, Camera camera, bool visibleOnly)
-    {
-        int i = FindNearestCharacter(text, position, camera, visibleOnly);
-        if (i < 0) return -1;
-        var c = text.textInfo.characterInfo[i];
-        var local = text.rectTransform.InverseTransformPoint(position);
-        return local.x >= c.bottomLeft.x && local.x <= c.topRight.x && local.y >= c.bottomLeft.y && local.y <= c.topRight.y ? i : -1;
     }
 }

@@ -12,9 +12,7 @@ public abstract class UIBehaviour : MonoBehaviour
     public virtual void OnDestroy() { }
     public virtual bool IsActive() => isActiveAndEnabled;
     public virtual void OnRectTransformDimensionsChange() { }
-    public virtual void OnTransformParentChanged() { }
     public virtual void OnCanvasGroupChanged() { }
-    public bool IsDestroyed() => this == null;
 }
 
 public class EventSystem : UIBehaviour
@@ -31,7 +29,6 @@ public class EventSystem : UIBehaviour
 
     public GameObject firstSelectedGameObject;
     public bool sendNavigationEvents = true;
-    public int pixelDragThreshold = 10;
     public BaseInputModule currentInputModule => GetComponent<BaseInputModule>();
     public GameObject currentSelectedGameObject => m_CurrentSelected;
     public bool alreadySelecting => m_SelectionGuard;
@@ -65,10 +62,6 @@ public class EventSystem : UIBehaviour
         var module = currentInputModule;
         if (module != null && module.isActiveAndEnabled) module.Process();
     }
-
-    public bool IsPointerOverGameObject() => false;
-    public bool IsPointerOverGameObject(int pointerId) => false;
-    public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults) => raycastResults.Clear();
 }
 
 public abstract class BaseInputModule : UIBehaviour
@@ -162,16 +155,12 @@ public class AxisEventData : BaseEventData
 public class PointerEventData : BaseEventData
 {
     public enum InputButton { Left = 0, Right = 1, Middle = 2 }
-    public enum FramePressState { Pressed, Released, PressedAndReleased, NotChanged }
 
     public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
     public GameObject pointerEnter { get; set; }
-    public GameObject lastPress { get; private set; }
     public GameObject rawPointerPress { get; set; }
-    public GameObject pointerDrag { get; set; }
     public GameObject pointerClick { get; set; }
-    public GameObject pointerPress { get => m_PointerPress; set { if (m_PointerPress != value) { lastPress = m_PointerPress; m_PointerPress = value; } } }
-    private GameObject m_PointerPress;
+    public GameObject pointerPress { get; set; }
     public RaycastResult pointerCurrentRaycast { get; set; }
     public RaycastResult pointerPressRaycast { get; set; }
     public List<GameObject> hovered = new();
@@ -184,12 +173,9 @@ public class PointerEventData : BaseEventData
     public int clickCount { get; set; }
     public Vector2 scrollDelta { get; set; }
     public bool useDragThreshold { get; set; } = true;
-    public bool dragging { get; set; }
     public InputButton button { get; set; }
     public Camera enterEventCamera => null;
     public Camera pressEventCamera => null;
-    public bool IsPointerMoving() => delta.sqrMagnitude > 0f;
-    public bool IsScrolling() => scrollDelta.sqrMagnitude > 0f;
 }
 
 public enum MoveDirection { Left, Up, Right, Down, None }
@@ -197,17 +183,7 @@ public enum MoveDirection { Left, Up, Right, Down, None }
 public struct RaycastResult
 {
     public GameObject gameObject;
-    public BaseRaycaster module;
-    public float distance;
-    public int index;
-    public int depth;
-    public int sortingLayer;
-    public int sortingOrder;
-    public Vector3 worldPosition;
-    public Vector3 worldNormal;
     public Vector2 screenPosition;
-    public bool isValid => gameObject != null;
-    public void Clear() => this = default;
 }
 
 public interface IEventSystemHandler { }

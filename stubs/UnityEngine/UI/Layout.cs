@@ -138,9 +138,6 @@ public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
     public bool childForceExpandHeight { get => m_ChildForceExpandHeight; set { m_ChildForceExpandHeight = value; SetDirty(); } }
     public bool childControlWidth { get => m_ChildControlWidth; set { m_ChildControlWidth = value; SetDirty(); } }
     public bool childControlHeight { get => m_ChildControlHeight; set { m_ChildControlHeight = value; SetDirty(); } }
-    public bool childScaleWidth { get; set; }
-    public bool childScaleHeight { get; set; }
-    public bool reverseArrangement { get; set; }
 
     public abstract bool IsVertical { get; }
     private int MainAxis => IsVertical ? 1 : 0;
@@ -184,7 +181,6 @@ public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
     private void Arrange(int axis)
     {
         var children = rectChildren;
-        if (reverseArrangement) children.Reverse();
         bool control = axis == 0 ? childControlWidth : childControlHeight;
         float inner = rectTransform.rect.size[axis] - Padding(axis);
         if (axis != MainAxis)
@@ -219,15 +215,11 @@ public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { public over
 
 public class GridLayoutGroup : LayoutGroup
 {
-    public enum Corner { UpperLeft, UpperRight, LowerLeft, LowerRight }
-    public enum Axis { Horizontal, Vertical }
     public enum Constraint { Flexible, FixedColumnCount, FixedRowCount }
 
     private Vector2 m_CellSize = new(100f, 100f), m_Spacing;
     private Constraint m_Constraint;
     private int m_ConstraintCount = 2;
-    public Corner startCorner { get; set; }
-    public Axis startAxis { get; set; }
     public Vector2 cellSize { get => m_CellSize; set { m_CellSize = value; SetDirty(); } }
     public Vector2 spacing { get => m_Spacing; set { m_Spacing = value; SetDirty(); } }
     public Constraint constraint { get => m_Constraint; set { m_Constraint = value; SetDirty(); } }

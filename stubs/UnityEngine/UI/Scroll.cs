@@ -114,18 +114,12 @@ public class Scrollbar : Selectable, IBeginDragHandler, IDragHandler, IInitializ
     [SerializeField] public Direction m_Direction;
     [SerializeField] public float m_Value;
     [SerializeField] public float m_Size = 0.2f;
-    [SerializeField] public int m_NumberOfSteps;
     public ScrollEvent onValueChanged { get; set; } = new();
 
     public RectTransform handleRect { get => m_HandleRect; set { m_HandleRect = value; UpdateVisuals(); } }
     public Direction direction { get => m_Direction; set { m_Direction = value; UpdateVisuals(); } }
-    public float value
-    {
-        get => m_NumberOfSteps > 1 ? Mathf.Round(m_Value * (m_NumberOfSteps - 1)) / (m_NumberOfSteps - 1) : m_Value;
-        set => Set(value);
-    }
+    public float value { get => m_Value; set => Set(value); }
     public float size { get => m_Size; set { m_Size = Mathf.Clamp01(value); UpdateVisuals(); } }
-    public int numberOfSteps { get => m_NumberOfSteps; set { m_NumberOfSteps = value; Set(m_Value); } }
 
     private int Axis => m_Direction is Direction.LeftToRight or Direction.RightToLeft ? 0 : 1;
     private bool Reversed => m_Direction is Direction.RightToLeft or Direction.TopToBottom;
@@ -172,7 +166,7 @@ public class Scrollbar : Selectable, IBeginDragHandler, IDragHandler, IInitializ
     public override void OnMove(AxisEventData eventData)
     {
         if (!IsActive() || !IsInteractable()) { base.OnMove(eventData); return; }
-        float step = m_NumberOfSteps > 1 ? 1f / (m_NumberOfSteps - 1) : 0.1f;
+        const float step = 0.1f;
         bool horizontal = Axis == 0;
         switch (eventData.moveDir)
         {
@@ -205,15 +199,11 @@ public class ScrollRect : UIBehaviour, IInitializePotentialDragHandler, IBeginDr
     public bool horizontal { get; set; } = true;
     public bool vertical { get; set; } = true;
     public MovementType movementType { get; set; } = MovementType.Elastic;
-    public float elasticity { get; set; } = 0.1f;
     public bool inertia { get; set; } = true;
-    public float decelerationRate { get; set; } = 0.135f;
     public float scrollSensitivity { get; set; } = 1f;
     public Vector2 velocity { get; set; }
     public ScrollbarVisibility horizontalScrollbarVisibility { get; set; }
     public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
-    public float horizontalScrollbarSpacing { get; set; }
-    public float verticalScrollbarSpacing { get; set; }
     public ScrollRectEvent onValueChanged { get; set; } = new();
     public RectTransform viewRect => m_Viewport != null ? m_Viewport : (RectTransform)transform;
 

@@ -1,4 +1,4 @@
-// Stand-in for Unity's UnityEngine.UI selectables: Selectable, Navigation, ColorBlock, SpriteState, Button, Toggle, ToggleGroup.
+// Stand-in for Unity's UnityEngine.UI selectables: Selectable, Navigation, ColorBlock, Button, Toggle, ToggleGroup.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,7 +14,6 @@ public struct Navigation : IEquatable<Navigation>
 
     private Mode m_Mode;
     public Mode mode { get => m_Mode; set => m_Mode = value; }
-    public bool wrapAround { get; set; }
     public Selectable selectOnUp { get; set; }
     public Selectable selectOnDown { get; set; }
     public Selectable selectOnLeft { get; set; }
@@ -45,42 +44,23 @@ public struct ColorBlock : IEquatable<ColorBlock>
     public bool Equals(ColorBlock other) => normalColor == other.normalColor && highlightedColor == other.highlightedColor && pressedColor == other.pressedColor && selectedColor == other.selectedColor && disabledColor == other.disabledColor && colorMultiplier == other.colorMultiplier && fadeDuration == other.fadeDuration;
 }
 
-public struct SpriteState
-{
-    public Sprite highlightedSprite { get; set; }
-    public Sprite pressedSprite { get; set; }
-    public Sprite selectedSprite { get; set; }
-    public Sprite disabledSprite { get; set; }
-}
-
 public class Selectable : UIBehaviour, IMoveHandler, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
 {
     public enum Transition { None, ColorTint, SpriteSwap, Animation }
     public enum SelectionState { Normal, Highlighted, Pressed, Selected, Disabled }
 
     private static readonly List<Selectable> s_Selectables = new();
-    public static Selectable[] allSelectablesArray => s_Selectables.ToArray();
-    public static int allSelectableCount => s_Selectables.Count;
-    public static int AllSelectablesNoAlloc(Selectable[] selectables)
-    {
-        int count = Math.Min(selectables.Length, s_Selectables.Count);
-        s_Selectables.CopyTo(0, selectables, 0, count);
-        return count;
-    }
 
     [SerializeField] public Navigation m_Navigation = Navigation.defaultNavigation;
     [SerializeField] public Transition m_Transition = Transition.ColorTint;
     [SerializeField] public ColorBlock m_Colors = ColorBlock.defaultColorBlock;
-    [SerializeField] public SpriteState m_SpriteState;
     [SerializeField] public bool m_Interactable = true;
     [SerializeField] public Graphic m_TargetGraphic;
 
     public Navigation navigation { get => m_Navigation; set => m_Navigation = value; }
     public Transition transition { get => m_Transition; set { m_Transition = value; OnSetProperty(); } }
     public ColorBlock colors { get => m_Colors; set { m_Colors = value; OnSetProperty(); } }
-    public SpriteState spriteState { get => m_SpriteState; set { m_SpriteState = value; OnSetProperty(); } }
     public Graphic targetGraphic { get => m_TargetGraphic; set { m_TargetGraphic = value; OnSetProperty(); } }
-    public Image image { get => m_TargetGraphic as Image; set => m_TargetGraphic = value; }
     public bool interactable
     {
         get => m_Interactable;
@@ -94,9 +74,7 @@ public class Selectable : UIBehaviour, IMoveHandler, IPointerDownHandler, IPoint
         }
     }
 
-    public bool isPointerInside { get; set; }
-    public bool isPointerDown { get; set; }
-    public bool hasSelection { get; set; }
+    private bool isPointerInside, isPointerDown, hasSelection;
 
     public SelectionState currentSelectionState
     {
@@ -146,7 +124,7 @@ public class Selectable : UIBehaviour, IMoveHandler, IPointerDownHandler, IPoint
 
     private void OnSetProperty() => DoStateTransition(currentSelectionState, false);
 
-    public virtual void InstantClearState()
+    private void InstantClearState()
     {
         isPointerInside = false;
         isPointerDown = false;
@@ -157,25 +135,17 @@ public class Selectable : UIBehaviour, IMoveHandler, IPointerDownHandler, IPoint
     public virtual void DoStateTransition(SelectionState state, bool instant)
     {
         if (!gameObject.activeInHierarchy) return;
-        Color tint;
-        Sprite sprite;
-        switch (state)
+        if (m_TargetGraphic == null || m_Transition != Transition.ColorTint) return;
+        var tint = state switch
         {
-            case SelectionState.Highlighted: tint = m_Colors.highlightedColor; sprite = m_SpriteState.highlightedSprite; break;
-            case SelectionState.Pressed: tint = m_Colors.pressedColor; sprite = m_SpriteState.pressedSprite; break;
-            case SelectionState.Selected: tint = m_Colors.selectedColor; sprite = m_SpriteState.selectedSprite; break;
-            case SelectionState.Disabled: tint = m_Colors.disabledColor; sprite = m_SpriteState.disabledSprite; break;
-            default: tint = m_Colors.normalColor; sprite = null; break;
-        }
-        if (m_TargetGraphic == null) return;
-        if (m_Transition == Transition.ColorTint)
-            m_TargetGraphic.CrossFadeColor(tint * m_Colors.colorMultiplier, instant ? 0f : m_Colors.fadeDuration, true, true);
-        else if (m_Transition == Transition.SpriteSwap && image != null)
-            image.overrideSprite = sprite;
+            SelectionState.Highlighted => m_Colors.highlightedColor,
+            SelectionState.Pressed => m_Colors.pressedColor,
+            SelectionState.Selected => m_Colors.selectedColor,
+            SelectionState.Disabled => m_Colors.disabledColor,
+            _ => m_Colors.normalColor,
+        };
+        m_TargetGraphic.CrossFadeColor(tint * m_Colors.colorMultiplier, instant ? 0f : m_Colors.fadeDuration, true, true);
     }
-
-    public bool IsHighlighted() => IsActive() && IsInteractable() && isPointerInside && !isPointerDown && !hasSelection;
-    public bool IsPressed() => IsActive() && IsInteractable() && isPointerDown;
 
     public virtual void Select()
     {
@@ -278,10 +248,8 @@ public class Button : Selectable, IPointerClickHandler, ISubmitHandler
 
 public class Toggle : Selectable, IPointerClickHandler, ISubmitHandler
 {
-    public enum ToggleTransition { None, Fade }
     public class ToggleEvent : UnityEvent<bool> { }
 
-    public ToggleTransition toggleTransition = ToggleTransition.Fade;
     public Graphic graphic;
     public ToggleEvent onValueChanged = new();
     [SerializeField] public ToggleGroup m_Group;
@@ -371,15 +339,4 @@ public class ToggleGroup : UIBehaviour
     }
 
     public bool AnyTogglesOn() => m_Toggles.Any(t => t != null && t.isOn);
-    public IEnumerable<Toggle> ActiveToggles() => m_Toggles.Where(t => t != null && t.isOn);
-    public Toggle GetFirstActiveToggle() => ActiveToggles().FirstOrDefault();
-
-    public void SetAllTogglesOff(bool sendCallback = true)
-    {
-        bool old = m_AllowSwitchOff;
-        m_AllowSwitchOff = true;
-        foreach (var t in m_Toggles.ToArray())
-            if (sendCallback) t.isOn = false; else t.SetIsOnWithoutNotify(false);
-        m_AllowSwitchOff = old;
-    }
 }
