@@ -80,9 +80,10 @@ internal static class GamepadSupport
     }
 
     /// <summary>
-    /// Samples the devices every frame (so no press is missed when nothing reads IsGamepad), lets a
-    /// pad's A on a text field open Steam's on-screen keyboard, and keeps a gated slider's value
-    /// still until it is engaged. Runs once.
+    /// Samples the devices every frame (so no press is missed when nothing reads IsGamepad), keeps
+    /// a text field reached with a pad from starting to edit until A (which opens Steam's
+    /// on-screen keyboard where there is one), and keeps a gated slider's value still until it is
+    /// engaged. Runs once.
     /// </summary>
     internal static void EnsureInputTracking(Harmony harmony)
     {
@@ -91,19 +92,33 @@ internal static class GamepadSupport
         var host = new GameObject("MCE_InputTracking");
         UnityEngine.Object.DontDestroyOnLoad(host);
         host.AddComponent<Tracker>();
+        Patch(harmony, AccessTools.Method(typeof(TMP_InputField), "OnSelect"), nameof(FieldSelectPrefix), nameof(FieldSelectPostfix));
         Patch(harmony, AccessTools.Method(typeof(TMP_InputField), "OnSubmit"), nameof(FieldSubmitPrefix));
         Patch(harmony, AccessTools.Method(typeof(Slider), "OnMove"), nameof(SliderMovePrefix));
     }
 
-    private static void Patch(Harmony harmony, System.Reflection.MethodInfo method, string prefix)
+    private static void Patch(Harmony harmony, System.Reflection.MethodInfo method, string prefix, string postfix = null)
     {
         try
         {
             if (method == null) throw new MissingMethodException(prefix);
-            harmony.Patch(method, prefix: new HarmonyMethod(typeof(GamepadSupport), prefix));
+            harmony.Patch(method, prefix: new HarmonyMethod(typeof(GamepadSupport), prefix),
+                postfix: postfix != null ? new HarmonyMethod(typeof(GamepadSupport), postfix) : null);
         }
         catch (Exception e) { Plugin.Log.LogWarning("[手柄] 补丁挂载失败（" + prefix + "）：" + e.Message); }
     }
+
+    /// <summary>
+    /// With a pad, moving onto a text field only selects it, so the pad can move on past it; A
+    /// then starts editing (see FieldSubmitPrefix).
+    /// </summary>
+    private static void FieldSelectPrefix(TMP_InputField __instance, out bool __state)
+    {
+        __state = __instance.shouldActivateOnSelect;
+        if (IsGamepad) __instance.shouldActivateOnSelect = false;
+    }
+
+    private static void FieldSelectPostfix(TMP_InputField __instance, bool __state) => __instance.shouldActivateOnSelect = __state;
 
     /// <summary>
     /// A text field chosen with a pad opens Steam's on-screen keyboard on Big Picture or a Deck;

@@ -170,7 +170,10 @@ internal static class ModConfigLocalizationPatch
             OverviewUi.Place(_languageRow, 60f, top, 400f, 40f);
             OverviewUi.Place(_exportRow, 60f, top + RowHeight, 400f, 40f);
             OverviewUi.Place(_toolRow, 60f, top + RowHeight * 2f, 400f, 40f);
-            foreach (RectTransform row in new[] { _languageRow, _exportRow, _toolRow }) row.SetSiblingIndex(_menu.ModTabController.transform.GetSiblingIndex());
+            // In the page's order the rows come before the sort dropdown (tree) or the mod list.
+            Transform next = (tree ? transform.Find("MCE_SortDropdown") : null) ?? _menu.ModTabController.transform;
+            foreach (RectTransform row in new[] { _languageRow, _exportRow, _toolRow })
+                if (row.GetSiblingIndex() > next.GetSiblingIndex()) row.SetSiblingIndex(next.GetSiblingIndex());
             if (!tree) OverviewUi.Place((RectTransform)_menu.ModTabController.transform, 60f, top + RowsHeight(_menu), 400f, 960f - top - RowsHeight(_menu));
             // The Export column: one tick at the right end of each mod row; unticked names are remembered.
             var excluded = Split(Plugin.ExportExcludedMods.Value);

@@ -213,7 +213,7 @@ internal static class ModConfigTreeLayoutPatch
             _sort.RefreshShownValue();
             RectTransform list = (RectTransform)_menu.ModTabController.transform;
             OverviewUi.Place(list, SidebarX, top + 50f, SidebarWidth, ListBottom - top - 50f);
-            _sort.transform.SetSiblingIndex(list.GetSiblingIndex());
+            if (_sort.transform.GetSiblingIndex() > list.GetSiblingIndex()) _sort.transform.SetSiblingIndex(list.GetSiblingIndex());
 
             Transform content = _menu.ModTabController.Content;
             var rows = _menu.ModTabController.Tabs.Where(t => t != null).ToDictionary(t => t.name, StringComparer.Ordinal);

@@ -166,7 +166,7 @@ internal sealed class OverviewDependencyHints : System.IDisposable
                     // The header is written lazily, so a group whose rows were all duplicates
                     // prints no header.
                     if(!printed){lines.Add("<size=15><color=#B4AE8B>["+Safe(groupName)+"]</color></size>");printed=true;}
-                    var item=SharedRelationshipSnapshot.Item(graph,row,reverse);item.Name=labels.Name(row.Id);item.Version=labels.Version(row.Id);item.Mod=labels.Mod(row.Id);
+                    var item=SharedRelationshipSnapshot.Item(graph,row,reverse);item.Name=labels.Name(row.Id);item.Version=labels.Version(reverse?row.ParentId:row.Id);item.Mod=labels.Mod(row.Id);
                     lines.Add(Format(item,row.Depth-1,""));
                     // The ellipsis sits one level deeper than its row: Depth*20 here, against
                     // (Depth−1)*20 in Format.

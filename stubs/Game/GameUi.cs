@@ -85,6 +85,13 @@ public static class GameUi
         rect.gameObject.AddComponent<Image>().color = Peak.UI.SettingsMenu.SettingsColors.BoxColor;
         TMP_Dropdown dropdown = rect.gameObject.AddComponent<TMP_Dropdown>();
         dropdown.captionText = Text(rect, "", 24f, "Label");
+        // The list template, as a dropdown prefab has it: one item toggle with its label.
+        RectTransform template = Rect("Template", rect);
+        Toggle item = Toggle(template, 0f);
+        item.name = "Item";
+        dropdown.itemText = Text(item.transform, "", 24f, "Item Label");
+        template.gameObject.SetActive(false);
+        dropdown.template = template;
         return dropdown;
     }
 }

@@ -1,4 +1,7 @@
+using System.IO.Compression;
+using BepInEx;
 using ModConfigEnhance.Diagnostics;
+using ModConfigEnhance.Overview;
 using Xunit;
 
 namespace ModConfigEnhance.Tests;
@@ -79,5 +82,130 @@ public class DiagnosticsTests
         Assert.Equal(new[] { "hello", "world", "foo bar", "baz" },
             LogTextWrap.Lines("hello world foo bar\nbaz", 8, s => s.Length));
         Assert.Equal(new[] { "abcde", "fghij", "kl" }, LogTextWrap.Lines("abcdefghijkl", 5, s => s.Length));
+    }
+}
+
+/// <summary>Jobs 8 and 19–22 from the example's start: the log window, its hotkey, export, console, history.</summary>
+[Collection("Example host")]
+public class DiagnosticsJobs(ExampleHostFixture host)
+{
+    private void Tap() => host.Run("frames 30", "key Backquote", "frames 3");
+    private void DoubleTap() { Tap(); host.Run("key Backquote", "frames 3"); }
+
+    private void OpenFresh()
+    {
+        host.Run("menu main");
+        if (LogWindow.Current == null) DoubleTap();
+        Assert.NotNull(LogWindow.Current);
+    }
+
+    /// <summary>The window reads on a worker thread: frames run until the dump of under shows text.</summary>
+    private string Until(string under, string text)
+    {
+        var dump = "";
+        for (var i = 0; i < 300 && !(dump = host.Run("dump " + under)).Contains(text); i++)
+        {
+            Thread.Sleep(10);
+            host.Run("frames 2");
+        }
+        return dump;
+    }
+
+    private void Close()
+    {
+        host.Run("click Close", "frames 3");
+        Assert.Null(LogWindow.Current);
+    }
+
+    [Fact]
+    public void Job8_DoubleTapOpensAndClosesInMenuAndRunButNotOnOneTapOrWhileTyping()
+    {
+        host.Run("menu main");
+        Tap();
+        Assert.Null(LogWindow.Current);
+        host.Run("key Backquote", "frames 3");
+        Assert.NotNull(LogWindow.Current);
+        host.Run("click Search messages", "type abc");
+        DoubleTap();
+        Assert.NotNull(LogWindow.Current);
+        Close();
+        host.Run("menu pause", "click RESUME", "frames 3");
+        DoubleTap();
+        Assert.NotNull(LogWindow.Current);
+        DoubleTap();
+        host.Run("frames 3");
+        Assert.Null(LogWindow.Current);
+    }
+
+    [Fact]
+    public void Job19_WindowListsFiltersSearchesMergesAndPinsAndShowsItsOwnRecords()
+    {
+        host.Run("log Info Jobs19 plain note", "log Info Jobs19 plain note", "log Warning Jobs19 careful",
+            "log Error Jobs19 it broke");
+        OpenFresh();
+        var view = Until("LogViewport", "it broke");
+        Assert.Contains("[x2] [Info] plain note", view);
+        Assert.Contains("[Warning] careful", view);
+        Assert.Contains("it broke", host.Run("dump PinnedLines"));
+        host.Run("click Custom logs", "frames 3", "key Escape", "frames 3");
+        Assert.Contains("已加载", Until("LogViewport", "已加载"));
+        host.Run("click BepInEx", "frames 3");
+        Until("LogViewport", "it broke");
+        host.Run("scroll -1 Log level", "scroll -1 Log level", "scroll -1 Log level", "frames 3");
+        view = host.Run("dump LogViewport");
+        Assert.Contains("careful", view);
+        Assert.DoesNotContain("plain note", view);
+        host.Run("scroll 1 Log level", "scroll 1 Log level", "scroll 1 Log level");
+        host.Run("click Search messages", "type plain", "frames 30");
+        view = host.Run("dump LogViewport");
+        Assert.Contains("plain note", view);
+        Assert.DoesNotContain("careful", view);
+        Close();
+    }
+
+    [Fact]
+    public void Job20_ExportWritesAZipHoldingTheLogs()
+    {
+        host.Run("log Info Jobs20 export marker");
+        OpenFresh();
+        host.Run("click Export…", "frames 3", "click Choose location", "frames 3");
+        var folder = LogSavePicker.FallbackPath(Path.Combine(Paths.ConfigPath, "ModConfigEnhance"), "");
+        for (var i = 0; i < 100 && !host.Run("dump ExportDialog").Contains("Export complete"); i++)
+            host.Run("wait 0.05");
+        var zip = Directory.GetFiles(folder, "*.zip").OrderBy(File.GetLastWriteTimeUtc).Last();
+        using var archive = ZipFile.OpenRead(zip);
+        using var reader = new StreamReader(archive.GetEntry("BepInEx_LogOutput.log")!.Open());
+        Assert.Contains("export marker", reader.ReadToEnd());
+        Assert.NotNull(archive.GetEntry("运行信息.json"));
+        host.Run("click Done", "frames 3");
+        Close();
+    }
+
+    [Fact]
+    public void Job21_ConsoleToggleFlipsBepInExsConsoleSetting()
+    {
+        OpenFresh();
+        var cfg = Path.Combine(Paths.ConfigPath, "BepInEx.cfg");
+        host.Run("click Console", "frames 3");
+        var on = BepInExConsoleControl.Active;
+        Assert.Contains("Enabled = " + (on ? "true" : "false"), File.ReadAllText(cfg));
+        host.Run("click Console", "frames 3");
+        Assert.NotEqual(on, BepInExConsoleControl.Active);
+        Assert.Contains("Enabled = " + (on ? "false" : "true"), File.ReadAllText(cfg));
+        Close();
+    }
+
+    [Fact]
+    public void Job22_HistoryKeepsThisRunForTheNextOne()
+    {
+        host.Run("log Info Jobs22 history marker");
+        // Stop copies what is left; the next Start is what a restart does: a new session.
+        LogHistory.Stop();
+        LogHistory.Start();
+        Assert.Contains("history marker", File.ReadAllText(LogHistory.File(1, false)!));
+        OpenFresh();
+        host.Run("click Run:", "frames 3", "click Last run", "frames 3");
+        Assert.Contains("history marker", Until("LogViewport", "history marker"));
+        Close();
     }
 }

@@ -68,14 +68,16 @@ public class HotkeySignatureOverlapTests
 public class GamepadJobs(ExampleHostFixture host)
 {
     [Fact]
-    public void TextFieldChosenWithPadOnBigPictureUsesSteamKeyboard()
+    public void TextFieldChosenWithPadWaitsForAAndUsesSteamKeyboardOnBigPicture()
     {
         host.OpenModSettings();
         var field = UnityEngine.Object.FindObjectsOfType<TMPro.TMP_InputField>().First(f => f.gameObject.activeInHierarchy);
         Steamworks.SteamUtils.InBigPicture = true;
         try
         {
+            host.Run("pad leftStickPress");
             UnityEngine.EventSystems.EventSystem.current.SetSelectedGameObject(field.gameObject);
+            Assert.False(field.isFocused);
             host.Run("pad buttonSouth");
             Assert.True(Steamworks.SteamUtils.KeyboardOpen);
             Assert.False(field.isFocused);

@@ -70,4 +70,23 @@ public class LocRules(ExampleHostFixture host)
             Assert.Equal("own text", Loc.GetHotkeyDescription("com.example.samplecore", "Keys", "Toggle key"));
         });
     }
+
+    [Fact]
+    public void TheOverviewsLanguagePickerSwitchesItsTextsAndAnEntryRenamesAMod()
+    {
+        File.WriteAllText(Language("zh-Hans_mine.txt"), "Sample Core=样例核心\n");
+        try
+        {
+            var dump = host.Run("menu main", "click SETTINGS", "click Mod overview", "wait 1", "click Language", "wait 0.5", "click 简体中文", "wait 1", "dump Paper");
+            Assert.Contains("Tab [Button] \"模组列表\"", dump);
+            Assert.Contains("\"样例核心 （Sample Core）\"", dump);
+        }
+        finally
+        {
+            File.Delete(Language("zh-Hans_mine.txt"));
+            Plugin.LanguageFile.Value = "";
+            Loc.InvalidateEditingTranslations();
+            host.Run("menu main");
+        }
+    }
 }

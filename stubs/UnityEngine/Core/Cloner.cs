@@ -49,7 +49,6 @@ static class Cloner
         var go = new GameObject(src.name, src.transform is RectTransform ? new[] { typeof(RectTransform) } : Type.EmptyTypes);
         go.SetActive(false);
         map[src] = go; map[src.transform] = go.transform;
-        go.layer = src.layer; go.tag = src.tag; go.hideFlags = src.hideFlags;
         foreach (var c in src.m_Components)
         {
             if (c is Transform || c.m_Destroyed) continue;

@@ -151,9 +151,7 @@ public sealed class Sprite : Object
         => new() { texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size), pixelsPerUnit = pixelsPerUnit, border = border };
 }
 
-public class Shader : Object
-{
-}
+public class Shader : Object { }
 
 public class Material : Object
 {
@@ -162,28 +160,17 @@ public class Material : Object
     public Material(Shader shader) { this.shader = shader; }
     public Material(Material source)
     {
-        shader = source.shader; name = source.name; color = source.color; mainTexture = source.mainTexture;
+        shader = source.shader; name = source.name;
         foreach (var kv in source.m_Values) m_Values[kv.Key] = kv.Value;
     }
-    public Color color { get; set; } = Color.white;
-    public Texture? mainTexture { get; set; }
     public bool HasProperty(string name) => m_Values.ContainsKey(name);
     public void SetFloat(string name, float value) => m_Values[name] = value;
-    public Color GetColor(string name) => m_Values.TryGetValue(name, out var v) && v is Color c ? c : Color.clear;
-    public void SetColor(string name, Color value) => m_Values[name] = value;
-    public void EnableKeyword(string keyword) => m_Values["keyword:" + keyword] = true;
     public void DisableKeyword(string keyword) => m_Values.Remove("keyword:" + keyword);
 }
 
 public sealed class Font : Object
 {
-    public string[] fontNames { get; set; } = Array.Empty<string>();
-    public int fontSize { get; private set; }
-    public Material material { get; set; } = new(new Shader { name = "UI/Default Font" });
-    public Font() { }
-    public Font(string name) { this.name = name; }
-    public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new(fontname) { fontNames = new[] { fontname }, fontSize = size };
-    public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new(fontnames.FirstOrDefault() ?? "") { fontNames = fontnames, fontSize = size };
+    public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new() { name = fontnames.FirstOrDefault() ?? "" };
 }
 
 public sealed class Camera : Behaviour
@@ -202,7 +189,6 @@ public sealed class Canvas : Behaviour
     public int sortingOrder { get; set; }
     public bool pixelPerfect { get; set; }
     public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
-    public bool isRootCanvas => rootCanvas == this;
     public Canvas rootCanvas
     {
         get

@@ -6,9 +6,6 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine;
 
-[Flags]
-public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-
 public class Object
 {
     static int s_nextId;
@@ -18,7 +15,6 @@ public class Object
     readonly int m_InstanceID = --s_nextId;
     string m_Name = "";
     public virtual string name { get => m_Name; set => m_Name = value; }
-    public HideFlags hideFlags { get; set; }
 
     public Object() { Live.Add(this); }
 
@@ -60,20 +56,20 @@ public class Object
     public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null);
     public static T Instantiate<T>(T original, Transform? parent) where T : Object => (T)Cloner.Clone(original, parent);
 
-    // Scene objects: components (and GameObjects) in loaded scenes.
-    static IEnumerable<Object> SceneObjects(Type type, bool includeInactive)
+    // Active scene objects (GameObjects and enabled components), oldest first.
+    static IEnumerable<Object> SceneObjects(Type type)
     {
         foreach (var o in Live.OrderBy(o => -o.m_InstanceID).ToArray())
         {
             if (!type.IsInstanceOfType(o)) continue;
             var go = o as GameObject ?? (o as Component)?.gameObject;
             if (go is null) continue;
-            if (!includeInactive && !(go.activeInHierarchy && (o is not Behaviour b || b.enabled))) continue;
+            if (!go.activeInHierarchy || (o is Behaviour b && !b.enabled)) continue;
             yield return o;
         }
     }
-    public static T[] FindObjectsOfType<T>() where T : Object => SceneObjects(typeof(T), false).Cast<T>().ToArray();
-    public static T? FindAnyObjectByType<T>() where T : Object => SceneObjects(typeof(T), false).FirstOrDefault() as T;
+    public static T[] FindObjectsOfType<T>() where T : Object => SceneObjects(typeof(T)).Cast<T>().ToArray();
+    public static T? FindAnyObjectByType<T>() where T : Object => SceneObjects(typeof(T)).FirstOrDefault() as T;
 }
 
 public class Component : Object
@@ -82,29 +78,19 @@ public class Component : Object
     internal bool m_Awoken;
     public GameObject gameObject => m_GameObject;
     public Transform transform => m_GameObject.transform;
-    public string tag { get => gameObject.tag; set => gameObject.tag = value; }
     public override string name { get => m_GameObject?.name ?? ""; set { if (m_GameObject != null) m_GameObject.name = value; } }
 
     public T? GetComponent<T>() => gameObject.GetComponent<T>();
-    public Component? GetComponent(Type type) => gameObject.GetComponent(type);
-    public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
     public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-    public void GetComponents<T>(List<T> results) => gameObject.GetComponents(results);
-    public Component[] GetComponents(Type type) => gameObject.GetComponents(type);
     public T? GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>(false);
     public T? GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>(false);
     public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
-    public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => gameObject.GetComponentsInChildren(includeInactive, results);
-    public void GetComponentsInChildren<T>(List<T> results) => gameObject.GetComponentsInChildren(false, results);
-    public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => gameObject.GetComponentsInChildren(type, includeInactive);
     public T? GetComponentInParent<T>() => gameObject.GetComponentInParent<T>(false);
     public T? GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
     public T[] GetComponentsInParent<T>() => gameObject.GetComponentsInParent<T>(false);
     public T[] GetComponentsInParent<T>(bool includeInactive) => gameObject.GetComponentsInParent<T>(includeInactive);
     public void GetComponentsInParent<T>(bool includeInactive, List<T> results) => gameObject.GetComponentsInParent(includeInactive, results);
-    public Component[] GetComponentsInParent(Type type, bool includeInactive = false) => gameObject.GetComponentsInParent(type, includeInactive);
-    public bool CompareTag(string tag) => gameObject.CompareTag(tag);
 
     internal override void DestroyNow()
     {
@@ -143,7 +129,6 @@ public sealed class GameObject : Object
     internal Scene m_Scene;
     bool m_ActiveSelf = true;
 
-    public GameObject() : this("New Game Object") { }
     public GameObject(string name) : this(name, Array.Empty<Type>()) { }
     public GameObject(string name, params Type[] components)
     {
@@ -159,13 +144,10 @@ public sealed class GameObject : Object
 
     public Transform transform => (Transform)m_Components[0];
     public GameObject gameObject => this;
-    public int layer { get; set; }
-    public string tag { get; set; } = "Untagged";
     public Scene scene { get { var t = transform; while (t.parent != null) t = t.parent; return t.gameObject.m_Scene; } }
     public bool activeSelf => m_ActiveSelf;
     internal bool m_Dying;
     public bool activeInHierarchy => m_ActiveSelf && !m_Dying && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-    public bool CompareTag(string t) => tag == t;
 
     public void SetActive(bool value)
     {
@@ -200,10 +182,7 @@ public sealed class GameObject : Object
 
     public T? GetComponent<T>() { foreach (var c in m_Components) if (c is T t && !c.m_Destroyed) return t; return default; }
     public Component? GetComponent(Type type) { foreach (var c in m_Components) if (type.IsInstanceOfType(c) && !c.m_Destroyed) return c; return null; }
-    public bool TryGetComponent<T>(out T component) { component = GetComponent<T>()!; return component != null; }
     public T[] GetComponents<T>() => m_Components.OfType<T>().ToArray();
-    public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(m_Components.OfType<T>()); }
-    public Component[] GetComponents(Type type) => m_Components.Where(type.IsInstanceOfType).ToArray();
 
     // Depth first, this object first; inactive objects only when asked.
     internal IEnumerable<GameObject> Descendants(bool includeInactive)
@@ -222,14 +201,11 @@ public sealed class GameObject : Object
     public T? GetComponentInChildren<T>(bool includeInactive) => Descendants(includeInactive).SelectMany(g => g.m_Components).OfType<T>().FirstOrDefault();
     public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
     public T[] GetComponentsInChildren<T>(bool includeInactive) => Descendants(includeInactive).SelectMany(g => g.m_Components).OfType<T>().ToArray();
-    public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
-    public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => Descendants(includeInactive).SelectMany(g => g.m_Components).Where(type.IsInstanceOfType).ToArray();
     public T? GetComponentInParent<T>() => GetComponentInParent<T>(false);
     public T? GetComponentInParent<T>(bool includeInactive) => Ancestors(includeInactive).SelectMany(g => g.m_Components).OfType<T>().FirstOrDefault();
     public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
     public T[] GetComponentsInParent<T>(bool includeInactive) => Ancestors(includeInactive).SelectMany(g => g.m_Components).OfType<T>().ToArray();
     public void GetComponentsInParent<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInParent<T>(includeInactive)); }
-    public Component[] GetComponentsInParent(Type type, bool includeInactive = false) => Ancestors(includeInactive).SelectMany(g => g.m_Components).Where(type.IsInstanceOfType).ToArray();
 
     internal override void DestroyNow()
     {

@@ -17,7 +17,6 @@ public class Transform : Component, IEnumerable
     internal Transform() { }
 
     public Transform? parent { get => m_Parent; set => SetParent(value, true); }
-    public Transform root { get { var t = this; while (t.m_Parent != null) t = t.m_Parent; return t; } }
     public int childCount => m_Children.Count;
     public Transform GetChild(int index) => m_Children[index];
     public IEnumerator GetEnumerator() => m_Children.ToArray().GetEnumerator();
