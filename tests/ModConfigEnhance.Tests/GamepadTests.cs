@@ -67,11 +67,45 @@ public class HotkeySignatureOverlapTests
 [Collection("Example host")]
 public class GamepadJobs(ExampleHostFixture host)
 {
+    private string Log => File.ReadAllText(Path.Combine(Path.GetDirectoryName(host.Config)!, "LogOutput.log"));
+
+    [Fact]
+    public void ComboRecordedOnKeybindingsIsSavedAndPressesTheModsKeyInARun()
+    {
+        const string id = "com.example.samplecore/Keys/Toggle key";
+        host.Run("menu main", "click SETTINGS", "click Mod overview", "frames 30", "click Keybindings", "frames 30", "pad dpadDown");
+        var row = UnityEngine.Object.FindObjectsOfType<UnityEngine.RectTransform>().First(r => r.name == "Key_" + id && r.gameObject.activeInHierarchy);
+        // The row's buttons: description, keyboard key, controller combo, …
+        UnityEngine.EventSystems.EventSystem.current.SetSelectedGameObject(row.GetComponentsInChildren<UnityEngine.UI.Button>()[2].gameObject);
+        try
+        {
+            host.Run("pad buttonSouth", "hold leftShoulder", "frames 2", "pad buttonNorth", "release leftShoulder", "hold buttonEast", "wait 1.2", "release buttonEast");
+            Assert.False(GamepadLock.Active);
+            Assert.Equal("leftShoulder>buttonNorth", GamepadCombos.For(id)?.SetKey);
+            Assert.Contains("\"buttonNorth\"", File.ReadAllText(Path.Combine(host.Config, "ModConfigEnhance", "gamepad-combos.json")));
+            var before = Log.Split("Toggle hotkey pressed").Length;
+            host.Run("menu pause", "click RESUME", "hold leftShoulder", "frames 2", "pad buttonNorth", "release leftShoulder");
+            Assert.Equal(before + 1, Log.Split("Toggle hotkey pressed").Length);
+        }
+        finally { GamepadCombos.Clear(id); host.Run("menu main"); }
+    }
+
+    [Fact]
+    public void PadBackLeavesTheOverviewOnlyOnTheSecondPress()
+    {
+        host.Run("menu main", "click SETTINGS", "click Mod overview", "frames 30", "pad buttonEast");
+        Assert.Contains("twice quickly to leave this page", host.Run("dump MCE_BackGuardHint"));
+        Assert.Contains("OverviewModList", host.Run("dump MCE_OverviewPage"));
+        host.Run("pad buttonEast");
+        Assert.Contains("Mod overview", host.Run("dump MainMenuSettingsPage"));
+    }
+
     [Fact]
     public void TextFieldChosenWithPadWaitsForAAndUsesSteamKeyboardOnBigPicture()
     {
         host.OpenModSettings();
         var field = UnityEngine.Object.FindObjectsOfType<TMPro.TMP_InputField>().First(f => f.gameObject.activeInHierarchy);
+        var original = field.text;
         Steamworks.SteamUtils.InBigPicture = true;
         try
         {
@@ -84,6 +118,11 @@ public class GamepadJobs(ExampleHostFixture host)
             Steamworks.SteamUtils.DismissGamepadTextInput("lamp", true);
             Assert.Equal("lamp", field.text);
         }
-        finally { Steamworks.SteamUtils.InBigPicture = false; }
+        finally
+        {
+            Steamworks.SteamUtils.InBigPicture = false;
+            field.text = original;
+            field.onEndEdit?.Invoke(original);
+        }
     }
 }
