@@ -38,7 +38,7 @@ public sealed class ExampleHost
         output.WriteLine("Game folder: " + gameDir);
 
         Paths.SetGameRoot(gameDir);
-        Application.dataPath = Path.Combine(gameDir, "Game_Data");
+        Application.dataPath = Path.Combine(gameDir, "PEAK_Data");
         Application.consoleLogPath = Path.Combine(gameDir, "Player.log");
         OpenGameLog(Application.consoleLogPath);
         Install(withManager, output);
@@ -76,6 +76,7 @@ public sealed class ExampleHost
                 "dclick" => Did(Host.DClick(rest), $"double-clicked \"{rest}\"", $"nothing matches \"{rest}\""),
                 "hover" => Did(Host.Hover(rest), $"hovering \"{rest}\"", $"nothing matches \"{rest}\""),
                 "scroll" => Scroll(rest),
+                "drag" => rest.Split(" -> ") is [var from, var to] ? Did(Host.Drag(from.Trim(), to.Trim()), $"dragged \"{from.Trim()}\" to \"{to.Trim()}\"", $"nothing matches \"{from.Trim()}\" or \"{to.Trim()}\"") : "drag needs FROM -> TO",
                 "type" => Did(Host.Type(rest), $"typed \"{rest}\"", "no input field is focused"),
                 "dump" => Dump(rest),
                 "log" => Log(rest),
@@ -166,7 +167,7 @@ public sealed class ExampleHost
     private sealed record Package(string Area, string Folder, string Name, string Version, string Description,
         string[] Dependencies, params (string From, string To)[] Files);
 
-    // Each package in its own folder with a manifest.json; the DLLs come from this program's output folder.
+    // Each package in its own folder with a manifest.json (one in a category folder, Tools/); the DLLs come from this program's output folder.
     private static void Install(bool withManager, TextWriter output)
     {
         var packages = new List<Package>
@@ -179,7 +180,7 @@ public sealed class ExampleHost
                 ("PEAKLib.dll", "PEAKLib.dll")),
             new("plugins", "Example-SampleCore", "SampleCore", "1.2.0", "Sample mod: options of every kind and a hotkey.", new string[0],
                 ("SampleCore.dll", "SampleCore.dll")),
-            new("plugins", "Example-SampleAddons", "SampleAddons", "1.0.0", "Sample mods: an addon of Sample Core and a toolbox.",
+            new("plugins", "Tools/Example-SampleAddons", "SampleAddons", "1.0.0", "Sample mods: an addon of Sample Core and a toolbox.",
                 new[] { "Example-SampleCore-1.2.0" }, ("SampleAddon.dll", "SampleAddon.dll"), ("SampleTools.dll", "SampleTools.dll")),
             new("plugins", "Example-TimeTheme", "TimeTheme", "1.0.0", "Sample day/night state.", new string[0],
                 ("TimeTheme.dll", "TimeTheme.dll")),
@@ -189,6 +190,8 @@ public sealed class ExampleHost
             new("patchers", "Example-SamplePatcher", "SamplePatcher", "1.0.0", "Sample preloader patcher.", new string[0],
                 ("SamplePatcher.dll", "SamplePatcher.dll")),
             new("core", "", "", "", "", new string[0], ("BepInEx.dll", "BepInEx.dll")),
+            new("../PEAK_Data/Managed", "", "", "", "", new string[0], ("UnityEngine.dll", "UnityEngine.dll"), ("Game.dll", "Game.dll"),
+                (Path.Combine(Path.GetDirectoryName(typeof(object).Assembly.Location)!, "netstandard.dll"), "netstandard.dll")),
         };
         if (withManager)
             packages.Add(new("plugins", "Example-InGameModManager", "InGameModManager", "1.0.0", "Sample In-Game Mod Manager.", new string[0],
@@ -197,7 +200,10 @@ public sealed class ExampleHost
         var json = new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
         foreach (var package in packages)
         {
-            var folder = Path.Combine(Paths.BepInExRootPath, package.Area, package.Folder);
+            var area = Path.Combine(Paths.BepInExRootPath, package.Area);
+            // A package the user moved to another folder is updated where it is now.
+            var folder = (package.Name.Length == 0 ? null : Directory.EnumerateDirectories(area, Path.GetFileName(package.Folder), SearchOption.AllDirectories).FirstOrDefault())
+                ?? Path.Combine(area, package.Folder);
             Directory.CreateDirectory(folder);
             foreach (var (from, to) in package.Files)
             {

@@ -386,8 +386,9 @@ namespace ModConfigEnhance.Overview
                 {
                     row.AssemblyPaths = new List<string>(allPhysical);
                     row.PluginGuids = new List<string>(allGuids);
-                    // The package counts as enabled when any target still has a ".dll" name.
-                    row.TargetEnabled = targets.Any(p => p.EndsWith(".dll", StringComparison.OrdinalIgnoreCase));
+                    // The package counts as enabled when any target still has a ".dll" name; a
+                    // resource pack (no DLL) keeps the state its manifest name gave it.
+                    if (!row.ResourcePack) row.TargetEnabled = targets.Any(p => p.EndsWith(".dll", StringComparison.OrdinalIgnoreCase));
                     // If more than one actionable copy exists for any target, switching would be
                     // ambiguous, so the whole row is locked. The conflict reason takes precedence
                     // over the base-library reason.

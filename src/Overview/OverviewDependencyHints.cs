@@ -152,7 +152,8 @@ internal sealed class OverviewDependencyHints : System.IDisposable
             // skipped, so the first occurrence wins.
             var seen=new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase){labels.Canonical(root)};
             string Group(System.Collections.Generic.List<ComponentRelationshipTree.Row> branch){
-                var group=labels.Mod(branch[0].Id)?.Rule.groupId;if(group!=null)return group;
+                // An ungrouped mod (not a resource pack) is headed "Ungrouped": no group has that key.
+                var mod=labels.Mod(branch[0].Id);if(mod!=null)return mod.Rule.groupId.Length>0||mod.ResourcePack?mod.Rule.groupId:"@ungrouped";
                 return labels.Component(branch[0].Id)!=null?"@infrastructure":"";
             }
             var tree=new GroupTree(_repo.State.groups);

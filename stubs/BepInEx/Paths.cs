@@ -28,6 +28,6 @@ public static class Paths
         PatcherPluginPath = Path.Combine(BepInExRootPath, "patchers");
         BepInExAssemblyDirectory = Path.Combine(BepInExRootPath, "core");
         BepInExAssemblyPath = Path.Combine(BepInExAssemblyDirectory, "BepInEx.dll");
-        ManagedPath = Path.Combine(GameRootPath, "Game_Data", "Managed");
+        ManagedPath = Path.Combine(GameRootPath, "PEAK_Data", "Managed");
     }
 }

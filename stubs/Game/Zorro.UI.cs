@@ -61,6 +61,13 @@ namespace Zorro.UI
             page.OnPageEnter();
             onPageTransition?.Invoke(page);
             page.OnPageEntered();
+            // A menu's first page, or a page entered with the pad, selects its first control when
+            // nothing live is selected, so a pad can go on.
+            var events = UnityEngine.EventSystems.EventSystem.current;
+            bool pad = from == null || (Gamepad.current != null && (Gamepad.current.buttonSouth.wasPressedThisFrame || Gamepad.current.buttonEast.wasPressedThisFrame));
+            if (pad && events != null && (events.currentSelectedGameObject == null || !events.currentSelectedGameObject.activeInHierarchy))
+                foreach (var control in page.GetComponentsInChildren<UnityEngine.UI.Selectable>())
+                    if (control.IsInteractable()) { events.SetSelectedGameObject(control.gameObject); break; }
         }
 
         // Escape or the pad's east button goes back to the parent of a page that has one.

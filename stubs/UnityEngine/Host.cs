@@ -58,6 +58,40 @@ public static class Host
         return Press(target, PointerEventData.InputButton.Left, 2);
     }
 
+    // Presses on the first element, moves the pointer to the second's centre over a few frames and drops there.
+    public static bool Drag(string fromText, string toText)
+    {
+        GameObject from = Find(fromText), to = Find(toText);
+        if (from == null || to == null) return false;
+        var data = Pointer(from, PointerEventData.InputButton.Left);
+        var mouse = Devices.mouse;
+        Set(mouse.leftButton, 1);
+        data.pressPosition = data.position;
+        data.pointerPressRaycast = data.pointerCurrentRaycast;
+        data.pointerPress = ExecuteEvents.ExecuteHierarchy(from, data, ExecuteEvents.pointerDownHandler);
+        var dragged = ExecuteEvents.GetEventHandler<IDragHandler>(from);
+        ExecuteEvents.Execute(dragged, data, ExecuteEvents.initializePotentialDrag);
+        ExecuteEvents.Execute(dragged, data, ExecuteEvents.beginDragHandler);
+        Vector2 start = data.position, end = Center(to);
+        for (int step = 1; step <= 4; step++)
+        {
+            var next = start + (end - start) * (step / 4f);
+            data.delta = next - data.position;
+            data.position = next;
+            mouse.SetNow(mouse.position.x, next.x);
+            mouse.SetNow(mouse.position.y, next.y);
+            data.pointerCurrentRaycast = new RaycastResult { gameObject = step == 4 ? to : from, screenPosition = next };
+            ExecuteEvents.Execute(dragged, data, ExecuteEvents.dragHandler);
+            Frames(1);
+        }
+        ExecuteEvents.ExecuteHierarchy(to, data, ExecuteEvents.dropHandler);
+        Set(mouse.leftButton, 0);
+        ExecuteEvents.Execute(data.pointerPress, data, ExecuteEvents.pointerUpHandler);
+        ExecuteEvents.Execute(dragged, data, ExecuteEvents.endDragHandler);
+        Frames(2);
+        return true;
+    }
+
     // Moves the pointer onto the element (exit/enter as it goes); an empty text moves it off everything.
     public static bool Hover(string text)
     {

@@ -93,7 +93,10 @@ public class GamepadJobs(ExampleHostFixture host)
     [Fact]
     public void PadBackLeavesTheOverviewOnlyOnTheSecondPress()
     {
-        host.Run("menu main", "click SETTINGS", "click Mod overview", "frames 30", "pad buttonEast");
+        host.Run("menu main", "click SETTINGS", "click Mod overview", "frames 30");
+        // A dialog on top (the smart grouping offer) takes the first B.
+        if (host.Run("dump MCE_OverviewPage").Contains("MCE_SmartGrouping")) host.Run("pad buttonEast");
+        host.Run("pad buttonEast");
         Assert.Contains("twice quickly to leave this page", host.Run("dump MCE_BackGuardHint"));
         Assert.Contains("OverviewModList", host.Run("dump MCE_OverviewPage"));
         host.Run("pad buttonEast");

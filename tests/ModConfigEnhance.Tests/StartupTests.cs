@@ -8,11 +8,14 @@ namespace ModConfigEnhance.Tests;
 /// <summary>Job 1: the start. A fresh example process on its own game folder, as a user starts it.</summary>
 public class StartupTests
 {
-    internal static string StartExample(string gameDir, params string[] args)
+    internal static string StartExample(string gameDir, params string[] args) => StartExample(gameDir, args, "quit");
+
+    /// <summary>Runs the commands in a fresh example process on that folder; returns what it printed.</summary>
+    internal static string StartExample(string gameDir, string[] args, params string[] commands)
     {
         var script = Path.Combine(gameDir, "script.txt");
         Directory.CreateDirectory(gameDir);
-        File.WriteAllText(script, "quit\n");
+        File.WriteAllLines(script, commands);
         var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "example.dll"), "--game", gameDir }.Concat(args).Append(script))
             info.ArgumentList.Add(a);

@@ -31,6 +31,8 @@ public static class EngineLoop
         RunCoroutines(false);
         foreach (var b in list) if (b.m_Started && b.isActiveAndEnabled) Messages.Call(b, "LateUpdate");
         Canvas.ForceUpdateCanvases();
+        // A rect that changed size tells the components on its object.
+        foreach (var b in list) if (b.isActiveAndEnabled && b.transform is RectTransform rt && rt.Resized()) Messages.Call(b, "OnRectTransformDimensionsChange");
         RunCoroutines(true);
         var due = PendingDestroy.ToArray();
         PendingDestroy.Clear();

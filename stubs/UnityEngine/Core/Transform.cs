@@ -167,6 +167,16 @@ public sealed class RectTransform : Transform
         GetLocalCorners(corners);
         for (var i = 0; i < 4; i++) corners[i] = TransformPoint(corners[i]);
     }
+    Vector2 m_SeenSize; int m_SeenFrame = -1; bool m_Resized;
+    // Whether the rect is new or its size differs from what the last frame saw (asked once a frame, for every component).
+    internal bool Resized()
+    {
+        if (m_SeenFrame == EngineLoop.FrameCount) return m_Resized;
+        var size = rect.size;
+        m_Resized = m_SeenFrame < 0 || size != m_SeenSize;
+        m_SeenFrame = EngineLoop.FrameCount; m_SeenSize = size;
+        return m_Resized;
+    }
     public void SetSizeWithCurrentAnchors(Axis axis, float size)
     {
         var i = (int)axis; var s = m_SizeDelta;
