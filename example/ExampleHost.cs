@@ -1,6 +1,8 @@
 // The example host's boot and commands: a game folder with the plug-in, PEAKLib and the sample mods
 // installed, the chainloader, the menus, and one command a line driven through UnityEngine.Host.
 using System.Globalization;
+using System.Reflection.Metadata;
+using System.Reflection.PortableExecutable;
 using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
@@ -167,6 +169,19 @@ public sealed class ExampleHost
     private sealed record Package(string Area, string Folder, string Name, string Version, string Description,
         string[] Dependencies, params (string From, string To)[] Files);
 
+    private static (string, string)[] Managed(IEnumerable<string> installed)
+    {
+        var runtime = Path.GetDirectoryName(typeof(object).Assembly.Location)!;
+        var referenced = installed.Select(f => Path.Combine(AppContext.BaseDirectory, f)).Where(File.Exists).SelectMany(f =>
+        {
+            using var pe = new PEReader(File.OpenRead(f));
+            var metadata = pe.GetMetadataReader();
+            return metadata.AssemblyReferences.Select(r => metadata.GetString(metadata.GetAssemblyReference(r).Name) + ".dll").ToList();
+        });
+        return referenced.Distinct().Where(n => File.Exists(Path.Combine(runtime, n))).Select(n => (Path.Combine(runtime, n), n))
+            .Append(("UnityEngine.dll", "UnityEngine.dll")).Append(("Game.dll", "Game.dll")).ToArray();
+    }
+
     // Each package in its own folder with a manifest.json (one in a category folder, Tools/); the DLLs come from this program's output folder.
     private static void Install(bool withManager, TextWriter output)
     {
@@ -178,7 +193,7 @@ public sealed class ExampleHost
                 ("Newtonsoft.Json.dll", "Newtonsoft.Json.dll"), ("Mono.Cecil.dll", "Mono.Cecil.dll")),
             new("plugins", "PEAKModding-PEAKLib", "PEAKLib", "1.0.0", "UI and ModConfig libraries (stand-in).", new string[0],
                 ("PEAKLib.dll", "PEAKLib.dll")),
-            new("plugins", "Example-SampleCore", "SampleCore", "1.2.0", "Sample mod: options of every kind and a hotkey.", new string[0],
+            new("plugins", "Example-SampleCore", "SampleCore", "1.2.0", "Sample mod: options of every kind and a hotkey.", new[] { "PEAKModding-PEAKLib-1.0.0" },
                 ("SampleCore.dll", "SampleCore.dll")),
             new("plugins", "Tools/Example-SampleAddons", "SampleAddons", "1.0.0", "Sample mods: an addon of Sample Core and a toolbox.",
                 new[] { "Example-SampleCore-1.2.0" }, ("SampleAddon.dll", "SampleAddon.dll"), ("SampleTools.dll", "SampleTools.dll")),
@@ -190,12 +205,12 @@ public sealed class ExampleHost
             new("patchers", "Example-SamplePatcher", "SamplePatcher", "1.0.0", "Sample preloader patcher.", new string[0],
                 ("SamplePatcher.dll", "SamplePatcher.dll")),
             new("core", "", "", "", "", new string[0], ("BepInEx.dll", "BepInEx.dll")),
-            new("../PEAK_Data/Managed", "", "", "", "", new string[0], ("UnityEngine.dll", "UnityEngine.dll"), ("Game.dll", "Game.dll"),
-                (Path.Combine(Path.GetDirectoryName(typeof(object).Assembly.Location)!, "netstandard.dll"), "netstandard.dll")),
         };
         if (withManager)
             packages.Add(new("plugins", "Example-InGameModManager", "InGameModManager", "1.0.0", "Sample In-Game Mod Manager.", new string[0],
                 ("ModManager.dll", "ModManager.dll")));
+        // The game's own assemblies: the engine and game stand-ins, and what the installed DLLs take from the runtime.
+        packages.Add(new("../PEAK_Data/Managed", "", "", "", "", new string[0], Managed(packages.SelectMany(p => p.Files.Select(f => f.From)))));
 
         var json = new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
         foreach (var package in packages)

@@ -116,7 +116,7 @@ public class OverviewGroupJobsTests
         Assert.Contains("\"快捷键\"", found);
         Assert.DoesNotContain("\"Action key\"", found);
         Assert.Contains("Action key = E", Config(game, "com.example.sampleaddon.cfg"));
-        Assert.Contains("快捷键 = None", Config(game, "com.example.sampletools.cfg"));
+        Assert.Matches(@"(?m)^快捷键 = \r?$", Config(game, "com.example.sampletools.cfg"));
         var state = Config(game, "ModConfigEnhance/hotkeys.json");
         InOrder(state, "ignoredHotkeyConflicts", "com.example.sampleaddon/Keys/Action key", "com.example.samplecore/Keys/Toggle key", "collapsedHotkeyMods", "com.example.");
 

@@ -21,7 +21,7 @@ public class InputBindingSettingUI : SettingInputUICell
         InputBindingSettingUI ui = rect.gameObject.AddComponent<InputBindingSettingUI>();
         Button key = GameUi.Button(rect, "Key Button Input", "", ui.StartListening);
         GameUi.Place((RectTransform)key.transform, 0f, 0f, 300f, 50f);
-        ui.KeyText = key.GetComponentInChildren<TextMeshProUGUI>();
+        ui.KeyText = key.GetComponentInChildren<TextMeshProUGUI>(true);
         ui.DuplicateWarningText = GameUi.Text(GameUi.Place(GameUi.Rect("Duplicate Warning", rect), 310f, 0f, 170f, 50f), "", 16f);
         ui.DuplicateWarningText.color = new Color(0.95f, 0.4f, 0.3f, 1f);
         return ui;
