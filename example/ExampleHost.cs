@@ -169,6 +169,8 @@ public sealed class ExampleHost
     private sealed record Package(string Area, string Folder, string Name, string Version, string Description,
         string[] Dependencies, params (string From, string To)[] Files);
 
+    // The runtime's assemblies that the installed DLLs reference (netstandard, and System.* for this
+    // host's own builds of Harmony and Json.NET), where the game keeps its own: beside the engine's.
     private static (string, string)[] Managed(IEnumerable<string> installed)
     {
         var runtime = Path.GetDirectoryName(typeof(object).Assembly.Location)!;

@@ -91,16 +91,55 @@ public class GamepadJobs(ExampleHostFixture host)
     }
 
     [Fact]
-    public void PadBackLeavesTheOverviewOnlyOnTheSecondPress()
+    public void PadAloneOpensTheOverviewWalksItsRowsAndLeavesOnlyAfterBTwice()
     {
-        host.Run("menu main", "click SETTINGS", "click Mod overview", "frames 30");
-        // A dialog on top (the smart grouping offer) takes the first B.
-        if (host.Run("dump MCE_OverviewPage").Contains("MCE_SmartGrouping")) host.Run("pad buttonEast");
-        host.Run("pad buttonEast");
-        Assert.Contains("twice quickly to leave this page", host.Run("dump MCE_BackGuardHint"));
-        Assert.Contains("OverviewModList", host.Run("dump MCE_OverviewPage"));
-        host.Run("pad buttonEast");
-        Assert.Contains("Mod overview", host.Run("dump MainMenuSettingsPage"));
+        using var tree = new TempTree();
+        // The smart-grouping offer was answered (it would cover the overview).
+        tree.Write("BepInEx/config/ModConfigEnhance/smart-grouping-offered", "");
+        // SETTINGS, right along the tabs to the overview's entry; then down its tabs, toolbar, search and rows, right onto Sample Addon's name.
+        var parts = StartupTests.StartExample(tree.Root, [], ["menu main", "pad dpadDown", "pad buttonSouth", .. Enumerable.Repeat("pad dpadRight", 4),
+            "pad buttonSouth", "frames 30", .. Enumerable.Repeat("pad dpadDown", 8), "pad dpadRight", "dump MCE_OverviewPage",
+            "pad buttonEast", "dump MCE_OverviewPage", "dump MCE_BackGuardHint", "pad buttonEast", "dump MCE_BackGuardHint",
+            "pad buttonEast", "dump MainMenuSettingsPage", "quit"]).Split("> pad buttonEast");
+        Assert.Contains("\"Sample Addon\" (selected)", parts[0]);
+        // The first B closes the dependency card the selected name opened (a layer), the second shows the hint, the third leaves.
+        Assert.Contains("DependencyCard", parts[0]);
+        Assert.DoesNotContain("DependencyCard", parts[1]);
+        Assert.DoesNotContain("twice quickly to leave this page", parts[1]);
+        Assert.Contains("twice quickly to leave this page", parts[2]);
+        Assert.Contains("\"Mod overview\" (selected)", parts[3]);
+    }
+
+    [Fact]
+    public void CombosStayQuietWhileTypingInTheLogWindowDuringARun()
+    {
+        const string id = "com.example.samplecore/Keys/Toggle key";
+        string[] combo = ["hold leftShoulder", "frames 2", "pad buttonNorth", "release leftShoulder"];
+        int Presses() => Log.Split("Toggle hotkey pressed").Length;
+        GamepadCombos.Set(id, "com.example.samplecore", "Keys", "Toggle key", ["leftShoulder"], "buttonNorth");
+        try
+        {
+            host.Run("menu pause", "click RESUME", "frames 30");
+            if (LogWindow.Current == null) host.Run("key Backquote", "frames 3", "key Backquote", "frames 3");
+            Assert.Contains("focused", host.Run("click Search messages", "dump MCE_Input"));
+            var before = Presses();
+            host.Run(combo);
+            Assert.Equal(before, Presses());
+            host.Run("click Runtime logs");
+            host.Run(combo);
+            Assert.Equal(before + 1, Presses());
+        }
+        finally { GamepadCombos.Clear(id); host.Run("click Close", "menu main"); }
+    }
+
+    [Fact]
+    public void ModPackPresetIsAppliedAtStart()
+    {
+        using var tree = new TempTree();
+        tree.Write("BepInEx/config/ModConfigEnhance/gamepad-combos.pack-sample.json", "{\"items\":[{\"id\":\"com.example.samplecore/Keys/Toggle key\",\"guid\":\"com.example.samplecore\","
+            + "\"section\":\"Keys\",\"key\":\"Toggle key\",\"held\":[\"leftShoulder\"],\"button\":\"buttonNorth\"}]}");
+        StartupTests.StartExample(tree.Root, [], "menu pause", "pad buttonSouth", "hold leftShoulder", "frames 2", "pad buttonNorth", "release leftShoulder", "quit");
+        Assert.Contains("Toggle hotkey pressed", File.ReadAllText(tree.PathOf("BepInEx/LogOutput.log")));
     }
 
     [Fact]
