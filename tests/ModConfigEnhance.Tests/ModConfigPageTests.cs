@@ -100,6 +100,18 @@ public class ModConfigPageJobs(ExampleHostFixture host)
     }
 
     [Fact]
+    public void ASimpleDropdownOpensTheCompactMenu()
+    {
+        host.OpenModSettings("click Sample Core", "click General");
+        var choice = UnityEngine.Object.FindObjectsOfType<TMPro.TMP_Dropdown>().First(d => d.gameObject.activeInHierarchy && d.transform.parent.name == "EnumSetting");
+        UnityEngine.EventSystems.EventSystem.current.SetSelectedGameObject(choice.gameObject);
+        var menu = host.Run("pad buttonSouth", "dump MCE_SettingsDropdown");
+        Assert.Contains("Option_1 [Button] \"✓ Normal\"", menu);
+        Assert.Contains("\"Normal\"", host.Run("pad buttonEast", "dump EnumSetting"));
+        host.Run("menu main");
+    }
+
+    [Fact]
     public void DescriptionPanelShowsTheHoveredOption()
     {
         var panel = host.OpenModSettings("click Sample Core", "click Tuning", "hover Speed multiplier", "dump MCE_DescriptionPanel");
