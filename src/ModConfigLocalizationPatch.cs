@@ -151,6 +151,7 @@ internal static class ModConfigLocalizationPatch
             _toolRow = OverviewUi.Rect("MCE_ToolRow", transform);
             RowButton(_toolRow, "MCE_OpenLanguageFolder", 0f, 195f, () => OverviewListView.OpenFolder(Loc.LanguageDirectory, Notice));
             RowButton(_toolRow, "MCE_OpenExportFolder", 205f, 195f, () => { Directory.CreateDirectory(Loc.ExportDirectory); OverviewListView.OpenFolder(Loc.ExportDirectory, Notice); });
+            Place();
         }
 
         private void LateUpdate()
@@ -162,6 +163,8 @@ internal static class ModConfigLocalizationPatch
         /// <summary>Puts the rows above the mod list (moving the list down when there is no tree sidebar) and shows or hides the tool rows.</summary>
         internal void Place()
         {
+            // Added while the page is hidden, the rows are built when it shows (Awake places them then).
+            if (_exportRow == null) return;
             bool tools = !Plugin.HideLocalizationButtons.Value;
             bool tree = ModConfigTreeLayoutPatch.IsTree(_menu);
             float top = tree ? 224f : 180f;
