@@ -152,11 +152,9 @@ internal static class GamepadSupport
     internal static bool ConsumeTypingBack()
     {
         if (_typingBackFrame == Time.frameCount) return true;
-        var selected = EventSystem.current != null ? EventSystem.current.currentSelectedGameObject : null;
-        var field = selected != null ? selected.GetComponent<TMP_InputField>() : null;
-        bool typing = field != null && field.isFocused;
+        bool typing = TypingGuard.FieldFocusedNow();
         if (!typing && !TypingGuard.Active) return false;
-        if (typing) field.DeactivateInputField();
+        if (typing) EventSystem.current.currentSelectedGameObject.GetComponent<TMP_InputField>().DeactivateInputField();
         TypingGuard.Active = false;
         _typingBackFrame = Time.frameCount;
         return true;

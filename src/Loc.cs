@@ -296,7 +296,8 @@ internal static class Loc
         File.WriteAllText(path, sb.ToString(), new UTF8Encoding(false));
     }
 
-    private static string Escape(string s) => s.Replace("\\", "\\\\").Replace("=", "\\=").Replace("\r", "").Replace("\n", "\\n");
+    /// <summary>A key or value in the language-file form (also used by the text export).</summary>
+    internal static string Escape(string s) => s.Replace("\\", "\\\\").Replace("=", "\\=").Replace("\r", "").Replace("\n", "\\n");
 
     private static string Unescape(string s)
     {

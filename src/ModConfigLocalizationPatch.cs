@@ -84,7 +84,7 @@ internal static class ModConfigLocalizationPatch
     /// </summary>
     internal static string Export(ModSettingsMenu menu, out int count)
     {
-        var excluded = Split(Plugin.ExportExcludedMods.Value);
+        var excluded = ModConfigTreeLayoutPatch.Names(Plugin.ExportExcludedMods.Value);
         var lines = new StringBuilder("# ModConfig Enhance text export: copy lines into a file in the language folder and translate the right side.\n");
         var seen = new HashSet<string>(StringComparer.Ordinal);
         count = 0;
@@ -98,7 +98,7 @@ internal static class ModConfigLocalizationPatch
                 if (property.ConfigBase.SettingType.IsEnum && property.ConfigBase.SettingType != typeof(KeyCode)) texts.AddRange(Enum.GetNames(property.ConfigBase.SettingType));
                 foreach (string text in texts.Where(t => !string.IsNullOrWhiteSpace(t) && seen.Add(t.Trim())))
                 {
-                    lines.Append(Escape(text.Trim())).Append('=').Append(Escape(Loc.TranslateExternal(text.Trim()))).Append('\n');
+                    lines.Append(Loc.Escape(text.Trim())).Append('=').Append(Loc.Escape(Loc.TranslateExternal(text.Trim()))).Append('\n');
                     count++;
                 }
             }
@@ -109,10 +109,6 @@ internal static class ModConfigLocalizationPatch
         File.WriteAllText(path, lines.ToString(), new UTF8Encoding(false));
         return path;
     }
-
-    private static string Escape(string s) => s.Replace("\\", "\\\\").Replace("=", "\\=").Replace("\r", "").Replace("\n", "\\n");
-
-    private static List<string> Split(string value) => (value ?? "").Split('|').Select(p => p.Trim()).Where(p => p.Length > 0).ToList();
 
     /// <summary>The rows above the mod list and the Export ticks of one menu.</summary>
     internal sealed class Rows : MonoBehaviour
@@ -179,7 +175,7 @@ internal static class ModConfigLocalizationPatch
                 if (row.GetSiblingIndex() > next.GetSiblingIndex()) row.SetSiblingIndex(next.GetSiblingIndex());
             if (!tree) OverviewUi.Place((RectTransform)_menu.ModTabController.transform, 60f, top + RowsHeight(_menu), 400f, 960f - top - RowsHeight(_menu));
             // The Export column: one tick at the right end of each mod row; unticked names are remembered.
-            var excluded = Split(Plugin.ExportExcludedMods.Value);
+            var excluded = ModConfigTreeLayoutPatch.Names(Plugin.ExportExcludedMods.Value);
             foreach (GameObject row in _menu.ModTabController.Tabs.Where(t => t != null))
             {
                 Transform tick = row.transform.Find("MCE_Export_" + row.name);
@@ -190,12 +186,7 @@ internal static class ModConfigLocalizationPatch
                     var rect = (RectTransform)box.transform;
                     rect.anchorMin = rect.anchorMax = rect.pivot = new Vector2(1f, 0.5f);
                     rect.anchoredPosition = new Vector2(-8f, 0f);
-                    box.Changed = on =>
-                    {
-                        var list = Split(Plugin.ExportExcludedMods.Value).Where(n => n != name).ToList();
-                        if (!on) list.Add(name);
-                        Plugin.ExportExcludedMods.Value = string.Join("|", list);
-                    };
+                    box.Changed = on => ModConfigTreeLayoutPatch.SetListed(Plugin.ExportExcludedMods, name, !on);
                     tick = box.transform;
                 }
                 tick.gameObject.SetActive(tools);
@@ -225,9 +216,7 @@ internal static class ModConfigLocalizationPatch
 
         private void Choose(string key)
         {
-            Plugin.LanguageFile.Value = key;
-            var result = Loc.Apply(key, false, true);
-            if (!result.Success) Notice(result.Message);
+            if (!OverviewLanguageBridge.Select(key, out var error)) Notice(error);
             // The cells are built again so every label and button takes the new language.
             _menu.ShowSettings();
             Relabel();

@@ -61,7 +61,7 @@ internal static class ModConfigTreeLayoutPatch
     /// </summary>
     internal static List<string> Order(IList<string> rows, string self, string pinned, Plugin.SidebarSortMode mode)
     {
-        var pins = new HashSet<string>((pinned ?? "").Split('|').Select(p => p.Trim()).Where(p => p.Length > 0), StringComparer.Ordinal);
+        var pins = new HashSet<string>(Names(pinned), StringComparer.Ordinal);
         IEnumerable<string> sorted = mode switch
         {
             Plugin.SidebarSortMode.LoadReversed => rows.Reverse(),
@@ -70,6 +70,17 @@ internal static class ModConfigTreeLayoutPatch
             _ => rows,
         };
         return sorted.OrderBy(r => r == self ? 0 : pins.Contains(r) ? 1 : 2).ToList();
+    }
+
+    /// <summary>The names of a "|"-separated list option (PinnedMods, ExportExcludedMods), trimmed, blanks dropped.</summary>
+    internal static List<string> Names(string? value) => (value ?? "").Split('|').Select(p => p.Trim()).Where(p => p.Length > 0).ToList();
+
+    /// <summary>Puts name into the list option, or takes it out.</summary>
+    internal static void SetListed(ConfigEntry<string> option, string name, bool listed)
+    {
+        List<string> names = Names(option.Value).Where(n => n != name).ToList();
+        if (listed) names.Add(name);
+        option.Value = string.Join("|", names);
     }
 
     /// <summary>True when the menu is laid out as a tree.</summary>
@@ -265,21 +276,17 @@ internal static class ModConfigTreeLayoutPatch
                 return;
             }
             if (row.transform.Find("MCE_Pin_" + row.name) != null) return;
-            bool pinned = Pins().Contains(row.name);
+            bool pinned = Names(Plugin.PinnedMods.Value).Contains(row.name);
             ModConfigSidebarWidgets.CheckBox box = ModConfigSidebarWidgets.MakeCheckBox("MCE_Pin_" + row.name, row.transform, new Vector2(8f, 0f), pinned);
             string name = row.name;
             box.Changed = on =>
             {
-                List<string> pins = Pins().Where(p => p != name).ToList();
-                if (on) pins.Add(name);
-                Plugin.PinnedMods.Value = string.Join("|", pins);
+                SetListed(Plugin.PinnedMods, name, on);
                 row.GetComponentInParent<Sidebar>()?.Layout();
             };
         }
 
         private static List<string> SortLabels() => new() { Loc.T("Default order", "默认顺序", "預設順序"), Loc.T("Load order", "加载顺序", "載入順序"),
             Loc.T("Name A–Z", "名称 A–Z", "名稱 A–Z"), Loc.T("Name Z–A", "名称 Z–A", "名稱 Z–A") };
-
-        private static List<string> Pins() => (Plugin.PinnedMods.Value ?? "").Split('|').Select(p => p.Trim()).Where(p => p.Length > 0).ToList();
     }
 }
