@@ -363,7 +363,7 @@ public class LayoutRebuilder
 // The canvas update of the stand-in: pending layouts, then dirty meshes, once a frame.
 internal static class CanvasUpdateLoop
 {
-    static CanvasUpdateLoop() { EngineLoop.AfterFrame += Run; Canvas.willRenderCanvases += Run; }
+    static CanvasUpdateLoop() { Canvas.willRenderCanvases += Run; }
     internal static void Ensure() { }
 
     internal static void Run()
