@@ -41,6 +41,8 @@ internal static class ModConfigDescriptionPanel
         panel.Details = Line(rect, 106f, 26f, 16f);
         panel.Details.color = OverviewUi.Muted;
         panel.Clear();
+        // A language or theme switch shows the panel's content again in the new texts and colours.
+        OverviewMaintenance.RegisterEvent(panel, () => panel.Again?.Invoke());
         return panel;
     }
 
@@ -61,19 +63,27 @@ internal static class ModConfigDescriptionPanel
     internal sealed class Panel : MonoBehaviour
     {
         internal TextMeshProUGUI Title = null!, Body = null!, Details = null!;
+        internal Action? Again;
 
         private void OnEnable() => Current = this;
         private void OnDisable() { if (Current == this) Current = null; }
 
-        internal void Clear() => Set(Loc.T("Description", "说明", "說明"),
-            Loc.T("Point at an option to see what it does.", "指向一个选项即可看到它的说明。", "指向一個選項即可看到它的說明。"), "", false);
+        internal void Clear()
+        {
+            Again = Clear;
+            Set(Loc.T("Description", "说明", "說明"), Loc.T("Point at an option to see what it does.", "指向一个选项即可看到它的说明。", "指向一個選項即可看到它的說明。"), "", false);
+        }
 
         /// <summary>Shows a notice (a conflict explanation, a result) in place of the description.</summary>
         internal void ShowNotice(string text, bool attention)
-            => Set(attention ? Loc.T("Note", "注意", "注意") : Loc.T("Info", "提示", "提示"), text ?? "", "", attention);
+        {
+            Again = () => ShowNotice(text, attention);
+            Set(attention ? Loc.T("Note", "注意", "注意") : Loc.T("Info", "提示", "提示"), text ?? "", "", attention);
+        }
 
         internal void Show(IBepInExProperty property)
         {
+            Again = () => Show(property);
             ConfigEntryBase entry = property.ConfigBase;
             string description = FormatDescription(entry);
             Set(Loc.TranslateExternal(property.GetDisplayName()),

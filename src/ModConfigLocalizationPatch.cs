@@ -148,6 +148,7 @@ internal static class ModConfigLocalizationPatch
             RowButton(_toolRow, "MCE_OpenLanguageFolder", 0f, 195f, () => OverviewListView.OpenFolder(Loc.LanguageDirectory, Notice));
             RowButton(_toolRow, "MCE_OpenExportFolder", 205f, 195f, () => { Directory.CreateDirectory(Loc.ExportDirectory); OverviewListView.OpenFolder(Loc.ExportDirectory, Notice); });
             Place();
+            Relabel();
         }
 
         private void LateUpdate()
@@ -159,7 +160,7 @@ internal static class ModConfigLocalizationPatch
         /// <summary>Puts the rows above the mod list (moving the list down when there is no tree sidebar) and shows or hides the tool rows.</summary>
         internal void Place()
         {
-            // Added while the page is hidden, the rows are built when it shows (Awake places them then).
+            // Added while the page is hidden, the rows are built when it shows (Awake places and labels them then).
             if (_exportRow == null) return;
             bool tools = !Plugin.HideLocalizationButtons.Value;
             bool tree = ModConfigTreeLayoutPatch.IsTree(_menu);
@@ -196,6 +197,7 @@ internal static class ModConfigLocalizationPatch
         /// <summary>ModConfig's own labels and this plug-in's row labels in the current UI language.</summary>
         internal void Relabel()
         {
+            if (_exportRow == null) return;
             TMP_Dropdown filter = _menu.FilterDropdown.Dropdown;
             for (int i = 0; i < filter.options.Count && i < _filterOriginal.Count; i++) filter.options[i].text = FilterLabel(_filterOriginal[i]);
             filter.RefreshShownValue();

@@ -44,6 +44,8 @@ internal static class ModConfigTreeLayoutPatch
                 prefix: new HarmonyMethod(self, nameof(BeforeSections)), postfix: new HarmonyMethod(self, nameof(AfterSections)));
             harmony.Patch(AccessTools.Method(menu, nameof(ModSettingsMenu.ShowSettings)), postfix: new HarmonyMethod(self, nameof(AfterCells)));
             harmony.Patch(AccessTools.Method(typeof(InputBindingSettingUI), nameof(InputBindingSettingUI.RecomputeDuplicates)), postfix: new HarmonyMethod(self, nameof(AfterDuplicates)));
+            harmony.Patch(AccessTools.Method(typeof(SettingCellExtras.CellExtras), nameof(SettingCellExtras.CellExtras.JumpToConflict)),
+                prefix: new HarmonyMethod(self, nameof(BeforeJump)), finalizer: new HarmonyMethod(self, nameof(AfterJump)));
             ModConfigCompactDropdown.Install(harmony);
             State = "installed";
         }
@@ -94,11 +96,16 @@ internal static class ModConfigTreeLayoutPatch
 
     private static void AfterRefresh(ModSettingsMenu __instance) => __instance.GetComponent<Sidebar>()?.Layout();
 
-    // A newly chosen mod opens at the section last open in it.
+    // True while a conflict badge opens the other mod: its option may be in any section.
+    private static bool _jumping;
+    private static void BeforeJump() => _jumping = true;
+    private static void AfterJump() => _jumping = false;
+
+    // A newly chosen mod opens at the section last open in it (not when a conflict jump opens it).
     private static void BeforeSections(ModSettingsMenu __instance)
     {
         Sidebar? sidebar = __instance.GetComponent<Sidebar>();
-        if (sidebar != null && sidebar.LastMod != __instance.selectedMod && __instance.selectedSection.Length == 0
+        if (sidebar != null && !_jumping && sidebar.LastMod != __instance.selectedMod && __instance.selectedSection.Length == 0
             && SectionMemory.TryGetValue(__instance.selectedMod, out var section))
             __instance.selectedSection = section;
         if (sidebar != null) sidebar.LastMod = __instance.selectedMod;
@@ -180,7 +187,7 @@ internal static class ModConfigTreeLayoutPatch
         internal string? LastMod;
         private ModSettingsMenu _menu = null!;
         private TMP_Dropdown? _sort;
-        private int _epoch = -1;
+        private int _epoch = -1, _language = -1;
         private float _rows = -1f;
 
         private void Awake()
@@ -206,9 +213,9 @@ internal static class ModConfigTreeLayoutPatch
         private void LateUpdate()
         {
             // A theme change (or TimeTheme's day/night) recolours the page; the localization rows
-            // showing or hiding moves the list.
+            // showing or hiding moves the list; a language switch relabels the sort dropdown.
             if (_epoch != ModConfigLook.Epoch) { _epoch = ModConfigLook.Epoch; ModConfigLook.ApplyMain(transform); ModConfigLook.ApplyOptions(_menu.Content); }
-            if (_rows != ModConfigLocalizationPatch.RowsHeight(_menu)) Layout();
+            if (_rows != ModConfigLocalizationPatch.RowsHeight(_menu) || _language != Loc.TranslationRevision) Layout();
         }
 
         internal void Layout()
@@ -222,6 +229,7 @@ internal static class ModConfigTreeLayoutPatch
             List<string> labels = SortLabels();
             for (int i = 0; i < labels.Count && i < _sort.options.Count; i++) _sort.options[i].text = labels[i];
             _sort.RefreshShownValue();
+            _language = Loc.TranslationRevision;
             RectTransform list = (RectTransform)_menu.ModTabController.transform;
             OverviewUi.Place(list, SidebarX, top + 50f, SidebarWidth, ListBottom - top - 50f);
             if (_sort.transform.GetSiblingIndex() > list.GetSiblingIndex()) _sort.transform.SetSiblingIndex(list.GetSiblingIndex());

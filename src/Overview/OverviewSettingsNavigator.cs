@@ -431,13 +431,15 @@ internal static class OverviewSettingsNavigator
         if (menu == null) return false;
         var page = menu.MainPage;
         if (page.GetComponentsInChildren<Button>(true).Any(b => b != null && b.name == "JumpHotkeysHit")) return true;
-        var jump = OverviewUi.Button(page.transform, Loc.T("Keybindings", "快捷键", "快捷鍵"),
-            () => OverviewController.OpenHotkeys(page), 150, 36, UiActionRole.Overview);
+        static string Label() => Loc.T("Keybindings", "快捷键", "快捷鍵");
+        var jump = OverviewUi.Button(page.transform, Label(), () => OverviewController.OpenHotkeys(page), 150, 36, UiActionRole.Overview);
         jump.gameObject.name = "JumpHotkeysHit";
         // Top-right corner of the page, clear of ModConfig's own title and back button.
         var rect = (RectTransform)jump.transform;
         rect.anchorMin = rect.anchorMax = rect.pivot = Vector2.one;
         rect.anchoredPosition = new Vector2(-40, -40);
+        // The label follows a language switch.
+        OverviewMaintenance.RegisterEvent(jump, () => OverviewUi.SetText(rect, Label()));
         return true;
     }
 

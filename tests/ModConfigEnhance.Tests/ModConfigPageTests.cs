@@ -112,6 +112,14 @@ public class ModConfigPageJobs(ExampleHostFixture host)
     }
 
     [Fact]
+    public void ConflictJumpShowsTheOptionPastARememberedSection()
+    {
+        var page = host.OpenModSettings("click Sample Core", "click General", "click Sample Addon", "click MCE_KeyConflict", "frames 40", "dump ModSettingsPage");
+        Assert.Contains("\"Toggle key\"", page);
+        Assert.Contains("InputBindingSetting (selected)", page);
+    }
+
+    [Fact]
     public void DescriptionPanelShowsTheHoveredOption()
     {
         var panel = host.OpenModSettings("click Sample Core", "click Tuning", "hover Speed multiplier", "dump MCE_DescriptionPanel");
@@ -165,6 +173,7 @@ public class ModConfigPageJobs(ExampleHostFixture host)
             Plugin.ColourTheme.Value = ModConfigLook.ThemeMode.Purple;
             host.Run("frames 2");
             Assert.Equal(ModConfigLook.BoxOf(true).b, Background().color.b, 2);
+            Assert.Equal(Overview.OverviewUi.Ivory, ModConfigDescriptionPanel.Current!.Body.color);
             Plugin.ColourTheme.Value = ModConfigLook.ThemeMode.PurpleAtNight;
             host.Run("frames 2");
             Assert.Equal(ModConfigLook.BoxOf(false).b, Background().color.b, 2);
