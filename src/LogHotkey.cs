@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using HarmonyLib;
 using ModConfigEnhance.Overview;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.UI;
+using Zorro.UI;
 
 namespace ModConfigEnhance;
 
@@ -11,6 +13,7 @@ namespace ModConfigEnhance;
 internal static class LogHotkey
 {
     private static readonly LogHotkeyTap Tap = new();
+    private static int _backFrame = -1;
 
     internal static void Install(Harmony harmony)
     {
@@ -27,6 +30,21 @@ internal static class LogHotkey
         scaler.matchWidthOrHeight = 1f;
         host.AddComponent<GraphicRaycaster>();
         host.AddComponent<Driver>();
+        // The page under the window does not also go back on the press that closed a layer.
+        harmony.Patch(AccessTools.Method(typeof(UIPageHandler), "Update"), prefix: new HarmonyMethod(typeof(LogHotkey), nameof(PageBackPrefix)));
+    }
+
+    private static bool PageBackPrefix() => !Back();
+
+    /// <summary>Escape or pad B closes the top layer of a window hosted here, once a frame, as the overview's Back does.</summary>
+    private static bool Back()
+    {
+        if (_backFrame == Time.frameCount) return true;
+        if (LogWindow.Current == null || OverviewUi.ModalParent == null || OverviewUi.ModalParent.GetComponent<Driver>() == null
+            || !(Keyboard.current?.escapeKey.wasPressedThisFrame == true || Gamepad.current?.buttonEast.wasPressedThisFrame == true)) return false;
+        _backFrame = Time.frameCount;
+        OverviewUi.TryCloseTopModal();
+        return true;
     }
 
     private sealed class Driver : MonoBehaviour
@@ -35,6 +53,7 @@ internal static class LogHotkey
         {
             // The host is given back once the window it held has closed.
             if (OverviewUi.ModalParent == transform && LogWindow.Current == null) OverviewUi.ModalParent = null;
+            if (Back()) return;
             if (!Plugin.LogHotkeyEnabled.Value || !Input.GetKeyDown(Plugin.LogHotkeyKey.Value)
                 || TypingGuard.Active || TypingGuard.FieldFocusedNow()
                 || !Tap.Press(Time.unscaledTime, Plugin.LogHotkeyInterval.Value)) return;

@@ -138,6 +138,19 @@ public class DiagnosticsJobs(ExampleHostFixture host)
     }
 
     [Fact]
+    public void BackOutsideTheOverviewClosesOneLayerAPressAndLeavesTheMenu()
+    {
+        OpenFresh();
+        host.Run("click Export…", "frames 3", "key Escape", "frames 3");
+        Assert.Contains("nothing matches", host.Run("dump LogExportOptions"));
+        Assert.NotNull(LogWindow.Current);
+        // Pad B leaves on the second quick press, as inside the overview; a key hands the host back to the keyboard.
+        host.Run("pad buttonEast", "frames 3", "pad buttonEast", "frames 3");
+        Assert.Null(LogWindow.Current);
+        Assert.Contains("PLAY", host.Run("key Escape", "dump MainMenuMainPage"));
+    }
+
+    [Fact]
     public void Job19_WindowListsFiltersSearchesMergesAndPinsAndShowsItsOwnRecords()
     {
         host.Run("log Info Jobs19 plain note", "log Info Jobs19 plain note", "log Warning Jobs19 careful",
