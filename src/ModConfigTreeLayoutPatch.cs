@@ -135,7 +135,12 @@ internal static class ModConfigTreeLayoutPatch
         IBepInExProperty? property = SettingCellExtras.Property(cell);
         if (property == null) return;
         SettingCellExtras.Apply(cell);
-        foreach (Slider slider in cell.GetComponentsInChildren<Slider>(true)) SliderLook.Apply(slider);
+        foreach (Slider slider in cell.GetComponentsInChildren<Slider>(true))
+        {
+            SliderLook.Apply(slider);
+            // The pad's gate (A engages the slider) and focus frame, scrolling the cell into view.
+            GamepadSupport.MarkSelectable(slider.gameObject, cell.GetComponentInParent<ScrollRect>(), cell.transform);
+        }
         if (Plugin.EnableDescriptionPanel.Value) ModConfigDescriptionPanel.Attach(cell);
 
         SettingInputUICell ui = cell.m_settingsContentParent.GetComponentInChildren<SettingInputUICell>(true);

@@ -137,7 +137,6 @@ namespace ModConfigEnhance
                     go.SetActive(false);
                 }
                 slider.gameObject.AddComponent<KnobRing>().Ring = ring.gameObject;
-                slider.gameObject.AddComponent<GamepadSupport.SliderGate>();
             }
 
             // Only when the track is a direct child of the slider do the fill and handle areas

@@ -52,13 +52,29 @@ public static class GameUi
         return button;
     }
 
+    // The engine's default slider: a Background, a "Fill Area" holding "Fill" and a "Handle Slide
+    // Area" holding a 20-wide "Handle"; the areas are inset by 10 so the handle's centre stays on the track.
     public static Slider Slider(Transform parent, float x, float width)
     {
         RectTransform rect = Place(Rect("Slider", parent), x, 10f, width, 30f);
         Slider slider = rect.gameObject.AddComponent<Slider>();
-        slider.fillRect = Image(rect, "Fill", Peak.UI.SettingsMenu.SettingsColors.TextDefaultColor).rectTransform;
-        slider.handleRect = Place(Image(rect, "Handle", Color.white, false).rectTransform, 0f, 0f, 20f, 30f);
+        Stretch(Image(rect, "Background", Peak.UI.SettingsMenu.SettingsColors.BoxColor).rectTransform, 0f, 0.25f);
+        slider.fillRect = Image(Stretch(Rect("Fill Area", rect), 10f, 0.25f), "Fill", Peak.UI.SettingsMenu.SettingsColors.TextDefaultColor).rectTransform;
+        Image handle = Image(Stretch(Rect("Handle Slide Area", rect), 10f, 0f), "Handle", Color.white);
+        handle.rectTransform.sizeDelta = new Vector2(20f, 0f);
+        slider.targetGraphic = handle;
+        slider.handleRect = handle.rectTransform;
         return slider;
+    }
+
+    // Spans the parent's width less inset at each end, and its height less the fraction margin at top and bottom.
+    private static RectTransform Stretch(RectTransform rect, float inset, float margin)
+    {
+        rect.anchorMin = new Vector2(0f, margin);
+        rect.anchorMax = new Vector2(1f, 1f - margin);
+        rect.offsetMin = new Vector2(inset, 0f);
+        rect.offsetMax = new Vector2(-inset, 0f);
+        return rect;
     }
 
     public static TMP_InputField InputField(Transform parent, float x, float width)

@@ -76,8 +76,10 @@ namespace PEAKLib.UI.Elements
         public Button Button;
         public Image Panel, BorderTop, BorderBottom;
         public TextMeshProUGUI Text;
+        private static RuntimeAnimatorController _controller;
 
-        // Panel, a border line above and below, and the label.
+        // Panel, a border line above and below, and the label; animated like the game's menu button
+        // (Animation transition, an Animator with the button's controller).
         internal static PeakMenuButton Build(string objectName, string label)
         {
             RectTransform rect = GameUi.Rect(objectName, null);
@@ -94,8 +96,15 @@ namespace PEAKLib.UI.Elements
             }
             element.Text = GameUi.Text(rect, label, 28f);
             element.Text.alignment = TextAlignmentOptions.Center;
+            rect.gameObject.AddComponent<Animator>().runtimeAnimatorController = _controller ??= new RuntimeAnimatorController { name = "MainMenuButton" };
             element.Button = rect.gameObject.AddComponent<Button>();
             element.Button.targetGraphic = element.Panel;
+            element.Button.transition = Selectable.Transition.Animation;
+            element.Button.animationTriggers = new AnimationTriggers
+            {
+                normalTrigger = "Normal", highlightedTrigger = "Highlighted", pressedTrigger = "Pressed",
+                selectedTrigger = "Selected", disabledTrigger = "Disabled"
+            };
             return element;
         }
 

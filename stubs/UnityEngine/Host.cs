@@ -392,12 +392,13 @@ public static class Host
                 state.Add("value " + dropdown.value);
                 break;
             case Toggle toggle: kind = "Toggle"; text = Label(go, used); state.Add(toggle.isOn ? "on" : "off"); break;
-            case Slider slider: kind = "Slider"; state.Add("value " + slider.value.ToString("0.###")); break;
+            case Slider slider: kind = "Slider"; state.Add("value " + slider.value.ToString("0.###")); state.Add(Span(go, "x ") + Span(go.transform.parent?.gameObject, " in row ")); state.Add(Look(slider.handleRect, "handle")); break;
             case Scrollbar scrollbar: kind = "Scrollbar"; state.Add("value " + scrollbar.value.ToString("0.##")); break;
             case Button: kind = "Button"; text = Label(go, used); break;
             case not null: kind = selectable.GetType().Name; text = Label(go, used); break;
         }
         if (selectable != null && !selectable.IsInteractable()) state.Add("not interactable");
+        if (go.GetComponent<Animator>() is { enabled: false, runtimeAnimatorController: not null }) state.Add("animator off");
         if (kind == null && go.GetComponent<ScrollRect>() is { } scroll)
         {
             kind = "ScrollRect";
@@ -416,6 +417,24 @@ public static class Host
         if (!string.IsNullOrEmpty(text)) line.Append(" \"").Append(Clean(text)).Append('"');
         if (state.Count > 0) line.Append(" (").Append(string.Join(", ", state)).Append(')');
         return line.ToString();
+    }
+
+    // An element's left and right screen edges, after the prefix ("" when it has no rect).
+    private static string Span(GameObject? go, string prefix)
+    {
+        if (go == null || go.transform is not RectTransform rect) return "";
+        var corners = new Vector3[4];
+        rect.GetWorldCorners(corners);
+        return prefix + corners[0].x.ToString("0") + ".." + corners[2].x.ToString("0");
+    }
+
+    // The colours (hex, alpha when not opaque) of the shown images on and in a part, after its name.
+    private static string Look(RectTransform? part, string name)
+    {
+        if (part == null || !part.gameObject.activeInHierarchy) return name + " none";
+        var colours = part.GetComponentsInChildren<Image>().Where(i => i.enabled && i.color.a > 0f)
+            .Select(i => i.color.a < 1f ? ColorUtility.ToHtmlStringRGBA(i.color) : ColorUtility.ToHtmlStringRGB(i.color));
+        return name + " " + string.Join(" ", colours);
     }
 
     // The texts inside a control (not inside a nested control), joined; they are then not listed on their own.

@@ -1,3 +1,4 @@
+using BepInEx.Bootstrap;
 using ModConfigEnhance.Overview;
 using Xunit;
 
@@ -108,6 +109,54 @@ public class GamepadJobs(ExampleHostFixture host)
         Assert.DoesNotContain("twice quickly to leave this page", parts[1]);
         Assert.Contains("twice quickly to leave this page", parts[2]);
         Assert.Contains("\"Mod overview\" (selected)", parts[3]);
+    }
+
+    [Fact]
+    public void PadReachesAFloatSliderAEngagesItLeftRightStepItIntoTheCfgAndBLetsGo()
+    {
+        using var tree = new TempTree();
+        // SETTINGS, along the tabs and down to MOD SETTINGS; down to the plug-in's row, right into its options, down to "Double-tap interval".
+        var parts = StartupTests.StartExample(tree.Root, [], ["menu main", "pad dpadDown", "pad buttonSouth", .. Enumerable.Repeat("pad dpadRight", 4), "pad dpadDown",
+            "pad buttonSouth", "frames 30", .. Enumerable.Repeat("pad dpadDown", 5), "pad dpadRight", "pad dpadRight", .. Enumerable.Repeat("pad dpadDown", 4),
+            "dump FloatSetting", "pad buttonSouth", "dump FloatSetting", "pad dpadRight", "pad dpadRight", "pad dpadLeft", "dump FloatSetting",
+            "pad buttonEast", "dump ModSettingsPage", "quit"]).Split("> dump ");
+        const string orange = "FA9E40"; // KnobRing's Adjusting colour
+        Assert.Contains("Slider [Slider] (value 0.35,", parts[1]);
+        Assert.Contains("selected)", parts[1]);
+        Assert.DoesNotContain(orange, parts[1]);
+        var span = System.Text.RegularExpressions.Regex.Match(parts[1], @"x (\d+)\.\.(\d+) in row (\d+)\.\.(\d+)").Groups;
+        Assert.InRange(int.Parse(span[1].Value), int.Parse(span[3].Value), int.Parse(span[2].Value) - 100);
+        Assert.InRange(int.Parse(span[2].Value), int.Parse(span[1].Value) + 100, int.Parse(span[4].Value));
+        Assert.Contains(orange, parts[2]);
+        // Steps of a tenth of the 0.15–1 range: two right, one left.
+        Assert.Contains("Slider [Slider] (value 0.435,", parts[3]);
+        Assert.Contains("Double-tap interval = 0.43", File.ReadAllText(tree.PathOf("BepInEx/config/com.ixlavik.modconfigenhance.cfg")));
+        // B let go of the slider and stayed on the page.
+        Assert.Contains("Slider [Slider] (value 0.435,", parts[4]);
+        Assert.DoesNotContain(orange, parts[4]);
+    }
+
+    [Fact]
+    public void IdleOverviewButtonRestsAfterItsNormalClipWakesWhenHoveredOrSelectedAndStaysOnWithTheOptionOff()
+    {
+        // The Mod list's Refresh button, dumped after the steps.
+        string Refresh(params string[] steps) => host.Run([.. steps, "dump UI_MainMenuButton_Refresh"]);
+        var events = UnityEngine.EventSystems.EventSystem.current;
+        Assert.True(Chainloader.PluginInfos[Plugin.PluginGuid].Instance!.Config.TryGetEntry<bool>("4. Mod overview", "Rest idle button animations", out var rest));
+        try
+        {
+            Assert.Contains("(animator off)", Refresh("menu main", "click SETTINGS", "click Mod overview", "wait 1", "click Mod list", "wait 1"));
+            Assert.DoesNotContain("animator off", Refresh("hover UI_MainMenuButton_Refresh", "wait 1"));
+            Assert.Contains("(animator off)", Refresh("hover", "wait 1"));
+            events.SetSelectedGameObject(UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Button>().First(b => b.name == "UI_MainMenuButton_Refresh" && b.gameObject.activeInHierarchy).gameObject);
+            Assert.DoesNotContain("animator off", Refresh("wait 1"));
+            events.SetSelectedGameObject(null);
+            Assert.Contains("(animator off)", Refresh("wait 1"));
+            rest.Value = false;
+            Assert.DoesNotContain("animator off", Refresh("wait 1"));
+            Assert.DoesNotContain("animator off", Refresh("hover UI_MainMenuButton_Refresh", "hover", "wait 3"));
+        }
+        finally { rest.Value = true; host.Run("menu main"); }
     }
 
     [Fact]

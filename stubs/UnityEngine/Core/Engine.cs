@@ -219,6 +219,7 @@ public sealed class CanvasRenderer : Component
     public void SetAlpha(float alpha) => m_Color.a = alpha;
 }
 
+// A controller whose states are named after the triggers that enter them; "Normal" is the default state.
 public class RuntimeAnimatorController : Object { }
 
 public struct AnimatorStateInfo
@@ -228,10 +229,13 @@ public struct AnimatorStateInfo
     public bool loop;
 }
 
-// One layer holding one state that plays once in a quarter second, from when the animator is made.
+// One layer; each state plays its clip once in a quarter second. The default state is entered when
+// the animator is made, and a trigger enters the state of its name, its time running from then.
 public sealed class Animator : Behaviour
 {
-    readonly float m_EnteredAt = Time.unscaledTime;
+    const float ClipLength = 0.25f;
+    int m_State = Hash("Normal");
+    float m_EnteredAt = Time.unscaledTime;
     public RuntimeAnimatorController? runtimeAnimatorController { get; set; }
     public bool keepAnimatorStateOnDisable { get; set; }
     public bool writeDefaultValuesOnDisable { get; set; }
@@ -240,7 +244,22 @@ public sealed class Animator : Behaviour
     public int layerCount => runtimeAnimatorController != null ? 1 : 0;
     public bool IsInTransition(int layerIndex) => false;
     public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
-        => new() { fullPathHash = 1, speed = 1f, normalizedTime = (Time.unscaledTime - m_EnteredAt) * speed / 0.25f };
+        => new() { fullPathHash = m_State, speed = 1f, normalizedTime = (Time.unscaledTime - m_EnteredAt) * speed / ClipLength };
+
+    public void SetTrigger(string name)
+    {
+        if (runtimeAnimatorController == null) return;
+        m_State = Hash(name);
+        m_EnteredAt = Time.unscaledTime;
+    }
+
+    // A state's hash from its name, the same in every run.
+    static int Hash(string name)
+    {
+        int hash = 17;
+        foreach (char c in name) hash = unchecked(hash * 31 + c);
+        return hash;
+    }
 }
 
 public class ScriptableObject : Object

@@ -1,4 +1,4 @@
-// Stand-in for Unity's UnityEngine.UI selectables: Selectable, Navigation, ColorBlock, Button, Toggle, ToggleGroup.
+// Stand-in for Unity's UnityEngine.UI selectables: Selectable, Navigation, ColorBlock, AnimationTriggers, Button, Toggle, ToggleGroup.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -44,6 +44,13 @@ public struct ColorBlock : IEquatable<ColorBlock>
     public bool Equals(ColorBlock other) => normalColor == other.normalColor && highlightedColor == other.highlightedColor && pressedColor == other.pressedColor && selectedColor == other.selectedColor && disabledColor == other.disabledColor && colorMultiplier == other.colorMultiplier && fadeDuration == other.fadeDuration;
 }
 
+// The trigger that each selection state fires on the selectable's Animator (Animation transition).
+public class AnimationTriggers
+{
+    public string normalTrigger = "Normal", highlightedTrigger = "Highlighted", pressedTrigger = "Pressed",
+        selectedTrigger = "Selected", disabledTrigger = "Disabled";
+}
+
 public class Selectable : UIBehaviour, IMoveHandler, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
 {
     public enum Transition { None, ColorTint, SpriteSwap, Animation }
@@ -56,11 +63,13 @@ public class Selectable : UIBehaviour, IMoveHandler, IPointerDownHandler, IPoint
     [SerializeField] public ColorBlock m_Colors = ColorBlock.defaultColorBlock;
     [SerializeField] public bool m_Interactable = true;
     [SerializeField] public Graphic m_TargetGraphic;
+    [SerializeField] public AnimationTriggers m_AnimationTriggers = new();
 
     public Navigation navigation { get => m_Navigation; set => m_Navigation = value; }
     public Transition transition { get => m_Transition; set { m_Transition = value; OnSetProperty(); } }
     public ColorBlock colors { get => m_Colors; set { m_Colors = value; OnSetProperty(); } }
     public Graphic targetGraphic { get => m_TargetGraphic; set { m_TargetGraphic = value; OnSetProperty(); } }
+    public AnimationTriggers animationTriggers { get => m_AnimationTriggers; set { m_AnimationTriggers = value; OnSetProperty(); } }
     public bool interactable
     {
         get => m_Interactable;
@@ -132,20 +141,33 @@ public class Selectable : UIBehaviour, IMoveHandler, IPointerDownHandler, IPoint
         DoStateTransition(SelectionState.Normal, true);
     }
 
+    // ColorTint fades the target graphic to the state's colour; Animation fires the state's trigger
+    // on an enabled Animator.
     public virtual void DoStateTransition(SelectionState state, bool instant)
     {
         if (!gameObject.activeInHierarchy) return;
-        if (m_TargetGraphic == null || m_Transition != Transition.ColorTint) return;
-        var tint = state switch
+        if (m_Transition == Transition.Animation)
         {
-            SelectionState.Highlighted => m_Colors.highlightedColor,
-            SelectionState.Pressed => m_Colors.pressedColor,
-            SelectionState.Selected => m_Colors.selectedColor,
-            SelectionState.Disabled => m_Colors.disabledColor,
-            _ => m_Colors.normalColor,
-        };
-        m_TargetGraphic.CrossFadeColor(tint * m_Colors.colorMultiplier, instant ? 0f : m_Colors.fadeDuration, true, true);
+            var t = m_AnimationTriggers;
+            var trigger = ForState(state, t.normalTrigger, t.highlightedTrigger, t.pressedTrigger, t.selectedTrigger, t.disabledTrigger);
+            var animator = GetComponent<Animator>();
+            if (animator != null && animator.isActiveAndEnabled && !string.IsNullOrEmpty(trigger)) animator.SetTrigger(trigger);
+            return;
+        }
+        if (m_TargetGraphic == null || m_Transition != Transition.ColorTint) return;
+        var c = m_Colors;
+        var tint = ForState(state, c.normalColor, c.highlightedColor, c.pressedColor, c.selectedColor, c.disabledColor);
+        m_TargetGraphic.CrossFadeColor(tint * c.colorMultiplier, instant ? 0f : c.fadeDuration, true, true);
     }
+
+    private static T ForState<T>(SelectionState state, T normal, T highlighted, T pressed, T selected, T disabled) => state switch
+    {
+        SelectionState.Highlighted => highlighted,
+        SelectionState.Pressed => pressed,
+        SelectionState.Selected => selected,
+        SelectionState.Disabled => disabled,
+        _ => normal,
+    };
 
     public virtual void Select()
     {
