@@ -194,6 +194,7 @@ internal static class GamepadSupport
     internal sealed class NoopTransistion : PageTransistion
     {
         internal static readonly NoopTransistion Shared = new();
+        public override void Transistion(UIPage from, UIPage to) { }
     }
 
     /// <summary>

@@ -124,7 +124,7 @@ internal sealed class InfrastructureOverviewModel
     internal string KnownId => IdentityConfirmed ? Key : "";
     internal string PackageVersion => Version;
     internal string Origin => TypeTitle;
-    internal string OriginUrl => IdentityConfirmed && Key.Split('-') is [var owner, var name] ? OverviewCatalogue.StorePageUrl(owner, name) : "";
+    internal string OriginUrl => OverviewListView.ComponentStorePage(this);
     internal string ToolTip => string.Join("\n", Locations.Select(l => l.Area + " · " + l.Path));
 
     private InfrastructureOverviewModel(IEnumerable<InfrastructurePackages.Package> packages)

@@ -451,7 +451,8 @@ namespace ModConfigEnhance.Overview
         int GroupSortKey(string groupId) => Groups.RowKey(groupId);
 
         bool RowHiddenByCollapse(string groupId) =>
-            Groups.HiddenByCollapse(groupId, _repo.State.collapsedGroups);
+            Groups.HiddenByCollapse(groupId, _repo.State.collapsedGroups)
+            || !Groups.Contains(groupId ?? "") && _repo.State.collapsedGroups.Contains("");
 
         /// <summary>
         /// Top-level headers (depth 0 or 1) are taller; deeper ones use the smaller height.

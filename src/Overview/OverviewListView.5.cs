@@ -313,7 +313,7 @@ namespace ModConfigEnhance.Overview
 
         internal static string ComponentRuleId(InfrastructureOverviewModel package) => "component:" + package.Key;
 
-        private static string ComponentStorePage(InfrastructureOverviewModel package)
+        internal static string ComponentStorePage(InfrastructureOverviewModel package)
         {
             if (!package.IdentityConfirmed) return "";
             // A dash at index 0 or no dash at all gives no page. The split is at the first dash:

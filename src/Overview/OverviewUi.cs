@@ -605,10 +605,10 @@ namespace ModConfigEnhance.Overview
 		internal static void Choose(string title, IReadOnlyList<(string Label, string Value)> options,
 			string current, Action<string> chosen, Func<string, UiActionRole> role = null)
 		{
-			// When a control is selected, the choice opens as a compact dropdown anchored to it.
-			// Otherwise (nothing, or the pointer menu's passing anchor) a centred list modal is used.
+			// When something is selected, the choice opens as a compact dropdown anchored to it.
+			// Otherwise a centred list modal is used.
 			if (EventSystem.current is { } active && active.currentSelectedGameObject != null
-				&& active.currentSelectedGameObject.GetComponent<Selectable>() != null && active.currentSelectedGameObject.transform is RectTransform anchor)
+				&& active.currentSelectedGameObject.transform is RectTransform anchor)
 			{
 				CompactDropdown(anchor, title, options.Select(item =>
 					new UiMenuEntry { Label = item.Label, Checked = item.Value == current, Invoke = () => chosen(item.Value),

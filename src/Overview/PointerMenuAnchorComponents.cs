@@ -12,6 +12,14 @@ internal sealed class PointerMenuAnchorLifetime : MonoBehaviour {
 
     private void OnDestroy() {
         if (Anchor != null) {
+            // A dropdown opened at the anchor by the menu's own action (closing the menu returns
+            // the selection to the anchor, and Choose anchors to the selection) takes it over.
+            foreach (var next in FindObjectsOfType<DropdownFocusReturn>()) {
+                if (next.Anchor == Anchor.transform) {
+                    next.gameObject.AddComponent<PointerMenuAnchorLifetime>().Anchor = Anchor;
+                    return;
+                }
+            }
             Object.Destroy(Anchor);
         }
     }

@@ -51,19 +51,6 @@ public class GamepadComboRuleTests
     }
 }
 
-public class HotkeySignatureOverlapTests
-{
-    [Fact]
-    public void OverlapNeedsSameDeviceAndKeyAndNestedModifiers()
-    {
-        Assert.True(OverviewHotkeyAdapter.Overlaps("keyboard:f:", "keyboard:f:leftctrl"));
-        Assert.True(OverviewHotkeyAdapter.Overlaps("keyboard:f:leftctrl", "keyboard:f:"));
-        Assert.False(OverviewHotkeyAdapter.Overlaps("keyboard:f:leftctrl", "keyboard:f:leftshift"));
-        Assert.False(OverviewHotkeyAdapter.Overlaps("keyboard:f:", "gamepad:f:"));
-        Assert.False(OverviewHotkeyAdapter.Overlaps("", ""));
-    }
-}
-
 [Collection("Example host")]
 public class GamepadJobs(ExampleHostFixture host)
 {

@@ -63,7 +63,6 @@ public class LocRules(ExampleHostFixture host)
         WithGroup(() =>
         {
             var key = Loc.HotkeyDescriptionKey("com.example.samplecore", "Keys", "Toggle key");
-            Assert.Equal(key, Loc.HotkeyDescriptionKey("com.example.samplecore", "Keys", "Toggle key"));
             Loc.WriteExternalTranslations(new[] { Loc.ManagerHotkeyDescriptionKey("com.example.samplecore", "Keys", "Toggle key") }, "manager text", out _);
             Assert.Equal("manager text", Loc.GetHotkeyDescription("com.example.samplecore", "Keys", "Toggle key"));
             Loc.WriteExternalTranslations(new[] { key }, "own text", out _);

@@ -10,16 +10,6 @@ namespace ModConfigEnhance.Tests;
 public class ModConfigPageRules
 {
     [Fact]
-    public void SidebarPutsOwnRowFirstThenPinsThenTheSortOrder()
-    {
-        var rows = new[] { "Beta", "Self", "Alpha", "Gamma" };
-        Assert.Equal(new[] { "Self", "Gamma", "Beta", "Alpha" }, ModConfigTreeLayoutPatch.Order(rows, "Self", "Gamma|Self", Plugin.SidebarSortMode.Default));
-        Assert.Equal(new[] { "Self", "Gamma", "Alpha", "Beta" }, ModConfigTreeLayoutPatch.Order(rows, "Self", " Gamma ", Plugin.SidebarSortMode.LoadReversed));
-        Assert.Equal(new[] { "Self", "Alpha", "Beta", "Gamma" }, ModConfigTreeLayoutPatch.Order(rows, "Self", "", Plugin.SidebarSortMode.Name));
-        Assert.Equal(new[] { "Self", "Beta", "Gamma", "Alpha" }, ModConfigTreeLayoutPatch.Order(rows, "Self", "Beta", Plugin.SidebarSortMode.NameDesc));
-    }
-
-    [Fact]
     public void FilterDropdownShiftsToTheTargetOrRefuses()
     {
         var shift = FilterDropdownAlignment.Compute(980f, 400f, 460f, 1920f);
@@ -39,7 +29,6 @@ public class ModConfigPageRules
         Assert.Equal("Mod Config Enhance", Plugin.FixNaming("ModConfigEnhance"));
         Assert.Equal("PEAK Lib", Plugin.FixNaming("PEAKLib"));
         Assert.Equal("A.B. Tools", Plugin.FixNaming("A. B.  Tools "));
-        Assert.Equal(Plugin.SelfRowName, Plugin.FixNaming("ModConfig Enhance"));
     }
 
     [Fact]

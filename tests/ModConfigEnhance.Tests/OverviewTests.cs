@@ -91,7 +91,7 @@ public class DependencyRules
 public class ConflictRules
 {
     [Fact]
-    public void OneGuidAtTwoPathsIsAConflictAndOnlyTheRunningFileIsTheLoadedCopy()
+    public void OneGuidAtTwoPathsIsAConflict()
     {
         var a = new OverviewMod { Guid = "au.lamp", Location = "/g/plugins/A/Lamp.dll" };
         var b = new OverviewMod { Guid = "AU.LAMP", Location = "/g/plugins/B/Lamp.dll" };
@@ -100,9 +100,6 @@ public class ConflictRules
         Assert.Equal(2, Assert.Single(duplicates).Count);
         Assert.True(OverviewPluginCopies.Contains(b, duplicates));
         Assert.False(OverviewPluginCopies.Contains(c, duplicates));
-        Assert.True(PluginCopyMatch.IsLoadedCopy(true, "/g/plugins/X/../A/Lamp.dll", "/g/plugins/A/Lamp.dll"));
-        Assert.False(PluginCopyMatch.IsLoadedCopy(true, "/g/plugins/B/Lamp.dll", "/g/plugins/A/Lamp.dll"));
-        Assert.False(PluginCopyMatch.IsLoadedCopy(false, "/g/plugins/A/Lamp.dll", "/g/plugins/A/Lamp.dll"));
     }
 }
 

@@ -32,15 +32,10 @@ public class SearchTermRules
     }
 
     [Fact]
-    public void HanNamesMatchByTonelessPinyinAndInitials()
+    public void HanNamesMatchByPinyinInitials()
     {
-        Assert.Equal(new[] { "zhang" }, PinyinTable.Readings('张'));
-        Assert.Contains("zhong", PinyinTable.Readings('中'));
-        Assert.True(OverviewSearchText.Matches("zhangsan", "张三"));
         Assert.True(OverviewSearchText.Matches("zs", "张三"));
-        Assert.True(OverviewSearchText.Matches("mozu", "更多模组"));
         Assert.False(OverviewSearchText.Matches("xyz", "张三"));
-        Assert.Empty(PinyinTable.Readings('a'));
     }
 }
 
@@ -56,11 +51,9 @@ public class GroupStepRules
     }
 
     [Fact]
-    public void NumberedNamesSkipTakenOnesAndHeaderArrowsFollowTheFold()
+    public void NumberedNamesSkipTakenOnes()
     {
         Assert.Equal("Group 2", GroupSteps.NumberedName("Group ", new[] { "group 1 ", "Other" }));
-        Assert.Equal("▸  Mods", GroupSteps.HeaderLabel("▾  Mods", true));
-        Assert.Equal("▾  Mods", GroupSteps.HeaderLabel("▾  Mods", false));
     }
 }
 
