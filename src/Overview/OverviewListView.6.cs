@@ -134,6 +134,7 @@ internal sealed partial class OverviewListView : IDisposable
 				{
 					WireRowNavigation(row);
 					PresentBuiltRow(row);
+					CompleteLayerFocus(row);
 				}
 			}
 			catch

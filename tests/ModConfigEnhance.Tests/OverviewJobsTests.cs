@@ -61,6 +61,9 @@ public class OverviewJobsTests(ExampleHostFixture host)
         Assert.Contains("\"▸  Mod Components\"", folded);
         Assert.DoesNotContain("Sample Addon", folded);
         Assert.Contains("Sample Addon", host.Run("click Icon_triangle-down", "wait 1", "dump Rows"));
+        // With the pad: A on the Ungrouped arrow folds it, and A again unfolds it.
+        Assert.DoesNotContain("\"ModConfig Enhance\"", host.Run("click ModConfig Enhance", "pad dpadUp", "pad buttonSouth", "dump Rows"));
+        Assert.Contains("\"ModConfig Enhance\"", host.Run("pad buttonSouth", "dump Rows"));
         DeleteGroup();
     }
 
