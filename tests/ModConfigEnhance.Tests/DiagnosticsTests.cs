@@ -1,4 +1,6 @@
 using System.IO.Compression;
+using System.Text;
+using System.Text.Json.Nodes;
 using BepInEx;
 using ModConfigEnhance.Diagnostics;
 using ModConfigEnhance.Overview;
@@ -101,7 +103,8 @@ public class DiagnosticsJobs(ExampleHostFixture host)
         Assert.Contains("已加载", Until("LogViewport", "已加载"));
         host.Run("click BepInEx", "frames 3");
         Until("LogViewport", "it broke");
-        host.Run("scroll -1 Log level", "scroll -1 Log level", "scroll -1 Log level", "frames 3");
+        // At the top before the list gets short: the engine stand-in's ScrollRect keeps an offset its content no longer has.
+        host.Run("click Jump to top", "scroll -1 Log level", "scroll -1 Log level", "scroll -1 Log level", "frames 3");
         view = host.Run("dump LogViewport");
         Assert.Contains("careful", view);
         Assert.DoesNotContain("plain note", view);
@@ -110,6 +113,53 @@ public class DiagnosticsJobs(ExampleHostFixture host)
         view = host.Run("dump LogViewport");
         Assert.Contains("plain note", view);
         Assert.DoesNotContain("careful", view);
+        Close();
+    }
+
+    [Fact]
+    public void LongRecordWrapsAtSpacesFoldsToAFewRowsAndExpandsOnItsFoldRow()
+    {
+        var words = string.Join(" ", Enumerable.Range(100, 150).Select(i => "w" + i));
+        var stack = string.Concat(Enumerable.Range(1, 12).Select(i => $"\n  at Fold.Frame{i} ()"));
+        host.Run("log Warning Fold " + words + stack);
+        OpenFresh();
+        var folded = Until("LogViewport", "Fold.Frame1 ()");
+        // Whole words on every row, more than one row.
+        Assert.Matches(@"\[Warning\] w100( w\d{3})+ / w\d{3}( w\d{3})+ / ", folded);
+        Assert.DoesNotContain("Fold.Frame12 ()", folded);
+        // Its fold row stands for all but the first seven rows; pressing it shows them all.
+        host.Run("click ···+", "frames 3", "click Jump to bottom", "frames 3");
+        var expanded = host.Run("dump LogViewport");
+        var rows = expanded.Split(" / ");
+        var all = Array.FindIndex(rows, r => r.Contains("Fold.Frame12 ()")) - Array.FindIndex(rows, r => r.StartsWith("[Warning] w100")) + 1;
+        Assert.Contains($" / ···+{all - 7} / ", folded);
+        Assert.DoesNotContain($" / ···+{all - 7} / ", expanded);
+        Close();
+    }
+
+    [Fact]
+    public void ReaderStartsOverWhenLogOutputShrinksOrIsRecreated()
+    {
+        var log = Path.Combine(Paths.BepInExRootPath, "LogOutput.log");
+        host.Run("log Info Epoch rewrite 0: before");
+        var before = File.ReadAllBytes(log);
+        OpenFresh();
+        Until("LogViewport", "rewrite 0");
+        // At the top before the list gets short, as in Job19.
+        Assert.Contains("rewrite 0", host.Run("click Jump to top", "click Search messages", "type rewrite", "frames 30", "dump LogViewport"));
+        // Shrunk with the same first line, then longer with other first bytes: each time only the new file shows.
+        var head = Encoding.UTF8.GetString(before, 0, Array.IndexOf(before, (byte)'\n', 64) + 1);
+        foreach (var (text, shown, gone) in new[] { (head + "[Info   :Epoch] rewrite 1: shrunk\n", "rewrite 1", "rewrite 0"),
+                     ("[Warning:Epoch] rewrite 2: recreated, longer than the shrunk file\n" + head, "rewrite 2", "rewrite 1") })
+        {
+            File.WriteAllText(log, text);
+            var view = Until("LogViewport", shown);
+            Assert.Contains(shown, view);
+            Assert.DoesNotContain(gone, view);
+        }
+        // The stand-in's writer goes on at its own offset: the bytes before it are put back.
+        using (var restore = new FileStream(log, FileMode.Open, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete))
+            restore.Write(before);
         Close();
     }
 
@@ -126,7 +176,10 @@ public class DiagnosticsJobs(ExampleHostFixture host)
         using var archive = ZipFile.OpenRead(zip);
         using var reader = new StreamReader(archive.GetEntry("BepInEx_LogOutput.log")!.Open());
         Assert.Contains("export marker", reader.ReadToEnd());
-        Assert.NotNull(archive.GetEntry("运行信息.json"));
+        // The run info marks as loaded the plug-ins the loader runs from those files, not the retired .dll.old or the resource pack.
+        var mods = JsonNode.Parse(archive.GetEntry("运行信息.json")!.Open())!["mods"]!.AsArray();
+        Assert.Equal(new[] { "ModConfig Enhance", "PEAKLib.ModConfig", "PEAKLib.UI", "Sample Addon", "Sample Core", "TimeTheme", "示例工具箱" },
+            mods.Where(m => (bool)m!["loaded"]!).Select(m => (string)m!["name"]!).Order(StringComparer.Ordinal));
         host.Run("click Done", "frames 3");
         Close();
     }
