@@ -103,8 +103,7 @@ public class DiagnosticsJobs(ExampleHostFixture host)
         Assert.Contains("已加载", Until("LogViewport", "已加载"));
         host.Run("click BepInEx", "frames 3");
         Until("LogViewport", "it broke");
-        // At the top before the list gets short: the engine stand-in's ScrollRect keeps an offset its content no longer has.
-        host.Run("click Jump to top", "scroll -1 Log level", "scroll -1 Log level", "scroll -1 Log level", "frames 3");
+        host.Run("scroll -1 Log level", "scroll -1 Log level", "scroll -1 Log level", "frames 3");
         view = host.Run("dump LogViewport");
         Assert.Contains("careful", view);
         Assert.DoesNotContain("plain note", view);
@@ -146,7 +145,7 @@ public class DiagnosticsJobs(ExampleHostFixture host)
         OpenFresh();
         Until("LogViewport", "rewrite 0");
         // At the top before the list gets short, as in Job19.
-        Assert.Contains("rewrite 0", host.Run("click Jump to top", "click Search messages", "type rewrite", "frames 30", "dump LogViewport"));
+        Assert.Contains("rewrite 0", host.Run("click Search messages", "type rewrite", "frames 30", "dump LogViewport"));
         // Shrunk with the same first line, then longer with other first bytes: each time only the new file shows.
         var head = Encoding.UTF8.GetString(before, 0, Array.IndexOf(before, (byte)'\n', 64) + 1);
         foreach (var (text, shown, gone) in new[] { (head + "[Info   :Epoch] rewrite 1: shrunk\n", "rewrite 1", "rewrite 0"),

@@ -338,9 +338,20 @@ public class ScrollRect : UIBehaviour, IInitializePotentialDragHandler, IBeginDr
     }
 
     // Content moved by other code is reported once a frame, as the engine does.
+    // Restricted movement brings content that is out of range (it shrank, or moved past an end)
+    // back along the scrolling axes; content that fits the view lines up on its pivot's side.
     public virtual void LateUpdate()
     {
         if (m_Content == null) return;
+        for (int axis = 0; axis < 2 && !m_Dragging && movementType != MovementType.Unrestricted; axis++)
+        {
+            if (!(axis == 0 ? horizontal : vertical)) continue;
+            ContentRange(axis, out var min, out var max);
+            float excess = viewRect.rect.size[axis] - (max - min), n = GetNormalizedPosition(axis);
+            float offset = excess >= 0f ? viewRect.rect.min[axis] + excess * m_Content.pivot[axis] - min : 0f;
+            if (Mathf.Abs(offset) > 0.0001f) { var p = m_Content.anchoredPosition; p[axis] += offset; m_Content.anchoredPosition = p; }
+            else if (n < 0f || n > 1f) SetNormalizedPosition(Mathf.Clamp01(n), axis);
+        }
         if (m_Content.anchoredPosition != m_LastPosition) NotifyMoved();
         else UpdateScrollbars();
     }
