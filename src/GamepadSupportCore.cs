@@ -95,17 +95,6 @@ internal static class GamepadSupport
         Patch(harmony, AccessTools.Method(typeof(TMP_InputField), "OnSelect"), nameof(FieldSelectPrefix), nameof(FieldSelectPostfix));
         Patch(harmony, AccessTools.Method(typeof(TMP_InputField), "OnSubmit"), nameof(FieldSubmitPrefix));
         Patch(harmony, AccessTools.Method(typeof(Slider), "OnMove"), nameof(SliderMovePrefix));
-        Patch(harmony, AccessTools.Method(typeof(PeakChildPage), nameof(PeakChildPage.GetParentPage), Type.EmptyTypes), nameof(ChildBackPrefix));
-    }
-
-    /// <summary>
-    /// A Back already used up on a child page (B letting go of a slider) leaves the page where it is.
-    /// </summary>
-    private static bool ChildBackPrefix(PeakChildPage __instance, ref (UIPage, PageTransistion) __result)
-    {
-        if (!BackSwallowed) return true;
-        __result = (__instance, NoopTransistion.Shared);
-        return false;
     }
 
     private static void Patch(Harmony harmony, System.Reflection.MethodInfo method, string prefix, string postfix = null)

@@ -13,7 +13,6 @@ namespace ModConfigEnhance;
 internal static class LogHotkey
 {
     private static readonly LogHotkeyTap Tap = new();
-    private static int _backFrame = -1;
 
     internal static void Install(Harmony harmony)
     {
@@ -30,20 +29,20 @@ internal static class LogHotkey
         scaler.matchWidthOrHeight = 1f;
         host.AddComponent<GraphicRaycaster>();
         host.AddComponent<Driver>();
-        // The page under the window does not also go back on the press that closed a layer.
+        // A Back used up this frame (a layer closed here, a slider let go) leaves the page where it is.
         harmony.Patch(AccessTools.Method(typeof(UIPageHandler), "Update"), prefix: new HarmonyMethod(typeof(LogHotkey), nameof(PageBackPrefix)));
     }
 
     private static bool PageBackPrefix() => !Back();
 
-    /// <summary>Escape or pad B closes the top layer of a window hosted here, once a frame, as the overview's Back does.</summary>
+    /// <summary>Escape or pad B closes the top layer of a window hosted here, as the overview's Back does; true once a Back is used up this frame.</summary>
     private static bool Back()
     {
-        if (_backFrame == Time.frameCount) return true;
+        if (GamepadSupport.BackSwallowed) return true;
         if (LogWindow.Current == null || OverviewUi.ModalParent == null || OverviewUi.ModalParent.GetComponent<Driver>() == null
             || !(Keyboard.current?.escapeKey.wasPressedThisFrame == true || Gamepad.current?.buttonEast.wasPressedThisFrame == true)) return false;
-        _backFrame = Time.frameCount;
         OverviewUi.TryCloseTopModal();
+        GamepadSupport.SwallowBackUntil = Time.frameCount;
         return true;
     }
 
