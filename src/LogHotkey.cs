@@ -35,13 +35,13 @@ internal static class LogHotkey
 
     private static bool PageBackPrefix() => !Back();
 
-    /// <summary>Escape or pad B closes the top layer of a window hosted here, as the overview's Back does; true once a Back is used up this frame.</summary>
+    /// <summary>Escape or pad B ends typing or else closes the top layer of a window hosted here, as the overview's Back does; true once a Back is used up this frame.</summary>
     private static bool Back()
     {
         if (GamepadSupport.BackSwallowed) return true;
         if (LogWindow.Current == null || OverviewUi.ModalParent == null || OverviewUi.ModalParent.GetComponent<Driver>() == null
             || !(Keyboard.current?.escapeKey.wasPressedThisFrame == true || Gamepad.current?.buttonEast.wasPressedThisFrame == true)) return false;
-        OverviewUi.TryCloseTopModal();
+        if (!GamepadSupport.ConsumeTypingBack()) OverviewUi.TryCloseTopModal();
         GamepadSupport.SwallowBackUntil = Time.frameCount;
         return true;
     }
@@ -63,6 +63,8 @@ internal static class LogHotkey
             if (OverviewUi.ModalParent == null) OverviewUi.ModalParent = transform;
             var repo = new OverviewRepository(null);
             LogWindow.Open(repo, Mods(repo));
+            // As on the overview page, the typing state is kept each frame, so a Back that ended the typing is known.
+            LogWindow.Current?.gameObject.AddComponent<TypingGuard.Driver>();
         }
 
         private static IReadOnlyList<OverviewMod> Mods(OverviewRepository repo)

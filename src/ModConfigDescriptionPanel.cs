@@ -39,7 +39,6 @@ internal static class ModConfigDescriptionPanel
         panel.Body = Line(rect, 42f, 62f, 17f);
         panel.Body.textWrappingMode = TextWrappingModes.Normal;
         panel.Details = Line(rect, 106f, 26f, 16f);
-        panel.Details.color = OverviewUi.Muted;
         panel.Clear();
         // A language or theme switch shows the panel's content again in the new texts and colours.
         OverviewMaintenance.RegisterEvent(panel, () => panel.Again?.Invoke());
@@ -94,6 +93,8 @@ internal static class ModConfigDescriptionPanel
         private void Set(string title, string body, string details, bool attention)
         {
             Title.text = title;
+            Title.color = OverviewUi.Ivory;
+            Details.color = OverviewUi.Muted;
             Body.text = body;
             Body.color = attention ? new Color(0.95f, 0.62f, 0.3f, 1f) : OverviewUi.Ivory;
             Details.text = details;

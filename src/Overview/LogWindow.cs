@@ -1437,6 +1437,8 @@ internal sealed class LogWindow : MonoBehaviour
         {
             _options = OverviewUi.Panel("LogExportOptions", _panel, ModConfigLook.Surface(new Color(0, 0, 0, 0.55f)));
             OverviewUi.Fill(_options, 0);
+            // Wired before a button in it takes focus, so the control that opened it is remembered.
+            WireLayer(_options);
         }
         // Destroy only takes effect at the end of the frame, so the old dialog is hidden first to
         // keep it from showing beside the new one this frame.

@@ -80,9 +80,15 @@ public class DiagnosticsJobs(ExampleHostFixture host)
     public void BackOutsideTheOverviewClosesOneLayerAPressAndLeavesTheMenu()
     {
         OpenFresh();
+        // Back while typing only ends the typing.
+        Assert.DoesNotContain("focused", host.Run("click Search messages", "type abc", "key Escape", "frames 3", "dump MCE_Input"));
+        Assert.NotNull(LogWindow.Current);
         host.Run("click Export…", "frames 3", "key Escape", "frames 3");
         Assert.Contains("nothing matches", host.Run("dump LogExportOptions"));
         Assert.NotNull(LogWindow.Current);
+        // The pad's B closes the export dialog it opened and gives focus back to Export….
+        UnityEngine.EventSystems.EventSystem.current.SetSelectedGameObject(UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Button>().First(b => b.name == "UI_MainMenuButton_Export…").gameObject);
+        Assert.Contains("\"Export…\" (selected)", host.Run("pad buttonSouth", "frames 3", "pad buttonEast", "frames 3", "dump MCE_LogWindow"));
         // Pad B leaves on the second quick press, as inside the overview; a key hands the host back to the keyboard.
         host.Run("pad buttonEast", "frames 3", "pad buttonEast", "frames 3");
         Assert.Null(LogWindow.Current);

@@ -162,7 +162,8 @@ public class ModConfigPageJobs(ExampleHostFixture host)
             Plugin.ColourTheme.Value = ModConfigLook.ThemeMode.Purple;
             host.Run("frames 2");
             Assert.Equal(ModConfigLook.BoxOf(true).b, Background().color.b, 2);
-            Assert.Equal(Overview.OverviewUi.Ivory, ModConfigDescriptionPanel.Current!.Body.color);
+            var panel = ModConfigDescriptionPanel.Current!;
+            Assert.Equal((Overview.OverviewUi.Ivory, Overview.OverviewUi.Ivory, Overview.OverviewUi.Muted), (panel.Title.color, panel.Body.color, panel.Details.color));
             Plugin.ColourTheme.Value = ModConfigLook.ThemeMode.PurpleAtNight;
             host.Run("frames 2");
             Assert.Equal(ModConfigLook.BoxOf(false).b, Background().color.b, 2);
