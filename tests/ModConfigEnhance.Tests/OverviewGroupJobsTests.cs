@@ -22,17 +22,6 @@ public class OverviewGroupJobsTests
         return end < 0 ? output[start..] : output[start..end];
     }
 
-    private static void InOrder(string text, params string[] parts)
-    {
-        var at = -1;
-        foreach (var part in parts)
-        {
-            var next = text.IndexOf(part, at + 1, StringComparison.Ordinal);
-            Assert.True(next > at, $"\"{part}\" not after the previous part in:\n{text}");
-            at = next;
-        }
-    }
-
     private static string Config(TempTree game, string file) => File.ReadAllText(game.PathOf("BepInEx/config/" + file));
 
     [Fact]
@@ -57,7 +46,7 @@ public class OverviewGroupJobsTests
         // Removing Maps moves Trails up to the top level.
         var rows = Out(output, "dump Rows");
         Assert.DoesNotContain("\"Maps\"", rows);
-        InOrder(rows, "\"Trails\"", "\"Sample Core\"", "\"Pack Tools\"", "\"Time Theme\"", "\"Ungrouped\"");
+        OverviewJobsTests.InOrder(rows, "\"Trails\"", "\"Sample Core\"", "\"Pack Tools\"", "\"Time Theme\"", "\"Ungrouped\"");
         var trails = Directory.GetFiles(game.PathOf("BepInEx/config/ModConfigEnhance/groups"), "*.json").Select(File.ReadAllText).Single(t => t.Contains("\"Trails\""));
         Assert.Contains("\"color\": \"#C77772\"", trails);
         Assert.Contains("\"parentId\": \"\"", trails);
@@ -71,8 +60,8 @@ public class OverviewGroupJobsTests
         using var game = new TempTree();
         var output = Start(game, "dump MCE_SmartGrouping", "click Group like this", "wait 0.5", "dump Rows");
 
-        InOrder(Out(output, "dump MCE_SmartGrouping"), "Group mods like your folders?", "\"Tools\"", "\"Group like this\"");
-        InOrder(Out(output, "dump Rows"), "\"Tools\"", "\"Sample Addon\"", "\"示例工具箱\"", "\"Ungrouped\"");
+        OverviewJobsTests.InOrder(Out(output, "dump MCE_SmartGrouping"), "Group mods like your folders?", "\"Tools\"", "\"Group like this\"");
+        OverviewJobsTests.InOrder(Out(output, "dump Rows"), "\"Tools\"", "\"Sample Addon\"", "\"示例工具箱\"", "\"Ungrouped\"");
         Assert.DoesNotContain("MCE_SmartGrouping", Start(game, "dump"));
     }
 
@@ -89,7 +78,7 @@ public class OverviewGroupJobsTests
         var output = Start(game, "dump MCE_FolderLayout", "click Apply ticked", "wait 0.5", "dump Rows");
 
         Assert.Contains("New group \"Extras\", holding 1 mods", Out(output, "dump MCE_FolderLayout"));
-        InOrder(Out(output, "dump Rows"), "\"Tools\"", "\"Extras\"", "\"Sample Addon\"", "\"示例工具箱\"", "\"Ungrouped\"");
+        OverviewJobsTests.InOrder(Out(output, "dump Rows"), "\"Tools\"", "\"Extras\"", "\"Sample Addon\"", "\"示例工具箱\"", "\"Ungrouped\"");
     }
 
     [Fact]
@@ -106,7 +95,7 @@ public class OverviewGroupJobsTests
 
         // The F6 clash of the two sample mods, and every mod's hotkeys.
         var rows = Out(output, "dump Rows");
-        InOrder(rows, "\"Action key\"", "\"← Duplicate\"", "\"Menu shortcut\"", "\"Toggle key\"", "\"← Duplicate\"", "\"快捷键\"");
+        OverviewJobsTests.InOrder(rows, "\"Action key\"", "\"← Duplicate\"", "\"Menu shortcut\"", "\"Toggle key\"", "\"← Duplicate\"", "\"快捷键\"");
         Assert.Contains("Game: Interact", Out(output, "dump HotkeyHint"));
         // Filtered to conflicts: only the key clashing with the game's E is left (the F6 clash is ignored).
         var conflicts = Out(output, "dump Rows", 2);
@@ -118,7 +107,7 @@ public class OverviewGroupJobsTests
         Assert.Contains("Action key = E", Config(game, "com.example.sampleaddon.cfg"));
         Assert.Matches(@"(?m)^快捷键 = \r?$", Config(game, "com.example.sampletools.cfg"));
         var state = Config(game, "ModConfigEnhance/hotkeys.json");
-        InOrder(state, "ignoredHotkeyConflicts", "com.example.sampleaddon/Keys/Action key", "com.example.samplecore/Keys/Toggle key", "collapsedHotkeyMods", "com.example.");
+        OverviewJobsTests.InOrder(state, "ignoredHotkeyConflicts", "com.example.sampleaddon/Keys/Action key", "com.example.samplecore/Keys/Toggle key", "collapsedHotkeyMods", "com.example.");
 
         // After a restart: mods still collapsed, the description read back, the default key restored.
         output = Start(game, "click Keybindings", "wait 1", "dump Rows", "click Expand all", "click UI_MainMenuButton_F6", "dump Rows");

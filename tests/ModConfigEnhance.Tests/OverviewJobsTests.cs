@@ -19,7 +19,7 @@ public class OverviewJobsTests(ExampleHostFixture host)
     // A mod row of a dump: its line and the indented lines beneath it.
     private static string Row(string rows, string id) => Regex.Match(rows, "Mod_" + Regex.Escape(id) + "\n(    .*\n?)*").Value;
 
-    private static void InOrder(string text, params string[] parts)
+    internal static void InOrder(string text, params string[] parts)
     {
         var at = -1;
         foreach (var part in parts)
