@@ -18,7 +18,7 @@ internal static class KeyChips
         /// <summary>A dashed outline with a transparent middle.</summary>
         private sealed class DashedOutline : MaskableGraphic
         {
-            public override void OnPopulateMesh(VertexHelper mesh)
+            protected override void OnPopulateMesh(VertexHelper mesh)
             {
                 mesh.Clear();
                 var r = rectTransform.rect;

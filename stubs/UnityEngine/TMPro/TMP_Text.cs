@@ -234,7 +234,7 @@ public abstract class TMP_Text : MaskableGraphic, ILayoutElement
         if (IsActive()) ForceMeshUpdate();
     }
 
-    public override void OnPopulateMesh(VertexHelper vh) => vh.Clear();
+    protected override void OnPopulateMesh(VertexHelper vh) => vh.Clear();
 }
 
 public class TextMeshProUGUI : TMP_Text { }

@@ -55,7 +55,7 @@ public abstract class Graphic : UIBehaviour
         if (IsActive() && rectTransform != null) OnPopulateMesh(new VertexHelper());
     }
 
-    public virtual void OnPopulateMesh(VertexHelper vh)
+    protected virtual void OnPopulateMesh(VertexHelper vh)
     {
         var r = rectTransform.rect;
         Color32 c = color;
