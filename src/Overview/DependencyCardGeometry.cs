@@ -24,6 +24,7 @@ namespace ModConfigEnhance.Overview {
             foreach(char ch in text){
                 if(ch=='<'){inTag=true;run=0;}
                 if(!inTag&&ch=='&')inEntity=true;
+                if(inEntity&&ch!=';'&&ch!='&'&&ch!='#'&&!char.IsLetterOrDigit(ch))inEntity=false;
                 sb.Append(ch);
                 if(inTag){if(ch=='>')inTag=false;}
                 else if(inEntity){if(ch==';')inEntity=false;}
