@@ -91,8 +91,8 @@ namespace ModConfigEnhance.Overview
 
         // The pack a top-level plugins folder belongs to: the key itself, or the key after a prefix and a dash.
         internal static string LayerKey(string topFolder, IEnumerable<Pack> packs) =>
-            packs.FirstOrDefault(p => topFolder.Equals(p.Key, StringComparison.OrdinalIgnoreCase)
-                                   || topFolder.EndsWith("-" + p.Key, StringComparison.OrdinalIgnoreCase))?.Key;
+            packs.FirstOrDefault(p => topFolder.Equals(p.Key, StringComparison.OrdinalIgnoreCase))?.Key
+            ?? packs.FirstOrDefault(p => topFolder.EndsWith("-" + p.Key, StringComparison.OrdinalIgnoreCase))?.Key;
 
         // Attribute each known mod inside a pack's folder to the pack, then lift that folder one level,
         // so the layer behind the pack wrapper stacks as if the pack had no folder at all.

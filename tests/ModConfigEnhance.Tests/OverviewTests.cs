@@ -202,6 +202,8 @@ public class FolderLayoutRules
         var packOf = new Dictionary<string, string>();
         Assert.Equal("plugins/Tools/Au-Lamp", Assert.Single(FolderLayoutPacks.Unwrap(rows, packs, packOf)).PackageRoot);
         Assert.Equal("P", packOf["au.lamp"]);
+        // A folder named exactly after another pack's key belongs to that pack, not to the key it ends with.
+        Assert.Equal("Team-P", FolderLayoutPacks.LayerKey("Team-P", new[] { packs[0], new FolderLayoutPacks.Pack { Key = "Team-P" } }));
 
         var groups = new List<OverviewGroup> { new() { id = "t", name = "Tools" } };
         Assert.Empty(FolderLayoutPacks.Detect(rows, null, null, groups, packs, out _));
