@@ -75,7 +75,7 @@ internal sealed class OverviewIconGraphic : MaskableGraphic
 {
     internal string Kind = "home";
 
-    public override void OnPopulateMesh(VertexHelper vh)
+    protected override void OnPopulateMesh(VertexHelper vh)
     {
         vh.Clear();
         var r = rectTransform.rect;
@@ -251,7 +251,7 @@ internal sealed class OverviewIconGraphic : MaskableGraphic
 
 internal sealed class OverviewTabGraphic : MaskableGraphic
 {
-    public override void OnPopulateMesh(VertexHelper vh)
+    protected override void OnPopulateMesh(VertexHelper vh)
     {
         vh.Clear();
         var r = rectTransform.rect;
