@@ -289,7 +289,7 @@ internal sealed class OverviewHotkeyAdapter
 			return Enum.TryParse(dpad, true, out GamepadButton dpadButton) && Enum.IsDefined(typeof(GamepadButton), dpadButton) ? dpadButton : null;
 		}
 		// Returns the list's own spelling for the pressed control, or null if the list lacks it.
-		if (_choices != null) return _choices.FirstOrDefault(c => TryNamedKey(c, out string device, out string key) && device == (control.device is Keyboard ? "keyboard" : control.device is Mouse ? "mouse" : "gamepad") && key == Canonical(name));
+		if (_choices != null) return _choices.FirstOrDefault(c => TryNamedKey(c, out string device, out string key) && device == (control.device is Keyboard ? "keyboard" : control.device is Mouse ? "mouse" : "gamepad") && key == Canonical(control.parent?.name == "dpad" ? "dpad" + name : name));
 
 		// Mouse names such as leftButton become mouse0, which parses as KeyCode.Mouse0.
 		if (control.device is Mouse) name = Canonical(name);
@@ -297,6 +297,7 @@ internal sealed class OverviewHotkeyAdapter
 		// Maps Input System names back to KeyCode names, e.g. digit1 to Alpha1 and numpad5 to
 		// Keypad5.
 		if (name.StartsWith("digit", StringComparison.OrdinalIgnoreCase)) name = "Alpha" + name[5..];
+		if (name.Length == 1 && char.IsDigit(name[0])) name = "Alpha" + name;
 		if (name.StartsWith("numpad", StringComparison.OrdinalIgnoreCase)) name = "Keypad" + name[6..];
 		name = name switch { "enter" => "Return", "leftCtrl" => "LeftControl", "rightCtrl" => "RightControl", "leftMeta" => "LeftCommand", "rightMeta" => "RightCommand", _ => name };
 		if (!Enum.TryParse(name, true, out KeyCode legacyKey) || !Enum.IsDefined(typeof(KeyCode), legacyKey)) return null;

@@ -109,10 +109,12 @@ public class OverviewGroupJobsTests
         var state = Config(game, "ModConfigEnhance/hotkeys.json");
         OverviewJobsTests.InOrder(state, "ignoredHotkeyConflicts", "com.example.sampleaddon/Keys/Action key", "com.example.samplecore/Keys/Toggle key", "collapsedHotkeyMods", "com.example.");
 
-        // After a restart: mods still collapsed, the description read back, the default key restored.
-        output = Start(game, "click Keybindings", "wait 1", "dump Rows", "click Expand all", "click UI_MainMenuButton_F6", "dump Rows");
+        // After a restart: mods still collapsed, the description read back, the default key restored, a number key bound.
+        output = Start(game, "click Keybindings", "wait 1", "dump Rows", "click Expand all", "click UI_MainMenuButton_F6", "dump Rows",
+            "click UI_MainMenuButton_Left Ctrl + M", "key Digit1", "frames 3");
         Assert.DoesNotContain("Key_", Out(output, "dump Rows"));
         Assert.Contains("\"Opens the menu\"", Out(output, "dump Rows", 2));
         Assert.Contains("Action key = F6", Config(game, "com.example.sampleaddon.cfg"));
+        Assert.Contains("Menu shortcut = Alpha1", Config(game, "com.example.samplecore.cfg"));
     }
 }
