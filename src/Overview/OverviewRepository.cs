@@ -168,11 +168,11 @@ internal sealed class OverviewRepository
     }
 
     /// <summary>
-    /// The stored lookup is case-sensitive, but the temporary lookup ignores case. An unknown id
+    /// The stored lookup and the temporary lookup both ignore case. An unknown id
     /// always gets a temporary rule, never a null.
     /// </summary>
     public OverviewModRule GetRule(string id)
-        => State.mods.FirstOrDefault(r => r.id == id)
+        => State.mods.FirstOrDefault(r => r.id.Equals(id, StringComparison.OrdinalIgnoreCase))
            ?? _temporaryRules.GetValueOrDefault(id)
            ?? (_temporaryRules[id] = new OverviewModRule { id = id });
     /// <summary>
