@@ -5,7 +5,7 @@ namespace ModConfigEnhance.Overview
 {
     internal sealed class RoundedChip : MaskableGraphic
     {
-        public override void OnPopulateMesh(VertexHelper mesh)
+        protected override void OnPopulateMesh(VertexHelper mesh)
         {
             mesh.Clear();
             var rect = rectTransform.rect;
