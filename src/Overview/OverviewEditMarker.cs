@@ -106,7 +106,7 @@ internal sealed class OverviewEditableFrameGraphic : MaskableGraphic
         base.OnRectTransformDimensionsChange();
         SetVerticesDirty();
     }
-    public override void OnPopulateMesh(VertexHelper vh)
+    protected override void OnPopulateMesh(VertexHelper vh)
     {
         vh.Clear();
         Rect r = rectTransform.rect;
