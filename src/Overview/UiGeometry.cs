@@ -52,9 +52,9 @@ namespace ModConfigEnhance.Overview
         /// <summary>Where an empty line's emulated caret should be, in a viewport centred on
         /// <paramref name="viewportCenter"/>. <paramref name="ascender"/>/<paramref name="descender"/> are the
         /// font's, and the caret spans their difference, at least one unit.</summary>
-        internal static (float bottom, float height) EmptyCaret(float viewportCenter, float ascender, float descender)
+        internal static (float top, float height) EmptyCaret(float viewportCenter, float ascender, float descender)
         {
-            // Example: ascender 10 and descender -3 give a height of 13, with the bottom at centre
+            // Example: ascender 10 and descender -3 give a height of 13, with the top at centre
             // + 6.5.
             const float minimum = 1f;
             var height = Math.Max(minimum, ascender - descender);
