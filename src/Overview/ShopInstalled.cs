@@ -53,11 +53,11 @@ namespace ModConfigEnhance.Overview
                 catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { failure?.Invoke(ex.Message); continue; }
                 foreach (var file in files)
                 {
-                    bool reparse;
-                    // reparse is true for a plain file. Linked files are skipped, not returned.
-                    try { reparse = (File.GetAttributes(file) & FileAttributes.ReparsePoint) == 0; }
+                    bool plainFile;
+                    // plainFile is true for a plain file. Linked files are skipped, not returned.
+                    try { plainFile = (File.GetAttributes(file) & FileAttributes.ReparsePoint) == 0; }
                     catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { failure?.Invoke(ex.Message); continue; }
-                    if (!reparse) continue;
+                    if (!plainFile) continue;
                     yield return file;
                 }
                 // Only the folder's own name is compared, ignoring case. The prefix check drops a
