@@ -77,11 +77,11 @@ namespace ModConfigEnhance.Overview
             try
             {
                 // Any read, parse or shape failure makes the whole claim null rather than partial.
-                var text = JObject.Parse(File.ReadAllText(file));
-                var name = text.Value<string>("name") ?? "";
+                var manifest = JObject.Parse(File.ReadAllText(file));
+                var name = manifest.Value<string>("name") ?? "";
                 // namespace wins over author when both are present.
-                var author = text.Value<string>("namespace") ?? text.Value<string>("author") ?? "";
-                var version = text.Value<string>("version_number") ?? "";
+                var author = manifest.Value<string>("namespace") ?? manifest.Value<string>("author") ?? "";
+                var version = manifest.Value<string>("version_number") ?? "";
                 var folder = (Path.GetFileName(Path.GetDirectoryName(file)) ?? "").Split('-');
                 // Folder fallback example: folder "Foo-Bar" with manifest name "Bar" and no
                 // namespace gives author "Foo". The name match is case-sensitive.
@@ -91,9 +91,9 @@ namespace ModConfigEnhance.Overview
                 // does not.
                 if (!Valid(author) || !Valid(name) || !Version.TryParse(version, out _)) return null;
                 var key = author + "-" + name;
-                var nest = text.Value<string>("FullName") ?? "";
+                var fullName = manifest.Value<string>("FullName") ?? "";
                 // A FullName that is present must agree with the derived key, ignoring case.
-                if (nest.Length > 0 && !nest.Equals(key, StringComparison.OrdinalIgnoreCase)) return null;
+                if (fullName.Length > 0 && !fullName.Equals(key, StringComparison.OrdinalIgnoreCase)) return null;
                 // A Namespace-Name folder whose name half matches must not name a different
                 // author.
                 if (folder.Length == 2 && folder[1] == name && !folder[0].Equals(author, StringComparison.OrdinalIgnoreCase)) return null;
