@@ -71,12 +71,12 @@ internal static class OverviewRowActions
         // The column tag comes from the icon name: gear is -2, home is -3, and any other icon is
         // -4.
         button.gameObject.AddComponent<OverviewRowColumn>().Column =
-            icon == "gear" ? -2 : icon == "home" ? -3 : -4;
+            icon == "gear" ? ListColumnPolicy.Settings : icon == "home" ? ListColumnPolicy.Home : ListColumnPolicy.Folder;
         // A disabled button is always drawn in the gray Disabled color, whatever color was passed.
         // Inactive children are recolored too.
         var color = enabled ? activeColor : Disabled;
         foreach (var text in button.GetComponentsInChildren<TextMeshProUGUI>(true)) text.color = color;
-        foreach (var icon2 in button.GetComponentsInChildren<OverviewIconGraphic>(true)) icon2.color = color;
+        foreach (var graphic in button.GetComponentsInChildren<OverviewIconGraphic>(true)) graphic.color = color;
         // A blank or whitespace-only hint binds no tooltip.
         if (!string.IsNullOrWhiteSpace(hint)) bindHint(button.gameObject, hint);
         return button;

@@ -39,15 +39,15 @@ internal static class ListColumnPolicy
 		}
 		if (x < starts[2])
 		{
-			return -2;
+			return Settings;
 		}
 		if (x < starts[3])
 		{
-			return -3;
+			return Home;
 		}
 		if (x < starts[4])
 		{
-			return -4;
+			return Folder;
 		}
 		if (x < starts[5])
 		{
