@@ -10,7 +10,7 @@ namespace ModConfigEnhance.Overview;
 internal static class OverviewPageCache
 {
     private static string _statePath = "";
-    private static string _plugins = "";
+    private static string _bepInExRoot = "";
     private static string _config = "";
     private static string _data = "";
     private static long _nextProbe;
@@ -37,7 +37,7 @@ internal static class OverviewPageCache
         if (_started) return;
         _started = true;
         _reliable = true;
-        _plugins = FullRoot(BepInEx.Paths.BepInExRootPath);
+        _bepInExRoot = FullRoot(BepInEx.Paths.BepInExRootPath);
         _config = FullRoot(BepInEx.Paths.ConfigPath);
         _data = FullRoot(Loc.RootDirectory);
         _statePath = Path.Combine(_data, "overview.json");
@@ -89,7 +89,7 @@ internal static class OverviewPageCache
         }
         // Names containing ".dll" (also ".dll.old" and the like), manifests and extensionless
         // names such as folders count as inventory changes.
-        if (full.StartsWith(_plugins, StringComparison.OrdinalIgnoreCase) &&
+        if (full.StartsWith(_bepInExRoot, StringComparison.OrdinalIgnoreCase) &&
             (name.IndexOf(".dll", StringComparison.OrdinalIgnoreCase) >= 0 ||
              name.Equals("manifest.json", StringComparison.OrdinalIgnoreCase) ||
              name.Equals("manifest.json.old", StringComparison.OrdinalIgnoreCase) ||
