@@ -118,14 +118,14 @@ internal sealed class OverviewMaintenance : MonoBehaviour {
         }
         // Finish the round already started before building a new one.
         if (_roundCursor >= _round.Count) {
-            var answer = periodic || invalidate;
-            if (answer) foreach (var pair in Checks) {
+            var recheckAll = periodic || invalidate;
+            if (recheckAll) foreach (var pair in Checks) {
                     Dirty[pair.Key] = pair.Value;
                 }
             if (eventCheck) foreach (var pair in EventChecks) {
                     Dirty[pair.Key] = pair.Value;
                 }
-            if (answer || eventCheck || _urgent.Count > 0) {
+            if (recheckAll || eventCheck || _urgent.Count > 0) {
                 _round.Clear();
                 _roundSet.Clear();
                 _roundCursor = 0;
