@@ -50,8 +50,8 @@ internal static class OverviewEditableFrame
             rt.offsetMax = new Vector2(2f, 2f);
             // ignoreLayout keeps the frame out of any layout group on the target, so adding it
             // never moves the target's other children.
-            var mask = go.AddComponent<LayoutElement>();
-            mask.ignoreLayout = true;
+            var layout = go.AddComponent<LayoutElement>();
+            layout.ignoreLayout = true;
             var g = go.AddComponent<OverviewEditableFrameGraphic>();
             g.Target = target;
             // With raycasts off, clicks pass through the outline to the editable content under it.
