@@ -88,76 +88,76 @@ internal static class InfrastructurePackages
 		Dictionary<Package, string[]> payloads = new Dictionary<Package, string[]>();
 		List<(string Area, string Root, string[] Files, bool Loose)> candidates = new List<(string, string, string[], bool)>();
 		Dictionary<string, Package> externalManifests;
-		string[] array = new string[2] { "core", "patchers" };
-		foreach (string text in array)
+		string[] areas = new string[2] { "core", "patchers" };
+		foreach (string area in areas)
 		{
-			string root = Path.Combine(loaderRoot, text);
+			string root = Path.Combine(loaderRoot, area);
 			if (!Directory.Exists(root))
 			{
 				continue;
 			}
-			string[] array2 = ShopInstalled.Files(root).ToArray();
-			string[] manifests = array2.Where((string p) => Path.GetFileName(p).Equals("manifest.json", StringComparison.OrdinalIgnoreCase)).ToArray();
+			string[] files = ShopInstalled.Files(root).ToArray();
+			string[] manifests = files.Where((string p) => Path.GetFileName(p).Equals("manifest.json", StringComparison.OrdinalIgnoreCase)).ToArray();
 			HashSet<string> confirmed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 			foreach (string manifest in manifests)
 			{
-				ShopInstalled.Evidence item = ShopInstalled.Manifest(manifest, text);
-				if (item == null)
+				ShopInstalled.Evidence evidence = ShopInstalled.Manifest(manifest, area);
+				if (evidence == null)
 				{
 					continue;
 				}
-				string prefix = item.Path + Path.DirectorySeparatorChar;
+				string prefix = evidence.Path + Path.DirectorySeparatorChar;
 				// Files under a deeper manifest's folder belong to that manifest and are left out
 				// here.
-				string[] runtime = array2.Where((string p) => p.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) && ShopInstalled.Runtime(p) && !manifests.Any((string m) => m != manifest && Path.GetDirectoryName(m).Length > item.Path.Length && p.StartsWith(Path.GetDirectoryName(m) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))).ToArray();
+				string[] runtime = files.Where((string p) => p.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) && ShopInstalled.Runtime(p) && !manifests.Any((string m) => m != manifest && Path.GetDirectoryName(m).Length > evidence.Path.Length && p.StartsWith(Path.GetDirectoryName(m) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))).ToArray();
 				if (runtime.Length == 0)
 				{
 					// A manifest whose folder holds no runtime files falls back to listed loose
 					// files in the area root. With neither, the manifest is dropped.
-					runtime = LooseRuntime(root, item.Key, array2);
+					runtime = LooseRuntime(root, evidence.Key, files);
 					if (runtime.Length == 0)
 					{
 						continue;
 					}
 				}
-				Package package = ManifestPackage(item, manifest);
+				Package package = ManifestPackage(evidence, manifest);
 				package.RuntimeFiles = runtime;
 				list.Add(package);
 				payloads[package] = runtime;
-				confirmed.Add(item.Path);
+				confirmed.Add(evidence.Path);
 			}
 			// Groups lying directly in the area root or already owned by a confirmed manifest are
 			// skipped. Unlisted top-level files are never reported.
-			foreach (IGrouping<string, string> item2 in array2.Where(ShopInstalled.Runtime)
+			foreach (IGrouping<string, string> folder in files.Where(ShopInstalled.Runtime)
 				.GroupBy((string p) => OwnerRoot(root, manifests, p), StringComparer.OrdinalIgnoreCase)
 				.Where((IGrouping<string, string> g) => !g.Key.Equals(root, StringComparison.OrdinalIgnoreCase) && !confirmed.Contains(g.Key)))
 			{
 				// The fourth value is true when a manifest sits in this very folder but was not
 				// confirmed above. Such groups are never matched by content.
-				candidates.Add((text, item2.Key, item2.ToArray(), manifests.Any((string m) => Path.GetDirectoryName(m).Equals(item2.Key, StringComparison.OrdinalIgnoreCase))));
+				candidates.Add((area, folder.Key, folder.ToArray(), manifests.Any((string m) => Path.GetDirectoryName(m).Equals(folder.Key, StringComparison.OrdinalIgnoreCase))));
 			}
 		}
 		externalManifests = ExternalManifests(loaderRoot);
-		foreach (var candidate2 in candidates)
+		foreach (var folder in candidates)
 		{
 			string[] names;
-			string team = Path.GetFileName(candidate2.Item2);
+			string team = Path.GetFileName(folder.Root);
 			Package matching = null;
 			// The folder name doubles as the Team-Name key. Every file must lie directly in that
 			// folder and carry a listed name.
-			if (!candidate2.Item4 && externalManifests.TryGetValue(team, out var authoritative) && LooseAssemblies.TryGetValue(team, out names) && candidate2.Item3.All((string file) => string.Equals(Path.GetDirectoryName(file), candidate2.Item2, StringComparison.OrdinalIgnoreCase) && names.Contains(RuntimeName(file), StringComparer.OrdinalIgnoreCase)))
+			if (!folder.Loose && externalManifests.TryGetValue(team, out var authoritative) && LooseAssemblies.TryGetValue(team, out names) && folder.Files.All((string file) => string.Equals(Path.GetDirectoryName(file), folder.Root, StringComparison.OrdinalIgnoreCase) && names.Contains(RuntimeName(file), StringComparer.OrdinalIgnoreCase)))
 			{
 				matching = authoritative;
 			}
 			// A confirmed package matches when every candidate file has a same-named,
 			// byte-identical file in that package's payload.
-			List<Package> list2 = (candidate2.Item4 ? new List<Package>() : ((matching == null) ? payloads.Keys.Where((Package package) => candidate2.Item3.All((string file) => payloads[package].Any((string candidate) => RuntimeName(candidate).Equals(RuntimeName(file), StringComparison.OrdinalIgnoreCase) && SameFileContent(file, candidate)))).ToList() : new List<Package> { matching }));
+			List<Package> matches = (folder.Loose ? new List<Package>() : ((matching == null) ? payloads.Keys.Where((Package package) => folder.Files.All((string file) => payloads[package].Any((string candidate) => RuntimeName(candidate).Equals(RuntimeName(file), StringComparison.OrdinalIgnoreCase) && SameFileContent(file, candidate)))).ToList() : new List<Package> { matching }));
 			// Identical copies of one Key and Version count once. Zero or several distinct
 			// identities leave the folder unidentified.
-			IGrouping<string, Package>[] array5 = list2.GroupBy((Package p) => p.Key + "|" + p.Version, StringComparer.OrdinalIgnoreCase).ToArray();
-			if (array5.Length == 1)
+			IGrouping<string, Package>[] identities = matches.GroupBy((Package p) => p.Key + "|" + p.Version, StringComparer.OrdinalIgnoreCase).ToArray();
+			if (identities.Length == 1)
 			{
-				Package chosen = array5[0].First();
+				Package chosen = identities[0].First();
 				// IdentityConfirmed keeps its default true, so reconciliation also updates this
 				// copy.
 				list.Add(new Package
@@ -165,28 +165,28 @@ internal static class InfrastructurePackages
 					Team = chosen.Team,
 					Name = chosen.Name,
 					Version = chosen.Version,
-					Path = candidate2.Item2,
-					Area = candidate2.Item1,
+					Path = folder.Root,
+					Area = folder.Area,
 					Author = chosen.Author,
 					Description = chosen.Description,
 					Homepage = chosen.Homepage,
 					ManifestEvidence = chosen.ManifestEvidence,
 					Dependencies = chosen.Dependencies.ToArray(),
 					ManifestVerified = false,
-					RuntimeFiles = candidate2.Item3
+					RuntimeFiles = folder.Files
 				});
 			}
 			else
 			{
 				list.Add(new Package
 				{
-					Name = Path.GetFileName(candidate2.Item2),
-					Path = candidate2.Item2,
-					Area = candidate2.Item1,
-					LocalId = "file:" + candidate2.Item1 + "/" + candidate2.Item2.Substring(Path.Combine(loaderRoot, candidate2.Item1).TrimEnd('\\', '/').Length + 1).Replace('\\', '/'),
+					Name = Path.GetFileName(folder.Root),
+					Path = folder.Root,
+					Area = folder.Area,
+					LocalId = "file:" + folder.Area + "/" + folder.Root.Substring(Path.Combine(loaderRoot, folder.Area).TrimEnd('\\', '/').Length + 1).Replace('\\', '/'),
 					IdentityConfirmed = false,
 					ManifestVerified = false,
-					RuntimeFiles = candidate2.Item3
+					RuntimeFiles = folder.Files
 				});
 			}
 		}
@@ -232,7 +232,7 @@ internal static class InfrastructurePackages
 			JObject parsed = JObject.Parse(File.ReadAllText(file));
 			evidence = parsed;
 			homepage = (string)parsed["website_url"] ?? "";
-			dependencies = (parsed["dependencies"] as JArray)?.Values<string>().Where((string d) => !string.IsNullOrWhiteSpace(d)).Select((string d) => d).ToArray() ?? Array.Empty<string>();
+			dependencies = (parsed["dependencies"] as JArray)?.Values<string>().Where((string d) => !string.IsNullOrWhiteSpace(d)).ToArray() ?? Array.Empty<string>();
 			// Only Author takes the manifest's value. Team always stays the key prefix.
 			author = (string)parsed["author"] ?? author;
 			description = (string)parsed["description"] ?? "";
@@ -315,14 +315,14 @@ internal static class InfrastructurePackages
 		}
 		foreach (ModConfigEnhance.Updating.ManifestCopies.Verdict verdict in ModConfigEnhance.Updating.ManifestCopies.Resolve(copies))
 		{
-			foreach (Package package2 in result.Where((Package p) => p.IdentityConfirmed && p.Key.Equals(verdict.Key, StringComparison.OrdinalIgnoreCase)))
+			foreach (Package package in result.Where((Package p) => p.IdentityConfirmed && p.Key.Equals(verdict.Key, StringComparison.OrdinalIgnoreCase)))
 			{
 				// The version is only ever raised, never lowered.
-				if (ModConfigEnhance.Updating.ManifestCopies.Compare(verdict.Version, package2.Version) > 0)
+				if (ModConfigEnhance.Updating.ManifestCopies.Compare(verdict.Version, package.Version) > 0)
 				{
-					package2.Version = verdict.Version;
+					package.Version = verdict.Version;
 				}
-				package2.StaleManifests = verdict.Stale.Select((ModConfigEnhance.Updating.ManifestCopies.Copy c) => c.ManifestPath).ToList();
+				package.StaleManifests = verdict.Stale.Select((ModConfigEnhance.Updating.ManifestCopies.Copy c) => c.ManifestPath).ToList();
 			}
 		}
 	}
