@@ -100,24 +100,24 @@ internal static class GroupFileStore
             try
             {
                 string text = File.ReadAllText(file, Encoding.UTF8);
-                var file2 = JsonConvert.DeserializeObject<GroupFile>(text);
-                if (file2 == null || string.IsNullOrEmpty(file2.id))
+                var groupFile = JsonConvert.DeserializeObject<GroupFile>(text);
+                if (groupFile == null || string.IsNullOrEmpty(groupFile.id))
                 {
                     result.Warnings.Add(Path.GetFileName(file) + ": no group id");
                     continue;
                 }
                 // A file without a schemaVersion field keeps the field initialiser's 1 and is
                 // accepted.
-                if (file2.schemaVersion != 1)
+                if (groupFile.schemaVersion != 1)
                 {
                     result.Warnings.Add(Path.GetFileName(file)
-                        + ": unsupported schemaVersion " + file2.schemaVersion);
+                        + ": unsupported schemaVersion " + groupFile.schemaVersion);
                     continue;
                 }
-                file2.pack ??= "";
-                file2.mods ??= [];
-                if (file2.pack.Length > 0
-                    && removedPackRegistry.Contains(file2.pack.ToLowerInvariant() + "\n" + file2.id))
+                groupFile.pack ??= "";
+                groupFile.mods ??= [];
+                if (groupFile.pack.Length > 0
+                    && removedPackRegistry.Contains(groupFile.pack.ToLowerInvariant() + "\n" + groupFile.id))
                 {
                     // The file of a group its pack dropped is deleted. If deletion fails, it only
                     // warns, and the group is still left out.
@@ -125,7 +125,7 @@ internal static class GroupFileStore
                     catch (Exception ex) { result.Warnings.Add(Path.GetFileName(file) + ": " + ex.Message); }
                     continue;
                 }
-                parsed.Add((file2, file, text));
+                parsed.Add((groupFile, file, text));
             }
             catch (Exception ex) { result.Warnings.Add(Path.GetFileName(file) + ": " + ex.Message); }
         }

@@ -59,7 +59,7 @@ internal static class NavigationGrid {
             if (horizontal) scopeX += forward ? cell.HalfWidth : -cell.HalfWidth;
             else scopeY += forward ? cell.HalfHeight : -cell.HalfHeight;
         }
-        float best2 = best < 0 ? float.MaxValue : bestDistance + bestCross * 2f;
+        float bestScore = best < 0 ? float.MaxValue : bestDistance + bestCross * 2f;
         for (int i = 0; i < cells.Count; i++) {
             var other = cells[i]; if (other.Area != 0 || other.Area == cell.Area || i == index) continue;
             float primary = (horizontal ? other.ScopeX - scopeX : other.ScopeY - scopeY) * (forward ? 1 : -1);
@@ -67,7 +67,7 @@ internal static class NavigationGrid {
             float cross = Math.Max(0, Math.Abs(horizontal ? other.ScopeY - scopeY : other.ScopeX - scopeX) - (horizontal ? other.HalfHeight : other.HalfWidth));
             if (primary <= 2f || horizontal && cross > Row) continue;
             float score = gap + cross * 2f;
-            if (score < best2) { best2 = score; best = i; }
+            if (score < bestScore) { bestScore = score; best = i; }
         }
         foreach (var pair in areas) if (pair.Key != cell.Area) {
             var box = pair.Value; float gap = horizontal ? forward ? box.Left - scopeX : scopeX - box.Right : forward ? box.Bottom - scopeY : scopeY - box.Top;
@@ -77,7 +77,7 @@ internal static class NavigationGrid {
             float startAxis = cell.Area == 0 ? horizontal ? cell.HalfHeight : cell.HalfWidth : 0;
             float cross = Math.Max(lineStart - lineAxis - startAxis, Math.Max(0, lineAxis - lineEnd - startAxis));
             float score = Math.Max(0, gap) + cross * 2f;
-            if (score >= best2) continue;
+            if (score >= bestScore) continue;
             int candidate = -1; float candidateAxis = forward ? float.MaxValue : float.MinValue, normalDistance = float.MaxValue;
             for (int i = 0; i < cells.Count; i++) {
                 var other = cells[i];
@@ -89,7 +89,7 @@ internal static class NavigationGrid {
                     || Math.Abs(otherLine - candidateAxis) <= Row && normal < normalDistance) {
                     candidate = i; candidateAxis = otherLine; normalDistance = normal; }
             }
-            if (candidate >= 0) { best = candidate; best2 = score; }
+            if (candidate >= 0) { best = candidate; bestScore = score; }
         }
         return best;
     }
