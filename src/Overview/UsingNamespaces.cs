@@ -1,4 +1,4 @@
-// Namespaces that overview files name in `using` lines (OverviewListView.cs, OverviewListView.5.cs);
+// Namespaces that overview files name in `using` lines (OverviewListView.cs, OverviewListView.GroupsComponentsAndSearch.cs);
 // nothing of the plug-in lives in them.
 namespace ModConfig { }
 namespace ModConfigEnhance.Mod { }
