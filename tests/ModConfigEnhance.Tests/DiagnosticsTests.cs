@@ -24,7 +24,7 @@ public class DiagnosticsTests
     }
 }
 
-/// <summary>Jobs 8 and 19–22 from the example's start: the log window, its hotkey, export, console, history.</summary>
+/// <summary>From the example's start: the log window, its hotkey, export, console, history.</summary>
 [Collection("Example host")]
 public class DiagnosticsJobs(ExampleHostFixture host)
 {
@@ -57,7 +57,7 @@ public class DiagnosticsJobs(ExampleHostFixture host)
     }
 
     [Fact]
-    public void Job8_DoubleTapOpensAndClosesInMenuAndRunButNotOnOneTapOrWhileTyping()
+    public void DoubleTapOpensAndClosesInMenuAndRunButNotOnOneTapOrWhileTyping()
     {
         host.Run("menu main");
         Tap();
@@ -96,10 +96,10 @@ public class DiagnosticsJobs(ExampleHostFixture host)
     }
 
     [Fact]
-    public void Job19_WindowListsFiltersSearchesMergesAndPinsAndShowsItsOwnRecords()
+    public void WindowListsFiltersSearchesMergesAndPinsAndShowsItsOwnRecords()
     {
-        host.Run("log Info Jobs19 plain note", "log Info Jobs19 plain note", "log Warning Jobs19 careful",
-            "log Error Jobs19 it broke");
+        host.Run("log Info Listing plain note", "log Info Listing plain note", "log Warning Listing careful",
+            "log Error Listing it broke");
         OpenFresh();
         var view = Until("LogViewport", "it broke");
         Assert.Contains("[x2] [Info] plain note", view);
@@ -150,7 +150,7 @@ public class DiagnosticsJobs(ExampleHostFixture host)
         var before = File.ReadAllBytes(log);
         OpenFresh();
         Until("LogViewport", "rewrite 0");
-        // At the top before the list gets short, as in Job19.
+        // At the top before the list gets short, as in WindowListsFiltersSearchesMergesAndPinsAndShowsItsOwnRecords.
         Assert.Contains("rewrite 0", host.Run("click Search messages", "type rewrite", "frames 30", "dump LogViewport"));
         // Shrunk with the same first line, then longer with other first bytes: each time only the new file shows.
         var head = Encoding.UTF8.GetString(before, 0, Array.IndexOf(before, (byte)'\n', 64) + 1);
@@ -169,9 +169,9 @@ public class DiagnosticsJobs(ExampleHostFixture host)
     }
 
     [Fact]
-    public void Job20_ExportWritesAZipHoldingTheLogs()
+    public void ExportWritesAZipHoldingTheLogs()
     {
-        host.Run("log Info Jobs20 export marker");
+        host.Run("log Info Export export marker");
         OpenFresh();
         host.Run("click Export…", "frames 3", "click Choose location", "frames 3");
         var folder = LogSavePicker.FallbackPath(Path.Combine(Paths.ConfigPath, "ModConfigEnhance"), "");
@@ -190,7 +190,7 @@ public class DiagnosticsJobs(ExampleHostFixture host)
     }
 
     [Fact]
-    public void Job21_ConsoleToggleFlipsBepInExsConsoleSetting()
+    public void ConsoleToggleFlipsBepInExsConsoleSetting()
     {
         OpenFresh();
         var cfg = Path.Combine(Paths.ConfigPath, "BepInEx.cfg");
@@ -204,9 +204,9 @@ public class DiagnosticsJobs(ExampleHostFixture host)
     }
 
     [Fact]
-    public void Job22_HistoryKeepsThisRunForTheNextOne()
+    public void HistoryKeepsThisRunForTheNextOne()
     {
-        host.Run("log Info Jobs22 history marker");
+        host.Run("log Info History history marker");
         // Stop copies what is left; the next Start is what a restart does: a new session.
         LogHistory.Stop();
         LogHistory.Start();

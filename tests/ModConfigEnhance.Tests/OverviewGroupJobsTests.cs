@@ -2,7 +2,7 @@ using Xunit;
 
 namespace ModConfigEnhance.Tests;
 
-/// <summary>Jobs 12–15: groups, the smart-grouping offer, the folder-layout watch and the Keybindings tab, each in fresh example processes.</summary>
+/// <summary>Groups, the smart-grouping offer, the folder-layout watch and the Keybindings tab, each in fresh example processes.</summary>
 public class OverviewGroupJobsTests
 {
     private static readonly string[] Open = { "click SETTINGS", "click Mod overview", "wait 1" };

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ModConfigEnhance.Tests;
 
-/// <summary>Jobs 9, 10, 11 and 17: the Mod overview's list, editing it, the dependency details and the jump to a mod's settings.</summary>
+/// <summary>The Mod overview's list, editing it, the dependency details and the jump to a mod's settings.</summary>
 [Collection("Example host")]
 public class OverviewJobsTests(ExampleHostFixture host)
 {

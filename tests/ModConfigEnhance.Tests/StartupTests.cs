@@ -5,7 +5,7 @@ using Xunit;
 
 namespace ModConfigEnhance.Tests;
 
-/// <summary>Job 1: the start. A fresh example process on its own game folder, as a user starts it.</summary>
+/// <summary>The start. A fresh example process on its own game folder, as a user starts it.</summary>
 public class StartupTests
 {
     internal static string StartExample(string gameDir, params string[] args) => StartExample(gameDir, args, "quit");
