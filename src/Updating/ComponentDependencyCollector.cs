@@ -84,7 +84,7 @@ public static class ComponentDependencyCollector
   foreach(var relative in new[]{"core","patchers","plugins"}) Scan(Path.Combine(loaderRoot,relative));
   // A confirmed path remains a claim rather than ownership evidence.  Ownership
   // still comes only from manifest.json.
-  bool AssemblyFile(string file)=>compare.Equals(Path.GetFileName(file),"manifest.json");
+  bool IsManifestFile(string file)=>compare.Equals(Path.GetFileName(file),"manifest.json");
   var manifests=new Dictionary<string,Manifest>(compare); var manifestFailures=new List<(string File,string Reason)>();
   var claims=new Dictionary<string,HashSet<string>>(compare); var claimFailures=new List<(string File,string Key,string Reason)>();
   foreach(var confirmed in confirmedFiles ?? Array.Empty<ConfirmedFile>())
@@ -100,7 +100,7 @@ public static class ComponentDependencyCollector
    try { using var fs=File.OpenRead(file); using var sha=SHA256.Create(); var hash=BitConverter.ToString(sha.ComputeHash(fs)).Replace("-",""); if(confirmed.Hash.Length>0 && !compare.Equals(confirmed.Hash,hash)) claimFailures.Add((file,confirmed.PackageKey,"Confirmed file hash mismatch: "+file)); }
    catch(Exception ex) { claimFailures.Add((file,confirmed.PackageKey,"Cannot verify confirmed file: "+file+": "+ex.Message)); }
   }
-  var manifestFiles=files.Where(AssemblyFile).OrderBy(f=>f.Length); // outer package wins over nested shared folders
+  var manifestFiles=files.Where(IsManifestFile).OrderBy(f=>f.Length); // outer package wins over nested shared folders
   foreach(var file in manifestFiles) {
    string directory=Path.GetDirectoryName(file)!;
    // Manifests are visited shortest path first, so an enclosing package is already registered
