@@ -183,8 +183,8 @@ public static class ComponentDependencyCollector
       item.Requirements.Add((id,"BepInDependency",!weak,null));
      }
     }
-   } catch(BadImageFormatException){ if(!NativePe(file)) foreach(var failure in owners.Concat(new[]{owner}).Distinct()) graph.AddFailure("Unreadable component metadata: "+file,failure.Id,file); }
-   catch(Exception ex) { foreach(var failure in owners.Concat(new[]{owner}).Distinct()) graph.AddFailure(file+": "+ex.Message,failure.Id,file); }
+   } catch(BadImageFormatException){ if(!NativePe(file)) foreach(var component in owners.Concat(new[]{owner}).Distinct()) graph.AddFailure("Unreadable component metadata: "+file,component.Id,file); }
+   catch(Exception ex) { foreach(var component in owners.Concat(new[]{owner}).Distinct()) graph.AddFailure(file+": "+ex.Message,component.Id,file); }
   }
   // Manifest dependencies become hard edges of the manifest's components.
   foreach(var manifest in manifests)
