@@ -78,10 +78,10 @@ namespace ModConfigEnhance
             else if (_scrollSince < 0)
                 _scrollSince = Time.unscaledTime;
 
-            float result = connected ? pad.rightStick.ReadValue().sqrMagnitude : 0f;
+            float tiltSquared = connected ? pad.rightStick.ReadValue().sqrMagnitude : 0f;
             // Squared HoldDeadzone, so 0.15 tilt. After the stick drops back, the hold lasts until
             // 3 frames have passed, so brief dips near the centre do not end it.
-            if (result > 0.15f * 0.15f)
+            if (tiltSquared > HoldDeadzone * HoldDeadzone)
             {
                 _rightStickHeld = true;
                 _releaseAt = Time.frameCount + ReleaseGraceFrames;
