@@ -24,8 +24,8 @@ namespace ModConfigEnhance
             // KnobRing and no second round of changes.
             if (slider == null || slider.GetComponent<Marker>() != null) return;
             slider.gameObject.AddComponent<Marker>();
-            var row = new Art { rect = (RectTransform)slider.transform };
-            row.rect.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, 26f);
+            var row = new SliderRow { Rect = (RectTransform)slider.transform };
+            row.Rect.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, 26f);
 
             // With no transition, no animator and unit handle scale, selection and press states
             // cannot change the size or tint of the new look.
@@ -34,7 +34,7 @@ namespace ModConfigEnhance
             if (anim != null) anim.enabled = false;
             if (slider.handleRect != null) slider.handleRect.localScale = Vector3.one;
 
-            var legacy = default(Image);
+            var trackImage = default(Image);
             var redundant = new List<Image>();
             foreach (var image in slider.GetComponentsInChildren<Image>(true))
             {
@@ -46,12 +46,12 @@ namespace ModConfigEnhance
                 if (slider.handleRect != null && slider.handleRect.parent != null && image.transform == slider.handleRect.parent) continue;
                 // The first image becomes the track, unless a later one has "Background" in its
                 // name and the current pick does not. Every image passed over is hidden.
-                if (legacy == null
+                if (trackImage == null
                     || (image.gameObject.name.IndexOf("Background", System.StringComparison.OrdinalIgnoreCase) >= 0
-                        && legacy.gameObject.name.IndexOf("Background", System.StringComparison.OrdinalIgnoreCase) < 0))
+                        && trackImage.gameObject.name.IndexOf("Background", System.StringComparison.OrdinalIgnoreCase) < 0))
                 {
-                    if (legacy != null) redundant.Add(legacy);
-                    legacy = image;
+                    if (trackImage != null) redundant.Add(trackImage);
+                    trackImage = image;
                 }
                 else redundant.Add(image);
             }
@@ -65,13 +65,13 @@ namespace ModConfigEnhance
             }
 
             var rounded = ModConfigSidebarWidgets.RoundedSprite;
-            if (legacy != null)
+            if (trackImage != null)
             {
-                legacy.sprite = rounded;
-                legacy.type = Image.Type.Sliced;
-                legacy.pixelsPerUnitMultiplier = 3f;
-                legacy.color = new Color(0.62f, 0.6f, 0.55f, 0.55f);
-                var track = legacy.rectTransform;
+                trackImage.sprite = rounded;
+                trackImage.type = Image.Type.Sliced;
+                trackImage.pixelsPerUnitMultiplier = 3f;
+                trackImage.color = new Color(0.62f, 0.6f, 0.55f, 0.55f);
+                var track = trackImage.rectTransform;
                 track.anchorMin = new Vector2(0f, 0.5f);
                 track.anchorMax = new Vector2(1f, 0.5f);
                 track.sizeDelta = new Vector2(track.sizeDelta.x, TrackHeight);
@@ -141,20 +141,20 @@ namespace ModConfigEnhance
 
             // Only when the track is a direct child of the slider do the fill and handle areas
             // line up with it.
-            if (legacy != null && legacy.rectTransform.parent == row.rect)
+            if (trackImage != null && trackImage.rectTransform.parent == row.Rect)
             {
-                DimensionPair art;
-                art.t = legacy.rectTransform;
+                TrackInset inset;
+                inset.Track = trackImage.rectTransform;
                 // Insetting by half the knob (7) lets the knob's edge meet the track ends at
                 // minimum and maximum value.
-                art.r = KnobSize / 2f;
-                Track(slider.fillRect != null ? slider.fillRect.parent as RectTransform : null, ref row, ref art);
-                Track(slider.handleRect != null ? slider.handleRect.parent as RectTransform : null, ref row, ref art);
+                inset.Inset = KnobSize / 2f;
+                Track(slider.fillRect != null ? slider.fillRect.parent as RectTransform : null, ref row, ref inset);
+                Track(slider.handleRect != null ? slider.handleRect.parent as RectTransform : null, ref row, ref inset);
                 if (slider.fillRect != null)
                 {
                     // The fill reaches 7 back to the track's left end, and its right edge stays at
                     // the knob centre.
-                    slider.fillRect.offsetMin = new Vector2(-art.r, slider.fillRect.offsetMin.y);
+                    slider.fillRect.offsetMin = new Vector2(-inset.Inset, slider.fillRect.offsetMin.y);
                     slider.fillRect.offsetMax = new Vector2(0f, slider.fillRect.offsetMax.y);
                 }
             }
@@ -250,16 +250,16 @@ namespace ModConfigEnhance
         }
 
         /// <summary>
-        /// Stretches a direct child of the row across the track, inset by b.r on each side of the
+        /// Stretches a direct child of the row across the track, inset by inset.Inset on each side of the
         /// track's own offsets.
         /// </summary>
-        private static void Track(RectTransform area, ref Art a, ref DimensionPair b)
+        private static void Track(RectTransform area, ref SliderRow row, ref TrackInset inset)
         {
-            if (area == null || area.parent != a.rect) return;
+            if (area == null || area.parent != row.Rect) return;
             area.anchorMin = new Vector2(0f, area.anchorMin.y);
             area.anchorMax = new Vector2(1f, area.anchorMax.y);
-            area.offsetMin = new Vector2(b.t.offsetMin.x + b.r, area.offsetMin.y);
-            area.offsetMax = new Vector2(b.t.offsetMax.x - b.r, area.offsetMax.y);
+            area.offsetMin = new Vector2(inset.Track.offsetMin.x + inset.Inset, area.offsetMin.y);
+            area.offsetMax = new Vector2(inset.Track.offsetMax.x - inset.Inset, area.offsetMax.y);
         }
 
         // Only controller input draws the focus ring.
@@ -300,16 +300,16 @@ namespace ModConfigEnhance
         }
 
         [StructLayout(LayoutKind.Auto)]
-        private struct Art
+        private struct SliderRow
         {
-            public RectTransform rect;
+            public RectTransform Rect;
         }
 
         [StructLayout(LayoutKind.Auto)]
-        private struct DimensionPair
+        private struct TrackInset
         {
-            public RectTransform t;
-            public float r;
+            public RectTransform Track;
+            public float Inset;
         }
     }
 }
