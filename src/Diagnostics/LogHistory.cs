@@ -43,7 +43,7 @@ internal static class LogHistory
         if (_timer != null) return;
         try
         {
-            string sourceBeplex = Path.Combine(Paths.BepInExRootPath, "LogOutput.log");
+            string sourceBepInEx = Path.Combine(Paths.BepInExRootPath, "LogOutput.log");
             string sourceGame = Application.consoleLogPath ?? "";
             if (sourceGame.Length > 0)
                 _previousUnityLog = Path.Combine(Path.GetDirectoryName(sourceGame) ?? "", "Player-prev.log");
@@ -64,9 +64,9 @@ internal static class LogHistory
             CurrentDirectory = session;
 
             _tails = sourceGame.Length > 0
-                ? new[] { new Tail(sourceBeplex, Path.Combine(session, BepInExFile)),
+                ? new[] { new Tail(sourceBepInEx, Path.Combine(session, BepInExFile)),
                           new Tail(sourceGame, Path.Combine(session, GameFile)) }
-                : new[] { new Tail(sourceBeplex, Path.Combine(session, BepInExFile)) };
+                : new[] { new Tail(sourceBepInEx, Path.Combine(session, BepInExFile)) };
             _timer = new Timer(_ => Pump(), null, IntervalMs, IntervalMs);
             // 退出时停止计时器并补抄剩余日志。
             Application.quitting += Stop;
