@@ -48,7 +48,7 @@ namespace ModConfigEnhance
                 _darkFrame = frame;
 
                 // Before the config entry exists, the theme counts as Blue.
-                ThemeMode mode = Plugin.ColourTheme != null ? (ThemeMode)Plugin.ColourTheme.Value : ThemeMode.Blue;
+                ThemeMode mode = Plugin.ColourTheme != null ? Plugin.ColourTheme.Value : ThemeMode.Blue;
                 bool computed;
                 switch (mode)
                 {
@@ -89,7 +89,7 @@ namespace ModConfigEnhance
                 // Resolve runs first so the status line reports whether the game colours were
                 // actually read.
                 Resolve();
-                ThemeMode mode = Plugin.ColourTheme != null ? (ThemeMode)Plugin.ColourTheme.Value : ThemeMode.Blue;
+                ThemeMode mode = Plugin.ColourTheme != null ? Plugin.ColourTheme.Value : ThemeMode.Blue;
                 return string.Format("{0}（当前{1}；游戏配色{2}；TimeTheme {3}）",
                     mode,
                     IsDark ? "紫" : "蓝",
