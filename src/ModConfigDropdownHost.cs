@@ -68,8 +68,8 @@ internal sealed class ModConfigDropdownHost : MonoBehaviour
         TextMeshProUGUI measure = OverviewUi.Text(panel, "", 16f);
         // Width fits the widest option label plus 36 for padding. The heading is measured at size
         // 16 and scaled by 1.25 because it is drawn at 19.
-        float contentWidth = Enumerable.Max(Enumerable.Range(0, options.Length).Select(OptionWidth).Append(((TMP_Text)measure).GetPreferredValues(heading).x * 1.25f + 36f));
-        ((Component)measure).gameObject.SetActive(false); Destroy(((Component)measure).gameObject);
+        float contentWidth = Enumerable.Max(Enumerable.Range(0, options.Length).Select(OptionWidth).Append(measure.GetPreferredValues(heading).x * 1.25f + 36f));
+        measure.gameObject.SetActive(false); Destroy(measure.gameObject);
         float available = Mathf.Max(1f, menu.rect.width - 16f);
         // Width stays between 260 and 420 but never exceeds the menu width less 16. A 200-wide
         // menu gives a 184-wide panel.
@@ -158,7 +158,7 @@ internal sealed class ModConfigDropdownHost : MonoBehaviour
         // Line breaks become spaces so each option stays on one line. The current value gets a
         // check mark.
         string OptionText(int position) => (position == selected ? "✓ " : "") + options[position].text.Replace('\r', ' ').Replace('\n', ' ');
-        float OptionWidth(int position) => ((TMP_Text)measure).GetPreferredValues(OptionText(position)).x + 36f;
+        float OptionWidth(int position) => measure.GetPreferredValues(OptionText(position)).x + 36f;
     }
 
     internal void Close()
