@@ -318,8 +318,7 @@ internal static class SettingCellExtras
             List<(string, bool)> keys = _defaultKeys
                 ?? new List<(string, bool)> { (_defaultValue, false) };
             float keyRoom = Mathf.Max(0f, room - defaultWidth);
-            float size = textSize;
-            List<(string, bool)> fitted = FitValue(keys, keyRoom, size);
+            List<(string, bool)> fitted = FitValue(keys, keyRoom, textSize);
 
             // FitValue already returns null when the room after the label is under 24, so this
             // also requires 24 units for the chips.
@@ -471,9 +470,8 @@ internal static class SettingCellExtras
                 _laidOutWidth = -1;
             }
             if (!conflicts) return;
-            RectTransform keyBox = _chip;
             // Pins an 18 by 18 chip to the key box's top-right corner, inset by 1.
-            keyBox.pivot = keyBox.anchorMax = keyBox.anchorMin = new Vector2(1f, 1f);
+            _chip.pivot = _chip.anchorMax = _chip.anchorMin = new Vector2(1f, 1f);
             _chip.sizeDelta = new Vector2(ButtonHeight, ButtonHeight);
             _chip.anchoredPosition = new Vector2(-1f, -1f);
         }
