@@ -192,8 +192,8 @@ internal static class ModConfigTreeLayoutPatch
         internal string? LastMod;
         private ModSettingsMenu _menu = null!;
         private TMP_Dropdown? _sort;
-        private int _epoch = -1, _language = -1;
-        private float _rows = -1f;
+        private int _epoch = -1, _translationRevision = -1;
+        private float _rowsHeight = -1f;
 
         private void Awake()
         {
@@ -220,7 +220,7 @@ internal static class ModConfigTreeLayoutPatch
             // A theme change (or TimeTheme's day/night) recolours the page; the localization rows
             // showing or hiding moves the list; a language switch relabels the sort dropdown.
             if (_epoch != ModConfigLook.Epoch) { _epoch = ModConfigLook.Epoch; ModConfigLook.ApplyMain(transform); ModConfigLook.ApplyOptions(_menu.Content); }
-            if (_rows != ModConfigLocalizationPatch.RowsHeight(_menu) || _language != Loc.TranslationRevision) Layout();
+            if (_rowsHeight != ModConfigLocalizationPatch.RowsHeight(_menu) || _translationRevision != Loc.TranslationRevision) Layout();
         }
 
         internal void Layout()
@@ -228,13 +228,13 @@ internal static class ModConfigTreeLayoutPatch
             if (_menu == null || _sort == null) return;
             RectTransform page = (RectTransform)transform;
             PlaceFilter(page);
-            _rows = ModConfigLocalizationPatch.RowsHeight(_menu);
-            float top = SidebarTop + 54f + _rows;
+            _rowsHeight = ModConfigLocalizationPatch.RowsHeight(_menu);
+            float top = SidebarTop + 54f + _rowsHeight;
             OverviewUi.Place((RectTransform)_sort.transform, SidebarX, top, SidebarWidth, 40f);
             List<string> labels = SortLabels();
             for (int i = 0; i < labels.Count && i < _sort.options.Count; i++) _sort.options[i].text = labels[i];
             _sort.RefreshShownValue();
-            _language = Loc.TranslationRevision;
+            _translationRevision = Loc.TranslationRevision;
             RectTransform list = (RectTransform)_menu.ModTabController.transform;
             OverviewUi.Place(list, SidebarX, top + 50f, SidebarWidth, ListBottom - top - 50f);
             if (_sort.transform.GetSiblingIndex() > list.GetSiblingIndex()) _sort.transform.SetSiblingIndex(list.GetSiblingIndex());
