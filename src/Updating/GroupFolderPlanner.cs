@@ -73,7 +73,7 @@ namespace ModConfigEnhance.Updating
                 || ManagerIdentity.IsPackFolderPrefixed(parts[1]);
         }
 
-        static readonly StringComparer Paths = StringComparer.OrdinalIgnoreCase;
+        static readonly StringComparer PathComparer = StringComparer.OrdinalIgnoreCase;
 
         // A manifested folder reached through one of these names below its outer package is that
         // package's own packaging and stays a member; a manifested package inside any other holder
@@ -102,7 +102,7 @@ namespace ModConfigEnhance.Updating
             // "plugins/" prefix test, so only its contents are classified.
             var all = entries.Where(e => e != null).Select(e => { e.Path = Normalize(e.Path); return e; })
                              .Where(e => e.Path.StartsWith("plugins/", StringComparison.OrdinalIgnoreCase) && !NeverTouch(e.Path)).ToList();
-            var byPath = new Dictionary<string, FolderEntry>(Paths);
+            var byPath = new Dictionary<string, FolderEntry>(PathComparer);
             // When two entries share a path, the later one wins.
             foreach (var e in all)
                 byPath[e.Path] = e;
@@ -111,7 +111,7 @@ namespace ModConfigEnhance.Updating
             // recorded no manifest for it; the assembly itself is located by scanning any plugin
             // folder, so the plan must not depend on which BepInEx folder the pack has reached.
             // Stronger evidence (a manifest) always wins this guess.
-            var assemblyDirs = new HashSet<string>(all.Where(e => !e.IsDirectory && e.IsAssembly).Select(e => Parent(e.Path)), Paths);
+            var assemblyDirs = new HashSet<string>(all.Where(e => !e.IsDirectory && e.IsAssembly).Select(e => Parent(e.Path)), PathComparer);
 
             // Direct children of plugins/ have no outer owner. Deeper paths take their parent's
             // recorded owner, which is why directories are visited shallowest first. A parent that
@@ -126,7 +126,7 @@ namespace ModConfigEnhance.Updating
             var unowned = new List<string>();
             // Ordering by depth, then by path, settles each parent before its children and makes
             // the result independent of input order.
-            foreach (var dir in all.Where(e => e.IsDirectory).OrderBy(e => Depth(e.Path)).ThenBy(e => e.Path, Paths))
+            foreach (var dir in all.Where(e => e.IsDirectory).OrderBy(e => Depth(e.Path)).ThenBy(e => e.Path, PathComparer))
             {
                 string outer = OwnerOfParent(dir.Path);
                 if (dir.HasManifest)
@@ -163,7 +163,7 @@ namespace ModConfigEnhance.Updating
 
             // An unowned directory above a package is a container; otherwise it is empty, and only
             // the topmost of nested empty directories is recorded.
-            var empties = new HashSet<string>(Paths);
+            var empties = new HashSet<string>(PathComparer);
             foreach (string candidate in unowned)
             {
                 // The trailing "/" keeps plugins/Item from matching a package under plugins/Items.
@@ -196,7 +196,7 @@ namespace ModConfigEnhance.Updating
             string outerName = byPath.TryGetValue(outer, out var oe) ? oe.ManifestName : "";
             // An empty inner name never matches, so a manifest without a name can be a member only
             // through a packaging folder name.
-            return innerName.Length > 0 && Paths.Equals(innerName, outerName);
+            return innerName.Length > 0 && PathComparer.Equals(innerName, outerName);
         }
     }
 }
