@@ -406,8 +406,8 @@ internal static class GamepadCombos
     private static KeyCode FromCanonical(string canonical)
     {
         // "mouse1" becomes KeyCode.Mouse0 + 1, which is Mouse1.
-        if (canonical.StartsWith("mouse", StringComparison.Ordinal) && int.TryParse(canonical[5..], out int bttn))
-            return KeyCode.Mouse0 + bttn;
+        if (canonical.StartsWith("mouse", StringComparison.Ordinal) && int.TryParse(canonical[5..], out int mouseIndex))
+            return KeyCode.Mouse0 + mouseIndex;
         // Key names are tried first, so new Input System names such as "Digit1" map through
         // ToKeyCode to Alpha1.
         if (Enum.TryParse(canonical, true, out Key key) && key != Key.None) return ToKeyCode(key);
