@@ -245,10 +245,10 @@ internal static class KeyChips
                     if (slot == null) return false;
                     var path = "<Gamepad>/" + slot;
                     // the sprite sheet of the pad kind in use
-                    var t = data.GetSpriteTagFromInputPathGamepad(path);
+                    var padTag = data.GetSpriteTagFromInputPathGamepad(path);
                     sheet = GamepadIntent.SpriteSet(data);
-                    if (string.IsNullOrEmpty(t) || sheet == null) return false;
-                    tag = t; return true;
+                    if (string.IsNullOrEmpty(padTag) || sheet == null) return false;
+                    tag = padTag; return true;
                 }
                 // This is the reverse of the labels Describe produces. The fallback lowercases the
                 // first letter, so "F1" becomes "<Keyboard>/f1" and "Keypad5" becomes
@@ -269,11 +269,11 @@ internal static class KeyChips
                     _ => "",
                 };
                 if (bind.Length == 0) return false;
-                var t2 = data.GetSpriteTagFromInputPathKeyboard(bind);
+                var keyTag = data.GetSpriteTagFromInputPathKeyboard(bind);
                 // keys the sheet lacks resolve to a blank or placeholder tag and fall back
                 // to their written name
-                if (string.IsNullOrEmpty(t2) || t2 == "<sprite=124 tint=1>" || data.keyboardSprites == null) return false;
-                tag = t2; sheet = data.keyboardSprites;
+                if (string.IsNullOrEmpty(keyTag) || keyTag == "<sprite=124 tint=1>" || data.keyboardSprites == null) return false;
+                tag = keyTag; sheet = data.keyboardSprites;
                 return true;
             }
             catch (Exception) { return false; }
@@ -415,14 +415,14 @@ internal static float Build(RectTransform host, IReadOnlyList<(string label, boo
                     iconRt.offsetMin = iconRt.offsetMax = Vector2.zero;
                     // The icon is at least 0.8 × height wide, otherwise its measured width plus 2.
                     // A height of 20 gives a minimum of 16.
-                    var w2 = Mathf.Max(height * 0.8f, Mathf.Ceil(icon.GetPreferredValues(tag, float.PositiveInfinity, icon.fontSize).x) + 2f);
-                    widths.Add((rt, w2));
+                    var iconWidth = Mathf.Max(height * 0.8f, Mathf.Ceil(icon.GetPreferredValues(tag, float.PositiveInfinity, icon.fontSize).x) + 2f);
+                    widths.Add((rt, iconWidth));
                 } else if (muted)
                 {
                     // muted: just the dash-outlined name, no rounded fill
-                    var border2 = go.AddComponent<DashedOutline>();
-                    border2.raycastTarget = false;
-                    border2.color = new Color(0.93f, 0.89f, 0.78f, 0.55f);
+                    var outline = go.AddComponent<DashedOutline>();
+                    outline.raycastTarget = false;
+                    outline.color = new Color(0.93f, 0.89f, 0.78f, 0.55f);
 
                     var l = new GameObject("Label", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
                     l.transform.SetParent(rt, false);
@@ -436,9 +436,9 @@ internal static float Build(RectTransform host, IReadOnlyList<(string label, boo
                     l.raycastTarget = false;
                     l.textWrappingMode = TextWrappingModes.NoWrap;
                     l.color = new Color(0.93f, 0.89f, 0.78f, 0.75f);
-                    var lrt2 = l.rectTransform;
-                    lrt2.anchorMin = Vector2.zero; lrt2.anchorMax = Vector2.one;
-                    lrt2.offsetMin = lrt2.offsetMax = Vector2.zero;
+                    var labelRect = l.rectTransform;
+                    labelRect.anchorMin = Vector2.zero; labelRect.anchorMax = Vector2.one;
+                    labelRect.offsetMin = labelRect.offsetMax = Vector2.zero;
 
                     // The muted chip gets 16px of padding, wider than a filled chip, and is never
                     // narrower than it is tall.
@@ -469,9 +469,9 @@ internal static float Build(RectTransform host, IReadOnlyList<(string label, boo
                     l.color = gamepad ? FaceInk(shown) : Ink;
                     // The ink's hue is kept and only its alpha is lowered for held-first keys.
                     if (first) l.color = new Color(l.color.r, l.color.g, l.color.b, 0.55f);
-                    var lrt = l.rectTransform;
-                    lrt.anchorMin = Vector2.zero; lrt.anchorMax = Vector2.one;
-                    lrt.offsetMin = lrt.offsetMax = Vector2.zero;
+                    var labelRect = l.rectTransform;
+                    labelRect.anchorMin = Vector2.zero; labelRect.anchorMax = Vector2.one;
+                    labelRect.offsetMin = labelRect.offsetMax = Vector2.zero;
 
                     // 10px of padding, with a minimum of one height so short labels stay at least
                     // square. For height 22 and text 8 wide, 18 is raised to 22.
