@@ -65,32 +65,32 @@ internal static class LogExport
                     else
                     {
                         // A source object listed twice gets two handles, and Single then throws.
-                        var item = handles.Single(h => h.Source == source);
+                        var handle = handles.Single(h => h.Source == source);
                         var buffer = new byte[65536];
                         // Exactly the length captured at open time is copied, so lines appended
                         // since then are left out. A zero-byte read before that means the file
                         // shrank.
-                        long remaining = item.Length;
+                        long remaining = handle.Length;
                         while (remaining > 0)
                         {
-                            int read = item.Stream.Read(buffer, 0, (int)Math.Min(buffer.Length, remaining));
+                            int read = handle.Stream.Read(buffer, 0, (int)Math.Min(buffer.Length, remaining));
                             if (read == 0) throw new IOException("采集期间日志被截断：" + source.Name);
                             entry.Write(buffer, 0, read);
                             remaining -= read;
                         }
                         // 已打开的句柄不随 rename 轮换移动；此处重新打开路径，检查采集期间是否发生轮换。
                         using var current = new FileStream(source.Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-                        var head = new byte[item.Head.Length];
+                        var head = new byte[handle.Head.Length];
                         int headRead = LogParser.ReadPrefix(current, head);
-                        var tail = new byte[item.Tail.Length];
-                        if (current.Length >= item.Length) current.Position = item.Length - tail.Length;
+                        var tail = new byte[handle.Tail.Length];
+                        if (current.Length >= handle.Length) current.Position = handle.Length - tail.Length;
                         int tailRead = LogParser.ReadPrefix(current, tail);
                         // Rotation counts as detected if the file is now shorter, its creation
                         // time changed, or its first or last bytes up to the captured length
                         // differ.
-                        if (current.Length < item.Length || File.GetCreationTimeUtc(source.Path) != item.Created
-                            || headRead != head.Length || !head.SequenceEqual(item.Head)
-                            || tailRead != tail.Length || !tail.SequenceEqual(item.Tail))
+                        if (current.Length < handle.Length || File.GetCreationTimeUtc(source.Path) != handle.Created
+                            || headRead != head.Length || !head.SequenceEqual(handle.Head)
+                            || tailRead != tail.Length || !tail.SequenceEqual(handle.Tail))
                             throw new IOException("采集期间日志已轮换，请重试：" + source.Name);
                     }
                 }
@@ -109,8 +109,8 @@ internal static class LogExport
                             ["records"] = s.Records?.Length
                         }))
                     };
-                    using var entry = new StreamWriter(archive.CreateEntry("运行信息.json").Open(), new UTF8Encoding(false));
-                    entry.Write(metadata.ToString());
+                    using var writer = new StreamWriter(archive.CreateEntry("运行信息.json").Open(), new UTF8Encoding(false));
+                    writer.Write(metadata.ToString());
                 }
             }
             // File.Move on this target cannot overwrite, so an existing destination is swapped
