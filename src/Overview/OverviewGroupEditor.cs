@@ -390,9 +390,9 @@ internal sealed class OverviewGroupEditor : IDisposable
             _custom.RemoveAll(c => string.Equals(c, color, StringComparison.OrdinalIgnoreCase));
             CloseSecondary(); RebuildPalette();
         }, 125, 36, UiActionRole.Danger).transform as RectTransform, 20, 18);
-        var remove = OverviewUi.Button(panel, T("Cancel", "取消", "取消"), CloseSecondary, 125, 36);
-        OverviewUi.Bottom(remove.transform as RectTransform, 155, 18);
-        EventSystem.current?.SetSelectedGameObject(remove.gameObject);
+        var cancel = OverviewUi.Button(panel, T("Cancel", "取消", "取消"), CloseSecondary, 125, 36);
+        OverviewUi.Bottom(cancel.transform as RectTransform, 155, 18);
+        EventSystem.current?.SetSelectedGameObject(cancel.gameObject);
     }
     private void ConfirmRemoveGroup()
     {
@@ -400,9 +400,9 @@ internal sealed class OverviewGroupEditor : IDisposable
         var help = OverviewUi.Text(panel, T("Its mods and subgroups move up one level (to Ungrouped when it is a top-level group). No plugin files are removed.", "组内模组和子分组会上移一层（顶层分组的模组移到未分组），不删除任何插件文件。", "組內模組和子分組會上移一層（頂層分組的模組移到未分組），不刪除任何插件檔案。"), 21);
         TopStretch(help.rectTransform, 20, 75, 78, 40); help.textWrappingMode = TextWrappingModes.Normal;
         OverviewUi.Bottom(OverviewUi.Button(panel, T("Remove", "删除", "刪除"), () => Commit(true), 125, 36, UiActionRole.Danger).transform as RectTransform, 20, 18);
-        var remove = OverviewUi.Button(panel, T("Cancel", "取消", "取消"), CloseSecondary, 125, 36);
-        OverviewUi.Bottom(remove.transform as RectTransform, 155, 18);
-        EventSystem.current?.SetSelectedGameObject(remove.gameObject);
+        var cancel = OverviewUi.Button(panel, T("Cancel", "取消", "取消"), CloseSecondary, 125, 36);
+        OverviewUi.Bottom(cancel.transform as RectTransform, 155, 18);
+        EventSystem.current?.SetSelectedGameObject(cancel.gameObject);
     }
     private void Save() => Commit(false);
 
