@@ -138,7 +138,7 @@ internal sealed class OverviewGroupEditor : IDisposable
             _candidates.Add(id, mod); if (currentMember) _checked.Add(id);
         }
         var modal = existing ?? OverviewUi.Panel("MCE_GroupEditor", parent, _embeddedHost == null
-                ? ModConfigLook.Surface(new Color(0, 0, 0, 0.78f)) : (Color)OverviewUi.Brown);
+                ? ModConfigLook.Surface(new Color(0, 0, 0, 0.78f)) : OverviewUi.Brown);
         OverviewUi.Fill(modal);
         modal.SetAsLastSibling();
         _modal = modal.gameObject;
