@@ -1491,7 +1491,7 @@ internal sealed class OverviewPage : UIPage, IHaveParentPage
         if (pad.dpad.down.isPressed) return MoveDirection.Down;
         if (pad.dpad.left.isPressed) return MoveDirection.Left;
         if (pad.dpad.right.isPressed) return MoveDirection.Right;
-        var value = ((InputControl<Vector2>)pad.leftStick).ReadValue();
+        var value = pad.leftStick.ReadValue();
         // Below a magnitude of 0.5 (0.25 squared) the stick counts as centred.
         if (value.sqrMagnitude < .25f) return MoveDirection.None;
         // Only the dominant axis counts; an exact tie goes to the vertical axis.
