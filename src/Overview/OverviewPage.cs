@@ -632,7 +632,7 @@ internal sealed class OverviewPage : UIPage, IHaveParentPage
         var apply = OverviewUi.SaveDialogAction(panel, Loc.T("Group like this", "按此分组", "按此分組"), delegate
         {
             // Capture before planning so only this action's baseline is restored.
-            var revision = _repo.State.groups.Count;
+            var groupCountBefore = _repo.State.groups.Count;
             var modRules = new List<(OverviewModRule Rule, string Previous)>();
             try
             {
@@ -680,7 +680,7 @@ internal sealed class OverviewPage : UIPage, IHaveParentPage
                 // The proposal's groups were appended at the end. Trimming back to the count
                 // captured before AddRange removes exactly them and keeps every group that existed
                 // earlier.
-                if (_repo.State.groups.Count > revision) _repo.State.groups.RemoveRange(revision, _repo.State.groups.Count - revision);
+                if (_repo.State.groups.Count > groupCountBefore) _repo.State.groups.RemoveRange(groupCountBefore, _repo.State.groups.Count - groupCountBefore);
                 SetStatus(Loc.T("Could not save the groups: ", "分组保存失败：", "分組儲存失敗：") + ex.Message);
             }
         }, 140f, 150f, UiActionRole.Commit);
