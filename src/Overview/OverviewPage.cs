@@ -1403,27 +1403,27 @@ internal sealed class OverviewPage : UIPage, IHaveParentPage
         // same frame.
         if (IsRecording || OverviewUi.HasModal || OverviewGroupEditor.AnyOpen || WindowPopover.AnyOpen || !_bound) return;
         var direction = next ? 1 : -1;
-        List<Selectable> tabs;
-        int tabCurrent, tabTarget;
+        List<Selectable> stops;
+        int currentStop, targetStop;
         if (GamepadIntent.Layer)
         {
-            var rows = new[] { _listTab, _hotkeyTab, _settingsTab };
+            var tabs = new[] { _listTab, _hotkeyTab, _settingsTab };
             var selected = EventSystem.current != null ? EventSystem.current.currentSelectedGameObject : null;
-            var current = selected == null ? -1 : Array.FindIndex(rows, t => t != null && (t.gameObject == selected || selected.transform.IsChildOf(t)));
+            var current = selected == null ? -1 : Array.FindIndex(tabs, t => t != null && (t.gameObject == selected || selected.transform.IsChildOf(t)));
             // The settings tab is never active; only Mods (0) or Hotkeys (1).
             var active = _tab == PageTab.Mods ? 0 : 1;
-            var target = OverviewPadSteps.TabFocusStep(current, active, direction, rows.Length);
+            var target = OverviewPadSteps.TabFocusStep(current, active, direction, tabs.Length);
             // A negative step or an inactive target tab means no move.
-            if (target < 0 || rows[target] == null || !rows[target].gameObject.activeInHierarchy) return;
-            EventSystem.current?.SetSelectedGameObject(rows[target].gameObject);
+            if (target < 0 || tabs[target] == null || !tabs[target].gameObject.activeInHierarchy) return;
+            EventSystem.current?.SetSelectedGameObject(tabs[target].gameObject);
             return;
         }
         // Outside the layer, the shoulders step through toolbar controls from left to right.
-        tabs = ToolbarStops();
+        stops = ToolbarStops();
         var focused = EventSystem.current != null ? EventSystem.current.currentSelectedGameObject : null;
-        tabCurrent = focused == null ? -1 : tabs.FindIndex(s => s.gameObject == focused || focused.transform.IsChildOf(s.transform));
-        tabTarget = OverviewPadSteps.ToolbarStep(tabCurrent, direction, tabs.Count);
-        if (tabTarget >= 0) EventSystem.current?.SetSelectedGameObject(tabs[tabTarget].gameObject);
+        currentStop = focused == null ? -1 : stops.FindIndex(s => s.gameObject == focused || focused.transform.IsChildOf(s.transform));
+        targetStop = OverviewPadSteps.ToolbarStep(currentStop, direction, stops.Count);
+        if (targetStop >= 0) EventSystem.current?.SetSelectedGameObject(stops[targetStop].gameObject);
     }
 
     // Repeat for a held d-pad or stick direction; never mixes axes into a synthetic diagonal.
