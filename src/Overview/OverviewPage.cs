@@ -612,8 +612,8 @@ internal sealed class OverviewPage : UIPage, IHaveParentPage
                 y += height + 3f;
                 if (isOpen)
                 {
-                    foreach (var name2 in directMembers)
-                    { var folder = OverviewUi.Text(content, name2, 13);
+                    foreach (var folderName in directMembers)
+                    { var folder = OverviewUi.Text(content, folderName, 13);
                         folder.color = OverviewUi.Ivory;
                         OverviewUi.PlaceClipped(folder, indent + 44f, y, width - indent - 52f, 20f); y += 22f; }
                     y += 2f;
