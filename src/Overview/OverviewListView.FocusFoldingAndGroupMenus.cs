@@ -93,13 +93,13 @@ namespace ModConfigEnhance.Overview
             var controls = RowControls(row.View);
             // Maps each control to its logical column: its marker's column if it has one, else its
             // index.
-            int[] tree = controls.Select((c, i) => {
+            int[] columns = controls.Select((c, i) => {
                 var marker = c.GetComponent<OverviewRowColumn>();
                 return marker == null ? i : marker.Column;
             }).ToArray();
             // Only active, interactable controls count. A negative result means nothing in the row
             // can take focus.
-            int next = ListColumnPolicy.Find(column, tree, controls.Select(c => c.IsActive() && c.IsInteractable()).ToArray(), IsNavigationGroup(row));
+            int next = ListColumnPolicy.Find(column, columns, controls.Select(c => c.IsActive() && c.IsInteractable()).ToArray(), IsNavigationGroup(row));
             return next < 0 ? null : controls[next];
         }
 
