@@ -182,12 +182,12 @@ internal sealed partial class OverviewListView : IDisposable
 			// always column 1.
 			if (control.GetComponent<OverviewRowColumn>() == null)
 			{
-				var value = (RectTransform)control.transform;
-				var cellLeft = ((RectTransform)row.View.transform)
-					.InverseTransformPoint(value.TransformPoint(value.rect.center)).x;
+				var controlRect = (RectTransform)control.transform;
+				var cellCenterX = ((RectTransform)row.View.transform)
+					.InverseTransformPoint(controlRect.TransformPoint(controlRect.rect.center)).x;
 				var column = control.gameObject.AddComponent<OverviewRowColumn>();
 				column.Column = IsNavigationGroup(row) ? 1 :
-					ListColumnPolicy.FromPosition(cellLeft, _columnStarts);
+					ListColumnPolicy.FromPosition(cellCenterX, _columnStarts);
 			}
 			Navigation navigation = control.navigation;
 			navigation.mode = Navigation.Mode.Explicit;
