@@ -127,7 +127,7 @@ namespace ModConfigEnhance.Overview
             {
                 // Entries carrying a mod belong to mod rows; only group headers (no mod) are
                 // considered, and only the first active one with this id.
-                if (area.Value.Item2 != null || area.Value.Item1 != groupId || area.Key == null || !area.Key.gameObject.activeInHierarchy) continue;
+                if (area.Value.Before != null || area.Value.Id != groupId || area.Key == null || !area.Key.gameObject.activeInHierarchy) continue;
                 return ZoneOnHeader(area.Key, PointerPosition, EventCamera);
             }
             return GroupSteps.DropZone.Inside;
@@ -142,9 +142,9 @@ namespace ModConfigEnhance.Overview
             foreach (var area in _dropAreas)
             {
                 // Takes the first active group header under the pointer; mod rows are skipped.
-                if (area.Value.Item2 != null || area.Key == null || !area.Key.gameObject.activeInHierarchy ||
+                if (area.Value.Before != null || area.Key == null || !area.Key.gameObject.activeInHierarchy ||
                     !RectTransformUtility.RectangleContainsScreenPoint(area.Key, data.position, camera)) continue;
-                target = area.Key; targetId = area.Value.Item1;
+                target = area.Key; targetId = area.Value.Id;
                 break;
             }
             var line = GroupDragIntro;

@@ -28,7 +28,7 @@ internal sealed partial class OverviewListView : IDisposable {
             if (!area.Key.gameObject.activeInHierarchy || !RectTransformUtility.RectangleContainsScreenPoint(area.Key, data.position, cam)) continue;
             // If the drop slot sits just before a mod that is itself being moved, no line is
             // shown, matching MoveSelected, which ignores such a drop.
-            if (area.Value.Position != null && _selected.Contains(area.Value.Position.Id)) break;
+            if (area.Value.Before != null && _selected.Contains(area.Value.Before.Id)) break;
             // anchoredPosition.y is negative downward; negating it gives the top-down offset that
             // Place expects.
             var targetY = -area.Key.anchoredPosition.y;

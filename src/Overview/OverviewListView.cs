@@ -71,7 +71,7 @@ internal sealed partial class OverviewListView : IDisposable
     private readonly RectTransform _dropLine;
     private readonly RectTransform _dropHighlight;
     private readonly TextMeshProUGUI _dragCaption;
-    private readonly Dictionary<RectTransform, (string Id, OverviewMod Position)> _dropAreas = new();
+    private readonly Dictionary<RectTransform, (string Id, OverviewMod Before)> _dropAreas = new();
     private OverviewMod? _dragged;
     private string _groupDropStatus = "";
     private bool _authorMode;
