@@ -522,7 +522,7 @@ namespace ModConfigEnhance.Overview
         private void CompleteLayerFocus(VirtualRow row)
         {
             // Only the row that the pending focus request names completes it.
-            if (!_layerFocus.HasValue || _layerFocus.Value.Item1 != row) return;
+            if (!_layerFocus.HasValue || _layerFocus.Value.Owner != row) return;
             var request = _layerFocus.Value;
             var move = _layerMoveDirection;
             _layerFocus = null;
@@ -530,10 +530,10 @@ namespace ModConfigEnhance.Overview
             // Focus is restored only if the selection has not moved since the request; otherwise
             // the user's newer selection wins.
             if (!_opened || OverviewUi.HasModal || EventSystem.current == null ||
-                EventSystem.current.currentSelectedGameObject != request.Item3) return;
-            var resumed = ColumnTarget(row, request.Item2);
-            if (resumed != null) { SelectColumn(resumed, request.Item2); return; }
-            if (move == MoveDirection.Up || move == MoveDirection.Down) MoveVirtualColumn(row, request.Item3, request.Item2, move);
+                EventSystem.current.currentSelectedGameObject != request.Selection) return;
+            var resumed = ColumnTarget(row, request.Column);
+            if (resumed != null) { SelectColumn(resumed, request.Column); return; }
+            if (move == MoveDirection.Up || move == MoveDirection.Down) MoveVirtualColumn(row, request.Selection, request.Column, move);
         }
 
         private void AddLayeredRow(string key, string name, float y, float height, float width,
@@ -600,7 +600,7 @@ namespace ModConfigEnhance.Overview
                 if (row.Mod == null || row.View == null || row.Layers != null || !row.Key.StartsWith("mod:", StringComparison.Ordinal)) continue;
                 // The row awaiting layer focus stays in the list so CompleteLayerFocus can still
                 // find it.
-                if (_layerFocus.HasValue && _layerFocus.Value.Item1 == row) continue;
+                if (_layerFocus.HasValue && _layerFocus.Value.Owner == row) continue;
                 // A row whose display is out of date is not parked; it is released with the rest
                 // of the list.
                 if (row.DisplayStamp != RowUpdateStamp(row)) continue;

@@ -138,7 +138,7 @@ internal sealed partial class OverviewListView : IDisposable
     private bool _buildOrderCaptured;
     private int _buildCursor;
     private string _rowsSignature = "";
-    private (VirtualRow Owner, int Column, GameObject? Layer)? _layerFocus;
+    private (VirtualRow Owner, int Column, GameObject? Selection)? _layerFocus;
     private MoveDirection _layerMoveDirection;
     private long _rowDataRevision;
     private float _virtualHeight;
