@@ -159,11 +159,11 @@ namespace ModConfigEnhance.Overview
         {
             public OverviewState state;
             public List<OverviewGroup> list;
-            public List<(OverviewGroup item, string value, int value2)> groups;
+            public List<(OverviewGroup Group, string ParentId, int Order)> groups;
             public List<OverviewModRule> ruleList;
-            public List<(OverviewModRule item, string value, int value2)> rules;
+            public List<(OverviewModRule Rule, string GroupId, int Order)> rules;
             public List<string> collapsed;
-            public List<(OverviewMod item, OverviewModRule value)> rows;
+            public List<(OverviewMod Mod, OverviewModRule Rule)> rows;
             public OverviewListView owner;
 
             /// <summary>
