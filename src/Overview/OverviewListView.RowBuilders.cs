@@ -89,9 +89,8 @@ namespace ModConfigEnhance.Overview
                 view.AddHint(desc.gameObject, description); view.BindGamepadDescription(desc.gameObject, mod);
                 desc.gameObject.AddComponent<OverviewTextClick>().Clicked = modScope.DescriptionClicked;
                 yield return null;
-                bool canEdit = true;
                 Toggle checkbox = OverviewUi.Check(row, view._repo.PlannedEnabled(mod), value => view.SetModRequest(mod, value));
-                checkbox.interactable = canEdit;
+                checkbox.interactable = true;
                 // Centres the 24-unit checkbox both in the goal column and vertically in the row.
                 OverviewUi.Place((RectTransform)checkbox.transform, layout.xEnable + (layout.goalWidth - 24) / 2, (row.rect.height - 24) / 2, 24, 24);
                 binding.Checkbox = checkbox;
