@@ -184,7 +184,7 @@ internal sealed partial class OverviewListView : IDisposable {
         AddHint(checkbox.gameObject,()=>ModEnablementPresentation.Detail(mod));
     }
     // Hint text helpers.
-    internal static string SingleLine(string text) { var b = text.Replace("\r\n", " · ").Replace("\r", " · ").Replace("\n", " · ").Replace('\u2028', ' ').Replace('\u2029', ' '); return b; }
+    internal static string SingleLine(string text) { return text.Replace("\r\n", " · ").Replace("\r", " · ").Replace("\n", " · ").Replace('\u2028', ' ').Replace('\u2029', ' '); }
     private static string FooterHintText => Loc.T("Turn on the pencil, then press and drag a row to reorder. Double-click a name or description to edit it.", "打开铅笔后，按住拖动可排序；双击名称或说明可编辑", "開啟鉛筆後，按住拖曳可排序；雙擊名稱或說明可編輯");
     // Show the hint strip only without a gamepad, once the list is built and there is room below the mod list.
     private void UpdateFooterHint() {
