@@ -267,23 +267,23 @@ namespace ModConfigEnhance.Overview
 
 		internal static Button IconButton(Transform parent, string icon, Action action, float width = 32, float height = 32)
 		{
-			var zero = Button(parent, "", action, width, height);
-			foreach (var text in zero.GetComponentsInChildren<TMP_Text>(true))
+			var button = Button(parent, "", action, width, height);
+			foreach (var text in button.GetComponentsInChildren<TMP_Text>(true))
 				text.gameObject.SetActive(false);
-			var peak = zero.GetComponent<PEAKLib.UI.Elements.PeakMenuButton>();
+			var peak = button.GetComponent<PEAKLib.UI.Elements.PeakMenuButton>();
 			peak.BorderTop.gameObject.SetActive(false);
 			peak.BorderBottom.gameObject.SetActive(false);
-			var glow = zero.transform.Find("Glow");
+			var glow = button.transform.Find("Glow");
 			if (glow) UnityEngine.Object.Destroy(glow.gameObject);
 			Fill(peak.Panel.rectTransform);
 			ModConfigPaperStyle.Apply(peak.Panel, 4);
-			var halo = Rect("Icon_" + icon, zero.transform);
+			var halo = Rect("Icon_" + icon, button.transform);
 			Fill(halo, 6);
 			var graphic = halo.gameObject.AddComponent<OverviewIconGraphic>();
 			graphic.Kind = icon;
 			graphic.color = Ivory;
 			graphic.raycastTarget = false;
-			return zero;
+			return button;
 		}
 
 		internal static void UseSpriteIcon(Button button, Sprite sprite)
