@@ -990,7 +990,7 @@ namespace ModConfigEnhance.Overview
 			// width minus 16. Example: owner 300 gives max 284, so a need of 500 becomes 284 and a
 			// need of 100 becomes 260.
 			float width = Mathf.Clamp(needed, Mathf.Min(260, maximum), Mathf.Min(maxWidth, maximum));
-			var optionPanel = Mathf.Max(1, width - Padding * 2);
+			var optionWidth = Mathf.Max(1, width - Padding * 2);
 			var viewport = Rect("Viewport", header);
 			Fill(viewport, Padding);
 			viewport.gameObject.AddComponent<Image>().color = Color.clear;
@@ -1016,7 +1016,7 @@ namespace ModConfigEnhance.Overview
 					// A thin rule separates the sections.
 					var rule = Panel("SectionRule", panel, new Color(group.Tint.r, group.Tint.g, group.Tint.b, .42f));
 					rule.GetComponent<Image>().raycastTarget = false;
-					Place(rule, Padding, y + 3, Mathf.Max(1, optionPanel - Padding * 2), 1);
+					Place(rule, Padding, y + 3, Mathf.Max(1, optionWidth - Padding * 2), 1);
 					y += Padding;
 				}
 				bool primary = firstGroup;
@@ -1041,15 +1041,15 @@ namespace ModConfigEnhance.Overview
 						var band = Panel("TitleBand", panel,
 							ModConfigLook.Surface(new Color(.03f, .04f, .05f, .92f)));
 						band.GetComponent<Image>().raycastTarget = false;
-						Place(band, 0, y, optionPanel, headingHeight);
+						Place(band, 0, y, optionWidth, headingHeight);
 						// The band takes the heading's sibling slot so it draws behind the heading
 						// text.
 						band.SetSiblingIndex(heading.transform.GetSiblingIndex());
 						var rule = Panel("TitleRule", band, new Color(Gold.r, Gold.g, Gold.b, .70f));
 						rule.GetComponent<Image>().raycastTarget = false;
-						Place(rule, 0, headingHeight - 2, optionPanel, 2);
+						Place(rule, 0, headingHeight - 2, optionWidth, 2);
 					}
-					PlaceClipped(heading, 12, y, Mathf.Max(1, optionPanel - 24), headingHeight);
+					PlaceClipped(heading, 12, y, Mathf.Max(1, optionWidth - 24), headingHeight);
 					y += headingHeight + (primary ? 6 : 0);
 				}
 				foreach (var option in group.Options)
@@ -1065,7 +1065,7 @@ namespace ModConfigEnhance.Overview
 						// or dropdown without that one being closed straight away.
 						CloseTransientSurface();
 						item.Execute();
-					}, optionPanel, RowHeight, item.Checked
+					}, optionWidth, RowHeight, item.Checked
 						? ModConfigLook.Surface(new Color(.20f, .48f, .60f))
 						: Color.Lerp(ModConfigLook.Surface(new Color(.12f, .11f, .09f)),
 							UiActionStyle.ColorFor(item.Role, ModConfigLook.IsDark), .35f));
@@ -1080,7 +1080,7 @@ namespace ModConfigEnhance.Overview
 					text.textWrappingMode = TextWrappingModes.NoWrap;
 					float rowHeight = Mathf.Max(RowHeight, Mathf.Ceil(text.GetPreferredValues(text.text).y) + 4);
 					var row = (RectTransform)button.transform;
-					Place(row, 0, y, optionPanel, rowHeight);
+					Place(row, 0, y, optionWidth, rowHeight);
 					y += rowHeight + 2;
 					if (option.ReadValue != null && option.WriteValue != null)
 					{
@@ -1105,7 +1105,7 @@ namespace ModConfigEnhance.Overview
 						if (option.RowInvokes) invokesBehindBoolean.Add((check, button));
 					}
 					float textLeft = check != null ? 48 : 16;
-					PlaceClipped(text, textLeft, 0, Mathf.Max(1, optionPanel - textLeft - Padding * 2), rowHeight);
+					PlaceClipped(text, textLeft, 0, Mathf.Max(1, optionWidth - textLeft - Padding * 2), rowHeight);
 					bindHint(button.gameObject, option.Hint ?? (() => item.Label));
 					GamepadSupport.MarkSelectable(button.gameObject, scroll, row);
 					if (item.Enabled)
