@@ -468,13 +468,13 @@ namespace ModConfigEnhance.Overview
             // colour.
             if (chain.Count == 0)
             {
-                OverviewUi.Place(OverviewUi.Rail("GroupRail", row, GroupColor(groupId)), 0, 0, 3, height);
-                return 3;
+                OverviewUi.Place(OverviewUi.Rail("GroupRail", row, GroupColor(groupId)), 0, 0, RailWidth, height);
+                return RailWidth;
             }
             float x = 0, end = 0;
             for (int i = 0; i < chain.Count; i++)
             {
-                float width = GroupRailShape.Width(3, i);
+                float width = GroupRailShape.Width(RailWidth, i);
                 var (top, railHeight) = GroupRailShape.Vertical(0, height, i);
                 OverviewUi.Place(OverviewUi.Rail("GroupRail", row, GroupColor(chain[i].id)), x, top, width, railHeight);
                 end = x + width;
