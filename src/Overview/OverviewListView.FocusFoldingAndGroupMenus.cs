@@ -178,18 +178,18 @@ namespace ModConfigEnhance.Overview
             var ids = _repo.State.groups.Select(g => g.id).ToList();
             // An explicit argument wins (true expands). With null, everything expands if any group
             // or the infrastructure guide is collapsed.
-            bool wasFolded = expand ??
+            bool expandAll = expand ??
                              (ids.Any(_repo.State.collapsedGroups.Contains) ||
                               expand == null && _infrastructureCollapsed);
             // Clearing first avoids duplicate ids and drops ids of groups that no longer exist.
             _repo.State.collapsedGroups.Clear();
-            if (!wasFolded) _repo.State.collapsedGroups.AddRange(ids);
+            if (!expandAll) _repo.State.collapsedGroups.AddRange(ids);
             // The infrastructure guide folds with everything else.
-            _infrastructureCollapsed = !wasFolded;
+            _infrastructureCollapsed = !expandAll;
             SaveUi();
             _selected.Clear(); _anchor = -1;
             RenderFold(); RefreshFoldAllIcon();
-            _status(wasFolded
+            _status(expandAll
                 ? Loc.T("All groups expanded.", "已展开全部分组。", "已展開全部分組。")
                 : Loc.T("All groups collapsed.", "已收起全部分组。", "已收起全部分組。"));
         }
