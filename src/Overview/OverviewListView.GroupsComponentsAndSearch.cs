@@ -355,7 +355,7 @@ namespace ModConfigEnhance.Overview
                         // The collapsed state is persisted, and RenderFold lets the mod rows that
                         // are already built be reused.
                         _repo.SaveSilently();
-                        _sound();
+                        PlayRowSound();
                         RenderFold();
                     }, () => OverviewUi.SetText(arrow, GroupSteps.HeaderLabel("▾  " + T("Mod Components", "模组组件", "模組元件"), collapsed)));
                     _gamepadSelectedRow = previous;

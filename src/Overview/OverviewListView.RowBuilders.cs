@@ -112,7 +112,7 @@ namespace ModConfigEnhance.Overview
                 // Centres the 30-unit button in the column after leaving 9 units on the right:
                 // homeWidth 69 puts it at xHome + 15.
                 OverviewRowActions.Home(row, layout.xHome + (layout.homeWidth - 9 - 30) / 2, (row.rect.height - 30) / 2,
-                    () => view._openHome(mod), homeAvailable ? mod.HomeUrl : null, homeAvailable
+                    () => view.OpenHome(mod), homeAvailable ? mod.HomeUrl : null, homeAvailable
                         ? T("Click to open this mod's homepage:\n", "点击打开该模组的主页：\n", "點一下開啟這個模組的首頁：\n") + mod.HomeUrl
                         : T("This mod does not declare a homepage.", "该模组没有声明主页。", "這個模組沒有提供首頁。"), view.AddHint);
                 yield return null;

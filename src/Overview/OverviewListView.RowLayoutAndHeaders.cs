@@ -22,8 +22,8 @@ internal sealed partial class OverviewListView
     private const float GroupHeading = 21;
     /// <summary>When set, a selection target registered on a gamepad takes the focus at once.</summary>
     private bool _gamepadSelectedRow;
-    private Action<OverviewMod> _openHome => Home;
-    private Action _sound => _cascade.PlayLoadedRowSound;
+    private Action<OverviewMod> OpenHome => Home;
+    private Action PlayRowSound => _cascade.PlayLoadedRowSound;
 
     private struct Tip { internal List<string> lines; }
     private struct ModGuide { internal List<string> lines; }

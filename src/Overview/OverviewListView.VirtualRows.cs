@@ -15,7 +15,7 @@ internal sealed partial class OverviewListView : IDisposable
 	/// Warm-up ends 0.25 s after now, measured in unscaled time.
 	/// </summary>
 	private void Reset() => _warmAfter = Time.unscaledTime + .25f;
-	private bool _layersReady() => !_authorMode;
+	private bool LayersReady() => !_authorMode;
 	private static void Append(string text, ref Tip tip)
 	{
 		// Whitespace-only text is skipped; leading newlines are stripped.
