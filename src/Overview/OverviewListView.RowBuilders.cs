@@ -18,7 +18,7 @@ namespace ModConfigEnhance.Overview
             /// before the next group of controls is added. The row is registered as a drop target
             /// and given its enablement binding before any control exists.
             /// </summary>
-            internal IEnumerator BindVisibleCards(RectTransform row)
+            internal IEnumerator BuildRow(RectTransform row)
             {
                 var layout = modScope.layout;
                 OverviewListView view = layout.view;

@@ -77,7 +77,7 @@ internal sealed partial class OverviewListView
                 else ClickModRow(mod, index, data);
             }
         };
-        return new ModRowScope { modScope = scope, groupId = group, capturedIndex = index }.BindVisibleCards(row);
+        return new ModRowScope { modScope = scope, groupId = group, capturedIndex = index }.BuildRow(row);
     }
 
     /// <summary>
