@@ -331,9 +331,9 @@ internal sealed partial class OverviewListView : IDisposable
 		// no row accepts focus.
 		var currentScroll = _verticalScrollBeforeMove ?? (_verticalScrollBeforeMove = _content.anchoredPosition.y).Value;
 		var index = _virtualRows.IndexOf(row);
-		var direction1 = direction == MoveDirection.Down ? 1 : -1;
-		for (var next = VirtualRowRange.Next(index, direction1, _virtualRows.Count); next >= 0;
-		     next = VirtualRowRange.Next(next, direction1, _virtualRows.Count))
+		var step = direction == MoveDirection.Down ? 1 : -1;
+		for (var next = VirtualRowRange.Next(index, step, _virtualRows.Count); next >= 0;
+		     next = VirtualRowRange.Next(next, step, _virtualRows.Count))
 		{
 			var candidate = _virtualRows[next];
 			ScrollToVirtualRow(candidate);
