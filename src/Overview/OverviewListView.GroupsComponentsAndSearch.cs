@@ -153,7 +153,7 @@ namespace ModConfigEnhance.Overview
             if (target != null && Groups.Contains(targetId) && targetId != dragged.id)
             {
                 var zone = ZoneOnHeader(target, data.position, camera);
-                var tName = Groups.Get(targetId)?.name ?? "";
+                var targetName = Groups.Get(targetId)?.name ?? "";
                 // Before/after makes the dragged group a sibling of the target, so the depth and
                 // cycle check runs against the target's parent; only the middle band checks
                 // against the target itself.
@@ -167,7 +167,7 @@ namespace ModConfigEnhance.Overview
                     OverviewUi.Place(_dropHighlight, target.anchoredPosition.x, -target.anchoredPosition.y, target.rect.width, target.rect.height);
                     _dropHighlight.SetAsLastSibling();
                     _dropHighlight.gameObject.SetActive(true);
-                    line = T("Release to make it a subgroup of \"", "松开后成为「", "放開後成為「") + tName + T("\".", "」的子分组。", "」的子分組。");
+                    line = T("Release to make it a subgroup of \"", "松开后成为「", "放開後成為「") + targetName + T("\".", "」的子分组。", "」的子分組。");
                 }
                 else
                 {
@@ -183,8 +183,8 @@ namespace ModConfigEnhance.Overview
                         Mathf.Max(30f, _viewport.rect.width - 8f - rowX), 3f);
                     _dropLine.SetAsLastSibling();
                     _dropLine.gameObject.SetActive(true);
-                    line = after ? T("Release to place it after \"", "松开后排到「", "放開後排到「") + tName + T("\" (same level).", "」后面（同一层）。", "」後面（同一層）。")
-                        : T("Release to place it before \"", "松开后排到「", "放開後排到「") + tName + T("\" (same level).", "」前面（同一层）。", "」前面（同一層）。");
+                    line = after ? T("Release to place it after \"", "松开后排到「", "放開後排到「") + targetName + T("\" (same level).", "」后面（同一层）。", "」後面（同一層）。")
+                        : T("Release to place it before \"", "松开后排到「", "放開後排到「") + targetName + T("\" (same level).", "」前面（同一层）。", "」前面（同一層）。");
                 }
             }
             // Pointer moves fire often; the status is posted only when its text changes.
@@ -214,9 +214,9 @@ namespace ModConfigEnhance.Overview
                 _repo.Save();
                 InvalidateGroupTree();
                 _pump.Enqueue(Render);
-                var tName = Groups.Get(targetId)?.name ?? "";
-                _status(after ? T("Moved after \"", "已排到「", "已排到「") + tName + T("\".", "」后面。", "」後面。")
-                    : T("Moved before \"", "已排到「", "已排到「") + tName + T("\".", "」前面。", "」前面。"));
+                var targetName = Groups.Get(targetId)?.name ?? "";
+                _status(after ? T("Moved after \"", "已排到「", "已排到「") + targetName + T("\".", "」后面。", "」後面。")
+                    : T("Moved before \"", "已排到「", "已排到「") + targetName + T("\".", "」前面。", "」前面。"));
             }
             catch (Exception error)
             {
@@ -246,7 +246,7 @@ namespace ModConfigEnhance.Overview
             foreach (var refresh in _componentProtectionRefresh) refresh();
 
             var root = BepInEx.Paths.BepInExRootPath;
-            var graphconfirmed = Array.Empty<ComponentDependencyCollector.ConfirmedFile>();
+            var confirmedFiles = Array.Empty<ComponentDependencyCollector.ConfirmedFile>();
             Task.Run(() =>
                 {
                     // Render the component list as soon as packages are scanned, and let
@@ -266,7 +266,7 @@ namespace ModConfigEnhance.Overview
                     // The graph is collected on the same background task only after the rows are
                     // queued, so the component list can render while the graph is still being
                     // read.
-                    return InfrastructureDependencyCollector.Collect(root, graphconfirmed);
+                    return InfrastructureDependencyCollector.Collect(root, confirmedFiles);
                 }).ContinueWith(task => _pump.Enqueue(() =>
                 {
                     if (_disposed || generation != _infrastructureGeneration) return;
@@ -368,8 +368,8 @@ namespace ModConfigEnhance.Overview
                 var rowKey = "component:" + component.Key;
                 // Each row gets its own index; the closure captures the copy, not the running
                 // counter.
-                var row = order++;
-                AddLayeredRow(rowKey, "Infrastructure_" + row, y, 36f, width - 15f, view =>
+                var index = order++;
+                AddLayeredRow(rowKey, "Infrastructure_" + index, y, 36f, width - 15f, view =>
                     BuildInfrastructureRow(view, component, xEnable, goalWidth, xName, nameWidth, xSettings,
                         xHome, xFolder, xVersion, versionWidth, xAuthor, authorWidth, xDescription, compact));
                 y += RowHeight;
