@@ -581,12 +581,12 @@ internal sealed class OverviewPage : UIPage, IHaveParentPage
                 var stacked = 0f; var index = 0;
                 // One coloured rail for each group on the chain to this one, each offset 14 from
                 // the previous.
-                foreach (var chain in tree.Chain(group.id))
+                foreach (var ancestor in tree.Chain(group.id))
                 {
-                    var rail = OverviewUi.Rail("Rail", row, Parse(chain.color));
+                    var rail = OverviewUi.Rail("Rail", row, Parse(ancestor.color));
                     var railWidth = GroupRailShape.Width(3f, index);
                     var vertical = GroupRailShape.Vertical(0f, height, index++);
-                    OverviewUi.Place(rail, stacked, vertical.Item1, railWidth, vertical.Item2);
+                    OverviewUi.Place(rail, stacked, vertical.Bottom, railWidth, vertical.Height);
                     stacked = index * 14f;
                 }
                 var member = group.id;
