@@ -1773,7 +1773,7 @@ internal sealed class OverviewPage : UIPage, IHaveParentPage
         {
             var visible = plan.Visible.TryGetValue(item.Id, out var slot);
             item.Button.gameObject.SetActive(visible);
-            if (visible) OverviewUi.Place(item.Button.transform as RectTransform, slot.Item1, 0, slot.Item2, 34);
+            if (visible) OverviewUi.Place(item.Button.transform as RectTransform, slot.left, 0, slot.width, 34);
         }
         _more.gameObject.SetActive(plan.Hidden.Count > 0);
         if (_more.gameObject.activeSelf) OverviewUi.Place(_more.transform as RectTransform, plan.MoreX, 0f, moreWidth, 34f);
