@@ -400,7 +400,7 @@ namespace ModConfigEnhance.Overview
 				hint.color = ModConfigLook.Surface(new Color(0.55f, 0.55f, 0.55f, 1));
 				input.placeholder = hint;
 			}
-			else if (input.placeholder is TMP_Text stage) stage.text = value;
+			else if (input.placeholder is TMP_Text placeholderText) placeholderText.text = value;
 
 			if (input.gameObject.GetComponent<InputPlaceholderFocus>() == null)
 				input.gameObject.AddComponent<InputPlaceholderFocus>();
@@ -951,8 +951,7 @@ namespace ModConfigEnhance.Overview
 			// Convert through the panel's actual space so any Canvas ancestors are honoured.
 			var bottomLeft = ownerPanel.InverseTransformPoint(corners[0]);
 			var topRight = ownerPanel.InverseTransformPoint(corners[2]);
-			float preferredX = bottomLeft.x;
-			var preferredAnchor = new UiGeometry.Box(preferredX - ownerPanel.rect.xMin,
+			var preferredAnchor = new UiGeometry.Box(bottomLeft.x - ownerPanel.rect.xMin,
 				ownerPanel.rect.yMax - topRight.y, topRight.x - bottomLeft.x, topRight.y - bottomLeft.y);
 			// An owned dropdown replaces the owner's open popover. Otherwise it replaces the
 			// current modal and becomes `_modal` itself, so CloseModal and back presses dismiss
@@ -1139,7 +1138,7 @@ namespace ModConfigEnhance.Overview
 			foreach (var pair in invokesBehindBoolean)
 			{
 				var box = pair.Toggle; Selectable row = pair.Row;
-				var direction = row.navigation; direction.selectOnLeft = box; row.navigation = direction;
+				var navigation = row.navigation; navigation.selectOnLeft = box; row.navigation = navigation;
 			}
 			// Focus starts on the first enabled checked row, or else the first enabled row.
 			// Nothing is selected when every row is disabled.
