@@ -1044,11 +1044,11 @@ internal sealed partial class OverviewHotkeyView : IDisposable
         // The first value is the distance from the top of the list to the control's top edge, the
         // second to its bottom edge. The offset is moved just far enough to show the whole
         // control.
-        float bottom = -_content.InverseTransformPoint(corners[1]).y;
-        float top = -_content.InverseTransformPoint(corners[0]).y;
+        float top = -_content.InverseTransformPoint(corners[1]).y;
+        float bottom = -_content.InverseTransformPoint(corners[0]).y;
         float offset = _content.anchoredPosition.y;
-        if (bottom < offset) SetPixel(bottom);
-        else if (top > offset + _viewport.rect.height) SetPixel(top - _viewport.rect.height);
+        if (top < offset) SetPixel(top);
+        else if (bottom > offset + _viewport.rect.height) SetPixel(bottom - _viewport.rect.height);
     }
 
     /// <summary>
