@@ -313,7 +313,7 @@ internal sealed class LogWindow : MonoBehaviour
             var source = _selectionPinned ? _pinLines : _lines;
             // Copies the whole record of the line holding the selection end, from whichever list
             // the selection was made in.
-            if (_selectionEnd.Item1 >= 0 && _selectionEnd.Item1 < source.Count) GUIUtility.systemCopyBuffer = source[_selectionEnd.Item1].RecordKey;
+            if (_selectionEnd.Row >= 0 && _selectionEnd.Row < source.Count) GUIUtility.systemCopyBuffer = source[_selectionEnd.Row].RecordKey;
         }, 602, height - 48, TimeWidth, UiActionRole.Edit);
         Btn(T("Copy filtered", "复制筛选结果", "複製篩選結果"), () => GUIUtility.systemCopyBuffer = string.Join("\n", _filteredRecords), 714, height - 48, TimeWidth, UiActionRole.Edit);
         Btn(T("Stack", "展开／收起栈", "展開／收起棧"), ToggleStack, 826, height - 48, TimeWidth);
