@@ -678,10 +678,10 @@ internal sealed class LogWindow : MonoBehaviour
         if (_modNames.Count > 12000) _modNames.Clear();
         if (record.Category.Length > 0)
         {
-            var category = _installedMods.FirstOrDefault(m => string.Equals(m.Guid, record.Category, StringComparison.OrdinalIgnoreCase)
+            var mod = _installedMods.FirstOrDefault(m => string.Equals(m.Guid, record.Category, StringComparison.OrdinalIgnoreCase)
                 || string.Equals(m.RawName, record.Category, StringComparison.OrdinalIgnoreCase));
-            return _modNames[key] = category == null ? record.Category
-                : _showPackageId ? PackageId(category) : OverviewLanguageBridge.GetDisplayName(category);
+            return _modNames[key] = mod == null ? record.Category
+                : _showPackageId ? PackageId(mod) : OverviewLanguageBridge.GetDisplayName(mod);
         }
         // Raw names of 3 characters or fewer are not searched for in the message, since short
         // names would match unrelated text.
@@ -912,7 +912,7 @@ internal sealed class LogWindow : MonoBehaviour
             var record = group.Latest;
             if (_favoritesOnly && !_favoriteSources.Contains(FavoriteKey(record))) continue;
             if (!LevelShown(record.Level)) continue;
-            var category = ModName(record);
+            var modName = ModName(record);
             // The mod filter holds a favorite key, which is a mod Guid when the category matches
             // an installed mod, so comparison goes through FavoriteKey rather than the shown name.
             if (_modFilter.Length > 0 && FavoriteKey(record) != _modFilter) continue;
@@ -945,7 +945,7 @@ internal sealed class LogWindow : MonoBehaviour
             foreach (var part in LogViewRules.Collapse(Wrap(text, _viewport.rect.width - GutterWidth - 24),
                          _expandedRecords.Contains(copy)))
             {
-                _lines.Add((part, record.Level, copy, showHeader ? time : "", showHeader ? category : "", manager));
+                _lines.Add((part, record.Level, copy, showHeader ? time : "", showHeader ? modName : "", manager));
                 showHeader = false;
             }
         }
