@@ -361,15 +361,15 @@ namespace ModConfigEnhance.Overview
                     // copies that are not update candidates (false sorts before true), then
                     // enabled copies, then the highest version. A version that cannot be parsed
                     // counts as 0.0.
-                    var social = copies.OrderByDescending(r => r.Loaded).ThenBy(r => IsUpdateCandidate(r.Location)).ThenByDescending(r => r.TargetEnabled).ThenByDescending(r => ParsedVersion(r.PluginVersion)).First();
-                    social.PluginCopies = copies.SelectMany(OverviewPluginCopies.For)
+                    var chosen = copies.OrderByDescending(r => r.Loaded).ThenBy(r => IsUpdateCandidate(r.Location)).ThenByDescending(r => r.TargetEnabled).ThenByDescending(r => ParsedVersion(r.PluginVersion)).First();
+                    chosen.PluginCopies = copies.SelectMany(OverviewPluginCopies.For)
                         .GroupBy(p => p.Path, StringComparer.OrdinalIgnoreCase).Select(g => g.First()).ToList();
-                    social.AssemblyPaths = copies.SelectMany(r => r.AssemblyPaths).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+                    chosen.AssemblyPaths = copies.SelectMany(r => r.AssemblyPaths).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
                     // The version staged for update is the highest among update candidates that
                     // are not loaded. It is empty when there are none.
-                    social.PreparedVersion = copies.Where(r => !r.Loaded && IsUpdateCandidate(r.Location))
+                    chosen.PreparedVersion = copies.Where(r => !r.Loaded && IsUpdateCandidate(r.Location))
                         .OrderByDescending(r => ParsedVersion(r.PluginVersion)).Select(r => r.PluginVersion).FirstOrDefault() ?? "";
-                    return social;
+                    return chosen;
                 })).ToList();
             foreach (var package in rows.GroupBy(r => r.PackageRoot, StringComparer.OrdinalIgnoreCase))
             {
