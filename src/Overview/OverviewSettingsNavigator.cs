@@ -281,8 +281,7 @@ internal static class OverviewSettingsNavigator
         page.GetPageHandler<UIPageHandler>() ?? page.GetComponentInParent<UIPageHandler>(true);
     private static TMP_InputField SearchField(PeakChildPage page)
     {
-        var page_ = page;
-        var child = page_.transform.Find("SearchInput");
+        var child = page.transform.Find("SearchInput");
         return child != null ? child.GetComponentInChildren<TMP_InputField>(true) : null;
     }
 
