@@ -1501,25 +1501,25 @@ internal sealed partial class OverviewHotkeyView : IDisposable
             Render();
         }
 
-        var pad = new List<(string, Action, bool)>();
+        var items = new List<(string, Action, bool)>();
         // A non-native controller cell offers only combo removal and the description editor.
         if (column == KeyColumn.Pad && !native)
         {
-            pad.Add((Loc.T("Clear this controller combo", "清空这个手柄组合键", "清空這個手把組合鍵"), ClearCombo, hasCombo));
-            pad.Add((Loc.T("Edit short description", "编辑短说明", "編輯短說明"), () => EditDescription(entry), true));
-            Popup(anchor, pad, [UiActionRole.Danger]);
+            items.Add((Loc.T("Clear this controller combo", "清空这个手柄组合键", "清空這個手把組合鍵"), ClearCombo, hasCombo));
+            items.Add((Loc.T("Edit short description", "编辑短说明", "編輯短說明"), () => EditDescription(entry), true));
+            Popup(anchor, items, [UiActionRole.Danger]);
             return;
         }
 
         // For a native entry the keyboard column's reset and clear stay disabled.
         var onKeyboard = !(column == KeyColumn.Keyboard && native);
-        pad.Add((Loc.T("Reset to the mod's default key", "重设为模组默认的快捷键", "重設為模組預設的快捷鍵"),
+        items.Add((Loc.T("Reset to the mod's default key", "重设为模组默认的快捷键", "重設為模組預設的快捷鍵"),
             () => WriteNow(entry, () => Service.RestoreDefault(entry, out var message) ? null : message), onKeyboard));
-        pad.Add((Loc.T("Clear this key", "清空这个按键", "清空這個按鍵"),
+        items.Add((Loc.T("Clear this key", "清空这个按键", "清空這個按鍵"),
             () => WriteNow(entry, () => Service.Clear(entry, out var message) ? null : message),
             onKeyboard && entry.CanClear && !entry.IsUnbound));
         foreach (var conflict in entry.Conflicts.Where(k => !k.IsGame && !k.Combo).ToList())
-            pad.Add((Loc.T("Ignore conflict ←→ ", "忽略冲突 ←→ ", "忽略衝突 ←→ ") + OverviewLanguageBridge.GetDisplayName(conflict.Mod) + " / " + conflict.Key,
+            items.Add((Loc.T("Ignore conflict ←→ ", "忽略冲突 ←→ ", "忽略衝突 ←→ ") + OverviewLanguageBridge.GetDisplayName(conflict.Mod) + " / " + conflict.Key,
                 () =>
                 {
                     if (Service.IgnoreConflict(entry, conflict.EntryId, out var message))
@@ -1529,15 +1529,15 @@ internal sealed partial class OverviewHotkeyView : IDisposable
                     else _status(message);
                 }, true));
         if (entry.IgnoredCount > 0)
-            pad.Add((Loc.T("Restore ignored warnings", "恢复已忽略的冲突提醒", "恢復已忽略的衝突提醒"), () =>
+            items.Add((Loc.T("Restore ignored warnings", "恢复已忽略的冲突提醒", "恢復已忽略的衝突提醒"), () =>
             {
                 if (Service.RestoreIgnoredFor(entry, out var message)) Render();
                 else _status(message);
             }, true));
         if (column == KeyColumn.Any && hasCombo)
-            pad.Add((Loc.T("Remove controller combo", "移除手柄组合键", "移除手把組合鍵"), ClearCombo, true));
-        pad.Add((Loc.T("Edit short description", "编辑短说明", "編輯短說明"), () => EditDescription(entry), true));
-        Popup(anchor, pad, [UiActionRole.Commit, UiActionRole.Danger]);
+            items.Add((Loc.T("Remove controller combo", "移除手柄组合键", "移除手把組合鍵"), ClearCombo, true));
+        items.Add((Loc.T("Edit short description", "编辑短说明", "編輯短說明"), () => EditDescription(entry), true));
+        Popup(anchor, items, [UiActionRole.Commit, UiActionRole.Danger]);
     }
 
     private void Popup(RectTransform anchor, IReadOnlyList<(string Label, Action Invoke, bool Enabled)> items,
