@@ -506,7 +506,7 @@ internal sealed class LogWindow : MonoBehaviour
     private void PickLevel()
     {
         if (_options != null) { Destroy(_options.gameObject); _options = null; }
-        var columns = new List<SourceToolOption>
+        var options = new List<SourceToolOption>
         {
             new() { Entry = new UiMenuEntry { Label = T("All", "全部", "全部"), Role = UiActionRole.Edit },
                 ReadValue = () => AllLevelsOn, WriteValue = value =>
@@ -518,7 +518,7 @@ internal sealed class LogWindow : MonoBehaviour
         for (var i = 0; i < LevelValues.Length; i++)
         {
             var index = i;
-            columns.Add(new SourceToolOption
+            options.Add(new SourceToolOption
             {
                 Entry = new UiMenuEntry { Label = LevelName(i), Role = UiActionRole.Edit },
                 LabelColor = LevelLabelColor(i),
@@ -527,7 +527,7 @@ internal sealed class LogWindow : MonoBehaviour
             });
         }
         OverviewUi.SourceToolsDropdown((RectTransform)_levelButton.transform,
-            [new SourceToolGroup(T("Log level", "日志等级", "日誌等級"), OverviewUi.Ivory, columns)], (_, _) => { }, _panel, 420);
+            [new SourceToolGroup(T("Log level", "日志等级", "日誌等級"), OverviewUi.Ivory, options)], (_, _) => { }, _panel, 420);
     }
 
     private static Color LevelLabelColor(int index) =>
@@ -605,7 +605,7 @@ internal sealed class LogWindow : MonoBehaviour
                 }
             })
         };
-        var lines = _records.Select(r => r.Category).Distinct()
+        var categories = _records.Select(r => r.Category).Distinct()
             .Select(category =>
             {
                 var match = _installedMods.FirstOrDefault(m =>
@@ -616,7 +616,7 @@ internal sealed class LogWindow : MonoBehaviour
             })
             .ToList();
         var tree = new GroupTree(_repo.State.groups);
-        foreach (var bucket in lines.GroupBy(e => e.GroupId).OrderBy(g => tree.Position(g.Key)))
+        foreach (var bucket in categories.GroupBy(e => e.GroupId).OrderBy(g => tree.Position(g.Key)))
         {
             var groupId = bucket.Key;
             var group = tree.Get(groupId);
@@ -1191,8 +1191,8 @@ internal sealed class LogWindow : MonoBehaviour
         var source = pinned ? _pinLines : _lines;
         var rows = pinned ? _pinRows : _rows;
         RectTransformUtility.ScreenPointToLocalPointInRectangle(content, e.position, e.pressEventCamera, out var local);
-        var topRow = Math.Max(0, (int)(-local.y / LineHeight));
-        var index = Mathf.Clamp(topRow, 0, Math.Max(0, source.Count - 1));
+        var pointerRow = Math.Max(0, (int)(-local.y / LineHeight));
+        var index = Mathf.Clamp(pointerRow, 0, Math.Max(0, source.Count - 1));
         var character = 0;
         // The pooled label drawing this line is the one whose anchored y is within one pixel of
         // -index × LineHeight.
@@ -1201,11 +1201,11 @@ internal sealed class LogWindow : MonoBehaviour
         if (row != null)
         {
             row.ForceMeshUpdate();
-            var option = TMP_TextUtilities.FindNearestCharacter(row, e.position, e.pressEventCamera, false);
-            if (option >= 0 && option < row.textInfo.characterCount)
+            var nearest = TMP_TextUtilities.FindNearestCharacter(row, e.position, e.pressEventCamera, false);
+            if (nearest >= 0 && nearest < row.textInfo.characterCount)
             {
-                var c = row.textInfo.characterInfo[option];
-                character = option;
+                var c = row.textInfo.characterInfo[nearest];
+                character = nearest;
                 RectTransformUtility.ScreenPointToLocalPointInRectangle(row.rectTransform, e.position, e.pressEventCamera, out var glyph);
                 // A press past the middle of a glyph puts the caret after that character.
                 if (glyph.x > (c.bottomLeft.x + c.topRight.x) * 0.5f) character++;
@@ -1570,8 +1570,8 @@ internal sealed class LogWindow : MonoBehaviour
             {
                 // Strips any earlier check mark before adding one, so repeated selection never
                 // stacks "✓ ✓".
-                var base_ = text.text.StartsWith("✓ ", StringComparison.Ordinal) ? text.text.Substring(2) : text.text;
-                text.text = active ? "✓ " + base_ : base_;
+                var caption = text.text.StartsWith("✓ ", StringComparison.Ordinal) ? text.text.Substring(2) : text.text;
+                text.text = active ? "✓ " + caption : caption;
                 text.fontStyle = active ? FontStyles.Bold : FontStyles.Normal;
             }
         }
