@@ -482,7 +482,7 @@ internal sealed partial class OverviewHotkeyView : IDisposable
             }
 
             // 分组标题，每个分组只摆一次
-            void Rule(string id)
+            void GroupHeader(string id)
             {
                 if (!emitted.Add(id)) return;
                 var group = tree.Get(id);
@@ -531,9 +531,9 @@ internal sealed partial class OverviewHotkeyView : IDisposable
                 Hint(barTitle.gameObject, (group == null ? name : tree.Path(id, " › "))
                     + "\n" + Loc.T("Click the arrow to fold. Double-click, right-click or Y: group menu.", "点箭头折叠；双击、右键或按 Y：分组菜单。", "點箭頭折疊；雙擊、右鍵或按 Y：分組選單。"));
                 barTitle.raycastTarget = true;
-                var text = barTitle.gameObject.AddComponent<OverviewHotkeyTextAction>();
-                text.DoubleClicked = () => { if (group != null) OpenGroupEditor(group, false); else OpenGroupEditor(null, true); };
-                text.ContextRequested = () => GroupMenu(group, arrow.transform as RectTransform);
+                var titleAction = barTitle.gameObject.AddComponent<OverviewHotkeyTextAction>();
+                titleAction.DoubleClicked = () => { if (group != null) OpenGroupEditor(group, false); else OpenGroupEditor(null, true); };
+                titleAction.ContextRequested = () => GroupMenu(group, arrow.transform as RectTransform);
                 Label(title, group?.description ?? "", 36f + inset + titleWidth, 0, Math.Max(0, width - titleWidth - inset - 42f),
                     depth <= 1 ? 32 : 28, OverviewUi.Muted, size: KeyCaptionInset);
                 y += depth <= 1 ? 36f : 32f;
@@ -551,8 +551,8 @@ internal sealed partial class OverviewHotkeyView : IDisposable
                     // after it.
                     if (foldApplies && rowGroup.Length > 0 && tree.HeaderHidden(rowGroup, groupRepo.State.collapsedGroups)) continue;
                     // 先摆祖先标题再摆本组标题
-                    foreach (var parent in tree.Ancestors(rowGroup)) Rule(parent.id);
-                    Rule(rowGroup);
+                    foreach (var parent in tree.Ancestors(rowGroup)) GroupHeader(parent.id);
+                    GroupHeader(rowGroup);
                     if (foldApplies && groupRepo.State.collapsedGroups.Contains(rowGroup)) continue;
                     rail = UnityEngine.ColorUtility.TryParseHtmlString(tree.Get(rowGroup)?.color ?? "", out var railColor) ? railColor : OverviewUi.Muted;
                     // Example: a mod row in a depth-1 group is inset 14 px, and in a depth-3 group
@@ -1395,11 +1395,11 @@ internal sealed partial class OverviewHotkeyView : IDisposable
         _comboRecording = true; _comboEntry = entry; _bDownAt = -1; _take.Clear();
         GamepadIntent.ReleaseAll();
         // 录制期间关掉导航事件，录完再恢复
-        var guide = EventSystem.current;
+        var eventSystem = EventSystem.current;
         // Without an EventSystem the previous value counts as on, so EndComboRecording later turns
         // navigation on.
-        _navigationBefore = guide == null || guide.sendNavigationEvents;
-        if (guide != null) guide.sendNavigationEvents = false;
+        _navigationBefore = eventSystem == null || eventSystem.sendNavigationEvents;
+        if (eventSystem != null) eventSystem.sendNavigationEvents = false;
         // Navigation events are off first; the controller lock then holds until EndComboRecording.
         GamepadLock.Begin(_root.gameObject);
         ComboRecordingActive = true;
@@ -1512,12 +1512,12 @@ internal sealed partial class OverviewHotkeyView : IDisposable
         }
 
         // For a native entry the keyboard column's reset and clear stay disabled.
-        var onKeyboard = !(column == KeyColumn.Keyboard && native);
+        var canResetOrClear = !(column == KeyColumn.Keyboard && native);
         items.Add((Loc.T("Reset to the mod's default key", "重设为模组默认的快捷键", "重設為模組預設的快捷鍵"),
-            () => WriteNow(entry, () => Service.RestoreDefault(entry, out var message) ? null : message), onKeyboard));
+            () => WriteNow(entry, () => Service.RestoreDefault(entry, out var message) ? null : message), canResetOrClear));
         items.Add((Loc.T("Clear this key", "清空这个按键", "清空這個按鍵"),
             () => WriteNow(entry, () => Service.Clear(entry, out var message) ? null : message),
-            onKeyboard && entry.CanClear && !entry.IsUnbound));
+            canResetOrClear && entry.CanClear && !entry.IsUnbound));
         foreach (var conflict in entry.Conflicts.Where(k => !k.IsGame && !k.Combo).ToList())
             items.Add((Loc.T("Ignore conflict ←→ ", "忽略冲突 ←→ ", "忽略衝突 ←→ ") + OverviewLanguageBridge.GetDisplayName(conflict.Mod) + " / " + conflict.Key,
                 () =>
