@@ -346,8 +346,8 @@ internal static class OverviewSettingsNavigator
             RestoreScroll(context);
             // The scroll and section are finished a frame later by the page's lifetime component,
             // after the rebuilt content has laid out.
-            var pendingOnDestroyedPage = context.Page.GetComponent<SettingsPageLifetime>();
-            if (pendingOnDestroyedPage != null) pendingOnDestroyedPage.SetPendingRestore(context);
+            var lifetime = context.Page.GetComponent<SettingsPageLifetime>();
+            if (lifetime != null) lifetime.SetPendingRestore(context);
             context.Restored = true;
         }
         catch (Exception e) { Plugin.Log.LogWarning($"[模组概览] 还原模组设置页状态失败：{e.Message}"); }
