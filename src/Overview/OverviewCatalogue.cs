@@ -605,7 +605,7 @@ namespace ModConfigEnhance.Overview
             {
                 try
                 {
-                    row.PackageDependencies = json["dependencies"]?.Values<string>().Where(d => !string.IsNullOrWhiteSpace(d)).Select(d => d).ToList() ?? new List<string>();
+                    row.PackageDependencies = json["dependencies"]?.Values<string>().Where(d => !string.IsNullOrWhiteSpace(d)).ToList() ?? new List<string>();
                     row.PackageName = json.Value<string>("name") ?? "";
                     string packageVersion = json.Value<string>("version_number") ?? "";
                     // Only versions shaped like "1.2.3" or "1.2.3-beta.1" are kept.
