@@ -439,7 +439,7 @@ namespace ModConfigEnhance.Overview
                     // If the new group would sit deeper than three levels, counting a top-level
                     // group as one, no group is made. The folder reuses its parent's group, and
                     // its packages land there.
-                    if ((parent.Length == 0 ? 1 : tree.Depth(parent) + 1) > 3) { made[folder] = parent; continue; }
+                    if ((parent.Length == 0 ? 1 : tree.Depth(parent) + 1) > GroupTree.MaxDepth) { made[folder] = parent; continue; }
                     List<OverviewGroup> siblings = groups.Where(g => (tree.Contains(g.id) ? tree.Parent(g.id) : "") == parent).ToList();
                     // The new group is placed after its siblings, or at 0 when it has none.
                     OverviewGroup created = new OverviewGroup { id = newId(), name = Leaf(folder), parentId = parent, order = siblings.Count == 0 ? 0 : siblings.Max(g => g.order) + 1,
