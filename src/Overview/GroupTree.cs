@@ -106,12 +106,12 @@ namespace ModConfigEnhance.Overview
             _position[group.id] = _flat.Count;
             _depth[group.id] = depth;
             _flat.Add(group);
-            List<OverviewGroup> siblings;
-            if (_children.TryGetValue(group.id, out siblings))
+            List<OverviewGroup> children;
+            if (_children.TryGetValue(group.id, out children))
             {
-                foreach (OverviewGroup sibling in siblings)
+                foreach (OverviewGroup child in children)
                 {
-                    Walk(sibling, depth + 1);
+                    Walk(child, depth + 1);
                 }
             }
             // For example, root A at index 0 with children B and C gives B at 1, C at 2, and
@@ -180,8 +180,8 @@ namespace ModConfigEnhance.Overview
 
         internal IReadOnlyList<OverviewGroup> Children(string id)
         {
-            List<OverviewGroup> siblings;
-            return _children.TryGetValue(id ?? "", out siblings) ? (IReadOnlyList<OverviewGroup>)siblings : Array.Empty<OverviewGroup>();
+            List<OverviewGroup> children;
+            return _children.TryGetValue(id ?? "", out children) ? (IReadOnlyList<OverviewGroup>)children : Array.Empty<OverviewGroup>();
         }
 
         internal int Depth(string id)
