@@ -72,14 +72,14 @@ internal static class ComponentDetailsView
          }
          var disabledReason=confirmed?"":Loc.T("Package identity is unconfirmed; no store page.","包身份尚未确认，没有商店页。","套件身分尚未確認，沒有商店頁。");
          if(disabledReason.Length>0){var disabledLabel=Label(disabledReason,6,y,width-12,24,14,true);disabledLabel.color=OverviewUi.Muted;y+=disabledLabel.rectTransform.rect.height+4;}
-         float buttonWidth2=Mathf.Min(195f,(width-22)/2);
-         var dependencies=Action(Loc.T("Dependencies","依赖的模组","依賴的模組"),() => { reverse=false;defaultExpansion=true;collapsed.Clear();Build(true); },6,y,buttonWidth2,true,UiActionRole.Neutral);
-         var dependants=Action(Loc.T("Installed dependants","依赖它的已安装模组","依賴它的已安裝模組"),() => { reverse=true;defaultExpansion=true;collapsed.Clear();Build(true); },16+buttonWidth2,y,buttonWidth2,true,UiActionRole.Neutral);
+         float tabWidth=Mathf.Min(195f,(width-22)/2);
+         var dependencies=Action(Loc.T("Dependencies","依赖的模组","依賴的模組"),() => { reverse=false;defaultExpansion=true;collapsed.Clear();Build(true); },6,y,tabWidth,true,UiActionRole.Neutral);
+         var dependants=Action(Loc.T("Installed dependants","依赖它的已安装模组","依賴它的已安裝模組"),() => { reverse=true;defaultExpansion=true;collapsed.Clear();Build(true); },16+tabWidth,y,tabWidth,true,UiActionRole.Neutral);
          UiActionStyle.Select(dependencies,!reverse);UiActionStyle.Select(dependants,reverse);
          bool wide=width>=720;
          // Wide layouts put Expand and Collapse on the tab row. Narrow ones move them to the next
          // row, which is why y advances by 72 instead of 36.
-         float primaryLeft=wide?26+buttonWidth2*2:6;float primaryY=wide?y:y+36;
+         float primaryLeft=wide?26+tabWidth*2:6;float primaryY=wide?y:y+36;
          // Clearing the flag keeps the default collapse from being reapplied on this rebuild.
          Action(Loc.T("Expand all","全部展开","全部展開"),() => { collapsed.Clear();defaultExpansion=false;Build(false); },primaryLeft,primaryY,105,true,UiActionRole.Neutral);
          // Uses the rows from the previous Build, which always ran before this button existed.
@@ -143,7 +143,7 @@ internal static class ComponentDetailsView
             var newGraph=SharedRelationshipSnapshot.Get(mods,Array.Empty<InfrastructureOverviewModel>(),OverviewDependencyGraphCache.Graph);
             if(ReferenceEquals(newGraph,graph)&&language==Loc.TranslationRevision)return;
 
-            var contextChanged=!ReferenceEquals(newGraph,graph);
+            var graphChanged=!ReferenceEquals(newGraph,graph);
             graph=newGraph;language=Loc.TranslationRevision;
             // Re-resolve the root so the canonical id follows the new graph; without a mod, fall
             // back to the key as first requested.
@@ -151,7 +151,7 @@ internal static class ComponentDetailsView
             components=SharedRelationshipSnapshot.Components(graph);labels=new(graph,mods,components);
             // Only a graph change resets expansion; a language-only change keeps the user's
             // collapsed rows.
-            if(contextChanged) { collapsed.Clear();defaultExpansion=true; }heading.text=owner?.Name??labels?.Name(key)??key;Build();
+            if(graphChanged) { collapsed.Clear();defaultExpansion=true; }heading.text=owner?.Name??labels?.Name(key)??key;Build();
         };
         PublicationNavigation.Attach(panel);
     }
