@@ -36,18 +36,18 @@ namespace ModConfigEnhance.Overview
                 // Self-links left after canonicalising are dropped, and duplicate links are merged
                 // case-insensitively as hard if any of them is hard: A->B soft plus a->b hard
                 // gives one hard A->B.
-                var links = graph.Edges.Select(e => (Item1: canonical(e.From), Item2: canonical(e.To), e.Hard))
-                    .Where(e => !e.Item1.Equals(e.Item2, StringComparison.OrdinalIgnoreCase))
-                    .GroupBy(e => (e.Item1.ToUpperInvariant(), e.Item2.ToUpperInvariant()))
-                    .Select(g => (g.First().Item1, g.First().Item2, g.Any(e => e.Hard))).ToArray();
+                var links = graph.Edges.Select(e => (From: canonical(e.From), To: canonical(e.To), e.Hard))
+                    .Where(e => !e.From.Equals(e.To, StringComparison.OrdinalIgnoreCase))
+                    .GroupBy(e => (e.From.ToUpperInvariant(), e.To.ToUpperInvariant()))
+                    .Select(g => (g.First().From, g.First().To, Hard: g.Any(e => e.Hard))).ToArray();
                 // Ids outside this set are reported as Missing.
                 Installed = new HashSet<string>(graph.Components.Select(c => canonical(c.Id)), StringComparer.OrdinalIgnoreCase);
                 Forward = Build(false);
                 Reverse = Build(true);
 
                 Dictionary<string, (string Id, bool Hard)[]> Build(bool reverse) =>
-                    links.GroupBy(e => reverse ? e.Item2 : e.Item1, StringComparer.OrdinalIgnoreCase)
-                        .ToDictionary(g => g.Key, g => g.Select(e => (reverse ? e.Item1 : e.Item2, e.Item3)).OrderBy(e => e.Item1, StringComparer.OrdinalIgnoreCase).ToArray(), StringComparer.OrdinalIgnoreCase);
+                    links.GroupBy(e => reverse ? e.To : e.From, StringComparer.OrdinalIgnoreCase)
+                        .ToDictionary(g => g.Key, g => g.Select(e => (reverse ? e.From : e.To, e.Hard)).OrderBy(e => e.Item1, StringComparer.OrdinalIgnoreCase).ToArray(), StringComparer.OrdinalIgnoreCase);
             }
         }
 
