@@ -60,7 +60,7 @@ internal static class MceRegularFont {
                 Plugin.Log.LogWarning("[MCE font] Regular font unavailable: " + e.Message);
             }
         }
-        var peakBase = (UnityEngine.Object)FontFallbackSwapper.instance != null
+        var peakBase = FontFallbackSwapper.instance != null
             ? FontFallbackSwapper.instance.mainBaseFont
             : fallback;
         if (_font != null && peakBase != null && peakBase != _font)
