@@ -85,10 +85,10 @@ namespace ModConfigEnhance.Overview {
             var groups = Path.Combine(root, GroupsFolder);
             if (!Directory.Exists(groups)) return result;
 
-            string[] port;
-            try { port = Directory.GetFiles(groups, "*.json"); } catch (Exception) { return result; }
+            string[] jsonFiles;
+            try { jsonFiles = Directory.GetFiles(groups, "*.json"); } catch (Exception) { return result; }
 
-            var packs = port.Where(delegate(string file) {
+            var packs = jsonFiles.Where(delegate(string file) {
                 return Path.GetFileName(file).StartsWith(PackListPrefix, StringComparison.OrdinalIgnoreCase);
             }).Select(ReadList).Where(delegate(PackList list) {
                 return list != null;
@@ -104,32 +104,32 @@ namespace ModConfigEnhance.Overview {
                     }, Ci);
 
             // Which current key every earlier key now belongs to, following the chain of previous keys.
-            var seam = new HashSet<string>(Ci);
-            var next = new Dictionary<string, string>(Ci);
+            var owners = new HashSet<string>(Ci);
+            var renamedTo = new Dictionary<string, string>(Ci);
             // Newest first, so when two lists claim the same old key the newer one gets it.
             // Ordinal key order breaks ties.
             foreach (var list in current.Values.OrderByDescending(delegate(PackList list) { return list.Modified; })
                          .ThenBy(delegate(PackList list) { return list.Key; }, System.StringComparer.Ordinal)) {
                 // A list whose key a newer list already names as previous is retired itself, not
                 // an owner.
-                if (next.ContainsKey(list.Key)) continue;
-                seam.Add(list.Key);
+                if (renamedTo.ContainsKey(list.Key)) continue;
+                owners.Add(list.Key);
                 var queue = new Queue<string>(list.Previous);
                 while (queue.Count > 0) {
                     var at = queue.Dequeue();
                     // Skipping keys already seen stops cycles between previous keys, and stops a
                     // newer pack's key from being retired by an older list. Example: C lists [B]
                     // and B lists [A], which gives A→C and B→C.
-                    if (at.Length == 0 || seam.Contains(at) || next.ContainsKey(at)) continue;
-                    next[at] = list.Key;
+                    if (at.Length == 0 || owners.Contains(at) || renamedTo.ContainsKey(at)) continue;
+                    renamedTo[at] = list.Key;
                     if (current.TryGetValue(at, out PackList reached))
                         foreach (var earlier in reached.Previous) queue.Enqueue(earlier);
                 }
             }
-            result.Retired.AddRange(next.Keys.OrderBy(delegate(string key) { return key; }, System.StringComparer.Ordinal));
-            if (next.Count == 0) return result;
+            result.Retired.AddRange(renamedTo.Keys.OrderBy(delegate(string key) { return key; }, System.StringComparer.Ordinal));
+            if (renamedTo.Count == 0) return result;
 
-            var all = port.Where(delegate(string file) {
+            var all = jsonFiles.Where(delegate(string file) {
                 // Files starting with an underscore are pack lists, not groups.
                 return !Path.GetFileName(file).StartsWith("_", StringComparison.Ordinal);
             }).Select(ReadGroup).Where(delegate(GroupFile match) {
@@ -137,7 +137,7 @@ namespace ModConfigEnhance.Overview {
                 return match != null && match.Id.Length > 0;
             }).Select(delegate(GroupFile match) { return match; }).ToList();
             // Runs once per current key, with every old key that now leads to it.
-            foreach (var gathered in next.GroupBy(delegate(KeyValuePair<string, string> member) { return member.Value; }, Ci))
+            foreach (var gathered in renamedTo.GroupBy(delegate(KeyValuePair<string, string> member) { return member.Value; }, Ci))
                 MergeGroups(gathered.Key, current[gathered.Key].Groups,
                     new HashSet<string>(gathered.Select(delegate(KeyValuePair<string, string> member) { return member.Key; }), Ci), all, result);
 
@@ -152,14 +152,14 @@ namespace ModConfigEnhance.Overview {
             })) File.Delete(file.Path);
 
             // A pack list file is deleted only when the retired key had a list of its own.
-            foreach (var member in next) {
+            foreach (var member in renamedTo) {
                 if (current.TryGetValue(member.Key, out PackList list) && File.Exists(list.Path)) {
                     File.Delete(list.Path);
                     result.Actions.Add("删除旧分组清单 " + Path.GetFileName(list.Path) + "（已改名为 " + member.Value + "）");
                 }
                 RetireFiles(root, member.Key, result);
             }
-            ForgetSnapshotStamps(root, next.Keys, result);
+            ForgetSnapshotStamps(root, renamedTo.Keys, result);
             return result;
         }
 
@@ -192,21 +192,21 @@ namespace ModConfigEnhance.Overview {
                 // The id pass runs before the name pass, so a name match cannot take a group
                 // another old group matches by id. taken lets each new group absorb at most one
                 // old group.
-                var again = fresh.FirstOrDefault(delegate(GroupFile now) {
+                var successor = fresh.FirstOrDefault(delegate(GroupFile now) {
                     return !taken.Contains(now) && now.Id == group.Id;
                 });
-                if (again != null) {
-                    matched[group.Id] = again;
-                    taken.Add(again);
+                if (successor != null) {
+                    matched[group.Id] = successor;
+                    taken.Add(successor);
                 }
             }
             foreach (var group in old.Where(delegate(GroupFile match) { return !matched.ContainsKey(match.Id); })) {
-                var again = fresh.FirstOrDefault(delegate(GroupFile now) {
+                var successor = fresh.FirstOrDefault(delegate(GroupFile now) {
                     return !taken.Contains(now) && now.Name.Length > 0 && now.Name.Equals(group.Name, StringComparison.OrdinalIgnoreCase);
                 });
-                if (again != null) {
-                    matched[group.Id] = again;
-                    taken.Add(again);
+                if (successor != null) {
+                    matched[group.Id] = successor;
+                    taken.Add(successor);
                 }
             }
 
@@ -215,10 +215,10 @@ namespace ModConfigEnhance.Overview {
             var seen = new HashSet<string>(Ci);
             foreach (var group in old)
                 need[group.Id] = group.Mods.OfType<JObject>().Where(delegate(JObject member) {
-                    var some = ((string)member["id"] ?? "").Trim();
+                    var modId = ((string)member["id"] ?? "").Trim();
                     // seen.Add runs only after the earlier checks pass, so a mod held by several
                     // old groups goes to the first of them in list order.
-                    return some.Length > 0 && !claimed.Contains(some) && seen.Add(some);
+                    return modId.Length > 0 && !claimed.Contains(modId) && seen.Add(modId);
                 }).ToList();
 
             var converted = new HashSet<string>(System.StringComparer.Ordinal);
