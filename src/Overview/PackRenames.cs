@@ -92,7 +92,7 @@ namespace ModConfigEnhance.Overview {
                 return Path.GetFileName(file).StartsWith(PackListPrefix, StringComparison.OrdinalIgnoreCase);
             }).Select(ReadList).Where(delegate(PackList list) {
                 return list != null;
-            }).Select(delegate(PackList list) { return list; }).ToList();
+            }).ToList();
             // With no previous keys anywhere, nothing is retired and Retired stays empty.
             if (!packs.Any(delegate(PackList list) { return list.Previous.Count > 0; })) return result;
 
@@ -135,7 +135,7 @@ namespace ModConfigEnhance.Overview {
             }).Select(ReadGroup).Where(delegate(GroupFile match) {
                 // A group without an id cannot be matched or parented, so it is left out entirely.
                 return match != null && match.Id.Length > 0;
-            }).Select(delegate(GroupFile match) { return match; }).ToList();
+            }).ToList();
             // Runs once per current key, with every old key that now leads to it.
             foreach (var gathered in renamedTo.GroupBy(delegate(KeyValuePair<string, string> member) { return member.Value; }, Ci))
                 MergeGroups(gathered.Key, current[gathered.Key].Groups,
