@@ -367,11 +367,11 @@ namespace ModConfigEnhance.Overview {
 
         private static void Write(string file, string content)
         {
-            var next = file + ".mce-tmp";
-            File.WriteAllText(next, content, new UTF8Encoding(false));
+            var temporary = file + ".mce-tmp";
+            File.WriteAllText(temporary, content, new UTF8Encoding(false));
             // File.Replace needs an existing target, so a new file is moved into place instead. A
             // failed write leaves the old content whole.
-            if (File.Exists(file)) File.Replace(next, file, null); else File.Move(next, file);
+            if (File.Exists(file)) File.Replace(temporary, file, null); else File.Move(temporary, file);
         }
     }
 }
