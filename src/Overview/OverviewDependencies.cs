@@ -114,7 +114,7 @@ internal sealed class OverviewDependencies
             // place. It stays optional only if every duplicate is optional. Its Required and
             // Version come from the first duplicate whose version check reports a problem, so a
             // failing requirement is the one shown.
-            _forward[mod] = list.GroupBy(i => i.Identity, StringComparer.OrdinalIgnoreCase).Select(g => { var i = g.First(); i.Optional = g.All(i => i.Optional); var best = g.FirstOrDefault(i => VersionState(i) != ""); if (best is not null) { i.Required = best.Required; i.Version = best.Version; } return i; }).ToList();
+            _forward[mod] = list.GroupBy(i => i.Identity, StringComparer.OrdinalIgnoreCase).Select(g => { var first = g.First(); first.Optional = g.All(i => i.Optional); var best = g.FirstOrDefault(i => VersionState(i) != ""); if (best is not null) { first.Required = best.Required; first.Version = best.Version; } return first; }).ToList();
         }
 
         var nodes = _nodes;
