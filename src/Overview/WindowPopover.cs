@@ -11,7 +11,7 @@ namespace ModConfigEnhance.Overview
     internal sealed class WindowPopover : MonoBehaviour
     {
         private RectTransform _shade;
-        private CanvasGroup _base;
+        private CanvasGroup _hostGroup;
         private bool _wasInteractable, _wasRaycast;
 
         // An Escape that already closed a popover this frame must not also reach the window above.
@@ -104,23 +104,23 @@ namespace ModConfigEnhance.Overview
             _shade = shade;
             _active = this;
             // The host's group state is saved here so Close can restore exactly what it was.
-            _base = GetComponent<CanvasGroup>() ?? gameObject.AddComponent<CanvasGroup>();
-            _wasInteractable = _base.interactable;
-            _wasRaycast = _base.blocksRaycasts;
+            _hostGroup = GetComponent<CanvasGroup>() ?? gameObject.AddComponent<CanvasGroup>();
+            _wasInteractable = _hostGroup.interactable;
+            _wasRaycast = _hostGroup.blocksRaycasts;
             var scrim = shade.GetComponent<CanvasGroup>() ?? shade.gameObject.AddComponent<CanvasGroup>();
             // The scrim ignores the window's own group, which is switched off below, so it still takes clicks.
             scrim.ignoreParentGroups = true;
             scrim.interactable = true;
             scrim.blocksRaycasts = true;
             // The bare CanvasGroup takes the whole window out of focus for this popover's lifetime only.
-            _base.interactable = false;
-            _base.blocksRaycasts = false;
+            _hostGroup.interactable = false;
+            _hostGroup.blocksRaycasts = false;
         }
 
         internal void Close()
         {
-            // Clearing _base makes a repeated Close leave the restored state alone.
-            if (_base != null) { _base.interactable = _wasInteractable; _base.blocksRaycasts = _wasRaycast; _base = null; }
+            // Clearing _hostGroup makes a repeated Close leave the restored state alone.
+            if (_hostGroup != null) { _hostGroup.interactable = _wasInteractable; _hostGroup.blocksRaycasts = _wasRaycast; _hostGroup = null; }
             // Destroy only takes effect at the end of the frame. Deactivating first hides the
             // scrim at once.
             if (_shade != null) { _shade.gameObject.SetActive(false); UnityEngine.Object.Destroy(_shade.gameObject); _shade = null; }
