@@ -178,6 +178,6 @@ internal sealed class InfrastructureOverviewModel
 internal static class ComponentRegistry
 {
     /// <summary>"Owner-Some_Name" reads "Some Name"; null when the id is not a confirmed key.</summary>
-    internal static string? SteamName(string id) =>
+    internal static string? StoreName(string id) =>
         !string.IsNullOrEmpty(id) && ShopInstalled.Key(id) ? id.Substring(id.IndexOf('-') + 1).Replace('_', ' ') : null;
 }

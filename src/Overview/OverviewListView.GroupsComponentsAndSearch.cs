@@ -333,7 +333,7 @@ namespace ModConfigEnhance.Overview
             _componentProtectionRefresh.Clear();
             var rows = _infrastructure.Where(row => _searchQuery.Length == 0 ||
                 OverviewSearchText.Matches(_searchQuery, [row.DisplayName, row.RuleKey, row.DisplayVersion, row.DisplayDescription,
-                    ComponentRegistry.SteamName(row.KnownId) ?? row.Id, row.Id, row.PackageVersion, row.Origin, row.OriginUrl, row.ToolTip])).ToArray();
+                    ComponentRegistry.StoreName(row.KnownId) ?? row.Id, row.Id, row.PackageVersion, row.Origin, row.OriginUrl, row.ToolTip])).ToArray();
             // While showing related mods, an empty component section is left out entirely.
             if (_relatedMods != null && rows.Length == 0) return y;
             y += 2f;
