@@ -60,6 +60,8 @@ namespace ModConfigEnhance.Overview
                     // A mod answers both to its bare GUID and to the "guid:" form of it.
                     if (!_lookup.Direct.ContainsKey("guid:" + mod.Guid)) _lookup.Direct["guid:" + mod.Guid] = value;
                 }
+                string package = mod.PackageNamespace + "-" + mod.PackageName;
+                if (mod.PackageNamespace.Length > 0 && mod.PackageName.Length > 0 && !_lookup.Packages.ContainsKey(package)) _lookup.Packages[package] = value;
                 // The mod's own GUID also counts as a plugin GUID.
                 foreach (string guid in mod.PluginGuids.Concat(new[] { mod.Guid }))
                 {

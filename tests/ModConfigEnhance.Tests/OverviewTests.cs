@@ -86,6 +86,17 @@ public class DependencyRules
         Assert.Equal("1.2.0", item.Required);
         Assert.Contains(graph.Reverse(lamp), i => i.Name == "Rope");
     }
+
+    [Fact]
+    public void AComponentNodeFindsItsModByPackageKeyAlone()
+    {
+        var lamp = new OverviewMod { Guid = "au.lamp", Name = "Lamp", PluginVersion = "1.0.0", PackageNamespace = "Au", PackageName = "Lamp" };
+        var raw = new ComponentDependencyGraph();
+        raw.Components.Add(new ComponentDependencyGraph.Component { Id = "Au-Lamp", PackageKey = "Au-Lamp" });
+        var graph = SharedRelationshipSnapshot.Get(new[] { lamp }, Array.Empty<InfrastructureOverviewModel>(), raw);
+
+        Assert.Equal("1.0.0", new ComponentRelationshipLabels(graph, new[] { lamp }, Array.Empty<InfrastructureOverviewModel>()).Version("Au-Lamp"));
+    }
 }
 
 public class ConflictRules
